@@ -1,0 +1,115 @@
+using McMaster.Extensions.CommandLineUtils;
+using OpcLabs.BaseLib;
+using OpcLabs.BaseLib.Diagnostics;
+using OpcLabs.BaseLib.Utilities.Internal;
+using OpcLabs.CommandLine;
+using OpcLabs.CommandLine.Commands;
+using OpcLabs.CommandLine.Commands.PkiApplicationStoreGroup;
+using OpcLabs.EasyOpc.UA.Administration.Internal;
+
+namespace OpcCmd.Commands.UAAdministration.Pki
+{
+    /// <summary>
+    /// Picks one application store group from the options, then chains into the store group command
+    /// that works on it.
+    /// </summary>
+    internal class ApplicationStoreGroupCommand : CommandBase
+    {
+        #region Private fields
+
+        private OpcLabs.BaseLib.Security.Cryptography.PkiCertificates.IPkiApplicationStoreGroup _pkiApplicationStoreGroup;
+        private UAApplicationStoreGroupPlacement _placement = UAApplicationStoreGroupPlacement.Application;
+        private bool _legacy;
+        private string _directory;
+
+        #endregion
+
+        #region Public methods
+
+        public ApplicationStoreGroupCommand(CommandLineApplication application, CommandBase parentCommand)
+            : base(application.PassThroughNonNull(), parentCommand,
+                serviceProvider: OpcLabs.BaseLib.Diagnostics.Always.PassThroughNonNull(parentCommand).ServiceProvider)
+        {
+            application.Description = "Access PKI certificate stores for an application";
+        }
+
+        public static void AddToParent(CommandBase parentCommand)
+        {
+            parentCommand.RequiresNotNull(nameof(parentCommand));
+
+            parentCommand.AddCommand("applicationStoreGroup|asg", app => { new ApplicationStoreGroupCommand(app, parentCommand); });
+        }
+
+        #endregion
+
+        #region Protected methods
+
+        /// <inheritdoc/>
+        protected override void BeforeRun()
+        {
+            base.BeforeRun();
+
+            var pkiAdministration = ((PkiAdministrationCommand)ParentCommand).Target;
+            var numTerms = 0;
+
+            // The placement starts as Application, so unless it is set to the default enum value
+            // it always counts as one term.
+            if (_placement != default)
+            {
+                numTerms++;
+                _pkiApplicationStoreGroup = pkiAdministration.GetStandardApplicationStoreGroup(_placement);
+            }
+
+            // A directory also counts as a term; being checked second, it replaces the standard
+            // store group picked above.
+            if (!string.IsNullOrEmpty(_directory))
+            {
+                numTerms++;
+                _pkiApplicationStoreGroup = pkiAdministration.GetDirectoryApplicationStoreGroup(_directory, _legacy);
+            }
+
+            // Both checks run after the choices so that the error tells apart "none given" from
+            // "more than one given".
+            if (_pkiApplicationStoreGroup == null)
+                throw new CommandParsingException(Application, "The PKI application store group must be given.");
+
+            // With the default placement kept, adding --directory already makes two terms and is
+            // rejected here.
+            if (numTerms > 1)
+                throw new CommandParsingException(Application, "No more than one option specifying the PKI application store group must be given.");
+        }
+
+        /// <inheritdoc/>
+        protected override void Initialize()
+        {
+            base.Initialize();
+
+            // The delegate reads the field when it is called, so it sees the group chosen in
+            // BeforeRun.
+            ChainedCommand = new PkiApplicationStoreGroupCommand(Application,
+                _ => _pkiApplicationStoreGroup, this);
+        }
+
+        /// <inheritdoc/>
+        protected override void Reset(CommandBase parentCommand)
+        {
+            base.Reset(parentCommand);
+
+            AddOption("--directory|-d <directoryPath>", "Directory path of the application store group",
+                (_, option) => _directory = option.ValueNotNull());
+
+            var uaApplicationStoreGroupPlacement = AddParameter("uaApplicationStoreGroupPlacement",
+                EnumUtilities.NameChoiceSyntaxString(typeof(UAApplicationStoreGroupPlacement)));
+            AddOption($"--placement|-p {uaApplicationStoreGroupPlacement.ToString()}",
+                $"The placement of the standard application store group (default {_placement})",
+                (_, option) => _placement = ParseEnum<UAApplicationStoreGroupPlacement>(option.ValueNotNull()));
+
+            // Having the option at all sets legacy; --legacy only applies together with
+            // --directory.
+            AddOption("--legacy|-l", "Use legacy directory layout",
+                CommandOptionType.SingleOrNoValue, (_, option) => _legacy = option.HasValue());
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using McMaster.Extensions.CommandLineUtils;
+using OpcLabs.BaseLib.Collections.Specialized;
+using OpcLabs.BaseLib.Diagnostics;
+using OpcLabs.BaseLib.Navigation;
+using OpcLabs.CommandLine;
+using OpcLabs.CommandLine.Commands;
+using OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService;
+using OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService.Extensions;
+
+
+namespace OpcCmd.Commands.UAPubSubSecurityKeyService
+{
+    /// <summary>
+    /// Represents the command to browse for security groups in a security group folder of the PubSub security key service.
+    /// </summary>
+    internal class BrowseSecurityGroupsCommand :
+        ArgumentsActionCommand<StringCollection>
+    {
+        #region Constructor
+
+        /// <summary>
+        /// Creates a new instance of this class.
+        /// </summary>
+        /// <param name="application">Command-line application.</param>
+        /// <param name="parentCommand">Parent command.</param>
+        public BrowseSecurityGroupsCommand(CommandLineApplication application, CommandBase parentCommand)
+            :
+            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new StringCollection())
+        {
+            // The minimum argument count of -1 is passed on as it stands; the folder path is given
+            // as the single argument.
+            application.Description = @"Browse for security groups in given security group folder";
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// </summary>
+        /// <param name="parentCommand">Parent command.</param>
+        public static void AddToParent(CommandBase parentCommand)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+
+            parentCommand.AddCommand("browseSecurityGroups|bsg", app => { new BrowseSecurityGroupsCommand(app, parentCommand); });
+        }
+
+
+        /// <summary>
+        /// Evaluates the application arguments.
+        /// </summary>
+        protected override void Evaluate()
+        {
+            base.Evaluate();
+
+            // The option is read into a field here because ExecuteCommand runs after Evaluate and
+            // does not look at the option again.
+            this._recursive = this.RecursiveCommandOption.HasValue();
+        }
+
+        /// <summary>
+        /// Executes the command itself.
+        /// </summary>
+        protected override bool ExecuteCommand()
+        {
+            // The parent must be a TargetObjectCommand over IUAReadOnlyPubSubSecurityKeyService;
+            // any other parent fails this cast with InvalidCastException.
+            this.BrowseSecurityGroups(((TargetObjectCommand<IUAReadOnlyPubSubSecurityKeyService>)this.ParentCommand).Target, this.CurrentArguments, this._recursive);
+
+            return true;
+        }
+
+        /// <summary>
+        /// Resets the command.
+        /// </summary>
+        /// <param name="parentCommand">Parent command.</param>
+        protected override void Reset(CommandBase parentCommand)
+        {
+
+            base.Reset(parentCommand);
+
+            // The path string is parsed into its browse names, and the parsed names replace the
+            // whole argument collection, so each run starts from a fresh list.
+            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (a, argument) => this.CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
+
+            // A flag option: it is either present or absent and takes no value.
+            this.RecursiveCommandOption = this.Application.OptionNotNull("--recursive|-r", @"Also return security groups from subfolders, recursively", CommandOptionType.NoValue);
+
+            RepeatCommand.AddToParent(this);
+        }
+
+        private CommandOption RecursiveCommandOption { get; set; }
+
+
+        private bool _recursive;
+
+        /// <summary>
+        /// The parameter is named dataSetFolderPath, but it carries the security group folder path
+        /// parsed from the argument.
+        /// </summary>
+        private void BrowseSecurityGroups(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string> dataSetFolderPath, bool recursive)
+        {
+            Check.RequiresNotNull(pubSubSecurityKeyService, nameof(pubSubSecurityKeyService));
+            Check.RequiresNotNull(dataSetFolderPath, nameof(dataSetFolderPath));
+
+            System.Collections.ObjectModel.KeyedCollection<string, OpcLabs.BaseLib.Security.KeyManagement.Configuration.SecurityGroupElement> securityGroupElements = null;
+
+            // TryOperation reports the failure itself; on failure no result object is set and the
+            // method simply returns.
+            if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(dataSetFolderPath, recursive); }))
+                return;
+
+            // The result has no caption, so default(string) is passed.
+            SetResultObject(securityGroupElements, default(string));
+        }
+    }
+}
