@@ -167,34 +167,34 @@ namespace OpcCmd.Commands
             OpcCmd.Commands.Application.ApplicationCommand.AddToParent(this);
 
             // OPC A&E client
-            OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this);
+            // OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this); // joined by issue 6
 
             // OPC DA client
-            OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this);
+            // OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this); // joined by issue 5
 
             // UA Administration
-            OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this);
+            // OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this); // joined by issue 7
 
             // UA application
-            UAApplicationCommand.AddToParent(this);
+            // UAApplicationCommand.AddToParent(this); // joined by issue 7
 
             // UA
             OpcCmd.Commands.UA.UACommand.AddToParent(this);
 
             // UA client
-            OpcCmd.Commands.UAClient.UAClientCommand.AddToParent(this);
+            // OpcCmd.Commands.UAClient.UAClientCommand.AddToParent(this); // joined by issue 4
 
             // UA File Transfer client
-            OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this);
+            // OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this); // joined by issue 12
 
             // UA PubSub client (publisher/subscriber)
-            OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this);
+            // OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this); // joined by issue 9
 
             // UA server
-            OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this);
+            // OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this); // joined by issue 3
 
             // UA subscriber
-            OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this);
+            // OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this); // joined by issue 10
         }
 
         /// <summary>

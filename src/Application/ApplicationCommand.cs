@@ -3,8 +3,6 @@
 using McMaster.Extensions.CommandLineUtils;
 using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.CommandLine.Commands;
-using OpcCmd.Commands.StockParameters;
-using OpcCmd.Commands.Telemetry;
 using JetBrains.Annotations;
 // ReSharper enable All
 

@@ -12,8 +12,6 @@ using OpcLabs.BaseLib.IO.Extensions;
 using OpcLabs.CommandLine.Commands;
 using McMaster.Extensions.CommandLineUtils;
 using OpcCmd.Commands.Opc;
-using OpcCmd.Commands.StockParameters;
-using OpcCmd.Commands.Telemetry;
 using JetBrains.Annotations;
 using OpcLabs.CommandLine;
 // ReSharper enable All

@@ -44,8 +44,10 @@ namespace OpcCmd
             ITraceRecordingControl traceRecordingControl)
         {
             // Command-line arguments are removed from configuration because they are parsed by the
-            // command objects, not read as configuration keys.
-            return hostBuilder.ConfigureAppConfiguration(builder => builder.RemoveCommandLine())
+            // command objects, not read as configuration keys (host configuration included, which
+            // would reject options such as "-sn=name").
+            return hostBuilder.ConfigureHostConfiguration(builder => builder.RemoveCommandLine())
+                .ConfigureAppConfiguration(builder => builder.RemoveCommandLine())
                 .ConfigureIniConfiguration()
                 .ConfigureXmlConfiguration()
                 .ConfigureConfigurationInRoamingUserStoreForApplication()

@@ -1,0 +1,41 @@
+using System.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OpcCmd.Tests;
+
+/// <summary>Runs the program in-process as a user runs it, with its own home folder, and returns what it printed.</summary>
+internal static class Cli
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "opccmd-tests-" + Environment.ProcessId);
+
+    static Cli()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+    }
+
+    /// <summary>Runs "OpcCmd args" with the given console input.</summary>
+    public static (int ExitCode, string Output) Run(string input, params string[] args)
+    {
+        var output = new StringWriter();
+        var (oldOut, oldIn) = (Console.Out, Console.In);
+        Console.SetOut(TextWriter.Synchronized(output));
+        Console.SetIn(new StringReader(input));
+        try
+        {
+            var exitCode = Program.Main(args);
+            return (exitCode, output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(oldOut);
+            Console.SetIn(oldIn);
+        }
+    }
+
+    public static (int ExitCode, string Output) Run(params string[] args) => Run("", args);
+}
