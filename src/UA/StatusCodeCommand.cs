@@ -95,7 +95,7 @@ Encode a status code, given its code bits symbolically:
             // The status code is printed in three forms: its text form, its number in decimal and
             // in hexadecimal, and its description.
             GenericInteraction.Information(ServiceProvider, "Status code: ", _statusCode.ToString());
-            // Zero-padded to eight hex digits, so 2147614720 prints as "2147614720 (0x80010000)".
+            // Zero-padded to eight hex digits, so 2147549184 prints as "2147549184 (0x80010000)".
             GenericInteraction.Information(ServiceProvider, "Internal value: ", $"{_statusCode.InternalValue} (0x{_statusCode.InternalValue:X8})");
             GenericInteraction.Information(ServiceProvider, "Description: ", _statusCode.Description);
             return true;

@@ -19,7 +19,7 @@ internal static class Cli
     }
 
     /// <summary>Runs "OpcCmd args" with the given console input.</summary>
-    public static (int ExitCode, string Output) Run(string input, params string[] args)
+    public static (int ExitCode, string Output) RunWithInput(string input, params string[] args)
     {
         var output = new StringWriter();
         var (oldOut, oldIn) = (Console.Out, Console.In);
@@ -37,5 +37,5 @@ internal static class Cli
         }
     }
 
-    public static (int ExitCode, string Output) Run(params string[] args) => Run("", args);
+    public static (int ExitCode, string Output) Run(params string[] args) => RunWithInput("", args);
 }
