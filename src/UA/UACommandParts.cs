@@ -1,0 +1,139 @@
+using System;
+
+using McMaster.Extensions.CommandLineUtils;
+
+using OpcLabs.BaseLib.Diagnostics;
+using OpcLabs.BaseLib.Utilities.Internal;
+using OpcLabs.CommandLine;
+using OpcLabs.CommandLine.Commands;
+using OpcLabs.EasyOpc.UA;
+using OpcLabs.EasyOpc.UA.AddressSpace;
+
+namespace OpcCmd.Commands.UA
+{
+    /// <summary>
+    /// Provides command parts related to OPC UA.
+    /// </summary>
+    /// <remarks>
+    /// The methods are extension methods, so that commands can also call them as <c>this.EndpointDescriptor(...)</c>.
+    /// </remarks>
+    internal static class UACommandParts
+    {
+        #region Endpoint Descriptor
+        /// <summary>
+        /// Adds argument and options to specify the OPC UA endpoint.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getValue">The function to get the endpoint descriptor currently.</param>
+        /// <param name="setValue">The action to set the endpoint descriptor.</param>
+        public static void EndpointDescriptor(this CommandBase parentCommand,
+            Func<UAEndpointDescriptor> getValue, Action<UAEndpointDescriptor> setValue)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getValue, nameof(getValue));
+            Check.RequiresNotNull(setValue, nameof(setValue));
+
+            #region Endpoint Descriptor argument
+            // The argument is registered before the options, so its handler runs first and the options then modify
+            // the descriptor it has set.
+            parentCommand.AddArgument("uaEndpointDescriptor", "Endpoint descriptor (URL of the server endpoint)",
+                (_, argument) => setValue(new UAEndpointDescriptor(argument.ValueNotNull())));
+            #endregion
+
+            #region "EndpointAllowedMessageSecurity" option
+            var modesParameter = parentCommand.AddParameter("uaMessageSecurityModes",
+                EnumUtilities.MultipleChoiceSyntaxString(
+                    $"{parentCommand.AddParameter("uaMessageSecurityMode", EnumUtilities.NameChoiceSyntaxString(typeof(UAMessageSecurityModes)))}"));
+            parentCommand.AddOption($"--EndpointAllowedMessageSecurity|-eams {modesParameter}",
+                "Message security modes allowed for the endpoint",
+                (_, option) => getValue().EndpointSelectionPolicy.AllowedMessageSecurityModes =
+                    parentCommand.ParseEnum<UAMessageSecurityModes>(option.ValueNotNull()));
+            #endregion
+
+            #region "EndpointUser" option
+            // The text is split at the first colon, so the password may contain colons; without a colon the password
+            // is empty.
+            parentCommand.AddOption("--EndpointUser|-eu <userName:password>", "User name and password for the session",
+                (_, option) =>
+                {
+                    var text = option.ValueNotNull();
+                    var colonIndex = text.IndexOf(':');
+                    getValue().UserName = colonIndex < 0 ? text : text.Substring(0, colonIndex);
+                    getValue().Password = colonIndex < 0 ? "" : text.Substring(colonIndex + 1);
+                });
+            #endregion
+        }
+        #endregion
+
+        #region Node Descriptor
+        /// <summary>
+        /// Adds argument and options to specify the OPC UA node.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getValue">The function to get the node descriptor currently.</param>
+        /// <param name="setValue">The action to set the node descriptor.</param>
+        public static void NodeDescriptor(this CommandBase parentCommand,
+            Func<UANodeDescriptor> getValue, Action<UANodeDescriptor> setValue)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getValue, nameof(getValue));
+            Check.RequiresNotNull(setValue, nameof(setValue));
+
+            #region Node Descriptor argument
+            // The help text shows the default only when there is one (e.g. the root folder for browsing).
+            var defaultNodeDescriptor = getValue();
+            parentCommand.AddArgument("uaNodeDescriptor",
+                "Node descriptor (node ID)" + (defaultNodeDescriptor.IsNull ? "" : $" (default {defaultNodeDescriptor})"),
+                (_, argument) => setValue(new UANodeDescriptor(argument.ValueNotNull())));
+            #endregion
+
+            #region "NodeStandardName" option
+            // Mirrors the method node option of the call command: the standard name replaces the node ID.
+            parentCommand.AddOption("--NodeStandardName|-nsn <name>", "Node standard name",
+                (_, option) => getValue().NodeId.StandardName = option.ValueNotNull());
+            #endregion
+        }
+        #endregion
+
+        #region Node ID
+        /// <summary>
+        /// Adds options to specify an OPC UA node ID, by its text or by its standard name.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getValue">The function to get the node ID currently.</param>
+        /// <param name="setValue">The action to set the node ID.</param>
+        /// <param name="description">Description of the node ID, for the help.</param>
+        /// <param name="longName">The long name of the option.</param>
+        /// <param name="shortName">The short name of the option.</param>
+        public static void NodeId(this CommandBase parentCommand, Func<UANodeId> getValue, Action<UANodeId> setValue,
+            string description, string longName, string shortName)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getValue, nameof(getValue));
+            Check.RequiresNotNull(setValue, nameof(setValue));
+
+            #region Node ID option
+            parentCommand.AddOption($"--{longName}|-{shortName} <uaNodeId>", description + " (node ID)",
+                (_, option) => setValue(UANodeId.Parse(option.ValueNotNull(), "http://opcfoundation.org/UA/")));
+            #endregion
+
+            #region Node ID standard name option
+            parentCommand.AddOption($"--{longName}StandardName|-{shortName}sn <name>", description + " (standard name)",
+                (_, option) => setValue(new UANodeId { StandardName = option.ValueNotNull() }));
+            #endregion
+        }
+
+        /// <summary>
+        /// Adds options to specify the certificate type, by its node ID or its standard name.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getValue">The function to get the certificate type ID currently.</param>
+        /// <param name="setValue">The action to set the certificate type ID.</param>
+        public static void CertificateTypeId(this CommandBase parentCommand,
+            Func<UANodeId> getValue, Action<UANodeId> setValue)
+        {
+            NodeId(parentCommand, getValue, setValue, "Certificate type", "CertificateType", "ct");
+        }
+        #endregion
+    }
+}
