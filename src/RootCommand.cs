@@ -170,7 +170,7 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this); // joined by issue 6
 
             // OPC DA client
-            // OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this); // joined by issue 5
+            OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this);
 
             // UA Administration
             // OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this); // joined by issue 7

@@ -22,7 +22,7 @@ namespace OpcCmd.Commands.DA
         /// <param name="parentCommand">The parent command.</param>
         /// <param name="getGroupParametersFunction">The function to get group parameters currently.</param>
         /// <param name="setGroupParametersAction">The action to set group parameters.</param>
-        public static void GroupParameters(CommandBase parentCommand,
+        public static void GroupParameters(this CommandBase parentCommand,
             Func<DAGroupParameters> getGroupParametersFunction, Action<DAGroupParameters> setGroupParametersAction)
         {
             // Unlike the handlers, the help texts below call the getter right away. It must
@@ -74,7 +74,7 @@ namespace OpcCmd.Commands.DA
         /// </param>
         /// <param name="getItemDescriptorFunction">The function to get item descriptor currently.</param>
         /// <param name="setItemDescriptorAction">The action to set item descriptor.</param>
-        public static void ItemDescriptor(CommandBase parentCommand, bool withRequestedDataTypeArgument,
+        public static void ItemDescriptor(this CommandBase parentCommand, bool withRequestedDataTypeArgument,
             Func<DAItemDescriptor> getItemDescriptorFunction, Action<DAItemDescriptor> setItemDescriptorAction)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
@@ -125,7 +125,7 @@ namespace OpcCmd.Commands.DA
                 (_, option) => getNodeDescriptorFunction().BrowsePath = option.ValueNotNull());
             #endregion
             #region "itemId" option
-            parentCommand.AddOption("--ItemId|-ii <string>", "Item ID",
+            parentCommand.AddOption("--itemId|-ii <string>", "Item ID",
                 (_, option) => getNodeDescriptorFunction().ItemId = option.ValueNotNull());
             #endregion
             #region "nodePath" option

@@ -20,7 +20,7 @@ namespace OpcCmd.Commands.Opc
         /// <param name="parentCommand">The parent command.</param>
         /// <param name="getServerDescriptorFunction">The function to get the server descriptor currently.</param>
         /// <param name="setServerDescriptorAction">The action to set the server descriptor.</param>
-        public static void ServerDescriptor(CommandBase parentCommand, Func<ServerDescriptor> getServerDescriptorFunction,
+        public static void ServerDescriptor(this CommandBase parentCommand, Func<ServerDescriptor> getServerDescriptorFunction,
             Action<ServerDescriptor> setServerDescriptorAction)
         {
             // All three are required. The getter and setter run inside the handlers, at parse

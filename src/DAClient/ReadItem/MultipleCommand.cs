@@ -13,7 +13,6 @@ using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.DataAccess;
 using OpcLabs.EasyOpc.DataAccess.OperationModel;
 using OpcLabs.EasyOpc.OperationModel;
-using OpcCmd.Commands.Management.PowerShell;
 using JetBrains.Annotations;
 // ReSharper enable All
 

@@ -133,8 +133,8 @@ namespace OpcCmd.Commands.DAClient.ReadItem
             OpcCommandParts.ServerDescriptor(this,
                 () => CurrentArguments.ServerDescriptor, descriptor => CurrentArguments.ServerDescriptor = descriptor);
 
-            // The item is required for a read, unlike in subscribeItem.
-            DACommandParts.ItemDescriptor(this, isRequired: true,
+            // The requested data type can also be given as an argument here, unlike in subscribeItem.
+            DACommandParts.ItemDescriptor(this, withRequestedDataTypeArgument: true,
                 () => CurrentArguments.ItemDescriptor, descriptor => CurrentArguments.ItemDescriptor = descriptor);
 
             AddOption($"--dataSource|-ds {DAStockParameters.DADataSource(this)}",

@@ -117,8 +117,8 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
             OpcCommandParts.ServerDescriptor(this,
                 () => CurrentArguments.ServerDescriptor, descriptor => CurrentArguments.ServerDescriptor = descriptor);
 
-            // The item is optional here, unlike in readItem, where it is required.
-            DACommandParts.ItemDescriptor(this, isRequired: false,
+            // The requested data type is an option only here, unlike in readItem, where it is also an argument.
+            DACommandParts.ItemDescriptor(this, withRequestedDataTypeArgument: false,
                 () => CurrentArguments.ItemDescriptor, descriptor => CurrentArguments.ItemDescriptor = descriptor);
 
             // Binds the group parameters, which default to 1000 in the arguments factory given to
@@ -127,9 +127,9 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
                 () => CurrentArguments.GroupParameters, parameters => CurrentArguments.GroupParameters = parameters);
 
             AddUsageExample(BasicUsageExample);
-            // The trailing number in these examples is taken by the group parameters option.
+            // The trailing number in these examples is taken by the group parameters argument.
             AddUsageExample($@"{BasicUsageExample} 200");
-            AddUsageExample($@"{BasicUsageExample} 1000 I4");
+            AddUsageExample($@"{BasicUsageExample} 1000 -rdt I4");
             AddUsageExample(@"http://opcxml.demo-this.com/XmlDaSampleServer/Service.asmx ""Dynamic/Analog Types/Double""");
 
             // The wait subcommand is offered only outside interactive mode.
