@@ -191,7 +191,7 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this); // joined by issue 9
 
             // UA server
-            // OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this); // joined by issue 3
+            OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this);
 
             // UA subscriber
             // OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this); // joined by issue 10
