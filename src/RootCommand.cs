@@ -188,7 +188,7 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this); // joined by issue 12
 
             // UA PubSub client (publisher/subscriber)
-            // OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this); // joined by issue 9
+            OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this);
 
             // UA server
             // OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this); // joined by issue 3
