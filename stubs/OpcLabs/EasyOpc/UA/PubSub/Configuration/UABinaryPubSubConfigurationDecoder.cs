@@ -1,4 +1,4 @@
-// Stand-in for the SDK's decoding of a PubSub configuration in the UA Binary encoding (OPC UA Part 14, 6.2.12 and 6.2.x).
+// Stand-in for the SDK's decoding of a PubSub configuration (OPC UA Part 14 structures) in the UA Binary encoding (Part 6).
 using System.Collections.ObjectModel;
 using OpcLabs.EasyOpc.UA.AddressSpace;
 using OpcLabs.EasyOpc.UA.PubSub.Internal;

@@ -1,4 +1,4 @@
-// Stand-in for the SDK's PubSub configuration elements (the structures of OPC UA Part 14, 6.2, as a read-only model).
+// Stand-in for the SDK's PubSub configuration elements (the configuration structures of OPC UA Part 14, read-only).
 using System.Collections.ObjectModel;
 using OpcLabs.EasyOpc.UA.AddressSpace;
 

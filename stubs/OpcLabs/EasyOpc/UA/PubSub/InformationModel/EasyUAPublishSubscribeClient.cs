@@ -61,7 +61,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         /// </summary>
         private static Exception ServerUnreachable(UAEndpointDescriptor endpointDescriptor) =>
             endpointDescriptor.IsNull
-                ? new ArgumentException("The endpoint of the server must be given.", nameof(endpointDescriptor))
+                ? new ArgumentException("The endpoint of the server must be given.")
                 : new NotSupportedException($"The server at {endpointDescriptor} provides no PubSub configuration or " +
                                             "security key service to this client: PubSub access over OPC UA client/server is not available yet.");
     }
