@@ -194,7 +194,7 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this); // joined by issue 3
 
             // UA subscriber
-            // OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this); // joined by issue 10
+            OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this);
         }
 
         /// <summary>
