@@ -139,7 +139,9 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
                 Address = address,
                 Queue = address.Scheme == "mqtt" ? arguments.BrokerQueueName ?? "#" : null,
                 Profile = profile == UAPubSubTransportProfile.Automatic ? automatic : profile,
-                MulticastInterface = string.IsNullOrEmpty(multicastInterface) ? null : IPAddress.Parse(multicastInterface),
+                MulticastInterface = string.IsNullOrEmpty(multicastInterface) ? null
+                    : IPAddress.TryParse(multicastInterface, out var interfaceAddress) ? interfaceAddress
+                    : throw new FormatException($"The setting {MulticastInterfaceKey} is not an IP address: \"{multicastInterface}\"."),
                 PublisherId = arguments.PublisherId,
                 DataSetWriterId = arguments.DataSetWriterId,
                 OriginPattern = arguments.OriginPattern,

@@ -29,9 +29,9 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
                 JsonElement messages;
                 if (root.ValueKind == JsonValueKind.Array || root.ValueKind == JsonValueKind.Object && root.TryGetProperty("Payload", out _))
                     messages = root;
-                else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("MessageType", out var type))
+                else if (root.ValueKind == JsonValueKind.Object && (root.TryGetProperty("MessageType", out _) || root.TryGetProperty("Messages", out _)))
                 {
-                    message.MessageType = type.GetString() ?? "";
+                    message.MessageType = Text(root, "MessageType") ?? "ua-data";
                     message.PublisherId = Text(root, "PublisherId");
                     message.DataSetClassId = Guid.TryParse(Text(root, "DataSetClassId"), out var classId) ? classId : null;
                     if (message.MessageType != "ua-data")
