@@ -173,10 +173,10 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this); // joined by issue 5
 
             // UA Administration
-            // OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this); // joined by issue 7
+            OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this);
 
             // UA application
-            // UAApplicationCommand.AddToParent(this); // joined by issue 7
+            UAApplicationCommand.AddToParent(this);
 
             // UA
             OpcCmd.Commands.UA.UACommand.AddToParent(this);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using McMaster.Extensions.CommandLineUtils;
 
@@ -8,6 +9,7 @@ using OpcLabs.CommandLine;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA;
 using OpcLabs.EasyOpc.UA.AddressSpace;
+using OpcLabs.EasyOpc.UA.Application;
 
 namespace OpcCmd.Commands.UA
 {
@@ -53,7 +55,7 @@ namespace OpcCmd.Commands.UA
             #region "EndpointUser" option
             // The text is split at the first colon, so the password may contain colons; without a colon the password
             // is empty.
-            parentCommand.AddOption("--EndpointUser|-eu <userName:password>", "User name and password for the session",
+            parentCommand.AddOption("--EndpointUser|-eu <credentials>", "User name and password for the session, as userName:password",
                 (_, option) =>
                 {
                     var text = option.ValueNotNull();
@@ -132,7 +134,96 @@ namespace OpcCmd.Commands.UA
         public static void CertificateTypeId(this CommandBase parentCommand,
             Func<UANodeId> getValue, Action<UANodeId> setValue)
         {
+            // A field without an initializer gets the null ID, which stands for every type of the certificate pack.
+            if (getValue() is null)
+                setValue(UANodeId.Null);
             NodeId(parentCommand, getValue, setValue, "Certificate type", "CertificateType", "ct");
+        }
+        #endregion
+
+        #region Certificate Arguments
+        /// <summary>
+        /// Adds options to specify which own certificate: its sub-id and its certificate type.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getArguments">The function to get the certificate arguments currently.</param>
+        public static void CertificateArguments(this CommandBase parentCommand, Func<UACertificateArguments> getArguments)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getArguments, nameof(getArguments));
+
+            #region "certificateSubId" option
+            parentCommand.AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.",
+                (_, option) => getArguments().CertificateSubId = option.ValueNotNull());
+            #endregion
+
+            // Without the option, the certificate type stays the null ID, i.e. every type of the certificate pack.
+            CertificateTypeId(parentCommand, () => getArguments().CertificateTypeId, id => getArguments().CertificateTypeId = id);
+        }
+
+        /// <summary>
+        /// Adds options to specify the own certificate to validate, and the generation parameters it is validated against.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getArguments">The function to get the validation arguments currently.</param>
+        public static void ValidateCertificateArguments(this CommandBase parentCommand,
+            Func<UAValidateCertificateArguments> getArguments)
+        {
+            CertificateArguments(parentCommand, getArguments);
+
+            // The options change the parameters that FromDefault has taken from the application, so their defaults are
+            // the application's.
+            #region "keySize" option
+            parentCommand.AddOption("--keySize|-ks <int>", "RSA key size in bits, at least (default: the application's)",
+                (_, option) => getArguments().Parameters.KeySize = int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
+            #endregion
+
+            #region "lifetimeInMonths" option
+            parentCommand.AddOption("--lifetimeInMonths|-lim <int>", "Lifetime of a new certificate in months (default: the application's)",
+                (_, option) => getArguments().Parameters.LifetimeInMonths = int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
+            #endregion
+        }
+
+        /// <summary>
+        /// Adds options to specify the own certificate to assure, and the generation parameters of a new one.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getArguments">The function to get the assure arguments currently.</param>
+        public static void AssureCertificateArguments(this CommandBase parentCommand,
+            Func<UAAssureCertificateArguments> getArguments)
+        {
+            // Assuring validates first, so it takes the same options; the create command adds its own.
+            ValidateCertificateArguments(parentCommand, getArguments);
+        }
+
+        /// <summary>
+        /// Adds options to specify where a certificate from outside (a file, a GDS) is put.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getArguments">The function to get the ingest arguments currently.</param>
+        public static void IngestCertificateArguments(this CommandBase parentCommand,
+            Func<UAIngestCertificateArguments> getArguments)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getArguments, nameof(getArguments));
+
+            // The certificate type comes from the certificate itself, so there is no certificate type option.
+            #region "certificateSubId" option
+            parentCommand.AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.",
+                (_, option) => getArguments().CertificateSubId = option.ValueNotNull());
+            #endregion
+
+            #region "newPrivateKeyPassword" option
+            parentCommand.AddOption("--newPrivateKeyPassword|-npkp <string>",
+                "Password to protect the stored private key with (default: the one kept for the sub-id)",
+                (_, option) => getArguments().NewPrivateKeyPassword = option.ValueNotNull());
+            #endregion
+
+            #region "updateTrustedPeerCertificates" option
+            parentCommand.AddOption("--updateTrustedPeerCertificates|-utpc <bool>",
+                "Whether the trusted peers certificate store will also be updated (default: True)",
+                (_, option) => getArguments().UpdateTrustedPeerCertificates = bool.Parse(option.ValueNotNull()));
+            #endregion
         }
         #endregion
     }

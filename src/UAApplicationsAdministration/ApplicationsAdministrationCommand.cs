@@ -9,7 +9,7 @@ namespace OpcCmd.Commands.UAApplicationsAdministration
     /// <summary>
     /// Command that performs UA applications administration.
     /// </summary>
-    internal class ApplicationsAdministrationCommand : TargetObjectCommand<UAApplicationsAdministration>
+    internal class ApplicationsAdministrationCommand : TargetObjectCommand<OpcLabs.EasyOpc.UA.Administration.Internal.UAApplicationsAdministration>
     {
         /// <summary>
         /// The target is obtained through a delegate from the parent's Target, and the cast

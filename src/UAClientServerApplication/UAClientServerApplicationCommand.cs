@@ -17,7 +17,7 @@ namespace OpcCmd.Commands.UAClientServerApplication;
 /// </summary>
 internal class UAClientServerApplicationCommand : TargetObjectCommand<IEasyUAClientServerApplication>
 {
-    public UAClientServerApplicationCommand(CommandLineApplication application, Func<CommandBase, IEasyUAClientServerApplication> createTargetFunction, CommandBase parentCommand, int? interactiveUsage)
+    public UAClientServerApplicationCommand(CommandLineApplication application, Func<CommandBase, IEasyUAClientServerApplication> createTargetFunction, CommandBase parentCommand, int? interactiveUsage = null)
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             createTargetFunction: createTargetFunction,

@@ -2,7 +2,6 @@ using McMaster.Extensions.CommandLineUtils;
 using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA.Administration.Internal;
-using OpcCmd.Commands.UAAdministration.Pki.PkiApplicationStore;
 
 namespace OpcCmd.Commands.UAAdministration.Pki
 {
