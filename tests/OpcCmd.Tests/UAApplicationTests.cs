@@ -1,0 +1,207 @@
+using System.Numerics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
+using Xunit;
+
+namespace OpcCmd.Tests;
+
+/// <summary>The application identity, own certificates and PKI administration (A1–A4), on the test home's PKI folder.</summary>
+public class UAApplicationTests
+{
+    private static readonly string Work = Directory.CreateDirectory(Path.Combine(Cli.Home, "uaapp")).FullName;
+
+    public UAApplicationTests()
+    {
+        // Every test starts without own certificates and private key passwords.
+        Cli.Run("uaApplication", "removeOwnCertificatesOrCertificatePack", "-csip", "*", "-me", "false", "--yes");
+    }
+
+    private static string Run(params string[] args)
+    {
+        var (exitCode, output) = Cli.Run(args);
+        Assert.Equal(0, exitCode);
+        return output;
+    }
+
+    private static string File(string name) => Path.Combine(Work, name);
+
+    [Fact]
+    public void IdentityIsShownAndExportedConfigurationReadsBack()
+    {
+        var element = Run("uaApplication", "getApplicationElement");
+        Assert.Contains($"urn:{System.Net.Dns.GetHostName()}:", element);
+        Assert.Contains("PkiDirectoryPath", Run("uaApplication", "getEffectiveApplicationManifest"));
+        Assert.Contains(System.Net.Dns.GetHostName(), Run("uaApplication", "getEffectiveHostNames"));
+
+        Run("uaApplication", "exportApplicationConfiguration", File("out"));
+        var root = XDocument.Load(File("out.Config.xml")).Root!;
+        Assert.Equal("ApplicationConfiguration", root.Name.LocalName);
+        var uri = root.Elements().Single(e => e.Name.LocalName == "ApplicationUri").Value;
+        Assert.Contains(uri, Run("uaAdministration", "applications", "fromFile", "-c", File("out"), "getApplicationElement"));
+
+        // An application of another URI over the same PKI folder finds the own certificate not valid for it.
+        Run("uaApplication", "createOwnCertificateOrCertificatePack");
+        System.IO.File.WriteAllText(File("other.Config.xml"), System.IO.File.ReadAllText(File("out.Config.xml")).Replace(uri, "urn:other:App"));
+        Assert.Contains("does not hold the application URI urn:other:App",
+            Run("uaAdministration", "apps", "ff", "-c", File("other"), "validateOwnCertificateOrCertificatePack"));
+    }
+
+    [Theory]
+    [InlineData("exportApplicationManifest", "m", "m.Manifest.xml", "ApplicationManifest")]
+    [InlineData("exportRegisteredApplication", "r", "r.xml", "RegisteredApplication")]
+    [InlineData("exportSecuredApplication", "s", "s.xml", "SecuredApplication")]
+    public void ExportsWriteTheirXml(string command, string name, string fileName, string rootName)
+    {
+        Run("uaApplication", command, File(name));
+        Assert.Equal(rootName, XDocument.Load(File(fileName)).Root!.Name.LocalName);
+    }
+
+    [Fact]
+    public void OwnCertificateIsCreatedFoundValidatedExportedAndRemoved()
+    {
+        Assert.DoesNotContain("***", Run("uaApplication", "createOwnCertificateOrCertificatePack"));
+        var found = Run("uaApplication", "findOwnCertificate");
+        Assert.Matches("\"CN=.*\" \\[[0-9A-F]{40}\\], valid .* URI urn:.*, with private key, self-signed", found);
+        Assert.DoesNotContain("***", Run("uaApplication", "validateOwnCertificateOrCertificatePack"));
+
+        Run("uaApplication", "exportOwnCertificateOrCertificatePack", File("c.der"), "-pff", "Der");
+        using var certificate = X509CertificateLoader.LoadCertificateFromFile(File("c.der"));
+        Assert.Contains(certificate.Thumbprint, found);
+        Assert.Matches("i=12560 +\"CN=", Run("uaApplication", "getOwnCertificatePack"));
+
+        Assert.Contains("already exists", Run("uaApplication", "createOwnCertificateOrCertificatePack", "-mne", "true"));
+        Assert.Contains("Operation cancelled by the user.", Run("uaApplication", "removeOwnCertificatesOrCertificatePack"));
+        Assert.Contains("Count removed: 1", Run("uaApplication", "rococp", "--yes"));
+        Assert.Contains("Own certificate info: (null)", Run("uaApplication", "findOwnCertificate"));
+        Assert.Contains("There is no own certificate", Run("uaApplication", "validateOwnCertificateOrCertificatePack"));
+        Assert.Contains("There is no own certificate", Run("uaApplication", "rococp", "--yes"));
+    }
+
+    [Fact]
+    public void AssureCreatesOnlyWhatIsMissingOrInvalid()
+    {
+        Assert.Contains("Was created: True", Run("uaApplication", "assureOwnCertificateOrCertificatePack"));
+        Assert.Contains("Was created: False", Run("uaApplication", "aococp"));
+        Assert.Contains("less than 3072", Run("uaApplication", "vococp", "-ks", "3072"));
+        Assert.Contains("Was created: True", Run("uaApplication", "aococp", "-ks", "3072"));
+        Assert.Contains("RSA 3072", Run("uaApplication", "foc"));
+        Assert.Contains("not allowed", Run("uaApplication", "cococp", "-ks", "1024"));
+    }
+
+    [Fact]
+    public void SubIdsTypesAndTrustedPeers()
+    {
+        Run("uaApplication", "cococp", "-csi", "second");
+        Run("uaApplication", "cococp", "-ctsn", "EccNistP256ApplicationCertificateType");
+        Assert.Contains("second", Run("uaApplication", "listCertificateSubIds"));
+        Assert.Contains("-second, DC=", Run("uaApplication", "getCertificateSubjectNameDictionary"));
+        Assert.Contains("ECC 256", Run("uaApplication", "foc", "-ct", "i=23538"));
+        Assert.Contains("incomplete", Run("uaApplication", "getOwnCertificatePack", "-csi", "nothing"));
+        Assert.Contains("(null)", Run("uaApplication", "getOwnCertificatePack", "-csi", "nothing", "--allowIncomplete"));
+
+        Run("uaApplication", "assureOwnTrustedPeersCertificateOrCertificatePack", "-csi", "second");
+        Assert.Contains("-second, DC=", Run("uaApplication", "pkiApplicationStoreGroup", "serverTrusted", "listCertificates"));
+        Run("uaApplication", "rococp", "-csip", "sec*", "--yes");
+        Assert.DoesNotContain("-second, DC=", Run("uaAdministration", "pki", "asg", "serverTrusted", "lc"));
+    }
+
+    [Theory]
+    [InlineData("EccCurve25519ApplicationCertificateType")]
+    [InlineData("RsaMinApplicationCertificateType")]
+    public void TypesThatCannotBeMadeAreNotSupported(string type)
+    {
+        Assert.Contains($"The certificate type {type} is not supported",
+            Run("uaApplication", "createOwnCertificateOrCertificatePack", "-ctsn", type));
+    }
+
+    [Fact]
+    public void PrivateKeyIsProtectedExportedAndImported()
+    {
+        Run("uaApplication", "cococp");
+        Run("uaApplication", "protectOwnCertificateOrCertificatePack", "secret");
+        Assert.Contains("True", Run("uaApplication", "hasPrivateKeyPassword"));
+        Assert.Contains("does not open the private key", Run("uaApplication", "setPrivateKeyPassword", "wrong"));
+        Assert.DoesNotContain("***", Run("uaApplication", "vococp"));
+
+        Run("uaApplication", "eococp", File("k.pfx"), "-wpk", "-npkp", "pw");
+        var thumbprint = X509CertificateLoader.LoadPkcs12FromFile(File("k.pfx"), "pw").Thumbprint;
+        Assert.Contains("cannot hold a private key", Run("uaApplication", "eococp", File("k.der"), "-pff", "Der", "-wpk"));
+        Run("uaApplication", "rococp", "--yes");
+        Assert.Contains("False", Run("uaApplication", "hpkp"));
+
+        Assert.Contains("***", Run("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "bad"));
+        Run("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "pw", "-npkp", "new");
+        Assert.Contains(thumbprint, Run("uaApplication", "foc"));
+        Assert.Contains("True", Run("uaApplication", "hpkp"));
+        Run("uaApplication", "unprotectOwnCertificateOrCertificatePack");
+        Assert.Contains("False", Run("uaApplication", "hpkp"));
+        Assert.DoesNotContain("***", Run("uaApplication", "vococp"));
+
+        // A certificate of another application is not taken.
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Other", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddUri(new Uri("urn:other:App"));
+        request.CertificateExtensions.Add(san.Build());
+        System.IO.File.WriteAllBytes(File("other.pfx"), request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pkcs12));
+        Assert.Contains("not for this application", Run("uaApplication", "iococp", File("other")));
+    }
+
+    [Fact]
+    public void PkiStoreShowsCertificatesAndCrls()
+    {
+        var store = Directory.CreateDirectory(File("store")).FullName;
+        Run("uaApplication", "cococp");
+        Run("uaApplication", "eococp", Path.Combine(store, "own.der"), "-pff", "Der");
+        var thumbprint = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(store, "own.der")).Thumbprint;
+
+        using var key = ECDsa.Create();
+        var caRequest = new CertificateRequest("CN=Test CA", key, HashAlgorithmName.SHA256);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.CrlSign | X509KeyUsageFlags.KeyCertSign, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        var crl = new CertificateRevocationListBuilder();
+        crl.AddEntry(new byte[] { 0x01, 0xAB });
+        Directory.CreateDirectory(Path.Combine(store, "crl"));
+        System.IO.File.WriteAllBytes(Path.Combine(store, "crl", "ca.crl"), crl.Build(ca, BigInteger.One, DateTimeOffset.Now.AddDays(7), HashAlgorithmName.SHA256));
+
+        Assert.Contains("(1 certificate(s), 1 CRL(s))", Run("uaAdministration", "pki", "store", "--storePath", store));
+        Assert.Contains(thumbprint, Run("uaAdministration", "pki", "store", "--storePath", store, "listCertificates"));
+        Assert.Contains("\"CN=Test CA\" updated", Run("uaAdministration", "pki", "store", "-sp", store, "listCrls"));
+        Assert.Contains("1 revoked (01AB)", Run("uaAdministration", "pki", "s", "-sp", store, "lcrl"));
+
+        Assert.Contains(thumbprint, Run("uaAdministration", "pki", "applicationStoreGroup", "own", "listCertificates"));
+    }
+
+    [Theory]
+    [InlineData("One option specifying the PKI store must be given.", "uaAdministration", "pki", "store")]
+    [InlineData("does not exist", "uaAdministration", "pki", "store", "-sp", "/no/such/store")]
+    [InlineData("No more than one option specifying", "uaAdministration", "pki", "asg", "-d", "/tmp")]
+    [InlineData("The PKI application store group must be given.", "uaAdministration", "pki", "asg", "-p", "None")]
+    [InlineData("The application configuration file must be given.", "uaAdministration", "apps", "fromFile", "gae")]
+    [InlineData("does not exist", "uaAdministration", "apps", "ff", "-c", "/no/such/app", "gae")]
+    public void AdministrationErrorsFail(string message, params string[] args)
+    {
+        var (exitCode, output) = Cli.Run(args);
+        Assert.Equal(1, exitCode);
+        Assert.Contains(message, output);
+    }
+
+    [Fact]
+    public void DirectoryStoreGroupIsSelectedWithoutPlacement()
+    {
+        var group = Directory.CreateDirectory(File("group")).FullName;
+        Directory.CreateDirectory(Path.Combine(group, "UA Applications"));
+        Assert.Contains("(none)", Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
+        Assert.Contains("does not exist", Cli.Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "own", "lc").Output);
+    }
+
+    [Fact]
+    public void GdsOperationsReportAMissingGds()
+    {
+        Assert.Contains("No Global Discovery Server is reachable at opc.tcp://localhost:4840",
+            Run("uaApplication", "registerToGds", "opc.tcp://localhost:4840", "-eu", "appadmin:demo"));
+        Assert.Contains("(none)", Run("uaApplication", "applicationIdDictionary?"));
+    }
+}
