@@ -145,7 +145,6 @@ namespace OpcLabs.BaseLib.Security.Cryptography.PkiCertificates
     /// <summary>The stores (own, trusted, issuers, rejected) that an application uses.</summary>
     public interface IPkiApplicationStoreGroup
     {
-        string Location { get; }
         PkiStoreInfo GetStoreInfo(PkiApplicationStoreKind kind);
     }
 

@@ -64,8 +64,6 @@ namespace OpcLabs.EasyOpc.UA.Application
         {
             CertificateTypeIds = (UANodeIdCollection)CertificateTypeIds.Clone(), KeySize = KeySize, LifetimeInMonths = LifetimeInMonths,
         };
-
-        public override string ToString() => $"Types {CertificateTypeIds}, RSA key size {KeySize}, lifetime {LifetimeInMonths} months";
     }
 
     /// <summary>Which own certificate: sub-id ("" normally) and type (the null ID: every type of the pack).</summary>
