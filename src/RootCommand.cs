@@ -167,7 +167,7 @@ namespace OpcCmd.Commands
             OpcCmd.Commands.Application.ApplicationCommand.AddToParent(this);
 
             // OPC A&E client
-            // OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this); // joined by issue 6
+            OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this);
 
             // OPC DA client
             OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this);

@@ -22,9 +22,9 @@ namespace OpcCmd.Commands.AE
             Check.RequiresNotNull(getAttributesFunction, nameof(getAttributesFunction));
             Check.RequiresNotNull(setAttributesAction, nameof(setAttributesAction));
 
-            var description = "Condition name";
+            var description = "Attributes";
             if (getAttributesFunction().Length != 0)
-                description += $" (default {getAttributesFunction()})";
+                description += $" (default {string.Join(",", getAttributesFunction())})";
 
             // A comma-separated list is split and each entry parsed as an unsigned 32-bit number,
             // hex allowed, then widened to long. An entry that does not parse throws, and the

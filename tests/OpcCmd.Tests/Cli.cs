@@ -19,12 +19,16 @@ internal static class Cli
     }
 
     /// <summary>Runs "OpcCmd args" with the given console input.</summary>
-    public static (int ExitCode, string Output) RunWithInput(string input, params string[] args)
+    public static (int ExitCode, string Output) RunWithInput(string input, params string[] args) =>
+        RunWithInput(new StringReader(input), args);
+
+    /// <summary>Runs "OpcCmd args" reading the console input from the reader.</summary>
+    public static (int ExitCode, string Output) RunWithInput(TextReader input, params string[] args)
     {
         var output = new StringWriter();
         var (oldOut, oldIn) = (Console.Out, Console.In);
         Console.SetOut(TextWriter.Synchronized(output));
-        Console.SetIn(new StringReader(input));
+        Console.SetIn(input);
         try
         {
             var exitCode = Program.Main(args);
@@ -38,4 +42,18 @@ internal static class Cli
     }
 
     public static (int ExitCode, string Output) Run(params string[] args) => RunWithInput("", args);
+}
+
+/// <summary>Console input that pauses before each line for the milliseconds given with it, as a user types.</summary>
+internal sealed class DelayedInput(params (int DelayMilliseconds, string Line)[] lines) : TextReader
+{
+    private int _next;
+
+    public override string? ReadLine()
+    {
+        if (_next == lines.Length)
+            return null;
+        Thread.Sleep(lines[_next].DelayMilliseconds);
+        return lines[_next++].Line;
+    }
 }

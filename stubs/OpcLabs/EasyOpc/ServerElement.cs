@@ -57,8 +57,3 @@ namespace OpcLabs.EasyOpc.OperationModel
         private ServerDescriptor _serverDescriptor = new();
     }
 }
-
-namespace OpcLabs.EasyOpc.AlarmsAndEvents
-{
-    internal static class NamespaceMarker { }
-}

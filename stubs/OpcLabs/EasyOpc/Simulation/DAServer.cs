@@ -110,7 +110,10 @@ namespace OpcLabs.EasyOpc.Simulation
             Branch("Simulation", new DAItem("Random", R8, SimFunction.Random, "Direct", "Buffered"),
                 new DAItem("Register_BOOL", Bool, SimFunction.Register), new DAItem("Register_BSTR", BStr, SimFunction.Register),
                 new DAItem("Register_I4", I4, SimFunction.Register), new DAItem("Register_R8", R8, SimFunction.Register)),
-            Branch("SimulateEvents", Branch("ConditionState1", new DAItem("Activate", Bool, SimFunction.Register))));
+            Branch("SimulateEvents", Branch("ConditionState1", new DAItem("Activate", Bool, SimFunction.Register)
+            {
+                Written = value => AEServer.Kit.SetActive("Simulation.ConditionState1", (bool)value!),
+            })));
 
         public static readonly DAServer Xml = new("XmlDaSampleServer", null,
             "http://opcxml.demo-this.com/XmlDaSampleServer/Service.asmx", new ServerCategories { XmlDA10 = true }, '/',

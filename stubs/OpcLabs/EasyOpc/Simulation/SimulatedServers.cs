@@ -77,6 +77,7 @@ namespace OpcLabs.EasyOpc.Simulation
         public string Description { get; }
         public ServerCategories Categories { get; }
         public SimNode Root { get; }
+        protected IEnumerable<SimNode> Nodes => _nodes.Values;
 
         public string VersionIndependentProgId => Regex.Replace(ProgId, @"\.\d+$", "");
 
@@ -99,7 +100,7 @@ namespace OpcLabs.EasyOpc.Simulation
     /// <summary>Finds the simulated servers as a COM client finds servers: by machine, then ProgID, CLSID or URL.</summary>
     internal static class SimServers
     {
-        private static IEnumerable<SimServer> All => DAServer.All;
+        private static IEnumerable<SimServer> All => DAServer.All.Append(AEServer.Kit);
 
         /// <summary>The server that the descriptor names, of the kind the client needs.</summary>
         public static T Connect<T>(ServerDescriptor descriptor) where T : SimServer
@@ -155,6 +156,6 @@ namespace OpcLabs.EasyOpc.Simulation
         /// <summary>OPC wildcards: * any characters, ? one character, # one digit; empty matches all.</summary>
         public static bool MatchesWildcard(string text, string? pattern) =>
             string.IsNullOrEmpty(pattern) || Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace(@"\*", ".*")
-                .Replace(@"\?", ".").Replace("#", @"\d") + "$", RegexOptions.IgnoreCase);
+                .Replace(@"\?", ".").Replace(@"\#", @"\d") + "$", RegexOptions.IgnoreCase);
     }
 }
