@@ -165,6 +165,31 @@ public class SubscriberTests
         Assert.Contains("no licence found", output);
     }
 
+    [Fact]
+    public void LogicalNamesResolveThroughAConfigurationFile()
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var file = Path.Combine(Cli.Home, "publisher.uabinary");
+        File.WriteAllBytes(file, UABinaryConfigurationEncoder.File(
+            new[] { new UABinaryConfigurationEncoder.DataSet("Simple", null, new[] { new UABinaryConfigurationEncoder.Field("Counter", 6) }, new ushort[] { 2258 }) },
+            new[] { new UABinaryConfigurationEncoder.Connection("UDP1", (ushort)30, "http://opcfoundation.org/UA-Profile/Transport/pubsub-udp-uadp",
+                $"opc.udp://127.0.0.1:{port}", new[] { new UABinaryConfigurationEncoder.WriterGroup("WG1", 1, 100, null,
+                    new[] { new UABinaryConfigurationEncoder.Writer("W1", 4, "Simple") }) }) }));
+        var output = RunWhile(new[] { "uas", "sds", "-rpfru", file, "-pdsn", "Simple" }, () =>
+        {
+            Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
+            using var sender = new UdpClient();
+            var datagram = Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)));
+            sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
+        });
+        Assert.Matches(@"Counter +42", output);
+        Assert.DoesNotContain("43", output);
+        Assert.Contains("No dataset writer of the publisher configuration fits",
+            Cli.Run("uas", "sds", "-rpfru", file, "-pdsn", "Other").Output);
+    }
+
     /// <summary>Runs the command on a free UDP port of 127.0.0.1 for a second and sends the datagrams once it listens.</summary>
     private static string RunUdp(string[] command, string[] options, params byte[][] datagrams)
     {

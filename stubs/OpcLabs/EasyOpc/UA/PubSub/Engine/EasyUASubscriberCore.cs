@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using Microsoft.Extensions.Configuration;
 using OpcLabs.BaseLib.Extensibility.Internal;
+using OpcLabs.EasyOpc.UA.PubSub.Configuration;
 using OpcLabs.EasyOpc.UA.PubSub.OperationModel;
 using OpcLabs.EasyOpc.UA.PubSub.Services;
 using OpcLabs.EasyOpc.UA.PubSub.Services.OperationModel;
@@ -111,18 +112,19 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
         /// </summary>
         internal static UAResolvedSubscription Resolve(UASubscribeDataSetArguments arguments, IConfiguration? configuration)
         {
-            if (arguments.ResolverPublisherFileResourceUri is not null)
-                throw new NotSupportedException("Resolving from a configuration file is not available yet.");
             if (arguments.ResolverPublisherEndpointUri is not null)
                 throw new NotSupportedException("Resolving from a publisher endpoint is not available yet.");
-            if ((arguments.ConnectionName ?? arguments.WriterGroupName ?? arguments.DataSetWriterName ?? arguments.PublishedDataSetName) is not null)
+            var logical = arguments.ResolverPublisherFileResourceUri is { } fileResourceUri
+                ? ResolveLogically(arguments, LoadConfiguration(fileResourceUri))
+                : null;
+            if (logical is null && (arguments.ConnectionName ?? arguments.WriterGroupName ?? arguments.DataSetWriterName ?? arguments.PublishedDataSetName) is not null)
                 throw new ArgumentException("Connection, writer group, dataset writer and published dataset names need a publisher configuration (file or endpoint) to be resolved.");
-            var text = arguments.ConnectionResourceAddress;
+            var text = logical?.Address ?? arguments.ConnectionResourceAddress;
             if (string.IsNullOrWhiteSpace(text))
                 throw new ArgumentException("No connection address is given (e.g. opc.udp://239.0.0.1:4840 or mqtt://localhost).");
             if (!Uri.TryCreate(text, UriKind.Absolute, out var address) || address.Host.Length == 0)
                 throw new ArgumentException($"\"{text}\" is not a valid connection address (e.g. opc.udp://239.0.0.1:4840 or mqtt://localhost).");
-            var profile = arguments.TransportProfile;
+            var profile = logical?.Profile ?? arguments.TransportProfile;
             var (automatic, fits) = address.Scheme switch
             {
                 "opc.udp" => (UAPubSubTransportProfile.UdpUadp, profile is UAPubSubTransportProfile.UdpUadp),
@@ -137,15 +139,63 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
             return new UAResolvedSubscription
             {
                 Address = address,
-                Queue = address.Scheme == "mqtt" ? arguments.BrokerQueueName ?? "#" : null,
+                Queue = address.Scheme == "mqtt" ? arguments.BrokerQueueName ?? logical?.Queue ?? "#" : null,
                 Profile = profile == UAPubSubTransportProfile.Automatic ? automatic : profile,
                 MulticastInterface = string.IsNullOrEmpty(multicastInterface) ? null
                     : IPAddress.TryParse(multicastInterface, out var interfaceAddress) ? interfaceAddress
                     : throw new FormatException($"The setting {MulticastInterfaceKey} is not an IP address: \"{multicastInterface}\"."),
-                PublisherId = arguments.PublisherId,
-                DataSetWriterId = arguments.DataSetWriterId,
+                PublisherId = arguments.PublisherId ?? logical?.PublisherId,
+                WriterGroupId = logical?.WriterGroupId,
+                DataSetWriterId = arguments.DataSetWriterId ?? logical?.DataSetWriterId,
                 OriginPattern = arguments.OriginPattern,
+                Fields = logical?.Fields,
             };
+        }
+
+        private sealed record LogicalResolution(string? Address, UAPubSubTransportProfile Profile, string? Queue,
+            object? PublisherId, ushort WriterGroupId, ushort DataSetWriterId, IReadOnlyList<UAResolvedField>? Fields);
+
+        /// <summary>The publisher configuration in a file, given by its path or URI (file, http or https).</summary>
+        private static UAPubSubConfigurationElement LoadConfiguration(string fileResourceUri)
+        {
+            var uri = Uri.TryCreate(fileResourceUri, UriKind.Absolute, out var absolute) ? absolute : null;
+            using var stream = uri?.Scheme is "http" or "https"
+                ? new MemoryStream(new HttpClient().GetByteArrayAsync(uri).GetAwaiter().GetResult())
+                : (Stream)File.OpenRead(uri?.IsFile == true ? uri.LocalPath : fileResourceUri);
+            return UABinaryPubSubConfigurationDecoder.Decode(stream);
+        }
+
+        /// <summary>The first dataset writer of the configuration that the given names (those given) select.</summary>
+        private static LogicalResolution ResolveLogically(UASubscribeDataSetArguments arguments, UAPubSubConfigurationElement configuration)
+        {
+            static bool Fits(string? name, string actual) => name is null || name == actual;
+            var match = (from connection in configuration.Connections
+                         where Fits(arguments.ConnectionName, connection.Name)
+                         from writerGroup in connection.WriterGroups
+                         where Fits(arguments.WriterGroupName, writerGroup.Name)
+                         from writer in writerGroup.DataSetWriters
+                         where Fits(arguments.DataSetWriterName, writer.Name) && Fits(arguments.PublishedDataSetName, writer.DataSetName ?? "")
+                         select (connection, writerGroup, writer)).FirstOrDefault();
+            if (match.writer is null)
+                throw new ArgumentException("No dataset writer of the publisher configuration fits " +
+                    $"(connection {arguments.ConnectionName ?? "*"}, writer group {arguments.WriterGroupName ?? "*"}, " +
+                    $"dataset writer {arguments.DataSetWriterName ?? "*"}, published dataset {arguments.PublishedDataSetName ?? "*"}).");
+            var (publisherConnection, group, dataSetWriter) = match;
+            var profileUri = publisherConnection.TransportProfileUri ?? "";
+            var profile = profileUri.EndsWith("pubsub-udp-uadp", StringComparison.Ordinal) ? UAPubSubTransportProfile.UdpUadp
+                : profileUri.EndsWith("pubsub-mqtt-uadp", StringComparison.Ordinal) ? UAPubSubTransportProfile.MqttUadp
+                : profileUri.EndsWith("pubsub-mqtt-json", StringComparison.Ordinal) ? UAPubSubTransportProfile.MqttJson
+                : profileUri.EndsWith("pubsub-eth-uadp", StringComparison.Ordinal) ? UAPubSubTransportProfile.EthUadp
+                : UAPubSubTransportProfile.Automatic;
+            string? QueueOf(UAPubSubSettingsElement? settings) =>
+                settings?.Fields.FirstOrDefault(f => f.Key == "QueueName").Value as string is { Length: > 0 } queue ? queue : null;
+            var metaData = dataSetWriter.DataSetName is { } dataSetName && configuration.PublishedDataSets.Contains(dataSetName)
+                ? configuration.PublishedDataSets[dataSetName].DataSetMetaData
+                : null;
+            return new LogicalResolution(publisherConnection.Address?.Url, profile,
+                QueueOf(dataSetWriter.TransportSettings) ?? QueueOf(group.TransportSettings), publisherConnection.PublisherId,
+                group.WriterGroupId, dataSetWriter.DataSetWriterId,
+                metaData?.Fields.Select(f => new UAResolvedField(f.Name ?? "", f.DataSetFieldId, f.BuiltInType, f.ValueRank)).ToList());
         }
 
         /// <summary>Decodes by the profile; the automatic profiles look at the first byte ('{' or '[' is JSON).</summary>
