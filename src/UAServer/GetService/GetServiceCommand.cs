@@ -1,7 +1,7 @@
 using McMaster.Extensions.CommandLineUtils;
 using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.CommandLine.Commands;
-// using OpcCmd.Commands.UAClientServerApplication; // joined by issue 7
+using OpcCmd.Commands.UAClientServerApplication;
 
 
 namespace OpcCmd.Commands.UAServer.GetService
@@ -37,7 +37,7 @@ namespace OpcCmd.Commands.UAServer.GetService
 
             // The same client-server application command is reused here; it works on whatever this
             // command exposes.
-            // UAClientServerApplicationCommand.AddToParent(this); // joined by issue 7
+            UAClientServerApplicationCommand.AddToParent(this);
         }
     }
 }

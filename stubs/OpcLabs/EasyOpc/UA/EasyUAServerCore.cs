@@ -127,8 +127,10 @@ namespace OpcLabs.EasyOpc.UA
                 EndpointStateChanged?.Invoke(this, new EasyUAServerEndpointStateChangedEventArgs(url, "Closed"));
         }
 
-        /// <summary>Serves the monitoring interfaces (by this object).</summary>
-        public virtual object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+        /// <summary>Serves the monitoring interfaces (by this object) and the application of the process.</summary>
+        public virtual object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this
+            : serviceType == typeof(Application.IEasyUAClientServerApplication) ? Application.EasyUAApplication.Instance
+            : null;
 
         internal uint NewId() => Interlocked.Increment(ref _lastId);
 
