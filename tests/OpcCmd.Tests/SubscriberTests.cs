@@ -135,7 +135,7 @@ public class SubscriberTests
 
     [Theory]
     [InlineData("opc.eth://FF-FF-FF-FF-FF-FF", "*** The Ethernet transport (opc.eth) is not supported")]
-    [InlineData("-rpfru cfg.uabinary -pdsn Simple", "*** Resolving from a configuration file is not available yet.")]
+    [InlineData("-rpfru no-such-file.uabinary -pdsn Simple", "*** Could not find file")]
     [InlineData("-rpeu opc.tcp://localhost:4840 -cn UDP1", "*** Resolving from a publisher endpoint is not available yet.")]
     [InlineData("-cn UDP1 -wgn G", "*** Connection, writer group, dataset writer and published dataset names need a publisher configuration")]
     [InlineData("-pi [UInt16]1", "*** No connection address is given")]
