@@ -182,7 +182,7 @@ namespace OpcCmd.Commands
             OpcCmd.Commands.UA.UACommand.AddToParent(this);
 
             // UA client
-            // OpcCmd.Commands.UAClient.UAClientCommand.AddToParent(this); // joined by issue 4
+            OpcCmd.Commands.UAClient.UAClientCommand.AddToParent(this);
 
             // UA File Transfer client
             // OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this); // joined by issue 12

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using McMaster.Extensions.CommandLineUtils;
 
@@ -8,6 +9,7 @@ using OpcLabs.CommandLine;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA;
 using OpcLabs.EasyOpc.UA.AddressSpace;
+using OpcLabs.EasyOpc.UA.OperationModel;
 
 namespace OpcCmd.Commands.UA
 {
@@ -53,7 +55,7 @@ namespace OpcCmd.Commands.UA
             #region "EndpointUser" option
             // The text is split at the first colon, so the password may contain colons; without a colon the password
             // is empty.
-            parentCommand.AddOption("--EndpointUser|-eu <userName:password>", "User name and password for the session",
+            parentCommand.AddOption("--EndpointUser|-eu <userNameAndPassword>", "User name and password (userName:password) for the session",
                 (_, option) =>
                 {
                     var text = option.ValueNotNull();
@@ -91,6 +93,30 @@ namespace OpcCmd.Commands.UA
             // Mirrors the method node option of the call command: the standard name replaces the node ID.
             parentCommand.AddOption("--NodeStandardName|-nsn <name>", "Node standard name",
                 (_, option) => getValue().NodeId.StandardName = option.ValueNotNull());
+            #endregion
+        }
+        #endregion
+
+        #region Monitored Item Arguments
+        /// <summary>
+        /// Adds arguments and options to specify an OPC UA monitored item: the endpoint, the node and the sampling interval.
+        /// </summary>
+        /// <param name="parentCommand">The parent command.</param>
+        /// <param name="getValue">The function to get the monitored item arguments currently.</param>
+        public static void MonitoredItemArguments(this CommandBase parentCommand, Func<UAMonitoredItemArguments> getValue)
+        {
+            Check.RequiresNotNull(parentCommand, nameof(parentCommand));
+            Check.RequiresNotNull(getValue, nameof(getValue));
+
+            EndpointDescriptor(parentCommand, () => getValue().EndpointDescriptor, descriptor => getValue().EndpointDescriptor = descriptor);
+            NodeDescriptor(parentCommand, () => getValue().NodeDescriptor, descriptor => getValue().NodeDescriptor = descriptor);
+
+            #region Sampling Interval argument
+            // The third positional argument, as in the example "... i=10849 200".
+            parentCommand.AddArgument("samplingInterval",
+                $"Sampling interval in milliseconds (default {getValue().MonitoringParameters.SamplingInterval})",
+                (_, argument) => getValue().MonitoringParameters.SamplingInterval =
+                    int.Parse(argument.ValueNotNull(), CultureInfo.InvariantCulture));
             #endregion
         }
         #endregion

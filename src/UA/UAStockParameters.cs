@@ -16,7 +16,7 @@ namespace OpcCmd.Commands.UA
         /// Declares the attribute ID parameter, with its syntax listing the names of the
         /// UAAttributeId enumeration as choices.
         /// </summary>
-        public static CommandParameter UAAttributeId(CommandBase commandBase)
+        public static CommandParameter UAAttributeId(this CommandBase commandBase)
         {
             return commandBase.AddParameter("uaAttributeId",
                 EnumUtilities.NameChoiceSyntaxString(typeof(UAAttributeId)));
@@ -26,7 +26,7 @@ namespace OpcCmd.Commands.UA
         /// Declares the built-in type parameter, with its syntax listing the names of the
         /// UABuiltInType enumeration as choices.
         /// </summary>
-        public static CommandParameter UABuiltInType(CommandBase commandBase)
+        public static CommandParameter UABuiltInType(this CommandBase commandBase)
         {
             return commandBase.AddParameter("uaBuiltInType",
                 EnumUtilities.NameChoiceSyntaxString(typeof(UABuiltInType)));
@@ -35,12 +35,12 @@ namespace OpcCmd.Commands.UA
         /// <summary>
         /// Declares a parameter that takes one index range or several, separated by commas.
         /// </summary>
-        public static CommandParameter UAIndexRangeList(CommandBase commandBase)
+        public static CommandParameter UAIndexRangeList(this CommandBase commandBase)
         {
             return commandBase.AddParameter("uaIndexRangeList", "<uaIndexRange>[,<uaIndexRange>]...");
         }
 
-        public static CommandParameter UAValue(CommandBase commandBase)
+        public static CommandParameter UAValue(this CommandBase commandBase)
         {
             // This also adds the built-in type parameter to the command, and its result is
             // embedded in the syntax as an optional type prefix before the value.

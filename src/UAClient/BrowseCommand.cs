@@ -169,14 +169,10 @@ namespace OpcCmd.Commands.UAClient
             // The choice list is built by reflecting over the static members of
             // UABrowseParameters, so each accepted name matches one of its standard instances.
             var standardNamesCommandParameter = AddParameter("bpsn", propertyOrFieldNamedValues.NameChoiceString);
-            // When the option is absent, the whole BrowseParameters object is replaced with
-            // AllReferences. This also discards anything set earlier on it, so this option's
-            // handler position relative to the other BrowseParameters options matters.
+            // When given, the named standard parameters replace the browse directions set above.
             AddOption(
                 $"--BrowseParametersStandardName|-bpsn {standardNamesCommandParameter}",
                 $"Browse parameters standard name (default {CurrentArguments.BrowseParameters.StandardName})",
-                (_, option) =>
-                    CurrentArguments.BrowseParameters = UABrowseParameters.AllReferences,
                 (_, option) =>
                     CurrentArguments.BrowseParameters.StandardName = option.ValueNotNull());
 

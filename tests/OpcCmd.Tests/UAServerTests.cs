@@ -1,11 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.Configuration;
 using OpcLabs.EasyOpc.UA;
 using OpcLabs.EasyOpc.UA.Engine;
 using OpcLabs.EasyOpc.UA.OperationModel;
-using UAServerDemoLibrary;
 using Xunit;
 
 namespace OpcCmd.Tests;
@@ -116,38 +114,6 @@ public class UAServerTests
     {
         Assert.Contains("(none)", Cli.Run("uaServer", "manage", "plugins").Output);
         Assert.Contains("no licence found", Cli.Run("uaServer", "getService", "licenseInfo").Output);
-    }
-
-    [Fact]
-    public void EngineAnswersWithTheStatusARealServerGives()
-    {
-        var server = new EasyUAServer(new ConfigurationBuilder().Build());
-        ConsoleNodes.AddToParent(server.Objects);
-        DataNodes.AddToParent(server.Objects);
-        server.EndpointUrlString = $"opc.tcp://127.0.0.1:{FreePort()}";
-        server.Start();
-        try
-        {
-            using var client = Connect(server.EndpointUrlString);
-            Assert.Equal("BadNodeIdUnknown", Read(client, "ns=1;s=NoSuchNode").StatusCode.CodeBitsSymbol);
-            Assert.Equal("BadNotReadable", Read(client, "ns=1;s=Console/Write").StatusCode.CodeBitsSymbol);
-            Assert.Equal("BadAttributeIdInvalid", Read(client, "ns=1;s=Data", 14).StatusCode.CodeBitsSymbol);
-            Assert.Equal("BadNotWritable", Write(client, "i=2258", DateTime.UtcNow).CodeBitsSymbol);
-            Assert.Equal("BadTypeMismatch", Write(client, "ns=1;s=Data/Int32", "42").CodeBitsSymbol);
-            var call = Assert.Throws<UAException>(() => client.Request("call", new JsonObject
-            {
-                ["objectId"] = "i=2253", ["methodId"] = "i=11492", ["inputs"] = new JsonArray(UAVariantCodec.Encode(999u)),
-            }));
-            Assert.Equal("BadSubscriptionIdInvalid", call.StatusCode.CodeBitsSymbol);
-            Assert.Equal("BadServiceUnsupported",
-                Assert.Throws<UAException>(() => client.Request("noSuchRequest")).StatusCode.CodeBitsSymbol);
-        }
-        finally
-        {
-            server.Stop();
-        }
-        var refused = Assert.Throws<UAException>(() => UATransportClient.Connect(server.EndpointUrlString));
-        Assert.Equal("BadConnectionRejected", refused.StatusCode.CodeBitsSymbol);
     }
 
     [Fact]

@@ -3,7 +3,7 @@ using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.CommandLine;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA;
-using OpcCmd.Commands.UAClientServerApplication;
+// using OpcCmd.Commands.UAClientServerApplication; // joined by issue 7
 using OpcCmd.Commands.UAClient.GetService.UAClientConnectionControl;
 using OpcCmd.Commands.UAClient.GetService.UAClientNodeRegistration;
 
@@ -64,7 +64,7 @@ namespace OpcCmd.Commands.UAClient.GetService
             // run, so a rebuilt command tree still has all of them.
             LicenseInfoProviderCommand.AddToParent(this);
 
-            UAClientServerApplication.UAClientServerApplicationCommand.AddToParent(this);
+            // UAClientServerApplication.UAClientServerApplicationCommand.AddToParent(this); // joined by issue 7
 
             // The connection control and node registration subcommands fetch their service from
             // this command's parent (parentCommand.ParentCommand), so this command has to stay

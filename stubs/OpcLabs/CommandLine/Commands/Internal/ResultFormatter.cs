@@ -111,7 +111,7 @@ namespace OpcLabs.CommandLine.Commands.Internal
                        Text(type.GetProperty("Value")!.GetValue(row));
             if (row is DictionaryEntry entry)
                 return Pad(Text(entry.Key), keyWidth) + Text(entry.Value);
-            if (row is null || IsScalar(row) || HasOwnToString(row))
+            if (row is null || IsScalar(row) || HasOwnToString(row) || row is IEnumerable)
                 return Text(row);
             return string.Join("; ", Members(row).Select(m => $"{m.Name}: {Text(m.Value)}"));
         }
@@ -149,7 +149,7 @@ namespace OpcLabs.CommandLine.Commands.Internal
         };
 
         private static bool IsScalar(object value) =>
-            value is string or IFormattable or bool or char or byte[] or Type;
+            value is string or IFormattable or bool or char or byte[] or Type or System.Runtime.CompilerServices.ITuple;
 
         private static bool HasOwnToString(object value) =>
             value.GetType().GetMethod(nameof(ToString), Type.EmptyTypes)?.DeclaringType is { } declaringType &&
@@ -181,6 +181,8 @@ namespace OpcLabs.CommandLine.Commands.Internal
         {
             if (!text.StartsWith('[') || text.IndexOf(']') is var end && end < 0)
                 return text;
+            if (text[end - 1] == '[' && text.IndexOf(']', end + 1) is var close and > 0) // "[Type[]]"
+                end = close;
             var typeName = text[1..end];
             var valueText = text[(end + 1)..];
             if (typeName.EndsWith("[]", StringComparison.Ordinal))

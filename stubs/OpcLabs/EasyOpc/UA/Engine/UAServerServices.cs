@@ -105,7 +105,7 @@ namespace OpcLabs.EasyOpc.UA.Engine
             try
             {
                 var now = Environment.TickCount64;
-                foreach (var item in _items.Values.Where(i => i.NextSample <= now))
+                foreach (var item in _items.Values.Where(i => i.NextSample - now < (long)PublishingInterval / 2))
                 {
                     item.NextSample = now + (long)item.SamplingInterval;
                     var data = Session.Connection.Server.AddressSpace.Read(item.NodeId, item.AttributeId, item.IndexRange);

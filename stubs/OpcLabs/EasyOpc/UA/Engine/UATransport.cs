@@ -161,7 +161,7 @@ namespace OpcLabs.EasyOpc.UA.Engine
             {
                 tcpClient.Dispose();
                 var reason = (exception as AggregateException)?.InnerException ?? exception;
-                throw new UAException("BadConnectionRejected", $"Cannot connect to {endpointUrlString}: {reason.Message}", reason);
+                throw new UAException("BadConnectionRejected", $"Cannot connect to {endpointUrlString}.", reason);
             }
         }
 
