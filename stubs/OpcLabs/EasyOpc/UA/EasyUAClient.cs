@@ -396,7 +396,8 @@ namespace OpcLabs.EasyOpc.UA
             }
         }
 
-        private JsonObject Request(UAEndpointDescriptor endpoint, string type, JsonObject body) => GetSession(endpoint).Transport.Request(type, body);
+        /// <summary>A request in the session for the endpoint (for other stand-ins: their own request types, see UATransport.cs).</summary>
+        internal JsonObject Request(UAEndpointDescriptor endpoint, string type, JsonObject body) => GetSession(endpoint).Transport.Request(type, body);
 
         private static JsonObject NodeJson(UAAttributeArguments arguments) => new()
         {
