@@ -167,16 +167,16 @@ namespace OpcCmd.Commands
             OpcCmd.Commands.Application.ApplicationCommand.AddToParent(this);
 
             // OPC A&E client
-            // OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this); // joined by issue 6
+            OpcCmd.Commands.AEClient.AEClientCommand.AddToParent(this);
 
             // OPC DA client
-            // OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this); // joined by issue 5
+            OpcCmd.Commands.DAClient.DAClientCommand.AddToParent(this);
 
             // UA Administration
-            // OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this); // joined by issue 7
+            OpcCmd.Commands.UAAdministration.UAAdministrationCommand.AddToParent(this);
 
             // UA application
-            // UAApplicationCommand.AddToParent(this); // joined by issue 7
+            UAApplicationCommand.AddToParent(this);
 
             // UA
             OpcCmd.Commands.UA.UACommand.AddToParent(this);
@@ -188,13 +188,13 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this); // joined by issue 12
 
             // UA PubSub client (publisher/subscriber)
-            // OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this); // joined by issue 9
+            OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this);
 
             // UA server
             OpcCmd.Commands.UAServer.UAServerCommand.AddToParent(this);
 
             // UA subscriber
-            // OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this); // joined by issue 10
+            OpcCmd.Commands.UASubscriber.UASubscriberCommand.AddToParent(this);
         }
 
         /// <summary>

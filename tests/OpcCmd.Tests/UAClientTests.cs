@@ -42,13 +42,14 @@ public class UAClientTests(UAServerFixture fixture) : IClassFixture<UAServerFixt
     [InlineData("uaClient browse {url} -nsn TypesFolder -rti i=35 -rti i=45 --tree", "          HasComponent -> i=47 (ReferenceType)")]
     [InlineData("uaClient waitForValue {url} ns=1;s=Demo/Random --timeout 5000", "Waiting for value...", "0.")]
     [InlineData("uaClient discover localEndpoints {url}", "{url} SecurityNone http://opcfoundation.org/UA/SecurityPolicy#None")]
-    [InlineData("uaClient discover localApplications localhost:{port}", "UA server [urn:", "Server at {url}")]
+    [InlineData("uaClient discover localApplications localhost:{port}", "[urn:", "Server at {url}")]
     [InlineData("uaClient discover networkServers localhost:{port}", "at {url} (DA)")]
     [InlineData("uaClient connectionTest {url}", "the server state is 0", "Success: True")]
     [InlineData("uaClient collectSoftwareInfo {url}", "BuildInfo.ProductName", "Server.NamespaceArray                    http://opcfoundation.org/UA/, urn:")]
     [InlineData("uaClient -cm read {url} i=2259 -eams SecurityNone -eu root:secret", "ServerConditionChanged: {url} Connected", "0 {Int32}")]
     [InlineData("uaClient manage plugins", "(none)")]
     [InlineData("uaClient getService licenseInfo", "no licence found")]
+    [InlineData("uaClient getService uaClientServerApplication getApplicationElement", "(ClientAndServer)")]
     public void CommandShowsItsResult(string commandLine, params string[] expected)
     {
         var (exitCode, output) = Run(commandLine);

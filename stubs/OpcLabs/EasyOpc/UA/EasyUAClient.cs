@@ -73,8 +73,10 @@ namespace OpcLabs.EasyOpc.UA
         public event EasyUADataChangeNotificationEventHandler? DataChangeNotification;
         public event EasyUAServerConditionChangedEventHandler? ServerConditionChanged;
 
+        /// <summary>Serves the client's services (by this object), plug-in management and the application of the process.</summary>
         public virtual object? GetService(Type serviceType) =>
-            serviceType == typeof(IPluginManagement) ? new PluginManagement() : serviceType.IsInstanceOfType(this) ? this : null;
+            serviceType == typeof(IPluginManagement) ? new PluginManagement() : serviceType.IsInstanceOfType(this) ? this
+            : serviceType == typeof(Application.IEasyUAClientServerApplication) ? Application.EasyUAApplication.Instance : null;
 
         #region Reading, writing, calling, browsing
 
