@@ -131,7 +131,7 @@ public class StartTests
         var file = Path.Combine(Cli.Home, "script.opccmd");
         File.WriteAllText(file, "ua statusCode %1\nua nodeId -sn=%2\n");
         var output = Cli.Run("!execute", file, "0x80340000", "Server").Output;
-        Assert.Contains("BadNodeIdUnknown", output);
+        Assert.True(output.Contains("BadNodeIdUnknown"), output);
         Assert.Contains("Expanded text: i=2253", output);
     }
 
@@ -142,7 +142,7 @@ public class StartTests
         Cli.Run("!application", "setup", "-sc=");
         var (_, output) = Cli.RunWithInput("n\n1\nexit\n", "-i");
         Assert.Contains("Consent to anonymous usage data collection?", output);
-        Assert.Contains("Usage data telemetry enabled: No", output);
+        Assert.True(output.Contains("Usage data telemetry enabled: No"), output);
         Assert.Contains("The current configuration has been overwritten", output);
 
         Assert.Equal(0, Cli.Run("!application", "setup", "-at", "true", "-sc=OpcCompliance").ExitCode);

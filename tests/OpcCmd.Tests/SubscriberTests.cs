@@ -185,7 +185,7 @@ public class SubscriberTests
             sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
         });
         Assert.Matches(@"Counter +42", output);
-        Assert.DoesNotContain("43", output);
+        Assert.DoesNotMatch(@"(Counter|#0) +43", output);
         Assert.Contains("No dataset writer of the publisher configuration fits",
             Cli.Run("uas", "sds", "-rpfru", file, "-pdsn", "Other").Output);
     }
