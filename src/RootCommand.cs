@@ -185,7 +185,7 @@ namespace OpcCmd.Commands
             // OpcCmd.Commands.UAClient.UAClientCommand.AddToParent(this); // joined by issue 4
 
             // UA File Transfer client
-            // OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this); // joined by issue 12
+            OpcCmd.Commands.UAFileTransferClient.UAFileTransferClientCommand.AddToParent(this);
 
             // UA PubSub client (publisher/subscriber)
             // OpcCmd.Commands.UAPublishSubscribeClient.UAPublishSubscribeClientCommand.AddToParent(this); // joined by issue 9

@@ -53,7 +53,7 @@ namespace OpcCmd.Commands.UA
             #region "EndpointUser" option
             // The text is split at the first colon, so the password may contain colons; without a colon the password
             // is empty.
-            parentCommand.AddOption("--EndpointUser|-eu <userName:password>", "User name and password for the session",
+            parentCommand.AddOption("--EndpointUser|-eu <userNameAndPassword>", "User name and password (userName:password) for the session",
                 (_, option) =>
                 {
                     var text = option.ValueNotNull();

@@ -55,10 +55,9 @@ namespace OpcCmd.Commands.UAFileTransferClient
                 (_, option) => _includeFiles = true,
                 (_, option) =>
                     {
-                        // Only an explicit value overrides the flag; bool.Parse throws on text
+                        // Given without a value, the option means true; bool.Parse throws on text
                         // other than true or false, in any letter case.
-                        if (option.HasValue())
-                            _includeFiles = bool.Parse(option.ValueNotNull());
+                        _includeFiles = option.Value() is not { } value || bool.Parse(value);
                     }
             );
             RepeatCommand.AddToParent(this);

@@ -23,6 +23,7 @@ public static class UAObjectIds
     public static UANodeId OPCBinarySchema_TypeSystem => new(93);
     public static UANodeId EventTypesFolder => new(3048);
     public static UANodeId Server => new(2253);
+    public static UANodeId FileSystem => new(16314);
     public static UANodeId Server_ServerCapabilities => new(2268);
     public static UANodeId Server_ServerCapabilities_ModellingRules => new(2996);
     public static UANodeId Server_ServerCapabilities_AggregateFunctions => new(2997);
