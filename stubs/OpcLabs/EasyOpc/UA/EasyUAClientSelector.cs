@@ -1,9 +1,9 @@
-// Stand-in for the SDK's client selector of OPC UA client objects built on the UA client (which client they talk through).
+// Stand-in for the SDK's selector of the UA client that a higher-level client (PubSub, file transfer) works through.
 namespace OpcLabs.EasyOpc.UA
 {
     public class EasyUAClientSelector
     {
-        /// <summary>True: the object keeps its own connections; false: it shares them with the other objects of the process.</summary>
+        /// <summary>Whether the client object is kept apart from other client objects (its own connections).</summary>
         public bool Isolated { get; set; }
     }
 }
