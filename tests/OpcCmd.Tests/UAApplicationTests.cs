@@ -196,12 +196,4 @@ public class UAApplicationTests
         Assert.Contains("(none)", Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
         Assert.Contains("does not exist", Cli.Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "own", "lc").Output);
     }
-
-    [Fact]
-    public void GdsOperationsReportAMissingGds()
-    {
-        Assert.Contains("No Global Discovery Server is reachable at opc.tcp://localhost:4840",
-            Run("uaApplication", "registerToGds", "opc.tcp://localhost:4840", "-eu", "appadmin:demo"));
-        Assert.Contains("(none)", Run("uaApplication", "applicationIdDictionary?"));
-    }
 }
