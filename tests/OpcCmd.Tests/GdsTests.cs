@@ -45,6 +45,7 @@ public class GdsTests
             Assert.NotEmpty(id);
             Assert.Matches($"{server.Url} +{id}", Run("uaApplication", "applicationIdDictionary?"));
             Assert.Contains(id, Run("uaApplication", "updateGdsRegistration", server.Url));
+            Assert.Matches("(?m)^.+ \\[urn:.+\\] ClientAndServer$", Run("uaClient", "discover", "globalApplications", server.Url));
         }
         // Another run of the server on the same folder knows the registration.
         using (var server = new Server(directory))

@@ -135,7 +135,7 @@ public class SubscriberTests
 
     [Theory]
     [InlineData("opc.eth://FF-FF-FF-FF-FF-FF", "*** The Ethernet transport (opc.eth) is not supported")]
-    [InlineData("-rpfru cfg.uabinary -pdsn Simple", "*** Resolving from a configuration file is not available yet.")]
+    [InlineData("-rpfru no-such-file.uabinary -pdsn Simple", "*** Could not find file")]
     [InlineData("-rpeu opc.tcp://localhost:4840 -cn UDP1", "*** Resolving from a publisher endpoint is not available yet.")]
     [InlineData("-cn UDP1 -wgn G", "*** Connection, writer group, dataset writer and published dataset names need a publisher configuration")]
     [InlineData("-pi [UInt16]1", "*** No connection address is given")]
@@ -163,6 +163,31 @@ public class SubscriberTests
         (exitCode, output) = Cli.Run("uas", "getService", "licenseInfo");
         Assert.Equal(0, exitCode);
         Assert.Contains("no licence found", output);
+    }
+
+    [Fact]
+    public void LogicalNamesResolveThroughAConfigurationFile()
+    {
+        int port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var file = Path.Combine(Cli.Home, "publisher.uabinary");
+        File.WriteAllBytes(file, UABinaryConfigurationEncoder.File(
+            new[] { new UABinaryConfigurationEncoder.DataSet("Simple", null, new[] { new UABinaryConfigurationEncoder.Field("Counter", 6) }, new ushort[] { 2258 }) },
+            new[] { new UABinaryConfigurationEncoder.Connection("UDP1", (ushort)30, "http://opcfoundation.org/UA-Profile/Transport/pubsub-udp-uadp",
+                $"opc.udp://127.0.0.1:{port}", new[] { new UABinaryConfigurationEncoder.WriterGroup("WG1", 1, 100, null,
+                    new[] { new UABinaryConfigurationEncoder.Writer("W1", 4, "Simple") }) }) }));
+        var output = RunWhile(new[] { "uas", "sds", "-rpfru", file, "-pdsn", "Simple" }, () =>
+        {
+            Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
+            using var sender = new UdpClient();
+            var datagram = Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)));
+            sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
+        });
+        Assert.Matches(@"Counter +42", output);
+        Assert.DoesNotContain("43", output);
+        Assert.Contains("No dataset writer of the publisher configuration fits",
+            Cli.Run("uas", "sds", "-rpfru", file, "-pdsn", "Other").Output);
     }
 
     /// <summary>Runs the command on a free UDP port of 127.0.0.1 for a second and sends the datagrams once it listens.</summary>
