@@ -10,7 +10,9 @@ internal static class Cli
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "opccmd-tests-" + Environment.ProcessId);
 
-    static Cli()
+    /// <summary>Runs before any test, so that everything the program keeps per user goes to the tests' own home.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseOwnHome()
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);

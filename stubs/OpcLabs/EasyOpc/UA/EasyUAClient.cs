@@ -306,7 +306,7 @@ namespace OpcLabs.EasyOpc.UA
                 UALocalApplicationDiscoveryQuery q => (DiscoveryRequest(LdsUrl(q.DiscoveryHost), "findServers"), "servers"),
                 UANetworkServerDiscoveryQuery q => (DiscoveryRequest(LdsUrl(q.DiscoveryHost), "findServersOnNetwork"), "servers"),
                 // A GDS answers this request (QueryApplications) in a session.
-                UAGlobalApplicationDiscoveryQuery q => (Request(q.GdsEndpointDescriptor, "queryApplications", new JsonObject()), "applications"),
+                UAGlobalApplicationDiscoveryQuery q => (Request(q.GdsEndpointDescriptor, "gdsQueryApplications", new JsonObject()), "applications"),
                 _ => throw new ArgumentException($"Unknown discovery query {discoveryQuery?.GetType().Name}.", nameof(discoveryQuery)),
             };
             return new UADiscoveryElementCollection(response[key]!.AsArray().Select(e => UADiscoveryElement.FromJson(e!.AsObject())));

@@ -53,7 +53,7 @@ public class UADiscoveryElement
     public override string ToString() => EndpointUrlString != ""
         ? $"{EndpointUrlString} {MessageSecurityMode} {SecurityPolicyUriString} ({ApplicationName})"
         : string.Join(" ", new[] { ApplicationName, ApplicationUriString == "" ? "" : $"[{ApplicationUriString}]", ApplicationType,
-              "at " + string.Join(", ", DiscoveryUriStrings), ServerCapabilities.Length == 0 ? "" : $"({string.Join(",", ServerCapabilities)})" }
+              DiscoveryUriStrings.Length == 0 ? "" : "at " + string.Join(", ", DiscoveryUriStrings), ServerCapabilities.Length == 0 ? "" : $"({string.Join(",", ServerCapabilities)})" }
               .Where(part => part != ""));
 
     /// <summary>From an application, endpoint or network server of the engine's discovery answers (UAServerServices.cs).</summary>
