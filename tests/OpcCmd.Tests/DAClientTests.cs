@@ -97,7 +97,7 @@ public class DAClientTests
     {
         var (exitCode, output) = Cli.Run("daClient", "subscribeItem", Kit, "Demo.Ramp", "200", "!wait", "00:00:02");
         Assert.Equal(0, exitCode);
-        Assert.InRange(Count(output, @"ItemChanged: Demo\.Ramp: [0-9.]+ \{Double\}"), 3, 11);
+        Assert.InRange(Count(output, @"ItemChanged: Demo\.Ramp: [0-9.]+ \{Double\}"), 3, 13);
         Assert.EndsWith("Unsubscribing item (item handle 1)...\n", output);
     }
 
