@@ -125,7 +125,7 @@ namespace OpcCmd.Commands.DA
                 (_, option) => getNodeDescriptorFunction().BrowsePath = option.ValueNotNull());
             #endregion
             #region "itemId" option
-            parentCommand.AddOption("--itemId|-ii <string>", "Item ID",
+            parentCommand.AddOption("--ItemId|-ii <string>", "Item ID",
                 (_, option) => getNodeDescriptorFunction().ItemId = option.ValueNotNull());
             #endregion
             #region "nodePath" option

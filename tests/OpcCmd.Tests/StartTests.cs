@@ -53,7 +53,8 @@ public class StartTests
     [Fact]
     public void StatusCodeIsEncodedFromSymbol()
     {
-        var (_, output) = Cli.Run("ua", "statusCode", "-cbs", "BadNodeIdUnknown");
+        // Option names are case-insensitive in subcommands too.
+        var (_, output) = Cli.Run("ua", "statusCode", "--codebitssymbol", "BadNodeIdUnknown");
         Assert.Contains("(0x80340000)", output);
         Assert.Contains("does not exist in the server address space", output);
     }

@@ -111,6 +111,7 @@ namespace OpcLabs.CommandLine.Commands
             }
             var application = Application.Command(parts[0], app =>
             {
+                app.OptionsComparison = Application.OptionsComparison;
                 foreach (var alias in parts.Skip(1))
                     app.AddName(alias);
                 configuration(app);
