@@ -4,14 +4,14 @@ using static OpcCmd.Tests.UABinaryConfigurationEncoder;
 
 namespace OpcCmd.Tests;
 
-/// <summary>Loading a UA Binary PubSub configuration and browsing it (P1); the server-backed commands' failure (P4).</summary>
+/// <summary>Loading a UA Binary PubSub configuration and browsing it (P1).</summary>
 public class PubSubConfigurationTests
 {
     private const string Udp = "http://opcfoundation.org/UA-Profile/Transport/pubsub-udp-uadp";
     private const string Mqtt = "http://opcfoundation.org/UA-Profile/Transport/pubsub-mqtt-uadp";
 
     /// <summary>Two connections with writer groups and writers, two published datasets, one of them in a folder.</summary>
-    private static readonly string ConfigurationFile = WriteFile("cfg.uabinary", File(
+    internal static readonly string ConfigurationFile = WriteFile("cfg.uabinary", File(
         [
             new("Simple", null, [new("BoolToggle", 1), new("Int32", 6)], [2258, 2259]),
             new("Line1Data", ["Plant", "Line1"], [new("Temperature", 11)], [2256]),
@@ -30,7 +30,7 @@ public class PubSubConfigurationTests
         return path;
     }
 
-    private static (int ExitCode, string Output) Load(string file, string command) =>
+    internal static (int ExitCode, string Output) Load(string file, string command) =>
         Cli.Run(["uaPublishSubscribeClient", "loadUABinaryConfiguration", file, .. command.Split(' ')]);
 
     [Fact]
@@ -144,16 +144,6 @@ public class PubSubConfigurationTests
         var (exitCode, output) = Load(file, "listConnectionNames");
         Assert.Equal(1, exitCode);
         Assert.Contains($"*** The file \"{file}\" could not be loaded.", output);
-        Assert.Contains(message, output);
-    }
-
-    [Theory]
-    [InlineData("hasConfigurationModel opc.tcp://localhost:4840", "*** Failure: The server at opc.tcp://localhost:4840 provides no PubSub configuration")]
-    [InlineData("accessConfiguration opc.tcp://localhost:4840 listConnectionNames", "*** The server at opc.tcp://localhost:4840 provides no PubSub configuration")]
-    [InlineData("getPublishSubscribeElement", "*** Failure: The endpoint of the server must be given.")]
-    public void ServerBackedCommandsFailCleanly(string command, string message)
-    {
-        var (_, output) = Cli.Run(["uaPublishSubscribeClient", .. command.Split(' ')]);
         Assert.Contains(message, output);
     }
 }

@@ -172,8 +172,11 @@ namespace OpcLabs.EasyOpc.UA
 
     public class EasyUAServer : EasyUAServerCore
     {
-        public EasyUAServer(IConfiguration configuration) =>
+        public EasyUAServer(IConfiguration configuration)
+        {
             Configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
+            PubSub.Server.UAPubSubServerModel.AddTo(this, configuration);
+        }
 
         /// <summary>The configuration the server was made with (for settings of the stand-in services).</summary>
         internal IConfiguration Configuration { get; }

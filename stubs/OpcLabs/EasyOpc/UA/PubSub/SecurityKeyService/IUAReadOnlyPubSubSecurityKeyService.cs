@@ -16,7 +16,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
 
         ITreeTraversable<UAPubSubSecurityKeyServiceNodeTreePosition> BrowseTree(UAPubSubSecurityKeyServiceTreeNodeTypes treeNodeTypes);
 
-        /// <summary>A null folder path is the root.</summary>
+        /// <summary>A null folder path: the group wherever it is (its id is unique in the service).</summary>
         SecurityGroupElement GetSecurityGroupElement(string securityGroupId, IReadOnlyList<string>? securityGroupFolderPath);
 
         SecurityKeysInfo GetSecurityKeys(UAGetSecurityKeysArguments arguments);
@@ -48,12 +48,15 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
 
 namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService.Graphs
 {
-    /// <summary>A node of the security key service tree: its type and name.</summary>
-    public sealed class UAPubSubSecurityKeyServiceNodeTreePosition(UAPubSubSecurityKeyServiceTreeNodeTypes nodeType, string name)
+    /// <summary>A node of the security key service tree: its type, name and element (a folder's path, a group's element).</summary>
+    public sealed class UAPubSubSecurityKeyServiceNodeTreePosition(UAPubSubSecurityKeyServiceTreeNodeTypes nodeType, string name,
+        object? element)
     {
         public UAPubSubSecurityKeyServiceTreeNodeTypes NodeType { get; } = nodeType;
 
         public string Name { get; } = name;
+
+        public object? Element { get; } = element;
 
         public override string ToString() => $"{NodeType}: {Name}";
     }
