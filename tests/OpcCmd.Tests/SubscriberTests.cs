@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.Extensions.Configuration;
 using MQTTnet;
 using MQTTnet.Server;
+using OpcLabs.EasyOpc.UA;
 using Xunit;
 
 namespace OpcCmd.Tests;
@@ -135,8 +137,8 @@ public class SubscriberTests
 
     [Theory]
     [InlineData("opc.eth://FF-FF-FF-FF-FF-FF", "*** The Ethernet transport (opc.eth) is not supported")]
-    [InlineData("-rpfru cfg.uabinary -pdsn Simple", "*** Resolving from a configuration file is not available yet.")]
-    [InlineData("-rpeu opc.tcp://localhost:4840 -cn UDP1", "*** Resolving from a publisher endpoint is not available yet.")]
+    [InlineData("-rpfru missing.uabinary -pdsn Simple", "*** Could not find file")]
+    [InlineData("-rpeu opc.tcp://localhost:{port} -cn UDP1", "*** BadConnectionRejected: Cannot connect to opc.tcp://localhost:")]
     [InlineData("-cn UDP1 -wgn G", "*** Connection, writer group, dataset writer and published dataset names need a publisher configuration")]
     [InlineData("-pi [UInt16]1", "*** No connection address is given")]
     [InlineData("http://localhost", "*** The scheme of \"http://localhost\" is not a PubSub transport")]
@@ -166,7 +168,7 @@ public class SubscriberTests
     }
 
     [Fact]
-    public void LogicalNamesResolveThroughAConfigurationFile()
+    public void LogicalNamesResolveThroughAConfigurationFileOrServer()
     {
         int port;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
@@ -177,15 +179,29 @@ public class SubscriberTests
             new[] { new UABinaryConfigurationEncoder.Connection("UDP1", (ushort)30, "http://opcfoundation.org/UA-Profile/Transport/pubsub-udp-uadp",
                 $"opc.udp://127.0.0.1:{port}", new[] { new UABinaryConfigurationEncoder.WriterGroup("WG1", 1, 100, null,
                     new[] { new UABinaryConfigurationEncoder.Writer("W1", 4, "Simple") }) }) }));
-        var output = RunWhile(new[] { "uas", "sds", "-rpfru", file, "-pdsn", "Simple" }, () =>
+        var url = $"opc.tcp://localhost:{FreeTcpPort()}";
+        var server = new EasyUAServer(new ConfigurationBuilder().AddInMemoryCollection([new("PubSubConfigurationFile", file)]).Build())
+            { EndpointUrlString = url };
+        server.Start();
+        try
         {
-            Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
-            using var sender = new UdpClient();
-            var datagram = Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)));
-            sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
-        });
-        Assert.Matches(@"Counter +42", output);
-        Assert.DoesNotContain("43", output);
+            foreach (var resolver in new[] { new[] { "-rpfru", file, "-pdsn", "Simple" }, new[] { "-rpeu", url, "-cn", "UDP1", "-dswn", "W1" } })
+            {
+                var output = RunWhile(new[] { "uas", "sds" }.Concat(resolver).ToArray(), () =>
+                {
+                    Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
+                    using var sender = new UdpClient();
+                    var datagram = Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)));
+                    sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
+                });
+                Assert.Matches(@"Counter +42", output);
+                Assert.DoesNotContain("43", output);
+            }
+        }
+        finally
+        {
+            server.Stop();
+        }
         Assert.Contains("No dataset writer of the publisher configuration fits",
             Cli.Run("uas", "sds", "-rpfru", file, "-pdsn", "Other").Output);
     }

@@ -112,11 +112,11 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
         /// </summary>
         internal static UAResolvedSubscription Resolve(UASubscribeDataSetArguments arguments, IConfiguration? configuration)
         {
-            if (arguments.ResolverPublisherEndpointUri is not null)
-                throw new NotSupportedException("Resolving from a publisher endpoint is not available yet.");
-            var logical = arguments.ResolverPublisherFileResourceUri is { } fileResourceUri
-                ? ResolveLogically(arguments, LoadConfiguration(fileResourceUri))
-                : null;
+            var publisherConfiguration = arguments.ResolverPublisherEndpointUri is { } endpointUri
+                ? new InformationModel.EasyUAPublishSubscribeClient().AccessOrLoadReadOnlyConfiguration(new UAEndpointDescriptor(endpointUri),
+                    InformationModel.UAPubSubConfigurationAccessMethod.Automatic).GetPubSubConfigurationElement()
+                : arguments.ResolverPublisherFileResourceUri is { } fileResourceUri ? LoadConfiguration(fileResourceUri) : null;
+            var logical = publisherConfiguration is null ? null : ResolveLogically(arguments, publisherConfiguration);
             if (logical is null && (arguments.ConnectionName ?? arguments.WriterGroupName ?? arguments.DataSetWriterName ?? arguments.PublishedDataSetName) is not null)
                 throw new ArgumentException("Connection, writer group, dataset writer and published dataset names need a publisher configuration (file or endpoint) to be resolved.");
             var text = logical?.Address ?? arguments.ConnectionResourceAddress;
