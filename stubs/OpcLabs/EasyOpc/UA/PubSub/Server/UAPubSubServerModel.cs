@@ -71,7 +71,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
                 {
                     throw new InvalidOperationException($"The PubSub configuration file \"{fileName}\" (setting " +
-                                                        $"{UAPubSubModel.ConfigurationFileSetting}) could not be loaded: {exception.Message}", exception);
+                                                        $"{UAPubSubModel.ConfigurationFileSetting}) could not be loaded.", exception);
                 }
                 AddConfiguration(publishSubscribe, element);
                 UAServerFileNode.AddTo(publishSubscribe, UAPubSubModel.ConfigurationFileName, content);
@@ -79,9 +79,9 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
             if (!string.IsNullOrWhiteSpace(groups))
             {
                 var lifetimeText = configuration[UAPubSubModel.KeyLifetimeSetting];
-                var lifetime = string.IsNullOrWhiteSpace(lifetimeText) ? TimeSpan.FromHours(1) : TimeSpan.Parse(lifetimeText);
-                if (lifetime <= TimeSpan.Zero)
-                    throw new ArgumentException($"The key lifetime (setting {UAPubSubModel.KeyLifetimeSetting}) must be positive.");
+                var lifetime = TimeSpan.FromHours(1);
+                if (!string.IsNullOrWhiteSpace(lifetimeText) && (!TimeSpan.TryParse(lifetimeText, out lifetime) || lifetime <= TimeSpan.Zero))
+                    throw new ArgumentException($"The key lifetime \"{lifetimeText}\" (setting {UAPubSubModel.KeyLifetimeSetting}) is not a positive TimeSpan.");
                 UASecurityKeyServiceNodes.AddTo(publishSubscribe, UASecurityKeyRing.ParseGroups(groups, lifetime));
             }
         }
