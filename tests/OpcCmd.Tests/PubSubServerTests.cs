@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using OpcLabs.EasyOpc.UA;
@@ -12,7 +13,7 @@ public sealed class PubSubServers : IDisposable
     [
         ("PubSubConfigurationFile", PubSubConfigurationTests.ConfigurationFile),
         ("PubSubSecurityGroups", "Simple, Plant/Line1/Group2=Aes256-CTR"),
-        ("PubSubSecurityKeyLifetime", "00:00:01"),
+        ("PubSubSecurityKeyLifetime", "00:00:02"),
     ];
 
     private readonly EasyUAServer _server, _plainServer;
@@ -55,15 +56,21 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
         Assert.EndsWith(Environment.NewLine + "False" + Environment.NewLine, Run($"{command} {servers.PlainUrl}").Output);
     }
 
+    /// <summary>The settings reach uaServer from the environment (read over the transport: the server prints meanwhile).</summary>
     [Fact]
     public async Task UaServerStartedWithTheSettingsServesThem()
     {
         var url = $"opc.tcp://localhost:{UAServerTests.FreePort()}";
         var server = Task.Run(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:02"));
-        UAServerTests.Connect(url).Dispose();
-        var (exitCode, output) = Run($"accessSecurityKeyService {url} listSecurityGroupIds -r");
-        Assert.Equal(0, exitCode);
-        Assert.Contains("Simple" + Environment.NewLine + "Group2", output);
+        using (var client = UAServerTests.Connect(url))
+        {
+            var references = client.Request("browse", new JsonObject
+            {
+                ["nodeId"] = "i=15443", ["forward"] = true, ["inverse"] = false, ["referenceTypeIds"] = new JsonArray(),
+                ["includeSubtypes"] = true, ["nodeClasses"] = 0,
+            })["references"]!.AsArray();
+            Assert.Equal(["Plant", "Simple"], references.Select(r => (string)r!["displayName"]!).Order());
+        }
         Assert.Equal(0, (await server).ExitCode);
     }
 
@@ -97,7 +104,7 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
     [InlineData("listSecurityGroupIds", "Simple")]
     [InlineData("listSecurityGroupIds /Plant -r", "Group2")]
     [InlineData("listSecurityGroupFolderNames /Plant", "Line1")]
-    [InlineData("browseSecurityGroups -r", "SecurityGroupId: Group2; SecurityPolicyUri: http://opcfoundation.org/UA/SecurityPolicy#PubSub-Aes256-CTR; KeyLifetime: 00:00:01; MaxFutureKeyCount: 3;")]
+    [InlineData("browseSecurityGroups -r", "SecurityGroupId: Group2; SecurityPolicyUri: http://opcfoundation.org/UA/SecurityPolicy#PubSub-Aes256-CTR; KeyLifetime: 00:00:02; MaxFutureKeyCount: 3;")]
     [InlineData("browseTree", "SecurityGroupFolder: Plant|  SecurityGroupFolder: Line1|    SecurityGroup: Group2|SecurityGroup: Simple")]
     [InlineData("getSecurityGroupElement Group2", "SecurityGroupFolder                      {Plant, Line1}")]
     public void SecurityKeyServiceShowsTheGroups(string command, string expected)
@@ -122,12 +129,12 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
         var (current, keys) = GetSecurityKeys("Simple 0 2");
         Assert.Equal(2, keys.Length);
         Assert.All(keys, key => Assert.Equal(52 * 2, key.Length));
-        Thread.Sleep(1100);
+        Thread.Sleep(2100); // the key lifetime
         Assert.True(GetSecurityKeys("Simple").FirstTokenId > current);
+        var past = GetSecurityKeys($"Simple {current} 1");
+        Assert.Equal((current, keys[0]), (past.FirstTokenId, past.Keys.Single()));
         var next = GetSecurityKeys($"Simple {current + 1} 1");
-        Assert.Equal(current + 1, next.FirstTokenId);
-        Assert.Equal([keys[1]], next.Keys);
-        Assert.Equal(current, GetSecurityKeys($"Simple {current} 1").FirstTokenId);
+        Assert.Equal((current + 1, keys[1]), (next.FirstTokenId, next.Keys.Single()));
     }
 
     [Theory]
