@@ -137,7 +137,7 @@ public class SubscriberTests
 
     [Theory]
     [InlineData("opc.eth://FF-FF-FF-FF-FF-FF", "*** The Ethernet transport (opc.eth) is not supported")]
-    [InlineData("-rpfru missing.uabinary -pdsn Simple", "*** Could not find file")]
+    [InlineData("-rpfru no-such-file.uabinary -pdsn Simple", "*** Could not find file")]
     [InlineData("-rpeu opc.tcp://localhost:{port} -cn UDP1", "*** BadConnectionRejected: Cannot connect to opc.tcp://localhost:")]
     [InlineData("-cn UDP1 -wgn G", "*** Connection, writer group, dataset writer and published dataset names need a publisher configuration")]
     [InlineData("-pi [UInt16]1", "*** No connection address is given")]
@@ -195,7 +195,7 @@ public class SubscriberTests
                     sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
                 });
                 Assert.Matches(@"Counter +42", output);
-                Assert.DoesNotContain("43", output);
+                Assert.DoesNotMatch(@"Counter +43", output);
             }
         }
         finally

@@ -1,7 +1,6 @@
 // Stand-in for the SDK's OPC UA server (IEasyUAServer, EasyUAServerCore, EasyUAServer, EasyUAServerManagement): serves its
 // address space on its endpoints over the engine's loopback transport (Engine/UATransport.cs).
 using System.Collections.Concurrent;
-using System.Net;
 using System.Reflection;
 using Microsoft.Extensions.Configuration;
 using OpcLabs.BaseLib.Extensibility.Internal;
@@ -34,13 +33,14 @@ namespace OpcLabs.EasyOpc.UA
 
         public EasyUAServerCore()
         {
+            // The identity is the application's (the program's), the build information that of its assembly.
+            var application = Application.EasyUAApplication.Instance;
             var assembly = Assembly.GetEntryAssembly() ?? typeof(EasyUAServerCore).Assembly;
             var name = assembly.GetName();
-            BuildInfo = new UABuildInfo(name.Name ?? "", "urn:" + name.Name, assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? "",
+            BuildInfo = new UABuildInfo(name.Name ?? "", application.ProductUri, assembly.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? "",
                 assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? name.Version?.ToString() ?? "",
                 name.Version?.ToString() ?? "", assembly.Location == "" ? default : File.GetLastWriteTimeUtc(assembly.Location));
-            ApplicationName = BuildInfo.ProductName + " UA server";
-            ApplicationUri = $"urn:{Dns.GetHostName()}:{BuildInfo.ProductName}:UAServer";
+            (ApplicationName, ApplicationUri) = (application.ApplicationName, application.ApplicationUri);
             AddressSpace = new UAAddressSpace(this);
             UAServerServices.AddTo(this, RequestHandlers);
         }
@@ -127,8 +127,10 @@ namespace OpcLabs.EasyOpc.UA
                 EndpointStateChanged?.Invoke(this, new EasyUAServerEndpointStateChangedEventArgs(url, "Closed"));
         }
 
-        /// <summary>Serves the monitoring interfaces (by this object).</summary>
-        public virtual object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+        /// <summary>Serves the monitoring interfaces (by this object) and the application of the process.</summary>
+        public virtual object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this
+            : serviceType == typeof(Application.IEasyUAClientServerApplication) ? Application.EasyUAApplication.Instance
+            : null;
 
         internal uint NewId() => Interlocked.Increment(ref _lastId);
 
