@@ -179,6 +179,7 @@ namespace OpcLabs.EasyOpc.UA
             Configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
             UAFileSystemNodes.AddTo(this); // the FileSystem object, when the configuration names a directory
             Gds.UAGlobalDiscoveryServer.AddTo(this, configuration);
+            PubSub.Server.UAPubSubServerModel.AddTo(this, configuration);
         }
 
         /// <summary>The configuration the server was made with (for settings of the stand-in services).</summary>
