@@ -373,19 +373,13 @@ namespace OpcLabs.EasyOpc.UA
                     existing.IdleTimer!.Change(HoldPeriod, Timeout.Infinite);
                     return existing;
                 }
-                UATransportClient? transport = null;
+                UATransportClient transport;
                 try
                 {
-                    transport = UATransportClient.Connect(endpoint.UrlString);
-                    transport.Request("createSession", new JsonObject
-                    {
-                        ["endpointUrl"] = transport.EndpointUrlString, ["userName"] = endpoint.UserName, ["password"] = endpoint.Password,
-                        ["securityModes"] = (int)endpoint.EndpointSelectionPolicy.AllowedMessageSecurityModes,
-                    });
+                    transport = UATransportClient.OpenSession(endpoint);
                 }
                 catch (UAException exception)
                 {
-                    transport?.Dispose();
                     ServerConditionChanged?.Invoke(this, new EasyUAServerConditionChangedEventArgs(endpoint, "Failed", exception));
                     throw;
                 }

@@ -148,28 +148,13 @@ namespace OpcLabs.EasyOpc.UA.Application
         {
             if ((gdsEndpointDescriptor ?? throw new ArgumentNullException(nameof(gdsEndpointDescriptor))).IsNull)
                 throw new ArgumentException("The endpoint of the Global Discovery Server must be given.");
-            UATransportClient client;
             try
             {
-                client = UATransportClient.Connect(gdsEndpointDescriptor.UrlString);
+                return new GdsSession(UATransportClient.OpenSession(gdsEndpointDescriptor), gdsEndpointDescriptor);
             }
-            catch (UAException exception)
+            catch (UAException exception) when (exception.StatusCode.CodeBitsSymbol == "BadConnectionRejected")
             {
                 throw NoGds(gdsEndpointDescriptor, exception);
-            }
-            try
-            {
-                client.Request("createSession", new JsonObject
-                {
-                    ["endpointUrl"] = gdsEndpointDescriptor.UrlString, ["userName"] = gdsEndpointDescriptor.UserName, ["password"] = gdsEndpointDescriptor.Password,
-                    ["securityModes"] = (int)gdsEndpointDescriptor.EndpointSelectionPolicy.AllowedMessageSecurityModes,
-                });
-                return new GdsSession(client, gdsEndpointDescriptor);
-            }
-            catch
-            {
-                client.Dispose();
-                throw;
             }
         }
 

@@ -29,21 +29,7 @@ namespace OpcLabs.EasyOpc.UA.FileTransfer
         {
             if (endpointDescriptor.IsNull)
                 throw new ArgumentException("The endpoint must be given.", nameof(endpointDescriptor));
-            var transport = UATransportClient.Connect(endpointDescriptor.UrlString);
-            try
-            {
-                transport.Request("createSession", new JsonObject
-                {
-                    ["endpointUrl"] = endpointDescriptor.UrlString, ["userName"] = endpointDescriptor.UserName,
-                    ["password"] = endpointDescriptor.Password,
-                    ["securityModes"] = (int)endpointDescriptor.EndpointSelectionPolicy.AllowedMessageSecurityModes,
-                });
-            }
-            catch
-            {
-                transport.Dispose();
-                throw;
-            }
+            var transport = UATransportClient.OpenSession(endpointDescriptor);
             return new UAFileTransferSession(transport);
         }
 

@@ -31,22 +31,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         {
             if (endpointDescriptor.IsNull)
                 throw new ArgumentException("The endpoint of the server must be given.");
-            var client = UATransportClient.Connect(endpointDescriptor.UrlString);
-            try
-            {
-                client.Request("createSession", new JsonObject
-                {
-                    ["endpointUrl"] = endpointDescriptor.UrlString, ["userName"] = endpointDescriptor.UserName,
-                    ["password"] = endpointDescriptor.Password,
-                    ["securityModes"] = (int)endpointDescriptor.EndpointSelectionPolicy.AllowedMessageSecurityModes,
-                });
-                return new UAPubSubServerSession(client, endpointDescriptor);
-            }
-            catch
-            {
-                client.Dispose();
-                throw;
-            }
+            return new UAPubSubServerSession(UATransportClient.OpenSession(endpointDescriptor), endpointDescriptor);
         }
 
         public void Dispose() => _client.Dispose();
