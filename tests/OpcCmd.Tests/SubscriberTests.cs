@@ -32,6 +32,7 @@ public class SubscriberTests
     [InlineData("-dswi 2", "DataSetWriterId=2", "DataSetWriterId=1,")]
     [InlineData("--OriginPattern 127.0.0.*", "[UInt16]31", null)]
     [InlineData("--OriginPattern 10.*", null, "[UInt16]30")]
+    [InlineData("-!op View=[ViewOptions]Cls", "[UInt16]31", null)]
     public void FiltersSelectMessages(string options, string? shown, string? notShown)
     {
         var output = RunUdp(new[] { "uas", "sds" }, options.Split(' '),

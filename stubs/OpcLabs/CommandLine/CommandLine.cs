@@ -42,6 +42,15 @@ namespace OpcLabs.CommandLine
         Detailed,
     }
 
+    /// <summary>How results are shown (the "View" output parameter).</summary>
+    [Flags]
+    public enum ViewOptions
+    {
+        None = 0,
+        /// <summary>Clear the console before each result, so that it shows the latest one only.</summary>
+        Cls = 1,
+    }
+
     /// <summary>Parameters that commands of several kinds share.</summary>
     public static class StockParameters
     {

@@ -27,6 +27,7 @@ namespace OpcLabs.CommandLine.Commands
         private bool _eventOutputSuppressed;
         private string? _extractPath;
         private string? _viewSpecification;
+        private ViewOptions _viewOptions;
 
         protected CommonCommandBase(CommandLineApplication application, CommandBase? parentCommand,
             IServiceProvider serviceProvider, object? creationContext = null, int? interactiveUsage = null)
@@ -101,6 +102,15 @@ namespace OpcLabs.CommandLine.Commands
                 AddOption("--!viewSpecification|-!vs <viewSpec>",
                     "Limit the result rows shown: [<first>]:[<last>]:[N<maximum>]",
                     _ => _viewSpecification = null, o => _viewSpecification = o.Value());
+                AddOption("--!outputParameter|-!op <parameter>", "Output parameter as name=typedValue, e.g. View=[ViewOptions]Cls",
+                    _ => _viewOptions = ViewOptions.None, o =>
+                    {
+                        var parts = o.Value()!.Split('=', 2);
+                        _viewOptions = parts.Length == 2 && string.Equals(parts[0], "View", ProgramOptions.StringComparison) &&
+                                       EvaluateObject(parts[1]) is ViewOptions viewOptions
+                            ? viewOptions
+                            : throw new FormatException($"'{o.Value()}' is not an output parameter (View=[ViewOptions]<options>).");
+                    });
                 AddOption("--!format|-!f <format>", $"Output format: {string.Join("|", Enum.GetNames<CommandStandardFormat>())}",
                     _ => Format = CommandStandardFormat.Basic, o => Format = ParseEnum<CommandStandardFormat>(o.Value()!));
             }
@@ -172,8 +182,12 @@ namespace OpcLabs.CommandLine.Commands
                 .MaximumKeyColumnWidth ?? 40;
             var lines = Internal.ResultFormatter.Format(value, title, keyWidth, _viewSpecification);
             lock (InteractionProvider)
+            {
+                if (_viewOptions.HasFlag(ViewOptions.Cls) && !Console.IsOutputRedirected)
+                    Console.Clear();
                 foreach (var line in lines)
                     GenericInteraction.Information(ServiceProvider, line);
+            }
         }
 
         /// <summary>Converts text with an optional type prefix, as in "[Int32]100" or "[Byte[]]{1,2}".</summary>
