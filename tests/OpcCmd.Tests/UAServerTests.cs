@@ -53,32 +53,41 @@ public class UAServerTests
     {
         var url = $"opc.tcp://localhost:{FreePort()}";
         var server = Task.Run(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:03"));
-        using (var client = Connect(url))
+        try
         {
-            Assert.Contains(UANodeIdText.StandardNamespace, (string[])Read(client, "i=2255").Value!);
-            Assert.True(Write(client, "ns=1;s=Console/WriteLine", "hello from the client").IsGood);
-            Assert.True(Write(client, "ns=1;s=Data/Int32", 42).IsGood);
-            Assert.Equal(42, Read(client, "ns=1;s=Data/Int32").Value);
-
-            var changes = new List<DateTime>();
-            client.NoticeReceived += (type, body) =>
+            using (var client = Connect(url))
             {
+                Assert.Contains(UANodeIdText.StandardNamespace, (string[])Read(client, "i=2255").Value!);
+                Assert.True(Write(client, "ns=1;s=Console/WriteLine", "hello from the client").IsGood);
+                Assert.True(Write(client, "ns=1;s=Data/Int32", 42).IsGood);
+                Assert.Equal(42, Read(client, "ns=1;s=Data/Int32").Value);
+
+                var changes = new List<DateTime>();
+                client.NoticeReceived += (type, body) =>
+                {
+                    lock (changes)
+                        changes.AddRange(body["notifications"]!.AsArray().Select(n => (DateTime)UAVariantCodec.DecodeData(n!["value"]!).Value!));
+                };
+                var subscriptionId = (uint)client.Request("createSubscription", new JsonObject { ["publishingInterval"] = 100.0 })["subscriptionId"]!;
+                var item = Node("i=2258");
+                (item["clientHandle"], item["samplingInterval"], item["subscriptionId"]) = (7u, 100.0, subscriptionId);
+                client.Request("createMonitoredItems", new JsonObject { ["subscriptionId"] = subscriptionId, ["items"] = new JsonArray(item) });
+                for (var i = 0; i < 25 && changes.Count < 2; i++)
+                    Thread.Sleep(100);
                 lock (changes)
-                    changes.AddRange(body["notifications"]!.AsArray().Select(n => (DateTime)UAVariantCodec.DecodeData(n!["value"]!).Value!));
-            };
-            var subscriptionId = (uint)client.Request("createSubscription", new JsonObject { ["publishingInterval"] = 100.0 })["subscriptionId"]!;
-            var item = Node("i=2258");
-            (item["clientHandle"], item["samplingInterval"], item["subscriptionId"]) = (7u, 100.0, subscriptionId);
-            client.Request("createMonitoredItems", new JsonObject { ["subscriptionId"] = subscriptionId, ["items"] = new JsonArray(item) });
-            Thread.Sleep(600);
-            lock (changes)
-                Assert.True(changes.Count >= 2 && changes[^1] > changes[0], $"{changes.Count} changes of CurrentTime");
+                    Assert.True(changes.Count >= 2 && changes[^1] > changes[0], $"{changes.Count} changes of CurrentTime");
 
-            var outputs = client.Request("call", new JsonObject
-            {
-                ["objectId"] = "i=2253", ["methodId"] = "i=11492", ["inputs"] = new JsonArray(UAVariantCodec.Encode(subscriptionId)),
-            })["outputs"]!.AsArray();
-            Assert.Equal([7u], (uint[])UAVariantCodec.Decode(outputs[1])!);
+                var outputs = client.Request("call", new JsonObject
+                {
+                    ["objectId"] = "i=2253", ["methodId"] = "i=11492", ["inputs"] = new JsonArray(UAVariantCodec.Encode(subscriptionId)),
+                })["outputs"]!.AsArray();
+                Assert.Equal([7u], (uint[])UAVariantCodec.Decode(outputs[1])!);
+            }
+        }
+        finally
+        {
+            // A failure above still lets the server's run end before the next test takes the console.
+            server.Wait();
         }
         var (exitCode, output) = await server;
         Assert.Equal(0, exitCode);
