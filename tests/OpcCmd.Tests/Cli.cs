@@ -31,6 +31,7 @@ internal static class Cli
         var (oldOut, oldIn) = (Console.Out, Console.In);
         Console.SetOut(TextWriter.Synchronized(output));
         Console.SetIn(input);
+        var (ownOut, ownIn) = (Console.Out, Console.In);
         try
         {
             var exitCode = Program.Main(args);
@@ -38,8 +39,12 @@ internal static class Cli
         }
         finally
         {
-            Console.SetOut(oldOut);
-            Console.SetIn(oldIn);
+            // A run on another thread (a server in the background) that ends later leaves the console to the run
+            // that took it meanwhile.
+            if (Console.Out == ownOut)
+                Console.SetOut(oldOut);
+            if (Console.In == ownIn)
+                Console.SetIn(oldIn);
         }
     }
 

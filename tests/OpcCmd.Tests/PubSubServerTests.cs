@@ -117,6 +117,7 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
     private (uint FirstTokenId, string[] Keys) GetSecurityKeys(string arguments)
     {
         var output = Run($"asks {servers.Url} getSecurityKeys {arguments}").Output;
+        Assert.Contains("Security keys:", output);
         var keys = output[output.IndexOf("Security keys:", StringComparison.Ordinal)..].Split(Environment.NewLine)[1..]
             .Select(line => line.Trim()).Where(line => line != "").ToArray();
         return (uint.Parse(Regex.Match(output, @"FirstTokenId +(\d+)").Groups[1].Value), keys);

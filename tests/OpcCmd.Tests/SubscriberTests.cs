@@ -148,7 +148,7 @@ public class SubscriberTests
     [InlineData("mqtt://127.0.0.1:{port} t", "*** Cannot subscribe to the MQTT broker at 127.0.0.1:")]
     public void WrongSubscriptionsFailClearly(string arguments, string expected)
     {
-        var args = arguments.Replace("{port}", FreeTcpPort().ToString()).Split(' ');
+        var args = arguments.Replace("{port}", UAServerTests.FreePort().ToString()).Split(' ');
         var (exitCode, output) = Cli.Run(new[] { "uas", "sds" }.Concat(args).Append("!wait").Append("00:00:01").ToArray());
         Assert.Equal(1, exitCode);
         Assert.Contains(expected, output);
@@ -180,7 +180,7 @@ public class SubscriberTests
             new[] { new UABinaryConfigurationEncoder.Connection("UDP1", (ushort)30, "http://opcfoundation.org/UA-Profile/Transport/pubsub-udp-uadp",
                 $"opc.udp://127.0.0.1:{port}", new[] { new UABinaryConfigurationEncoder.WriterGroup("WG1", 1, 100, null,
                     new[] { new UABinaryConfigurationEncoder.Writer("W1", 4, "Simple") }) }) }));
-        var url = $"opc.tcp://localhost:{FreeTcpPort()}";
+        var url = $"opc.tcp://localhost:{UAServerTests.FreePort()}";
         var server = new EasyUAServer(new ConfigurationBuilder().AddInMemoryCollection([new("PubSubConfigurationFile", file)]).Build())
             { EndpointUrlString = url };
         server.Start();
@@ -225,7 +225,7 @@ public class SubscriberTests
     /// <summary>Runs the command against an MQTT broker in the test and publishes the messages once it has subscribed.</summary>
     private static string RunMqtt(string[] command, string[] options, params (string Topic, byte[] Payload)[] messages)
     {
-        var port = FreeTcpPort();
+        var port = UAServerTests.FreePort();
         using var server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder()
             .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
         var subscribed = false;
@@ -256,15 +256,6 @@ public class SubscriberTests
     {
         for (var i = 0; i < 200 && !condition(); i++)
             Thread.Sleep(25);
-    }
-
-    private static int FreeTcpPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>A small UADP encoder: network messages with a publisher ID, a writer group and a payload header.</summary>

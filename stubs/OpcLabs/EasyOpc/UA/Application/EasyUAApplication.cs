@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using OpcLabs.BaseLib.Extensions.Internal;
 using Microsoft.Extensions.Configuration;
 using OpcLabs.BaseLib.Collections.Specialized;
 using OpcLabs.BaseLib.Extensions.Hosting;
@@ -236,8 +237,7 @@ namespace OpcLabs.EasyOpc.UA.Application
         public int RemoveOwnCertificatesOrCertificatePack(string certificateSubIdPattern, UANodeId certificateTypeId, bool mustExist,
             bool updateTrustedPeerCertificates)
         {
-            var pattern = new Regex("^" + Regex.Escape(certificateSubIdPattern ?? "").Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
-            var removed = OwnCertificates().Where(c => pattern.IsMatch(c.SubId) && (certificateTypeId.IsNull || c.Type.Id.Equals(certificateTypeId))).ToList();
+            var removed = OwnCertificates().Where(c => c.SubId.MatchPattern(certificateSubIdPattern ?? "", ignoreCase: false) && (certificateTypeId.IsNull || c.Type.Id.Equals(certificateTypeId))).ToList();
             if (removed.Count == 0 && mustExist)
                 throw new InvalidOperationException($"There is no own certificate with sub-id matching \"{certificateSubIdPattern}\"" +
                                                     (certificateTypeId.IsNull ? "." : $" of type {certificateTypeId}."));
