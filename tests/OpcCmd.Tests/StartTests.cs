@@ -90,6 +90,8 @@ public class StartTests
         output = Cli.Run("ua", "nodeId", "listValues?", "-m", "Server_ServerStatus_*Time").Output;
         Assert.Contains("Server_ServerStatus_CurrentTime", output);
         Assert.DoesNotContain("Server_NamespaceArray", output);
+        Assert.Contains("ServerDiagnosticsSummary_CurrentSubscriptionCount i=2285",
+            Cli.Run("ua", "nodeId", "listValues?", "--contains", "SubscriptionCount").Output);
     }
 
     [Fact]
@@ -155,5 +157,23 @@ public class StartTests
         Cli.Run("!application", "setup", "-sc=");
         Assert.Contains("Failure reading configuration", Cli.Run("!a", "c").Output);
         Assert.NotEqual(0, Cli.Run("!application", "setup", "-sc=NoSuchConfiguration").ExitCode);
+    }
+
+    [Fact]
+    public void SetupWithoutOptionsAsksAgain()
+    {
+        var (_, output) = Cli.RunWithInput("!application setup\nn\n1\nexit\n", "-i", "-as", "false");
+        Assert.Contains("Consent to anonymous usage data collection?", output);
+        Assert.Contains("The current configuration has been overwritten", output);
+        Assert.EndsWith("OpcCmd> ", output);
+        Cli.Run("!application", "setup", "-sc=");
+    }
+
+    [Fact]
+    public void FlagOfOneRunInASessionDoesNotHoldForTheNext()
+    {
+        const string read = "daClient readItem OPCLabs.KitServer.2 Simulation.Register_I4";
+        var output = Cli.RunWithInput($"{read} -v\n{read}\nexit\n", "-i", "-as", "false").Output;
+        Assert.Matches(@"Reading item value...\s+-?\d+\s+OpcCmd> Reading item...\s+-?\d+ \{Int32\} @.* Good", output);
     }
 }

@@ -195,5 +195,10 @@ public class UAApplicationTests
         Directory.CreateDirectory(Path.Combine(group, "UA Applications"));
         Assert.Contains("(none)", Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
         Assert.Contains("does not exist", Cli.Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "own", "lc").Output);
+
+        // In a session, each line uses the group that it gives.
+        const string line = "uaAdministration pki asg -d {0} -p None --legacy clientTrusted lc\n";
+        var output = Cli.RunWithInput(string.Format(line, group) + string.Format(line, File("none")), "-i", "-as", "false").Output;
+        Assert.Matches(@"\(none\)[\s\S]*does not exist", output);
     }
 }

@@ -21,6 +21,7 @@ namespace OpcLabs.CommandLine.Commands
 
         private sealed class Handler
         {
+            public string Key = "";
             public CommandOption? Option;
             public CommandArgument? Argument;
             public Action? Reset;
@@ -35,6 +36,8 @@ namespace OpcLabs.CommandLine.Commands
         private readonly List<Handler> _handlers = new();
         private readonly List<string> _usageExamples = new();
         private readonly List<CommandParameter> _parameters = new();
+        private readonly Dictionary<string, Dictionary<FieldInfo, object?>> _fieldDefaults = new();
+        private List<FieldInfo>? _ownFields;
 
         protected CommandBase(CommandLineApplication application, CommandBase? parentCommand,
             IServiceProvider serviceProvider, object? creationContext = null)
@@ -221,13 +224,46 @@ namespace OpcLabs.CommandLine.Commands
             ChainedCommand?.Reset(this);
         }
 
-        /// <summary>Runs the argument and option handlers, in registration order.</summary>
+        /// <summary>
+        /// Runs the argument and option handlers, in registration order. A handler without a reset that is not given
+        /// gives the fields of this command that it set back the values they had before, so that each run starts fresh.
+        /// </summary>
         protected virtual void Evaluate()
         {
             foreach (var handler in _handlers)
             {
                 var present = handler.Option?.HasValue() ?? handler.Argument!.Values.Count > 0;
-                (present ? handler.Parse : handler.Reset)?.Invoke();
+                if (handler.Reset is not null)
+                    (present ? handler.Parse : handler.Reset).Invoke();
+                else if (present)
+                {
+                    var before = OwnFields.Select(field => field.GetValue(this)).ToList();
+                    handler.Parse!();
+                    if (!_fieldDefaults.TryGetValue(handler.Key, out var defaults))
+                        _fieldDefaults[handler.Key] = defaults = new Dictionary<FieldInfo, object?>();
+                    for (var i = 0; i < OwnFields.Count; i++)
+                        if (!Equals(before[i], OwnFields[i].GetValue(this)))
+                            defaults.TryAdd(OwnFields[i], before[i]);
+                }
+                else if (_fieldDefaults.TryGetValue(handler.Key, out var defaults))
+                    foreach (var (field, value) in defaults)
+                        field.SetValue(this, value);
+            }
+        }
+
+        /// <summary>The instance fields that the command's own classes declare (not those of this framework).</summary>
+        private List<FieldInfo> OwnFields
+        {
+            get
+            {
+                if (_ownFields is null)
+                {
+                    _ownFields = new List<FieldInfo>();
+                    for (var type = GetType(); type.Namespace?.StartsWith("OpcLabs.CommandLine") != true; type = type.BaseType!)
+                        _ownFields.AddRange(type.GetFields(BindingFlags.Instance | BindingFlags.Public |
+                                                           BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+                }
+                return _ownFields;
             }
         }
 
@@ -304,7 +340,7 @@ namespace OpcLabs.CommandLine.Commands
             Action<CommandOption>? reset, Action<CommandOption> parse)
         {
             var option = Application.Option(template, description, optionType);
-            _handlers.Add(new Handler { Option = option, Reset = reset is null ? null : () => reset(option), Parse = () => parse(option) });
+            _handlers.Add(new Handler { Key = template, Option = option, Reset = reset is null ? null : () => reset(option), Parse = () => parse(option) });
         }
 
         private void AddArgument(string name, string description, bool multipleValues,
@@ -313,6 +349,7 @@ namespace OpcLabs.CommandLine.Commands
             var argument = Application.Argument(name, description, multipleValues);
             _handlers.Add(new Handler
             {
+                Key = name,
                 Argument = argument,
                 Reset = reset is null ? null : () => reset(Application, argument),
                 Parse = () => parse(Application, argument),

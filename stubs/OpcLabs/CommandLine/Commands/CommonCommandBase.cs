@@ -80,7 +80,15 @@ namespace OpcLabs.CommandLine.Commands
             return true;
         }
 
-        protected virtual int RunCommand() => ExecuteCommand() ? 0 : 1;
+        /// <summary>
+        /// A command with its own interactive run takes that run when given none of its options with a value;
+        /// otherwise it executes.
+        /// </summary>
+        protected virtual int RunCommand() =>
+            GetType().GetMethod(nameof(RunInteractively), Type.EmptyTypes)!.DeclaringType != typeof(CommonCommandBase) &&
+            !Application.Options.Any(option => option.OptionType != CommandOptionType.NoValue && option.HasValue())
+                ? RunInteractively()
+                : ExecuteCommand() ? 0 : 1;
 
         internal int RunCommandInternal()
         {

@@ -76,12 +76,12 @@ namespace OpcLabs.CommandLine.Commands.Internal
             return value;
         }
 
-        /// <summary>The messages of the exception and of its inner exceptions, without repetitions.</summary>
+        /// <summary>The messages of the exception and of its inner exceptions, each said once.</summary>
         public static string DescribeException(Exception exception)
         {
             var messages = new List<string>();
             for (Exception? e = exception; e is not null; e = e.InnerException)
-                if (!messages.Contains(e.Message))
+                if (!messages.Any(message => message.Contains(e.Message)))
                     messages.Add(e.Message);
             return string.Join(" ", messages);
         }
@@ -133,8 +133,8 @@ namespace OpcLabs.CommandLine.Commands.Internal
             }
         }
 
-        private static string Pad(string key, int width) =>
-            (key.Length > width ? key[..Math.Max(1, width - 1)] + "…" : key).PadRight(width) + " ";
+        /// <summary>The key padded to the column width; a longer key is shown whole.</summary>
+        private static string Pad(string key, int width) => key.PadRight(width) + " ";
 
         /// <summary>The text of a value; sequences inside a row are shown in braces.</summary>
         private static string Text(object? value) => value switch

@@ -15,6 +15,9 @@ namespace OpcLabs.CommandLine.Commands.PkiStore
 
         public override string GetPromptName() => "pkiStore";
 
+        /// <summary>Each run on a path through this command gets the store anew, from the group that the run selects.</summary>
+        internal override void Prepare() => ResetTarget();
+
         protected override IEnumerable<string>? GetEnterMessageParts() => new[]
         {
             "PKI store: ", $"{Target}", $" ({Target.GetCertificates().Count} certificate(s), {Target.GetCrls().Count} CRL(s))",
