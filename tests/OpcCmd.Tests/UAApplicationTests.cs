@@ -40,9 +40,12 @@ public class UAApplicationTests
         var uri = root.Elements().Single(e => e.Name.LocalName == "ApplicationUri").Value;
         Assert.Contains(uri, Run("uaAdministration", "applications", "fromFile", "-c", File("out"), "getApplicationElement"));
 
-        // An application of another URI over the same PKI folder finds the own certificate not valid for it.
+        // An application of another URI (and type, as its file says) over the same PKI folder finds the own certificate not valid for it.
         Run("uaApplication", "createOwnCertificateOrCertificatePack");
-        System.IO.File.WriteAllText(File("other.Config.xml"), System.IO.File.ReadAllText(File("out.Config.xml")).Replace(uri, "urn:other:App"));
+        System.IO.File.WriteAllText(File("other.Config.xml"), System.IO.File.ReadAllText(File("out.Config.xml")).Replace(uri, "urn:other:App")
+            .Replace("ClientAndServer_2", "Server_0"));
+        Assert.Contains("(Server)", Run("uaAdministration", "apps", "ff", "-c", File("other"), "getApplicationElement"));
+        Assert.Matches(@"ApplicationType +Server\n", Run("uaAdministration", "apps", "ff", "-c", File("other"), "getEffectiveApplicationManifest"));
         Assert.Contains("does not hold the application URI urn:other:App",
             Run("uaAdministration", "apps", "ff", "-c", File("other"), "validateOwnCertificateOrCertificatePack"));
     }

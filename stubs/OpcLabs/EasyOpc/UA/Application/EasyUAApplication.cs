@@ -30,9 +30,11 @@ namespace OpcLabs.EasyOpc.UA.Application
         private readonly UACertificateGenerationParameters _parameters;
 
         internal EasyUAApplication(string applicationName, string applicationUri, string productUri, string pkiDirectory,
-            string configurationFilePath, StringCollection? hostNames = null, UACertificateGenerationParameters? parameters = null)
+            string configurationFilePath, StringCollection? hostNames = null, UACertificateGenerationParameters? parameters = null,
+            string? applicationType = null)
         {
             (ApplicationName, ApplicationUri, ProductUri) = (applicationName, applicationUri, productUri);
+            ApplicationType = applicationType ?? "ClientAndServer";
             (ConfigurationFilePath, ConfiguredHostNames) = (configurationFilePath, hostNames ?? new StringCollection());
             Group = new PkiDirectoryApplicationStoreGroup(pkiDirectory);
             _parameters = parameters ?? new UACertificateGenerationParameters();
@@ -44,7 +46,7 @@ namespace OpcLabs.EasyOpc.UA.Application
         internal string ApplicationName { get; }
         internal string ApplicationUri { get; }
         internal string ProductUri { get; }
-        internal string ApplicationType => "ClientAndServer";
+        internal string ApplicationType { get; }
         internal string ConfigurationFilePath { get; }
         internal StringCollection ConfiguredHostNames { get; }
         internal PkiDirectoryApplicationStoreGroup Group { get; }

@@ -109,7 +109,8 @@ namespace OpcLabs.EasyOpc.UA.Application.Extensions
                 throw new FormatException($"The file \"{filePath}\" is not an application configuration (its root is {root.Name.LocalName}).");
             var ownStore = Expand(Value(root.Element(ns + "SecurityConfiguration")?.Element(ns + "ApplicationCertificate"), "StorePath"));
             return new EasyUAApplication(Value(root, "ApplicationName"), Value(root, "ApplicationUri"),
-                root.Element(ns + "ProductUri")?.Value.Trim() ?? "", Path.GetDirectoryName(Path.GetFullPath(ownStore))!, Path.GetFullPath(filePath));
+                root.Element(ns + "ProductUri")?.Value.Trim() ?? "", Path.GetDirectoryName(Path.GetFullPath(ownStore))!, Path.GetFullPath(filePath),
+                applicationType: root.Element(ns + "ApplicationType")?.Value.Trim().Split('_')[0]);
         }
 
         private static string Expand(string path) => Regex.Replace(path, "%([A-Za-z]+)%", match =>
