@@ -68,7 +68,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
                     content = File.ReadAllBytes(fileName);
                     element = UABinaryPubSubConfigurationDecoder.Decode(content);
                 }
-                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or FormatException)
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
                 {
                     throw new InvalidOperationException($"The PubSub configuration file \"{fileName}\" (setting " +
                                                         $"{UAPubSubModel.ConfigurationFileSetting}) could not be loaded.", exception);
