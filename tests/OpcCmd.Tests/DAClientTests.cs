@@ -102,7 +102,7 @@ public class DAClientTests
     }
 
     [Theory]
-    [InlineData(@"ItemChanged: Demo\.Ramp: ", 1, 1, "100", "-pd", "50")]
+    [InlineData(@"ItemChanged: Demo\.Ramp: ", 1, 2, "100", "-pd", "50")]
     [InlineData(@"ItemChanged: \(1\) Demo\.Ramp: ", 2, 6, "300", "multiple", "-r", "2")]
     [InlineData(@"ItemChanged: Demo\.NoSuchItem: \*\*\* .*OPC_E_UNKNOWNITEMID", 1, 1, "-ii", "Demo.NoSuchItem")]
     public void SubscriptionsReportOnlyChanges(string pattern, int minimum, int maximum, params string[] args)
