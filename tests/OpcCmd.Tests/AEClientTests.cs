@@ -34,7 +34,7 @@ public class AEClientTests
     [InlineData(@"\{[0-9]+, \*\*\* Failure: .*0x7 is not an attribute of category 3", "getConditionState", Kit, Condition, "Simulated", "0xEB0003,7")]
     [InlineData(@"OPC_E_INVALIDBRANCHNAME", "browseNodes", Kit, "NoSuchArea")]
     [InlineData(@"E_NOINTERFACE", "browseNodes", "OPCLabs.KitServer.2")]
-    [InlineData(@"Notification: \*\*\* Invalid class string", "subscribeEvents", "OPCLabs.NoSuchServer.1", "!wait", "00:00:01")]
+    [InlineData(@"Notification: \*\*\* Invalid class string", "subscribeEvents", "Example.NoSuchServer.1", "!wait", "00:00:01")]
     [InlineData(@"^\*\*\* Event index must be specified\.", "acknowledgeCondition")]
     [InlineData(@"Event index \(0\) must be less than the event list length \(0\)", "acknowledgeCondition", "-ei", "0")]
     public void FailuresAreReported(string pattern, params string[] args)
@@ -99,7 +99,7 @@ public class AEClientTests
     [Fact]
     public void AcknowledgingANotificationWithoutEventDataWarns()
     {
-        var (_, output) = Cli.RunWithInput("aeClient subscribeEvents OPCLabs.NoSuchServer.1\n\naeClient acknowledgeCondition -ei 0\nexit\n",
+        var (_, output) = Cli.RunWithInput("aeClient subscribeEvents Example.NoSuchServer.1\n\naeClient acknowledgeCondition -ei 0\nexit\n",
             "-i", "-as", "false");
         Assert.Contains("The event notification does not contain event data", output);
         Assert.DoesNotContain("Acknowledging condition", output);

@@ -62,7 +62,7 @@ public class DAClientTests
     [InlineData("OPC_E_UNKNOWNITEMID", "readItem", Kit, "Demo.NoSuchItem")]
     [InlineData("OPC_E_UNKNOWNITEMID", "readItem", Kit, "Demo")]
     [InlineData("OPC_E_INVALIDITEMID", "readItem", Kit)]
-    [InlineData("CO_E_CLASSSTRING", "readItem", "OPCLabs.NoSuchServer.1", "Demo.Ramp")]
+    [InlineData("CO_E_CLASSSTRING", "readItem", "Example.NoSuchServer.1", "Demo.Ramp")]
     [InlineData("REGDB_E_CLASSNOTREG", "readItem", "{00000000-1111-2222-3333-444444444444}", "Demo.Ramp")]
     [InlineData("RPC_S_SERVER_UNAVAILABLE", "readItem", "-mn", "otherhost", Kit, "Demo.Ramp")]
     [InlineData("RPC_S_SERVER_UNAVAILABLE", "browseServers", "otherhost")]

@@ -180,13 +180,13 @@ public class UAApplicationTests
     [Theory]
     [InlineData("One option specifying the PKI store must be given.", "uaAdministration", "pki", "store")]
     [InlineData("does not exist", "uaAdministration", "pki", "store", "-sp", "/no/such/store")]
-    [InlineData("No more than one option specifying", "uaAdministration", "pki", "asg", "-d", "/tmp")]
+    [InlineData("No more than one option specifying", "uaAdministration", "pki", "asg", "-d", "{home}")]
     [InlineData("The PKI application store group must be given.", "uaAdministration", "pki", "asg", "-p", "None")]
     [InlineData("The application configuration file must be given.", "uaAdministration", "apps", "fromFile", "gae")]
     [InlineData("does not exist", "uaAdministration", "apps", "ff", "-c", "/no/such/app", "gae")]
     public void AdministrationErrorsFail(string message, params string[] args)
     {
-        var (exitCode, output) = Cli.Run(args);
+        var (exitCode, output) = Cli.Run(args.Select(arg => arg.Replace("{home}", Cli.Home)).ToArray());
         Assert.Equal(1, exitCode);
         Assert.Contains(message, output);
     }
