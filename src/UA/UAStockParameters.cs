@@ -26,7 +26,7 @@ namespace OpcCmd.Commands.UA
         /// Declares the built-in type parameter, with its syntax listing the names of the
         /// UABuiltInType enumeration as choices.
         /// </summary>
-        public static CommandParameter UABuiltInType(this CommandBase commandBase)
+        public static CommandParameter UABuiltInType(CommandBase commandBase)
         {
             return commandBase.AddParameter("uaBuiltInType",
                 EnumUtilities.NameChoiceSyntaxString(typeof(UABuiltInType)));
@@ -40,7 +40,7 @@ namespace OpcCmd.Commands.UA
             return commandBase.AddParameter("uaIndexRangeList", "<uaIndexRange>[,<uaIndexRange>]...");
         }
 
-        public static CommandParameter UAValue(this CommandBase commandBase)
+        public static CommandParameter UAValue(CommandBase commandBase)
         {
             // This also adds the built-in type parameter to the command, and its result is
             // embedded in the syntax as an optional type prefix before the value.
