@@ -73,27 +73,27 @@ namespace OpcCmd.Commands.UA
         /// Adds argument and options to specify the OPC UA node.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getValue">The function to get the node descriptor currently.</param>
-        /// <param name="setValue">The action to set the node descriptor.</param>
+        /// <param name="getNodeDescriptorFunction">The function to get the node descriptor currently.</param>
+        /// <param name="setNodeDescriptorAction">The action to set the node descriptor.</param>
         public static void NodeDescriptor(this CommandBase parentCommand,
-            Func<UANodeDescriptor> getValue, Action<UANodeDescriptor> setValue)
+            Func<UANodeDescriptor> getNodeDescriptorFunction, Action<UANodeDescriptor> setNodeDescriptorAction)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
-            Check.RequiresNotNull(getValue, nameof(getValue));
-            Check.RequiresNotNull(setValue, nameof(setValue));
+            Check.RequiresNotNull(getNodeDescriptorFunction, nameof(getNodeDescriptorFunction));
+            Check.RequiresNotNull(setNodeDescriptorAction, nameof(setNodeDescriptorAction));
 
             #region Node Descriptor argument
             // The help text shows the default only when there is one (e.g. the root folder for browsing).
-            var defaultNodeDescriptor = getValue();
+            var defaultNodeDescriptor = getNodeDescriptorFunction();
             parentCommand.AddArgument("uaNodeDescriptor",
                 "Node descriptor (node ID)" + (defaultNodeDescriptor.IsNull ? "" : $" (default {defaultNodeDescriptor})"),
-                (_, argument) => setValue(new UANodeDescriptor(argument.ValueNotNull())));
+                (_, argument) => setNodeDescriptorAction(new UANodeDescriptor(argument.ValueNotNull())));
             #endregion
 
             #region "NodeStandardName" option
             // Mirrors the method node option of the call command: the standard name replaces the node ID.
             parentCommand.AddOption("--NodeStandardName|-nsn <name>", "Node standard name",
-                (_, option) => getValue().NodeId.StandardName = option.ValueNotNull());
+                (_, option) => getNodeDescriptorFunction().NodeId.StandardName = option.ValueNotNull());
             #endregion
         }
         #endregion
@@ -103,20 +103,23 @@ namespace OpcCmd.Commands.UA
         /// Adds arguments and options to specify an OPC UA monitored item: the endpoint, the node and the sampling interval.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getValue">The function to get the monitored item arguments currently.</param>
-        public static void MonitoredItemArguments(this CommandBase parentCommand, Func<UAMonitoredItemArguments> getValue)
+        /// <param name="getMonitoredItemArgumentsFunction">The function to get the monitored item arguments currently.</param>
+        public static void MonitoredItemArguments(this CommandBase parentCommand,
+            Func<UAMonitoredItemArguments> getMonitoredItemArgumentsFunction)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
-            Check.RequiresNotNull(getValue, nameof(getValue));
+            Check.RequiresNotNull(getMonitoredItemArgumentsFunction, nameof(getMonitoredItemArgumentsFunction));
 
-            EndpointDescriptor(parentCommand, () => getValue().EndpointDescriptor, descriptor => getValue().EndpointDescriptor = descriptor);
-            NodeDescriptor(parentCommand, () => getValue().NodeDescriptor, descriptor => getValue().NodeDescriptor = descriptor);
+            EndpointDescriptor(parentCommand, () => getMonitoredItemArgumentsFunction().EndpointDescriptor,
+                descriptor => getMonitoredItemArgumentsFunction().EndpointDescriptor = descriptor);
+            NodeDescriptor(parentCommand, () => getMonitoredItemArgumentsFunction().NodeDescriptor,
+                descriptor => getMonitoredItemArgumentsFunction().NodeDescriptor = descriptor);
 
             #region Sampling Interval argument
             // The third positional argument, as in the example "... i=10849 200".
             parentCommand.AddArgument("samplingInterval",
-                $"Sampling interval in milliseconds (default {getValue().MonitoringParameters.SamplingInterval})",
-                (_, argument) => getValue().MonitoringParameters.SamplingInterval =
+                $"Sampling interval in milliseconds (default {getMonitoredItemArgumentsFunction().MonitoringParameters.SamplingInterval})",
+                (_, argument) => getMonitoredItemArgumentsFunction().MonitoringParameters.SamplingInterval =
                     int.Parse(argument.ValueNotNull(), CultureInfo.InvariantCulture));
             #endregion
         }
@@ -127,26 +130,26 @@ namespace OpcCmd.Commands.UA
         /// Adds options to specify an OPC UA node ID, by its text or by its standard name.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getValue">The function to get the node ID currently.</param>
-        /// <param name="setValue">The action to set the node ID.</param>
+        /// <param name="getNodeIdFunction">The function to get the node ID currently.</param>
+        /// <param name="setNodeIdAction">The action to set the node ID.</param>
         /// <param name="description">Description of the node ID, for the help.</param>
         /// <param name="longName">The long name of the option.</param>
         /// <param name="shortName">The short name of the option.</param>
-        public static void NodeId(this CommandBase parentCommand, Func<UANodeId> getValue, Action<UANodeId> setValue,
+        public static void NodeId(this CommandBase parentCommand, Func<UANodeId> getNodeIdFunction, Action<UANodeId> setNodeIdAction,
             string description, string longName, string shortName)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
-            Check.RequiresNotNull(getValue, nameof(getValue));
-            Check.RequiresNotNull(setValue, nameof(setValue));
+            Check.RequiresNotNull(getNodeIdFunction, nameof(getNodeIdFunction));
+            Check.RequiresNotNull(setNodeIdAction, nameof(setNodeIdAction));
 
             #region Node ID option
             parentCommand.AddOption($"--{longName}|-{shortName} <uaNodeId>", description + " (node ID)",
-                (_, option) => setValue(UANodeId.Parse(option.ValueNotNull(), "http://opcfoundation.org/UA/")));
+                (_, option) => setNodeIdAction(UANodeId.Parse(option.ValueNotNull(), "http://opcfoundation.org/UA/")));
             #endregion
 
             #region Node ID standard name option
             parentCommand.AddOption($"--{longName}StandardName|-{shortName}sn <name>", description + " (standard name)",
-                (_, option) => setValue(new UANodeId { StandardName = option.ValueNotNull() }));
+                (_, option) => setNodeIdAction(new UANodeId { StandardName = option.ValueNotNull() }));
             #endregion
         }
 
@@ -171,41 +174,45 @@ namespace OpcCmd.Commands.UA
         /// Adds options to specify which own certificate: its sub-id and its certificate type.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getArguments">The function to get the certificate arguments currently.</param>
-        public static void CertificateArguments(this CommandBase parentCommand, Func<UACertificateArguments> getArguments)
+        /// <param name="getCertificateArgumentsFunction">The function to get the certificate arguments currently.</param>
+        public static void CertificateArguments(this CommandBase parentCommand,
+            Func<UACertificateArguments> getCertificateArgumentsFunction)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
-            Check.RequiresNotNull(getArguments, nameof(getArguments));
+            Check.RequiresNotNull(getCertificateArgumentsFunction, nameof(getCertificateArgumentsFunction));
 
             #region "certificateSubId" option
             parentCommand.AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.",
-                (_, option) => getArguments().CertificateSubId = option.ValueNotNull());
+                (_, option) => getCertificateArgumentsFunction().CertificateSubId = option.ValueNotNull());
             #endregion
 
             // Without the option, the certificate type stays the null ID, i.e. every type of the certificate pack.
-            CertificateTypeId(parentCommand, () => getArguments().CertificateTypeId, id => getArguments().CertificateTypeId = id);
+            CertificateTypeId(parentCommand, () => getCertificateArgumentsFunction().CertificateTypeId,
+                id => getCertificateArgumentsFunction().CertificateTypeId = id);
         }
 
         /// <summary>
         /// Adds options to specify the own certificate to validate, and the generation parameters it is validated against.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getArguments">The function to get the validation arguments currently.</param>
+        /// <param name="getValidateCertificateArgumentsFunction">The function to get the validation arguments currently.</param>
         public static void ValidateCertificateArguments(this CommandBase parentCommand,
-            Func<UAValidateCertificateArguments> getArguments)
+            Func<UAValidateCertificateArguments> getValidateCertificateArgumentsFunction)
         {
-            CertificateArguments(parentCommand, getArguments);
+            CertificateArguments(parentCommand, getValidateCertificateArgumentsFunction);
 
             // The options change the parameters that FromDefault has taken from the application, so their defaults are
             // the application's.
             #region "keySize" option
             parentCommand.AddOption("--keySize|-ks <int>", "RSA key size in bits, at least (default: the application's)",
-                (_, option) => getArguments().Parameters.KeySize = int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
+                (_, option) => getValidateCertificateArgumentsFunction().Parameters.KeySize =
+                    int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
             #endregion
 
             #region "lifetimeInMonths" option
             parentCommand.AddOption("--lifetimeInMonths|-lim <int>", "Lifetime of a new certificate in months (default: the application's)",
-                (_, option) => getArguments().Parameters.LifetimeInMonths = int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
+                (_, option) => getValidateCertificateArgumentsFunction().Parameters.LifetimeInMonths =
+                    int.Parse(option.ValueNotNull(), CultureInfo.InvariantCulture));
             #endregion
         }
 
@@ -213,41 +220,41 @@ namespace OpcCmd.Commands.UA
         /// Adds options to specify the own certificate to assure, and the generation parameters of a new one.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getArguments">The function to get the assure arguments currently.</param>
+        /// <param name="getAssureCertificateArgumentsFunction">The function to get the assure arguments currently.</param>
         public static void AssureCertificateArguments(this CommandBase parentCommand,
-            Func<UAAssureCertificateArguments> getArguments)
+            Func<UAAssureCertificateArguments> getAssureCertificateArgumentsFunction)
         {
             // Assuring validates first, so it takes the same options; the create command adds its own.
-            ValidateCertificateArguments(parentCommand, getArguments);
+            ValidateCertificateArguments(parentCommand, getAssureCertificateArgumentsFunction);
         }
 
         /// <summary>
         /// Adds options to specify where a certificate from outside (a file, a GDS) is put.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="getArguments">The function to get the ingest arguments currently.</param>
+        /// <param name="getIngestCertificateArgumentsFunction">The function to get the ingest arguments currently.</param>
         public static void IngestCertificateArguments(this CommandBase parentCommand,
-            Func<UAIngestCertificateArguments> getArguments)
+            Func<UAIngestCertificateArguments> getIngestCertificateArgumentsFunction)
         {
             Check.RequiresNotNull(parentCommand, nameof(parentCommand));
-            Check.RequiresNotNull(getArguments, nameof(getArguments));
+            Check.RequiresNotNull(getIngestCertificateArgumentsFunction, nameof(getIngestCertificateArgumentsFunction));
 
             // The certificate type comes from the certificate itself, so there is no certificate type option.
             #region "certificateSubId" option
             parentCommand.AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.",
-                (_, option) => getArguments().CertificateSubId = option.ValueNotNull());
+                (_, option) => getIngestCertificateArgumentsFunction().CertificateSubId = option.ValueNotNull());
             #endregion
 
             #region "newPrivateKeyPassword" option
             parentCommand.AddOption("--newPrivateKeyPassword|-npkp <string>",
                 "Password to protect the stored private key with (default: the one kept for the sub-id)",
-                (_, option) => getArguments().NewPrivateKeyPassword = option.ValueNotNull());
+                (_, option) => getIngestCertificateArgumentsFunction().NewPrivateKeyPassword = option.ValueNotNull());
             #endregion
 
             #region "updateTrustedPeerCertificates" option
             parentCommand.AddOption("--updateTrustedPeerCertificates|-utpc <bool>",
                 "Whether the trusted peers certificate store will also be updated (default: True)",
-                (_, option) => getArguments().UpdateTrustedPeerCertificates = bool.Parse(option.ValueNotNull()));
+                (_, option) => getIngestCertificateArgumentsFunction().UpdateTrustedPeerCertificates = bool.Parse(option.ValueNotNull()));
             #endregion
         }
         #endregion

@@ -56,6 +56,12 @@ namespace OpcCmd.Commands.UAServer
                 "Endpoint URLs");
         }
 
+        /// <summary>
+        /// Removes the handlers of the server, connection monitoring and subscription monitoring events.
+        /// </summary>
+        /// <param name="server">The UA server.</param>
+        /// <param name="connectionMonitoring">The connection monitoring of the server.</param>
+        /// <param name="subscriptionMonitoring">The subscription monitoring of the server.</param>
         private void Unsubscribe(EasyUAServer server, IEasyUAServerConnectionMonitoring connectionMonitoring,
             IEasyUAServerSubscriptionMonitoring subscriptionMonitoring)
         {

@@ -144,27 +144,6 @@ namespace OpcLabs.EasyOpc.UA.Engine
         public event Action? Closed;
 
         /// <summary>Connects; a host that is not this machine, or a port where no server listens, gives BadConnectionRejected.</summary>
-        /// <summary>Connects and opens a session with the user and the message security modes of the endpoint descriptor.</summary>
-        public static UATransportClient OpenSession(UAEndpointDescriptor endpointDescriptor)
-        {
-            var client = Connect(endpointDescriptor.UrlString);
-            try
-            {
-                client.Request("createSession", new JsonObject
-                {
-                    ["endpointUrl"] = client.EndpointUrlString, ["userName"] = endpointDescriptor.UserName,
-                    ["password"] = endpointDescriptor.Password,
-                    ["securityModes"] = (int)endpointDescriptor.EndpointSelectionPolicy.AllowedMessageSecurityModes,
-                });
-                return client;
-            }
-            catch
-            {
-                client.Dispose();
-                throw;
-            }
-        }
-
         public static UATransportClient Connect(string endpointUrlString, int millisecondsTimeout = 5000)
         {
             var (host, port) = UAEndpointUrl.Parse(endpointUrlString);
@@ -183,6 +162,27 @@ namespace OpcLabs.EasyOpc.UA.Engine
                 tcpClient.Dispose();
                 var reason = (exception as AggregateException)?.InnerException ?? exception;
                 throw new UAException("BadConnectionRejected", $"Cannot connect to {endpointUrlString}.", reason);
+            }
+        }
+
+        /// <summary>Connects and opens a session with the user and the message security modes of the endpoint descriptor.</summary>
+        public static UATransportClient OpenSession(UAEndpointDescriptor endpointDescriptor)
+        {
+            var client = Connect(endpointDescriptor.UrlString);
+            try
+            {
+                client.Request("createSession", new JsonObject
+                {
+                    ["endpointUrl"] = client.EndpointUrlString, ["userName"] = endpointDescriptor.UserName,
+                    ["password"] = endpointDescriptor.Password,
+                    ["securityModes"] = (int)endpointDescriptor.EndpointSelectionPolicy.AllowedMessageSecurityModes,
+                });
+                return client;
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
             }
         }
 
