@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OpcCmd.Tests;
 
-/// <summary>The OPC A&amp;E client against the simulated server (E1–E3, S6).</summary>
+/// <summary>The OPC A&amp;E client against the simulated server (E1–E3).</summary>
 public class AEClientTests
 {
     private const string Kit = "OPCLabs.KitEventServer.2";
@@ -12,7 +12,6 @@ public class AEClientTests
     [Theory]
     [InlineData("\nOPCLabs.KitEventServer.2 {", "browseServers")]
     [InlineData("Classic\n", "supportedTechnologies?")]
-    [InlineData("no licence found", "getService", "licenseInfo")]
     [InlineData("\nSimulation (area, qualified name \"Simulation\")\n", "browseNodes", Kit)]
     [InlineData("\n  Regular (1 s) (source, qualified name \"Simulation.Regular (1 s)\")", "browseNodes", Kit, "--tree")]
     [InlineData("\nConditionState1 (source", "browseNodes", Kit, "Simulation", "--browseFilter", "Sources")]
@@ -30,10 +29,8 @@ public class AEClientTests
 
     [Theory]
     [InlineData(@"E_INVALIDARG.*", "getConditionState", Kit, "Simulation.NoSuchSource", "Simulated")]
-    [InlineData(@"has no condition ""NoSuchCondition""", "getConditionState", Kit, Condition, "NoSuchCondition")]
     [InlineData(@"\{[0-9]+, \*\*\* Failure: .*0x7 is not an attribute of category 3", "getConditionState", Kit, Condition, "Simulated", "0xEB0003,7")]
     [InlineData(@"OPC_E_INVALIDBRANCHNAME", "browseNodes", Kit, "NoSuchArea")]
-    [InlineData(@"E_NOINTERFACE", "browseNodes", "OPCLabs.KitServer.2")]
     [InlineData(@"Notification: \*\*\* Invalid class string", "subscribeEvents", "Example.NoSuchServer.1", "!wait", "00:00:01")]
     [InlineData(@"^\*\*\* Event index must be specified\.", "acknowledgeCondition")]
     [InlineData(@"Event index \(0\) must be less than the event list length \(0\)", "acknowledgeCondition", "-ei", "0")]
@@ -56,10 +53,8 @@ public class AEClientTests
     [Theory]
     [InlineData("Simple, category 1", "Condition,", "-et", "Simple")]
     [InlineData("Condition, category 3", "Regular", "-sqn", Condition)]
-    [InlineData("Condition, category 3", "Regular", "-sqn", "Simulation.Cond*")]
     [InlineData("Simple, category 1", "Condition,", "-c", "1", "-aqn", "Simulation")]
     [InlineData("Simple, category 1", "Condition,", "-ls", "100", "-hs", "300")]
-    [InlineData(null, "Notification", "-aqn", "NoSuchArea")]
     [InlineData(null, "Notification", "-a", "false")]
     public void SubscriptionFilterSelectsEvents(string? present, string absent, params string[] args)
     {

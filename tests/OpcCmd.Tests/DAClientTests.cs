@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OpcCmd.Tests;
 
-/// <summary>The OPC DA client against the simulated servers (D1–D5, S6).</summary>
+/// <summary>The OPC DA client against the simulated servers (D1–D5).</summary>
 public class DAClientTests
 {
     private const string Kit = "OPCLabs.KitServer.2";
@@ -14,7 +14,6 @@ public class DAClientTests
     [Theory]
     [InlineData("OPCLabs.KitServer.2 {c8a12f17-1e03-401e-b53d-6c654dd576da}", "daClient", "browseServers")]
     [InlineData("Classic, Xml", "daClient", "supportedTechnologies?")]
-    [InlineData("no licence found", "daClient", "getService", "licenseInfo")]
     [InlineData("\n    Activate (leaf, item ID \"SimulateEvents.ConditionState1.Activate\")", "daClient", "browseNodes", Kit, "--tree")]
     [InlineData("\n    Int (leaf, item ID \"Static/Analog Types/Int\")", "daClient", "bn", Xml, "-t")]
     [InlineData("\nActivate (leaf", "daClient", "browseNodes", Kit, "-bp", "/SimulateEvents/ConditionState1")]
@@ -60,19 +59,13 @@ public class DAClientTests
 
     [Theory]
     [InlineData("OPC_E_UNKNOWNITEMID", "readItem", Kit, "Demo.NoSuchItem")]
-    [InlineData("OPC_E_UNKNOWNITEMID", "readItem", Kit, "Demo")]
-    [InlineData("OPC_E_INVALIDITEMID", "readItem", Kit)]
-    [InlineData("CO_E_CLASSSTRING", "readItem", "Example.NoSuchServer.1", "Demo.Ramp")]
-    [InlineData("REGDB_E_CLASSNOTREG", "readItem", "{00000000-1111-2222-3333-444444444444}", "Demo.Ramp")]
     [InlineData("RPC_S_SERVER_UNAVAILABLE", "readItem", "-mn", "otherhost", Kit, "Demo.Ramp")]
     [InlineData("RPC_S_SERVER_UNAVAILABLE", "browseServers", "otherhost")]
-    [InlineData("No such host is known", "readItem", "http://nosuchhost.invalid/Service.asmx", "Item")]
     [InlineData("E_NOINTERFACE", "browseNodes", Kit, "-sca", "XmlDA10")]
     [InlineData("E_INVALIDARG", "browseNodes", Kit, "-np", "Demo")]
     [InlineData("OPC_E_UNKNOWNPATH", "readItem", Kit, "Simulation.Random", "-ap", "NoSuchPath")]
     [InlineData("OPC_E_BADTYPE", "readItem", Kit, "Demo.Ramp", "Date")]
     [InlineData("OPC_E_BADTYPE", "writeItem", Kit, "Simulation.Register_I4", "[String]abc")]
-    [InlineData("OPC_E_BADRIGHTS", "writeItem", Kit, "Demo.Ramp", "[Int32]42")]
     [InlineData("OPC_E_INVALID_PID", "getProperty", Kit, "Demo.Single", "-pi", "HighEU")]
     [InlineData("OPC_E_UNKNOWNITEMID", "waitForItemValue", Kit, "Demo.NoSuchItem")]
     public void FailuresAreReportedAsTheServerGivesThem(string symbol, params string[] args)

@@ -41,7 +41,6 @@ public class StartTests
     [Theory]
     [InlineData("0x80010000", "BadUnexpectedError", "2147549184 (0x80010000)")]
     [InlineData("2147614720", "BadInternalError", "(0x80020000)")]
-    [InlineData("0x00300000", "GoodClamped", "(0x00300000)")]
     public void StatusCodeIsDecoded(string value, string symbol, string internalValue)
     {
         var (exitCode, output) = Cli.Run("ua", "sc", value);

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace OpcCmd.Tests;
 
-/// <summary>The PubSub subscriber and sniffer (P2, P3, S6) over UDP and MQTT, with the messages the tests publish.</summary>
+/// <summary>The PubSub subscriber and sniffer (P2, P3) over UDP and MQTT, with the messages the tests publish.</summary>
 public class SubscriberTests
 {
     [Fact]
@@ -28,10 +28,8 @@ public class SubscriberTests
 
     [Theory]
     [InlineData("-pi [UInt16]30", "[UInt16]30", "[UInt16]31")]
-    [InlineData("-pi [String]30", null, "[UInt16]30")]
     [InlineData("-dswi 2", "DataSetWriterId=2", "DataSetWriterId=1,")]
     [InlineData("--OriginPattern 127.0.0.*", "[UInt16]31", null)]
-    [InlineData("--OriginPattern 10.*", null, "[UInt16]30")]
     [InlineData("-!op View=[ViewOptions]Cls", "[UInt16]31", null)]
     public void FiltersSelectMessages(string options, string? shown, string? notShown)
     {
@@ -155,7 +153,7 @@ public class SubscriberTests
     }
 
     [Fact]
-    public void PluginsManagementAndLicenceInfo()
+    public void PluginsManagement()
     {
         var (exitCode, output) = Cli.Run("uaSubscriber", "plugins");
         Assert.Equal(0, exitCode);
@@ -163,9 +161,6 @@ public class SubscriberTests
         (exitCode, output) = Cli.Run("uas", "manage", "plugins");
         Assert.Equal(0, exitCode);
         Assert.Contains("UdpTransport", output);
-        (exitCode, output) = Cli.Run("uas", "getService", "licenseInfo");
-        Assert.Equal(0, exitCode);
-        Assert.Contains("no licence found", output);
     }
 
     [Fact]

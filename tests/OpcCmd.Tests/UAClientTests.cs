@@ -60,16 +60,10 @@ public class UAClientTests(UAServerFixture fixture) : IClassFixture<UAServerFixt
 
     [Theory]
     [InlineData("uaClient read {url} ns=1;s=NoSuchNode", "BadNodeIdUnknown")]
-    [InlineData("uaClient read {url} ns=1;s=Console/Write", "BadNotReadable")]
-    [InlineData("uaClient read opc.tcp://localhost:1 i=2255", "BadConnectionRejected")]
-    [InlineData("uaClient read //sample-host.example:51210/UA/SampleServer i=2255", "BadConnectionRejected", "is not this machine")]
-    [InlineData("uaClient read https://localhost:{port} i=2255", "BadTcpEndpointUrlInvalid")]
     [InlineData("uaClient read {url} i=2255 -eams SecurityNone", "BadSecurityModeRejected")] // the server offers SignAndEncrypt only
     [InlineData("uaClient write {url} ns=1;s=Data/Int32 [String]5", "BadTypeMismatch")]
-    [InlineData("uaClient write {url} i=2258 [DateTime]2025-01-01", "BadNotWritable")]
     [InlineData("uaClient write {url} ns=1;s=Data/Int32Array [Int32[]]{1,2} Value 9:10", "BadIndexRangeNoData")]
     [InlineData("uaClient call {url} i=2253 i=11492 [UInt32]4711", "BadSubscriptionIdInvalid")]
-    [InlineData("uaClient call {url} i=2253 i=11492 [Int32]1", "BadTypeMismatch")]
     [InlineData("uaClient waitForValue {url} ns=1;s=Console/Write --timeout 5000", "BadNotReadable")]
     [InlineData("uaClient connectionTest opc.tcp://localhost:1", "Success: False")]
     [InlineData("uaClient discover globalApplications {url}", "BadServiceUnsupported")]

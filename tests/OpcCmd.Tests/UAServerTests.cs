@@ -122,7 +122,6 @@ public class UAServerTests
     public void ServiceCommandsOfTheServer()
     {
         Assert.Contains("(none)", Cli.Run("uaServer", "manage", "plugins").Output);
-        Assert.Contains("no licence found", Cli.Run("uaServer", "getService", "licenseInfo").Output);
         Assert.Contains("(ClientAndServer)", Cli.Run("uaServer", "opc.tcp://localhost:48040", "getService",
             "uaClientServerApplication", "getApplicationElement").Output);
     }
