@@ -25,10 +25,6 @@ namespace OpcLabs.BaseLib.Collections.Generic.Internal
 
         public bool IsEmpty => _tail is null;
 
-        public T Head => IsEmpty ? throw new InvalidOperationException("The list is empty.") : _head;
-
-        public FunctionalList<T> Tail => _tail ?? throw new InvalidOperationException("The list is empty.");
-
         public IEnumerator<T> GetEnumerator()
         {
             for (var list = this; list._tail is not null; list = list._tail)

@@ -44,10 +44,6 @@ namespace OpcLabs.BaseLib.ComponentModel
             }
         }
 
-        /// <summary>True only when a key resource was found for the product.</summary>
-        public bool IsLicensed(string productName) => Registrations.Any(r =>
-            string.Equals(r.ProductName, productName, StringComparison.OrdinalIgnoreCase) && r.KeyResourceFound);
-
         /// <summary>One line per registration describing the licence state.</summary>
         public string GetLicenseStateText()
         {
