@@ -61,7 +61,7 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
     public async Task UaServerStartedWithTheSettingsServesThem()
     {
         var url = $"opc.tcp://localhost:{UAServerTests.FreePort()}";
-        var server = Task.Run(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:02"));
+        var server = Task.Factory.StartNew(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:02"), TaskCreationOptions.LongRunning);
         using (var client = UAServerTests.Connect(url))
         {
             var references = client.Request("browse", new JsonObject

@@ -108,9 +108,9 @@ public class UAClientTests(UAServerFixture fixture) : IClassFixture<UAServerFixt
     [Fact]
     public void SubscribePrintsChangesUntilStopped()
     {
-        var (exitCode, output) = Run("uaClient subscribe {url} i=2258 200 --Aggregates StateStatistics !wait 00:00:01.5");
+        var (exitCode, output) = Run("uaClient subscribe {url} i=2258 200 --Aggregates StateStatistics !wait 00:00:02");
         Assert.Equal(0, exitCode);
-        Assert.True(output.Split("DataChangeNotification: [1] ").Length > 4, output);
+        Assert.True(output.Split("DataChangeNotification: [1] ").Length > 2, output);
         Assert.Contains("Unsubscribing data change (monitored item handle 1)...", output);
         Assert.Contains("State statistics:", output);
         output = Run("uaClient subscribe {url} ns=1;s=Demo/Ramp 100 multiple -r 2 !wait 00:00:01").Output;

@@ -96,7 +96,7 @@ public class UAFileTransferClientTests(FileSystemServerFixture server) : IClassF
         Environment.SetEnvironmentVariable("FileTransfer__RootDirectory", server.Root);
         try
         {
-            var run = Task.Run(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:02"));
+            var run = Task.Factory.StartNew(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:02"), TaskCreationOptions.LongRunning);
             UAServerTests.Connect(url).Dispose();
             var provider = new EasyUAFileTransferClient().GetWritableFileProvider(new UAEndpointDescriptor(url), new UANodeDescriptor("i=16314"));
             Assert.Equal(6, provider.GetFileInfo("data.csv").Length);

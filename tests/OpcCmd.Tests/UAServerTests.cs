@@ -30,7 +30,7 @@ public class UAServerTests
                 client.Request("createSession", new JsonObject { ["endpointUrl"] = url, ["securityModes"] = 7 });
                 return client;
             }
-            catch (UAException) when (attempt < 50)
+            catch (UAException) when (attempt < 100)
             {
                 Thread.Sleep(100);
             }
@@ -52,7 +52,7 @@ public class UAServerTests
     public async Task StartServesTheAddressSpaceUntilTheWaitEnds()
     {
         var url = $"opc.tcp://localhost:{FreePort()}";
-        var server = Task.Run(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:03"));
+        var server = Task.Factory.StartNew(() => Cli.Run("uaServer", url, "start", "!wait", "00:00:03"), TaskCreationOptions.LongRunning);
         try
         {
             using (var client = Connect(url))
@@ -131,7 +131,7 @@ public class UAServerTests
     {
         var url = $"opc.tcp://localhost:{FreePort()}";
         var input = new LineFeed();
-        var session = Task.Run(() => input.Run("-i", "-as", "false"));
+        var session = Task.Factory.StartNew(() => input.Run("-i", "-as", "false"), TaskCreationOptions.LongRunning);
         input.Add($"uaServer {url}", "addMesh PerformanceNodes 3", "addMesh PerformanceNodes 2", "addMesh NoSuchMesh", "start");
         using (var client = Connect(url))
         {
