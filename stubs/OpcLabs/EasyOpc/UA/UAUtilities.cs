@@ -52,7 +52,8 @@ public static class UAUtilities
         };
     }
 
-    private static object ParseScalar(UABuiltInType type, string s, bool ignoreCase, bool abbreviations)
+    /// <summary>Parses the text of one value of a built-in type (no "[Type]" prefix); throws FormatException.</summary>
+    internal static object ParseScalar(UABuiltInType type, string s, bool ignoreCase, bool abbreviations)
     {
         try
         {
@@ -82,7 +83,12 @@ public static class UAUtilities
         typeof(uint), typeof(long), typeof(ulong), typeof(float), typeof(double), typeof(string), typeof(DateTime), typeof(Guid), typeof(byte[]),
         typeof(XmlElement), typeof(UANodeId), typeof(UANodeId), typeof(UAStatusCode), typeof(UAQualifiedName), typeof(string)];
 
-    private static Type ClrType(UABuiltInType type) => (int)type < ClrTypes.Length ? ClrTypes[(int)type] : typeof(object);
+    /// <summary>The CLR type of values of a built-in type (object for Null and for the types after LocalizedText).</summary>
+    internal static Type ClrType(UABuiltInType type) => (int)type < ClrTypes.Length ? ClrTypes[(int)type] : typeof(object);
+
+    /// <summary>The built-in type of values of a CLR type: the first that has it (String for string, NodeId for UANodeId),
+    /// Null when none has.</summary>
+    internal static UABuiltInType BuiltInType(Type? clrType) => (UABuiltInType)Math.Max(0, Array.IndexOf(ClrTypes, clrType));
 
     private static XmlElement LoadXml(string s)
     {

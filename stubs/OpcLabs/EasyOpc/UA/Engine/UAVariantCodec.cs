@@ -9,24 +9,12 @@ namespace OpcLabs.EasyOpc.UA.Engine
 {
     internal static class UAVariantCodec
     {
-        // The .NET type of each built-in type that values of the engine have.
-        private static readonly (Type Type, UABuiltInType BuiltInType)[] Types =
-        [
-            (typeof(bool), UABuiltInType.Boolean), (typeof(sbyte), UABuiltInType.SByte), (typeof(byte), UABuiltInType.Byte),
-            (typeof(short), UABuiltInType.Int16), (typeof(ushort), UABuiltInType.UInt16), (typeof(int), UABuiltInType.Int32),
-            (typeof(uint), UABuiltInType.UInt32), (typeof(long), UABuiltInType.Int64), (typeof(ulong), UABuiltInType.UInt64),
-            (typeof(float), UABuiltInType.Float), (typeof(double), UABuiltInType.Double), (typeof(string), UABuiltInType.String),
-            (typeof(DateTime), UABuiltInType.DateTime), (typeof(Guid), UABuiltInType.Guid), (typeof(byte[]), UABuiltInType.ByteString),
-            (typeof(XmlElement), UABuiltInType.XmlElement), (typeof(UANodeId), UABuiltInType.NodeId),
-            (typeof(UAStatusCode), UABuiltInType.StatusCode), (typeof(UAQualifiedName), UABuiltInType.QualifiedName),
-        ];
-
         /// <summary>The built-in type of a .NET type (of an array: of its elements), Null when it has none.</summary>
         public static UABuiltInType BuiltInTypeOf(Type? type)
         {
             if (type is { IsArray: true } && type != typeof(byte[]))
                 type = type.GetElementType();
-            return Types.FirstOrDefault(t => t.Type == type).BuiltInType;
+            return UAUtilities.BuiltInType(type);
         }
 
         /// <summary>The DataType attribute for values of a .NET type: the built-in type's node id, else BaseDataType (i=24).</summary>
@@ -53,13 +41,14 @@ namespace OpcLabs.EasyOpc.UA.Engine
             if (node is not JsonObject variant)
                 return null;
             var typeName = (string)variant["t"]!;
-            if (!typeName.EndsWith("[]", StringComparison.Ordinal))
-                return Parse(typeName, (string)variant["v"]!);
-            var elementTypeName = typeName[..^2];
+            var isArray = typeName.EndsWith("[]", StringComparison.Ordinal);
+            var type = UAUtilities.ParseBuiltInType(isArray ? typeName[..^2] : typeName, false, false);
+            if (!isArray)
+                return Parse(type, (string)variant["v"]!);
             var items = variant["v"]!.AsArray();
-            var array = Array.CreateInstance(Types.First(t => t.BuiltInType.ToString() == elementTypeName).Type, items.Count);
+            var array = Array.CreateInstance(UAUtilities.ClrType(type), items.Count);
             for (var i = 0; i < items.Count; i++)
-                array.SetValue(items[i] is null ? null : Parse(elementTypeName, (string)items[i]!), i);
+                array.SetValue(items[i] is null ? null : Parse(type, (string)items[i]!), i);
             return array;
         }
 
@@ -88,7 +77,6 @@ namespace OpcLabs.EasyOpc.UA.Engine
             _ => value.ToString() ?? "",
         };
 
-        private static object Parse(string typeName, string text) =>
-            typeName == "String" ? text : UAUtilities.ParseVariant($"[{typeName}]{text}", false, false);
+        private static object Parse(UABuiltInType type, string text) => UAUtilities.ParseScalar(type, text, false, false);
     }
 }

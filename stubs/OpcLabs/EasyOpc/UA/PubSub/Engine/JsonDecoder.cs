@@ -131,13 +131,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
         {
             if (body.ValueKind == JsonValueKind.Array)
                 return body.EnumerateArray().Select(item => Typed(type, item)).ToArray();
-            var target = type switch
-            {
-                UABuiltInType.Boolean => typeof(bool), UABuiltInType.SByte => typeof(sbyte), UABuiltInType.Byte => typeof(byte),
-                UABuiltInType.Int16 => typeof(short), UABuiltInType.UInt16 => typeof(ushort), UABuiltInType.Int32 => typeof(int),
-                UABuiltInType.UInt32 => typeof(uint), UABuiltInType.Int64 => typeof(long), UABuiltInType.UInt64 => typeof(ulong),
-                UABuiltInType.Float => typeof(float), UABuiltInType.Double => typeof(double), _ => null,
-            };
+            var target = type is >= UABuiltInType.Boolean and <= UABuiltInType.Double ? UAUtilities.ClrType(type) : null;
             return type switch
             {
                 _ when target is not null && body.ValueKind != JsonValueKind.Null =>
