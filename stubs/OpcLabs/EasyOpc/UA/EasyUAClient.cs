@@ -365,7 +365,7 @@ namespace OpcLabs.EasyOpc.UA
         /// <summary>The open session for the endpoint (user, allowed modes), else a new one; a failure is UAException.</summary>
         private Session GetSession(UAEndpointDescriptor endpoint)
         {
-            var key = $"{UAEndpointUrl.Normalize(endpoint.UrlString)}|{endpoint.UserName}|{endpoint.EndpointSelectionPolicy}";
+            var key = $"{endpoint.UrlString}|{endpoint.UserName}|{endpoint.EndpointSelectionPolicy}";
             lock (_lock)
             {
                 if (_sessions.TryGetValue(key, out var existing) && !existing.Transport.IsClosed)

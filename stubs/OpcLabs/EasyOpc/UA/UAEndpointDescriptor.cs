@@ -1,4 +1,6 @@
 // Stand-in for the SDK's UAEndpointDescriptor (which OPC UA server endpoint to talk to, how, and as whom).
+using OpcLabs.EasyOpc.UA.Engine;
+
 namespace OpcLabs.EasyOpc.UA;
 
 /// <summary>How an endpoint of the server is chosen.</summary>
@@ -32,11 +34,7 @@ public class UAEndpointDescriptor : ICloneable
     public string UrlString
     {
         get => _urlString;
-        set
-        {
-            string url = (value ?? throw new ArgumentNullException(nameof(value))).Trim();
-            _urlString = url.StartsWith("//", StringComparison.Ordinal) ? "opc.tcp:" + url : url;
-        }
+        set => _urlString = UAEndpointUrl.Normalize(value ?? throw new ArgumentNullException(nameof(value)));
     }
 
     /// <summary>The URL as a Uri, or null when the text is not an absolute URL (empty, or an alias name).</summary>
