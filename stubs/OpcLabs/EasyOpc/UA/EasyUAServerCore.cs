@@ -86,6 +86,7 @@ namespace OpcLabs.EasyOpc.UA
                 if (EndpointUrlStrings.Count == 0)
                     EndpointUrlStrings.Add(DefaultEndpointDescriptor.UrlString);
                 urls = EndpointUrlStrings.Select(UAEndpointUrl.Normalize).Distinct().ToList();
+                var ports = new HashSet<int>();
                 foreach (var url in urls)
                 {
                     var (host, port) = UAEndpointUrl.Parse(url);
@@ -93,7 +94,7 @@ namespace OpcLabs.EasyOpc.UA
                     {
                         if (!UAEndpointUrl.IsLocalHost(host))
                             throw new ArgumentException($"The host \"{host}\" is not a name of this machine.");
-                        if (urls.TakeWhile(u => u != url).All(u => UAEndpointUrl.Parse(u).Port != port))
+                        if (ports.Add(port))
                             _listeners.Add(new UATransportListener(this, port));
                     }
                     catch (Exception exception) when (exception is ArgumentException or System.Net.Sockets.SocketException)

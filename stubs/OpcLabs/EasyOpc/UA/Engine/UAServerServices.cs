@@ -19,6 +19,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using OpcLabs.EasyOpc.UA.AddressSpace;
+using OpcLabs.EasyOpc.UA.NodeSpace;
 using OpcLabs.EasyOpc.UA.OperationModel;
 using OpcLabs.EasyOpc.UA.Parsing;
 
@@ -109,11 +110,12 @@ namespace OpcLabs.EasyOpc.UA.Engine
                 {
                     item.NextSample = now + (long)item.SamplingInterval;
                     var data = Session.Connection.Server.AddressSpace.Read(item.NodeId, item.AttributeId, item.IndexRange);
-                    var sample = UAVariantCodec.Encode(data.Value)?.ToJsonString() + "/" + data.StatusCode.InternalValue;
+                    var encoded = UAVariantCodec.EncodeData(data);
+                    var sample = encoded["value"]?.ToJsonString() + "/" + data.StatusCode.InternalValue;
                     if (sample == item.LastSample)
                         continue;
                     item.LastSample = sample;
-                    notifications.Add(new JsonObject { ["clientHandle"] = item.ClientHandle, ["value"] = UAVariantCodec.EncodeData(data) });
+                    notifications.Add(new JsonObject { ["clientHandle"] = item.ClientHandle, ["value"] = encoded });
                 }
             }
             finally
@@ -205,12 +207,15 @@ namespace OpcLabs.EasyOpc.UA.Engine
                 {
                     var (nodeId, attributeId, range) = (NodeId(item!["nodeId"]), (UAAttributeId)(int)item["attributeId"]!, Range(item["indexRange"]));
                     // A node or attribute that does not exist gives no monitored item; other bad statuses are published.
-                    var status = space.Read(nodeId, attributeId, range).StatusCode;
-                    var created = status.CodeBitsSymbol is not ("BadNodeIdUnknown" or "BadAttributeIdInvalid");
+                    // Checked as UAAddressSpace.Read checks it, without reading (a read function runs when the item is sampled).
+                    var node = space.Find(nodeId);
+                    var symbol = node is null ? "BadNodeIdUnknown"
+                        : attributeId == UAAttributeId.Value && node is UADataVariable || node.TryGetAttribute(attributeId, out _) ? null
+                        : "BadAttributeIdInvalid";
                     results.Add(new JsonObject
                     {
-                        ["status"] = created ? 0u : status.InternalValue,
-                        ["serverHandle"] = created ? subscription.Add((uint)item["clientHandle"]!, nodeId, attributeId, range, (double)item["samplingInterval"]!) : 0u,
+                        ["status"] = symbol is null ? 0u : new UAStatusCode { CodeBitsSymbol = symbol }.InternalValue,
+                        ["serverHandle"] = symbol is null ? subscription.Add((uint)item["clientHandle"]!, nodeId, attributeId, range, (double)item["samplingInterval"]!) : 0u,
                     });
                 }
                 server.RaiseSubscriptionEvent(subscription, created: null);
