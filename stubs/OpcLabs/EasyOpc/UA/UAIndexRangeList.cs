@@ -6,7 +6,6 @@ namespace OpcLabs.EasyOpc.UA;
 /// <summary>One dimension of an index range: a single index (Minimum == Maximum) or Minimum..Maximum inclusive.</summary>
 public class UAIndexRange(int minimum, int maximum)
 {
-    public UAIndexRange(int index) : this(index, index) { }
     public int Minimum { get; } = minimum >= 0 && maximum >= minimum ? minimum : throw new ArgumentOutOfRangeException(nameof(minimum), $"An index range needs 0 <= minimum <= maximum (got {minimum}:{maximum}).");
     public int Maximum { get; } = maximum;
     public int Count => Maximum - Minimum + 1;

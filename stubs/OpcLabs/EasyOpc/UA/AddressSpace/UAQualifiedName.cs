@@ -16,7 +16,6 @@ public class UAQualifiedName : ICloneable, IComparable, IEquatable<UAQualifiedNa
     }
     public UAQualifiedName(UAQualifiedName other) : this(other.NamespaceIndex, other.Name) { }
 
-    public static UAQualifiedName Null => new();
     public int NamespaceIndex { get; private set; }
     public string Name { get; private set; } = "";
     public bool IsNull => NamespaceIndex == 0 && Name == "";
