@@ -7,17 +7,14 @@ namespace OpcLabs.BaseLib.Aliasing
     {
         /// <summary>Sets the value of the alias, replacing an earlier value of the same name.</summary>
         void SetAlias(string name, object value);
-        bool TryGetAlias(string name, out object? value);
     }
 
-    /// <summary>Alias names (case-insensitive) mapped to values, e.g. a name usable for an endpoint on a command line.</summary>
+    /// <summary>Alias names (case-insensitive) mapped to values; the stand-in only keeps them, nothing looks them up.</summary>
     public sealed class AliasRepository : IAliasRepository
     {
         private readonly ConcurrentDictionary<string, object> _aliases = new(StringComparer.OrdinalIgnoreCase);
 
         public void SetAlias(string name, object value) => _aliases[name] = value ?? throw new ArgumentNullException(nameof(value));
-
-        public bool TryGetAlias(string name, out object? value) => _aliases.TryGetValue(name, out value);
     }
 
     public sealed class AliasingManagement

@@ -23,8 +23,6 @@ namespace OpcLabs.BaseLib.Collections.Generic.Internal
 
         internal FunctionalList(T head, FunctionalList<T>? tail) => (_head, _tail) = (head, tail);
 
-        public bool IsEmpty => _tail is null;
-
         public IEnumerator<T> GetEnumerator()
         {
             for (var list = this; list._tail is not null; list = list._tail)

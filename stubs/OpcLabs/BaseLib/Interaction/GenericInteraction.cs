@@ -3,16 +3,11 @@ using OpcLabs.BaseLib.Console;
 
 namespace OpcLabs.BaseLib.Interaction
 {
-    [Flags]
-    public enum InteractionTextStyles { None = 0, Emphasis = 1, Strong = 2, Code = 4 }
-
     public interface IGenericInteraction
     {
         void Information(IServiceProvider serviceProvider);
         void Information(IServiceProvider serviceProvider, params string?[] textBlocks);
-        void Information(IServiceProvider serviceProvider, params (InteractionTextStyles, string)[] styledTextBlocks);
         void Warning(IServiceProvider serviceProvider, string message, object? detail = null);
-        Task<bool> AskYesNo(IServiceProvider serviceProvider, string question);
         Task<bool> AskYesNo(IServiceProvider serviceProvider, string caption, string question, string? context = null,
             bool isSensitive = false, int initiallyFocusedFoundValueIndex = -1);
         Task<int> ChooseSingle(IServiceProvider serviceProvider, string caption, string question, IReadOnlyList<string> choices,
@@ -34,16 +29,11 @@ namespace OpcLabs.BaseLib.Interaction
 
         public void Information(IServiceProvider serviceProvider, params string?[] textBlocks) => Out.WriteLine(string.Concat(textBlocks));
 
-        public void Information(IServiceProvider serviceProvider, params (InteractionTextStyles, string)[] styledTextBlocks) =>
-            Out.WriteLine(string.Concat(styledTextBlocks.Select(block => block.Item2)));
-
         public void Warning(IServiceProvider serviceProvider, string message, object? detail = null)
         {
             var detailText = detail is Exception exception ? exception.Message : detail?.ToString();
             Out.WriteLine(string.IsNullOrEmpty(detailText) ? $"*** {message}" : $"*** {message}: {detailText}");
         }
-
-        public Task<bool> AskYesNo(IServiceProvider serviceProvider, string question) => AskYesNo(serviceProvider, "", question);
 
         /// <summary>Default (empty line or end of input): yes when initiallyFocusedFoundValueIndex is 0, otherwise no.</summary>
         public Task<bool> AskYesNo(IServiceProvider serviceProvider, string caption, string question, string? context = null,

@@ -11,7 +11,7 @@ namespace OpcLabs.CommandLine.Commands
     /// A command object bound to a <see cref="CommandLineApplication"/>. The first command created on an application
     /// is its primary command; commands created later on the same application are chained to it.
     /// </summary>
-    public abstract class CommandBase : IDisposable
+    public abstract class CommandBase
     {
         private sealed class AppState
         {
@@ -215,14 +215,8 @@ namespace OpcLabs.CommandLine.Commands
         /// <summary>Creates chained commands; runs once, before the first reset.</summary>
         protected virtual void Initialize() { }
 
-        protected virtual void Reset() { }
-
         /// <summary>Registers arguments, options, parameters, examples and subcommands.</summary>
-        protected virtual void Reset(CommandBase? parentCommand)
-        {
-            Reset();
-            ChainedCommand?.Reset(this);
-        }
+        protected virtual void Reset(CommandBase? parentCommand) => ChainedCommand?.Reset(this);
 
         /// <summary>
         /// Runs the argument and option handlers, in registration order. A handler without a reset that is not given
@@ -323,16 +317,10 @@ namespace OpcLabs.CommandLine.Commands
             Reset(ParentCommand);
             var subcommands = (IList)SubcommandsField.GetValue(Application)!;
             foreach (var removed in before.Where(c => !state.Kept.Contains(c)))
-            {
                 subcommands.Remove(removed);
-                foreach (var command in ChainOf(removed))
-                    command.Dispose();
-            }
             state.Kept = null;
             Application.ExtendedHelpText = string.Concat(ChainOf(Application).Select(c => c.MakeExtendedHelpText()));
         }
-
-        public virtual void Dispose() { }
 
         #endregion
 

@@ -125,10 +125,6 @@ namespace OpcLabs.CommandLine.Commands
         }
 
         protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            Func<T> createArgumentsFunction)
-            : this(application, parentCommand, null, createArgumentsFunction) { }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
             int? argumentCount, Func<T> argumentsDefaultFunction, ArgumentCountOverload _ = default)
             : this(application, parentCommand, argumentCount, argumentsDefaultFunction) { }
 

@@ -159,24 +159,12 @@ namespace OpcLabs.CommandLine.Commands
 
         #region Results
 
-        protected void SetResultObject(object? value)
-        {
-            SetInteractiveResult(value);
-            Output(value, null);
-        }
+        protected void SetResultObject(object? value) => Output(value, null);
 
-        protected void SetResultObject(object? value, string name)
-        {
-            SetInteractiveResult(value);
-            Output(value, name);
-        }
+        protected void SetResultObject(object? value, string name) => Output(value, name);
 
-        /// <summary>Keeps the value as the result of the command in the session, without showing it.</summary>
-        protected void SetInteractiveResult(object? value)
-        {
-            if (Root is { } root)
-                root.LastResult = value;
-        }
+        /// <summary>Does nothing: the stand-in keeps no session result (and the value is not shown).</summary>
+        protected void SetInteractiveResult(object? value) { }
 
         protected void OutputObject(object? value, string title) => Output(value, title);
 

@@ -29,8 +29,6 @@ namespace OpcLabs.CommandLine.Commands
 
         internal InteractiveSession? Session { get; private set; }
 
-        internal object? LastResult { get; set; }
-
         /// <summary>Runs a command that the user gave in an interactive session; returns its exit code.</summary>
         public virtual int RunInteractiveCommand(CommonCommandBase interactiveCommand) =>
             interactiveCommand.RunCommandInternal();
@@ -194,7 +192,7 @@ namespace OpcLabs.CommandLine.Commands
             }
             finally
             {
-                session.RunCleanups(this);
+                session.RunCleanups();
                 Session = outer;
             }
         }
@@ -281,7 +279,7 @@ namespace OpcLabs.CommandLine.Commands.Internal
                 _cleanups.Add(cleanup);
         }
 
-        public void RunCleanups(CommonRootCommand root)
+        public void RunCleanups()
         {
             List<Action> cleanups;
             lock (_cleanups)
