@@ -103,7 +103,7 @@ namespace OpcLabs.CommandLine.Commands
         protected override void Reset(CommandBase? parentCommand)
         {
             base.Reset(parentCommand);
-            if (this is ActionCommand && !Application.Options.Any(o => o.LongName == "!extract"))
+            if (this is ActionCommand)
             {
                 AddOption("--!extract|-!x <memberPath>", "Show only the given member of the result (dotted path)",
                     _ => _extractPath = null, o => _extractPath = o.Value());
