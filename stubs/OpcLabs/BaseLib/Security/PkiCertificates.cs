@@ -75,9 +75,12 @@ namespace OpcLabs.BaseLib.Security.Cryptography.PkiCertificates
         {
             var data = File.ReadAllBytes(path);
             if (data.Length > 0 && data[0] != 0x30)
-                data = PemEncoding.TryFind(System.Text.Encoding.ASCII.GetString(data), out var pem)
-                    ? Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(data)[pem.Base64Data])
+            {
+                var text = System.Text.Encoding.ASCII.GetString(data);
+                data = PemEncoding.TryFind(text, out var pem)
+                    ? Convert.FromBase64String(text[pem.Base64Data])
                     : throw new CryptographicException($"The file \"{path}\" holds no CRL.");
+            }
             var tbs = new AsnReader(data, AsnEncodingRules.DER).ReadSequence().ReadSequence();
             if (tbs.PeekTag().HasSameClassAndValue(Asn1Tag.Integer))
                 tbs.ReadInteger();

@@ -57,20 +57,16 @@ namespace OpcLabs.CommandLine.Commands
             base.Complete();
         }
 
+        /// <summary>The "!wait" time span if given, otherwise the default; null means: until the user stops it.</summary>
+        private TimeSpan? EffectiveExecutionTimeSpan => ExecutionTimeSpan ?? GetDefaultNullableExecutionTimeSpan();
+
         internal bool RunsAsynchronously => IsInteractive && ExecutionTimeSpan is null && !Sustained;
 
         /// <summary>Initiates, waits for the execution time span (or the user), then cancels.</summary>
         protected void ExecuteSynchronously<THandle>(Func<THandle> initiate, Action<THandle> cancel)
         {
             var handle = initiate();
-            try
-            {
-                UserInput.Wait(ExecutionTimeSpan ?? GetDefaultNullableExecutionTimeSpan(), Root?.Session);
-            }
-            finally
-            {
-                cancel(handle);
-            }
+            WaitThenUndo(() => cancel(handle));
         }
 
         /// <summary>
@@ -88,21 +84,26 @@ namespace OpcLabs.CommandLine.Commands
                 Root!.Session!.AddCleanup(() => undo(handle));
                 return;
             }
+            WaitThenUndo(() => undo(handle));
+        }
+
+        /// <summary>Waits for the execution time span (or the user), then undoes; the undo runs also on a failure.</summary>
+        private void WaitThenUndo(Action undo)
+        {
             try
             {
-                UserInput.Wait(ExecutionTimeSpan ?? GetDefaultNullableExecutionTimeSpan(), Root?.Session);
+                UserInput.Wait(EffectiveExecutionTimeSpan, Root?.Session);
             }
             finally
             {
-                undo(handle);
+                undo();
             }
         }
 
         protected void SubscribePrologMessage(string message)
         {
-            var timeSpan = ExecutionTimeSpan ?? GetDefaultNullableExecutionTimeSpan();
             GenericInteraction.Information(ServiceProvider, message +
-                (timeSpan is { } t && t != Timeout.InfiniteTimeSpan ? $" for {t}" : "") +
+                (EffectiveExecutionTimeSpan is { } t && t != Timeout.InfiniteTimeSpan ? $" for {t}" : "") +
                 "... (press Enter or Ctrl+C to stop)");
         }
     }
