@@ -103,7 +103,7 @@ namespace OpcLabs.CommandLine.Commands
         protected override void Reset(CommandBase? parentCommand)
         {
             base.Reset(parentCommand);
-            if (this is ActionCommand && !Application.Options.Any(o => o.LongName == "!extract"))
+            if (this is ActionCommand)
             {
                 AddOption("--!extract|-!x <memberPath>", "Show only the given member of the result (dotted path)",
                     _ => _extractPath = null, o => _extractPath = o.Value());
@@ -159,24 +159,12 @@ namespace OpcLabs.CommandLine.Commands
 
         #region Results
 
-        protected void SetResultObject(object? value)
-        {
-            SetInteractiveResult(value);
-            Output(value, null);
-        }
+        protected void SetResultObject(object? value) => Output(value, null);
 
-        protected void SetResultObject(object? value, string name)
-        {
-            SetInteractiveResult(value);
-            Output(value, name);
-        }
+        protected void SetResultObject(object? value, string name) => Output(value, name);
 
-        /// <summary>Keeps the value as the result of the command in the session, without showing it.</summary>
-        protected void SetInteractiveResult(object? value)
-        {
-            if (Root is { } root)
-                root.LastResult = value;
-        }
+        /// <summary>Does nothing: the stand-in keeps no session result (and the value is not shown).</summary>
+        protected void SetInteractiveResult(object? value) { }
 
         protected void OutputObject(object? value, string title) => Output(value, title);
 
