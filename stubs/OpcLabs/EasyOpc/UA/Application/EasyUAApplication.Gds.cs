@@ -113,7 +113,7 @@ namespace OpcLabs.EasyOpc.UA.Application
                 cancellationToken.ThrowIfCancellationRequested();
                 var finished = gds.Request("gdsFinishRequest", new JsonObject { ["applicationId"] = id, ["requestId"] = requestId });
                 using var issued = X509CertificateLoader.LoadCertificate(Convert.FromBase64String((string)finished["certificate"]!));
-                var certificate = key is RSA rsa ? issued.CopyWithPrivateKey(rsa) : key is ECDsa ecdsa ? issued.CopyWithPrivateKey(ecdsa)
+                var certificate = key is not null ? UACertificateFactory.CopyWithPrivateKey(issued, key)
                     : LoadIssuedKey(issued, Convert.FromBase64String((string)finished["privateKey"]!), parameters.PrivateKeyFormat, password);
                 foreach (var issuer in finished["issuerCertificates"]!.AsArray())
                     WriteToStore(PkiApplicationStoreKind.Issuers, Convert.FromBase64String((string)issuer!), false);
@@ -176,8 +176,7 @@ namespace OpcLabs.EasyOpc.UA.Application
 
         private string? RegisteredId(UAEndpointDescriptor endpointDescriptor) => ReadApplicationIds().GetValueOrDefault(endpointDescriptor.UrlString);
 
-        private Dictionary<string, string> ReadApplicationIds() => File.Exists(ApplicationIdsPath)
-            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(ApplicationIdsPath))! : new Dictionary<string, string>();
+        private Dictionary<string, string> ReadApplicationIds() => ReadDictionary(ApplicationIdsPath);
 
         private void WriteApplicationIds(Dictionary<string, string> ids)
         {
@@ -221,17 +220,8 @@ namespace OpcLabs.EasyOpc.UA.Application
         }
 
         /// <summary>A PKCS #10 request for the key, with the application URI and host names as subject alternative names.</summary>
-        private byte[] SigningRequest(AsymmetricAlgorithm key, UACertificateType type, string subjectName)
-        {
-            var request = key is RSA rsa ? new CertificateRequest(subjectName, rsa, type.Hash, RSASignaturePadding.Pkcs1)
-                : new CertificateRequest(subjectName, (ECDsa)key, type.Hash);
-            var san = new SubjectAlternativeNameBuilder();
-            san.AddUri(new Uri(ApplicationUri));
-            foreach (var host in GetEffectiveHostNames(null))
-                if (System.Net.IPAddress.TryParse(host, out var address)) san.AddIpAddress(address); else san.AddDnsName(host);
-            request.CertificateExtensions.Add(san.Build());
-            return request.CreateSigningRequest();
-        }
+        private byte[] SigningRequest(AsymmetricAlgorithm key, UACertificateType type, string subjectName) =>
+            UACertificateFactory.NewRequest(key, type, subjectName, ApplicationUri, GetEffectiveHostNames(null)).CreateSigningRequest();
 
         private static X509Certificate2 LoadIssuedKey(X509Certificate2 certificate, byte[] privateKey, string format, string password)
         {
@@ -240,7 +230,7 @@ namespace OpcLabs.EasyOpc.UA.Application
             using var publicKey = certificate.GetRSAPublicKey();
             using AsymmetricAlgorithm key = publicKey is null ? ECDsa.Create() : RSA.Create();
             key.ImportFromEncryptedPem(System.Text.Encoding.ASCII.GetString(privateKey), password);
-            return key is RSA rsa ? certificate.CopyWithPrivateKey(rsa) : certificate.CopyWithPrivateKey((ECDsa)key);
+            return UACertificateFactory.CopyWithPrivateKey(certificate, key);
         }
 
         /// <summary>Writes a certificate (as &lt;name&gt; [&lt;thumbprint&gt;].der) or a CRL (named by its issuer, replacing the
@@ -249,18 +239,15 @@ namespace OpcLabs.EasyOpc.UA.Application
         {
             var directory = Path.Combine(Group.GetStorePath(kind), crl ? "crl" : "certs");
             Directory.CreateDirectory(directory);
-            string name;
             if (crl)
             {
                 var temporary = Path.Combine(directory, Guid.NewGuid() + ".tmp");
                 File.WriteAllBytes(temporary, content);
-                name = PkiCrlInfo.Load(temporary).Issuer + ".crl";
-                File.Move(temporary, Path.Combine(directory, string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c))), true);
+                File.Move(temporary, Path.Combine(directory, SafeFileName(PkiCrlInfo.Load(temporary).Issuer + ".crl")), true);
                 return;
             }
             using var certificate = X509CertificateLoader.LoadCertificate(content);
-            name = $"{certificate.GetNameInfo(X509NameType.SimpleName, false)} [{certificate.Thumbprint}].der";
-            File.WriteAllBytes(Path.Combine(directory, string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c))), content);
+            File.WriteAllBytes(Path.Combine(directory, StoreFileName(certificate)), content);
         }
 
         #endregion

@@ -227,8 +227,8 @@ namespace OpcLabs.EasyOpc.UA.Application
         {
             var subId = CheckSubId(arguments.CertificateSubId);
             var type = UACertificateFactory.TypeOf(certificate);
-            if (arguments.UpdateTrustedPeerCertificates && File.Exists(CertificatePath(subId, type)))
-                RemoveTrusted(X509CertificateLoader.LoadCertificateFromFile(CertificatePath(subId, type)));
+            if (arguments.UpdateTrustedPeerCertificates)
+                RemoveTrusted(subId, type);
             Write(subId, type, certificate, arguments.NewPrivateKeyPassword is { Length: > 0 } newPassword ? newPassword : GetPassword(subId));
             if (arguments.NewPrivateKeyPassword.Length > 0)
                 SetPassword(subId, arguments.NewPrivateKeyPassword);
@@ -246,7 +246,7 @@ namespace OpcLabs.EasyOpc.UA.Application
             foreach (var (subId, type) in removed)
             {
                 if (updateTrustedPeerCertificates)
-                    RemoveTrusted(X509CertificateLoader.LoadCertificateFromFile(CertificatePath(subId, type)));
+                    RemoveTrusted(subId, type);
                 File.Delete(CertificatePath(subId, type));
                 File.Delete(KeyPath(subId, type));
             }
@@ -309,13 +309,13 @@ namespace OpcLabs.EasyOpc.UA.Application
             }
         }
 
+        /// <summary>The password kept for the sub-id, else ""; the sub-id is checked only when passwords are kept.</summary>
         private string GetPassword(string subId) =>
-            File.Exists(PasswordsPath) && JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PasswordsPath))!
-                .TryGetValue(CheckSubId(subId), out var password) ? password : "";
+            File.Exists(PasswordsPath) && ReadDictionary(PasswordsPath).TryGetValue(CheckSubId(subId), out var password) ? password : "";
 
         private void SetPassword(string subId, string password)
         {
-            var passwords = File.Exists(PasswordsPath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(PasswordsPath))! : new();
+            var passwords = ReadDictionary(PasswordsPath);
             if (password.Length == 0) passwords.Remove(CheckSubId(subId)); else passwords[CheckSubId(subId)] = password;
             if (passwords.Count == 0) File.Delete(PasswordsPath);
             else WriteSecret(PasswordsPath, JsonSerializer.SerializeToUtf8Bytes(passwords));
@@ -324,6 +324,10 @@ namespace OpcLabs.EasyOpc.UA.Application
         #endregion
 
         #region Store
+
+        /// <summary>The string dictionary of a JSON file; empty when there is no file.</summary>
+        private static Dictionary<string, string> ReadDictionary(string path) =>
+            File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path))! : new();
 
         private static string CheckSubId(string subId) => SubIdRegex.IsMatch(subId ?? throw new ArgumentNullException(nameof(subId)))
             ? subId : throw new ArgumentException($"The certificate sub-id \"{subId}\" may hold only letters, digits, '-' and '_'.");
@@ -367,7 +371,7 @@ namespace OpcLabs.EasyOpc.UA.Application
             using var certificate = UACertificateFactory.CreateSelfSigned(type, GetCertificateSubjectName(subId), ApplicationUri,
                 GetEffectiveHostNames(null), parameters.KeySize, parameters.LifetimeInMonths);
             // A trusted copy of the replaced certificate is replaced too.
-            if (File.Exists(CertificatePath(subId, type)) && RemoveTrusted(X509CertificateLoader.LoadCertificateFromFile(CertificatePath(subId, type))))
+            if (RemoveTrusted(subId, type))
                 AddTrusted(certificate);
             Write(subId, type, certificate, password);
         }
@@ -477,23 +481,30 @@ namespace OpcLabs.EasyOpc.UA.Application
         private void AddTrusted(X509Certificate2 certificate)
         {
             Directory.CreateDirectory(TrustedCertsDirectory);
-            var name = string.Concat(certificate.GetNameInfo(X509NameType.SimpleName, false).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            var path = Path.Combine(TrustedCertsDirectory, $"{name} [{certificate.Thumbprint}].der");
+            var path = Path.Combine(TrustedCertsDirectory, StoreFileName(certificate));
             if (!File.Exists(path))
                 File.WriteAllBytes(path, certificate.RawData);
         }
 
-        /// <summary>Removes the trusted copies of the certificate; returns whether there was one.</summary>
-        private bool RemoveTrusted(X509Certificate2 certificate)
+        /// <summary>The file name of a certificate in a store: &lt;name&gt; [&lt;thumbprint&gt;].der.</summary>
+        private static string StoreFileName(X509Certificate2 certificate) =>
+            SafeFileName($"{certificate.GetNameInfo(X509NameType.SimpleName, false)} [{certificate.Thumbprint}].der");
+
+        /// <summary>The name with the characters that a file name cannot hold replaced by '_'.</summary>
+        private static string SafeFileName(string name) => string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+
+        /// <summary>Removes the trusted copies of the own certificate of the sub-id and type, if it exists; returns whether
+        /// there was one.</summary>
+        private bool RemoveTrusted(string subId, UACertificateType type)
         {
-            using (certificate)
-            {
-                if (!Directory.Exists(TrustedCertsDirectory))
-                    return false;
-                var copies = Directory.EnumerateFiles(TrustedCertsDirectory, $"*[{certificate.Thumbprint}].der").ToList();
-                copies.ForEach(File.Delete);
-                return copies.Count > 0;
-            }
+            if (!File.Exists(CertificatePath(subId, type)))
+                return false;
+            using var certificate = X509CertificateLoader.LoadCertificateFromFile(CertificatePath(subId, type));
+            if (!Directory.Exists(TrustedCertsDirectory))
+                return false;
+            var copies = Directory.EnumerateFiles(TrustedCertsDirectory, $"*[{certificate.Thumbprint}].der").ToList();
+            copies.ForEach(File.Delete);
+            return copies.Count > 0;
         }
 
         #endregion

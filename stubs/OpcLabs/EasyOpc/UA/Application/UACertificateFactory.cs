@@ -62,14 +62,7 @@ namespace OpcLabs.EasyOpc.UA.Application
             if (lifetimeInMonths <= 0)
                 throw new ArgumentException("The certificate lifetime must be at least one month.");
             using AsymmetricAlgorithm key = type.Rsa ? RSA.Create(keySize) : CreateEcdsa(type);
-            var request = key is RSA rsa
-                ? new CertificateRequest(subjectName, rsa, type.Hash, RSASignaturePadding.Pkcs1)
-                : new CertificateRequest(subjectName, (ECDsa)key, type.Hash);
-            var san = new SubjectAlternativeNameBuilder();
-            san.AddUri(new Uri(applicationUri));
-            foreach (var host in hostNames)
-                if (IPAddress.TryParse(host, out var address)) san.AddIpAddress(address); else san.AddDnsName(host);
-            request.CertificateExtensions.Add(san.Build());
+            var request = NewRequest(key, type, subjectName, applicationUri, hostNames);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation |
                 X509KeyUsageFlags.KeyCertSign | (type.Rsa ? X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DataEncipherment : X509KeyUsageFlags.KeyAgreement), true));
@@ -88,6 +81,26 @@ namespace OpcLabs.EasyOpc.UA.Application
                 throw new NotSupportedException($"The certificate type {type.Name} is not supported on this machine: {exception.Message}", exception);
             }
         }
+
+        /// <summary>A certificate request for the key (RSA or ECDSA), with the application URI and the host names (each an IP
+        /// address or a DNS name) as subject alternative name.</summary>
+        public static CertificateRequest NewRequest(AsymmetricAlgorithm key, UACertificateType type, string subjectName, string applicationUri,
+            IEnumerable<string> hostNames)
+        {
+            var request = key is RSA rsa
+                ? new CertificateRequest(subjectName, rsa, type.Hash, RSASignaturePadding.Pkcs1)
+                : new CertificateRequest(subjectName, (ECDsa)key, type.Hash);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddUri(new Uri(applicationUri));
+            foreach (var host in hostNames)
+                if (IPAddress.TryParse(host, out var address)) san.AddIpAddress(address); else san.AddDnsName(host);
+            request.CertificateExtensions.Add(san.Build());
+            return request;
+        }
+
+        /// <summary>A copy of the certificate with the private key (RSA or ECDSA).</summary>
+        public static X509Certificate2 CopyWithPrivateKey(X509Certificate2 certificate, AsymmetricAlgorithm key) =>
+            key is RSA rsa ? certificate.CopyWithPrivateKey(rsa) : certificate.CopyWithPrivateKey((ECDsa)key);
 
         private static ECDsa CreateEcdsa(UACertificateType type)
         {

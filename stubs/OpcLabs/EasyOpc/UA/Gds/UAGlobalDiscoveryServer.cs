@@ -201,7 +201,7 @@ namespace OpcLabs.EasyOpc.UA.Gds
             {
                 throw new UAException("BadInvalidArgument", "The certificate signing request is not valid: " + exception.Message);
             }
-            return AddRequest(body, Issue(state, record, type, request), null);
+            return Issue(body, state, record, type, request, null);
         }
 
         private JsonObject StartNewKeyPairRequest(JsonObject body)
@@ -212,20 +212,21 @@ namespace OpcLabs.EasyOpc.UA.Gds
                 throw new UAException("BadInvalidArgument", $"The private key format \"{format}\" is neither PFX nor PEM.");
             var subjectName = (string?)body["subjectName"] is { Length: > 0 } subject ? subject : "CN=" + record["application"]!["applicationName"];
             using AsymmetricAlgorithm key = type.Rsa ? RSA.Create(2048) : ECDsa.Create(ECCurve.CreateFromFriendlyName(type.Curve!));
-            var request = key is RSA rsa ? new CertificateRequest(subjectName, rsa, type.Hash, RSASignaturePadding.Pkcs1)
-                : new CertificateRequest(subjectName, (ECDsa)key, type.Hash);
-            var san = new SubjectAlternativeNameBuilder();
-            san.AddUri(new Uri((string)record["application"]!["applicationUri"]!));
-            foreach (var name in body["domainNames"]?.AsArray().Select(n => (string)n!) ?? Enumerable.Empty<string>())
-                if (IPAddress.TryParse(name, out var address)) san.AddIpAddress(address); else san.AddDnsName(name);
-            request.CertificateExtensions.Add(san.Build());
-            using var certificate = Issue(state, record, type, request);
-            using var withKey = key is RSA r ? certificate.CopyWithPrivateKey(r) : certificate.CopyWithPrivateKey((ECDsa)key);
-            var password = (string?)body["privateKeyPassword"] is { Length: > 0 } p ? p : null;
-            var privateKey = format == "PFX" ? withKey.ExportPkcs12(Pkcs12ExportPbeParameters.Pbes2Aes256Sha256, password)
-                : System.Text.Encoding.ASCII.GetBytes(password is null ? key.ExportPkcs8PrivateKeyPem()
-                    : key.ExportEncryptedPkcs8PrivateKeyPem(password, new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000)));
-            return AddRequest(body, certificate, privateKey);
+            // Read as the request is made, so that a bad subject name is reported before bad domain names.
+            IEnumerable<string> DomainNames()
+            {
+                foreach (var name in body["domainNames"]?.AsArray() ?? new JsonArray())
+                    yield return (string)name!;
+            }
+            var request = UACertificateFactory.NewRequest(key, type, subjectName, (string)record["application"]!["applicationUri"]!, DomainNames());
+            return Issue(body, state, record, type, request, certificate =>
+            {
+                using var withKey = UACertificateFactory.CopyWithPrivateKey(certificate, key);
+                var password = (string?)body["privateKeyPassword"] is { Length: > 0 } p ? p : null;
+                return format == "PFX" ? withKey.ExportPkcs12(Pkcs12ExportPbeParameters.Pbes2Aes256Sha256, password)
+                    : System.Text.Encoding.ASCII.GetBytes(password is null ? key.ExportPkcs8PrivateKeyPem()
+                        : key.ExportEncryptedPkcs8PrivateKeyPem(password, new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000)));
+            });
         }
 
         private JsonObject FinishRequest(JsonObject body)
@@ -270,22 +271,11 @@ namespace OpcLabs.EasyOpc.UA.Gds
                 throw new UAException("BadInvalidArgument", $"The GDS has no certificate group {group} (only {GroupId}).");
         }
 
-        private JsonObject AddRequest(JsonObject body, X509Certificate2 certificate, byte[]? privateKey)
-        {
-            using var ca = Ca();
-            var requestId = Guid.NewGuid().ToString();
-            _requests[requestId] = new JsonObject
-            {
-                ["applicationId"] = (string)body["applicationId"]!, ["certificate"] = Convert.ToBase64String(certificate.RawData),
-                ["privateKey"] = privateKey is null ? null : Convert.ToBase64String(privateKey),
-                ["issuerCertificates"] = new JsonArray(Convert.ToBase64String(ca.RawData)),
-            };
-            return new JsonObject { ["requestId"] = requestId };
-        }
-
         /// <summary>Signs an application instance certificate for the request's subject, key and alternative names (which must
-        /// hold the application URI of the record), and records its serial number with the application.</summary>
-        private X509Certificate2 Issue(JsonObject state, JsonObject record, UACertificateType type, CertificateRequest request)
+        /// hold the application URI of the record), records its serial number with the application, and keeps it with its
+        /// issuer (and the private key that the function gives for it, for a new key pair) for gdsFinishRequest.</summary>
+        private JsonObject Issue(JsonObject body, JsonObject state, JsonObject record, UACertificateType type, CertificateRequest request,
+            Func<X509Certificate2, byte[]>? privateKey)
         {
             var uri = (string)record["application"]!["applicationUri"]!;
             var san = request.CertificateExtensions.FirstOrDefault(e => e.Oid?.Value == "2.5.29.17") is { } extension
@@ -306,13 +296,20 @@ namespace OpcLabs.EasyOpc.UA.Gds
             serial[0] = (byte)(serial[0] & 0x7F | 0x40);
             var now = DateTimeOffset.UtcNow;
             using var caKey = ca.GetRSAPrivateKey()!;
-            var certificate = request.Create(ca.SubjectName, X509SignatureGenerator.CreateForRSA(caKey, RSASignaturePadding.Pkcs1),
+            using var certificate = request.Create(ca.SubjectName, X509SignatureGenerator.CreateForRSA(caKey, RSASignaturePadding.Pkcs1),
                 now.AddDays(-1), new[] { now.AddMonths(24), (DateTimeOffset)ca.NotAfter }.Min(), serial);
             if (UACertificateFactory.TypeOf(certificate) != type)
                 throw new UAException("BadInvalidArgument", $"The key of the request does not fit the certificate type {type.Name}.");
             record["issued"]!.AsArray().Add(Convert.ToHexString(serial));
             Save(state);
-            return certificate;
+            var requestId = Guid.NewGuid().ToString();
+            _requests[requestId] = new JsonObject
+            {
+                ["applicationId"] = (string)body["applicationId"]!, ["certificate"] = Convert.ToBase64String(certificate.RawData),
+                ["privateKey"] = privateKey is null ? null : Convert.ToBase64String(privateKey(certificate)),
+                ["issuerCertificates"] = new JsonArray(Convert.ToBase64String(ca.RawData)),
+            };
+            return new JsonObject { ["requestId"] = requestId };
         }
 
         /// <summary>The certificate authority with its private key; made, with an empty CRL, on first use.</summary>
