@@ -14,9 +14,12 @@ namespace OpcLabs.EasyOpc
 
         public override string ToString()
         {
-            var names = GetType().GetProperties().Where(p => (bool)p.GetValue(this)!).Select(p => p.Name).ToList();
+            var names = Names().ToList();
             return names.Count == 0 ? "(any)" : string.Join(",", names);
         }
+
+        /// <summary>The names of the true members.</summary>
+        internal IEnumerable<string> Names() => typeof(ServerCategories).GetProperties().Where(p => (bool)p.GetValue(this)!).Select(p => p.Name);
     }
 
     /// <summary>
@@ -54,9 +57,6 @@ namespace OpcLabs.EasyOpc
         public string UrlString { get; set; } = "";
 
         public ServerCategories ServerCategories { get; private set; } = new();
-
-        public bool IsXml => ServerClass.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-                             ServerClass.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 
         public object Clone()
         {

@@ -210,6 +210,7 @@ namespace OpcLabs.EasyOpc.DataAccess
             : IDisposable
         {
             private Timer? _timer;
+            private DAItem? _item;
             private DAVtq? _last;
             private string? _lastError;
             private bool _stopped;
@@ -228,8 +229,8 @@ namespace OpcLabs.EasyOpc.DataAccess
                     double? range = null;
                     try
                     {
-                        var server = SimServers.Connect<DAServer>(arguments.ServerDescriptor);
-                        var item = server.ResolveItem(arguments.ItemDescriptor);
+                        // The simulated servers do not change: the item is resolved until it is found, then kept.
+                        var item = _item ??= SimServers.Connect<DAServer>(arguments.ServerDescriptor).ResolveItem(arguments.ItemDescriptor);
                         range = item.EuRange is { } euRange ? euRange.High - euRange.Low : null;
                         vtq = item.Read(arguments.ItemDescriptor.RequestedDataType);
                     }

@@ -106,14 +106,11 @@ namespace OpcLabs.EasyOpc.Simulation
         public static T Connect<T>(ServerDescriptor descriptor) where T : SimServer
         {
             var server = Find(descriptor);
-            var wanted = Flags(descriptor.ServerCategories).ToList();
-            var allowed = wanted.Count == 0 || wanted.Intersect(Flags(server.Categories)).Any();
+            var wanted = descriptor.ServerCategories.Names().ToList();
+            var allowed = wanted.Count == 0 || wanted.Intersect(server.Categories.Names()).Any();
             return server is T typed && allowed
                 ? typed
                 : throw OpcErrors.Make(0x80004002, "E_NOINTERFACE", "No such interface supported");
-
-            static IEnumerable<string> Flags(ServerCategories categories) =>
-                typeof(ServerCategories).GetProperties().Where(p => (bool)p.GetValue(categories)!).Select(p => p.Name);
         }
 
         /// <summary>The COM servers of the kind on the machine.</summary>
