@@ -144,7 +144,7 @@ namespace OpcCmd.Commands.UA
 
             #region Node ID option
             parentCommand.AddOption($"--{longName}|-{shortName} <uaNodeId>", description + " (node ID)",
-                (_, option) => setNodeIdAction(UANodeId.Parse(option.ValueNotNull(), "http://opcfoundation.org/UA/")));
+                (_, option) => setNodeIdAction(UANodeId.Parse(option.ValueNotNull(), UANodeId.StandardNamespaceUriString)));
             #endregion
 
             #region Node ID standard name option

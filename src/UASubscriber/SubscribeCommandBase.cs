@@ -8,6 +8,7 @@ using McMaster.Extensions.CommandLineUtils;
 
 using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.BaseLib.Timing;
+using OpcLabs.BaseLib.Utilities.Internal;
 using OpcLabs.CommandLine;
 using OpcLabs.CommandLine.Commands;
 using OpcLabs.EasyOpc.UA.PubSub;
@@ -135,7 +136,7 @@ namespace OpcCmd.Commands.UASubscriber
                 "opc.udp://<host>[:<port>] | opc.eth://<MAC address> | mqtt://<host>[:<port>]");
             var publisherIdParameter = AddParameter("publisherId", "[Byte|UInt16|UInt32|UInt64|String]<value>");
             var transportProfileParameter = AddParameter("transportProfileName",
-                string.Join("|", Enum.GetNames(typeof(UAPubSubTransportProfile))));
+                EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubTransportProfile)));
 
             AddArgument(addressParameter.Name, "Connection resource address",
                 (_, argument) => CurrentArguments.ConnectionResourceAddress = argument.ValueNotNull());
