@@ -49,6 +49,14 @@ internal static class Cli
     }
 
     public static (int ExitCode, string Output) Run(params string[] args) => RunWithInput("", args);
+
+    /// <summary>Runs "OpcCmd args", asserts that it succeeds (exit code 0), and returns what it printed.</summary>
+    public static string RunOk(params string[] args)
+    {
+        var (exitCode, output) = Run(args);
+        Assert.Equal(0, exitCode);
+        return output;
+    }
 }
 
 /// <summary>Console input that pauses before each line for the milliseconds given with it, as a user types.</summary>

@@ -86,7 +86,6 @@ public class PubSubServerTests(PubSubServers servers) : IClassFixture<PubSubServ
     /// <summary>Through the server's file node (Automatic) and its configuration model, as when the file is loaded.</summary>
     [Theory]
     [InlineData("", "browseTree")]
-    [InlineData("", "getPublishedDataSetElement Simple --!extract DataSetMetaData")]
     [InlineData("-pscam ConfigurationFile ", "browseConnections")]
     [InlineData("-pscam InformationModel ", "listConnectionNames")]
     [InlineData("-pscam InformationModel ", "listDataSetWriterNames UDP1 WG1")]

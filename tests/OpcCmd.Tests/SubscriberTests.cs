@@ -166,9 +166,7 @@ public class SubscriberTests
     [Fact]
     public void LogicalNamesResolveThroughAConfigurationFileOrServer()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        var port = FreeUdpPort();
         var file = Path.Combine(Cli.Home, "publisher.uabinary");
         File.WriteAllBytes(file, UABinaryConfigurationEncoder.File(
             new[] { new UABinaryConfigurationEncoder.DataSet("Simple", null, new[] { new UABinaryConfigurationEncoder.Field("Counter", 6) }, new ushort[] { 2258 }) },
@@ -183,13 +181,8 @@ public class SubscriberTests
         {
             foreach (var resolver in new[] { new[] { "-rpfru", file, "-pdsn", "Simple" }, new[] { "-rpeu", url, "-cn", "UDP1", "-dswn", "W1" } })
             {
-                var output = RunWhile(new[] { "uas", "sds" }.Concat(resolver).ToArray(), () =>
-                {
-                    Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
-                    using var sender = new UdpClient();
-                    var datagram = Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)));
-                    sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
-                });
+                var output = RunWhile(new[] { "uas", "sds" }.Concat(resolver).ToArray(),
+                    () => SendWhenListening(port, Uadp.Network((ushort)30, 1, (4, Uadp.KeyFrame(1, 42)), (5, Uadp.KeyFrame(1, 43)))));
                 Assert.Matches(@"Counter +42", output);
                 Assert.DoesNotMatch(@"(Counter|#0) +43", output);
             }
@@ -205,16 +198,24 @@ public class SubscriberTests
     /// <summary>Runs the command on a free UDP port of 127.0.0.1 for a second and sends the datagrams once it listens.</summary>
     private static string RunUdp(string[] command, string[] options, params byte[][] datagrams)
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-        return RunWhile(command.Append($"opc.udp://127.0.0.1:{port}").Concat(options).ToArray(), () =>
-        {
-            Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
-            using var sender = new UdpClient();
-            foreach (var datagram in datagrams)
-                sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
-        });
+        var port = FreeUdpPort();
+        return RunWhile(command.Append($"opc.udp://127.0.0.1:{port}").Concat(options).ToArray(), () => SendWhenListening(port, datagrams));
+    }
+
+    /// <summary>A UDP port of 127.0.0.1 that is free now.</summary>
+    private static int FreeUdpPort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>Sends the datagrams to the UDP port of 127.0.0.1 once something listens on it.</summary>
+    private static void SendWhenListening(int port, params byte[][] datagrams)
+    {
+        Wait(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == port));
+        using var sender = new UdpClient();
+        foreach (var datagram in datagrams)
+            sender.Send(datagram, new IPEndPoint(IPAddress.Loopback, port));
     }
 
     /// <summary>Runs the command against an MQTT broker in the test and publishes the messages once it has subscribed.</summary>

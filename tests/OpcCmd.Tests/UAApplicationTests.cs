@@ -17,37 +17,30 @@ public class UAApplicationTests
         Cli.Run("uaApplication", "removeOwnCertificatesOrCertificatePack", "-csip", "*", "-me", "false", "--yes");
     }
 
-    private static string Run(params string[] args)
-    {
-        var (exitCode, output) = Cli.Run(args);
-        Assert.Equal(0, exitCode);
-        return output;
-    }
-
     private static string File(string name) => Path.Combine(Work, name);
 
     [Fact]
     public void IdentityIsShownAndExportedConfigurationReadsBack()
     {
-        var element = Run("uaApplication", "getApplicationElement");
+        var element = Cli.RunOk("uaApplication", "getApplicationElement");
         Assert.Contains($"urn:{System.Net.Dns.GetHostName()}:", element);
-        Assert.Contains("PkiDirectoryPath", Run("uaApplication", "getEffectiveApplicationManifest"));
-        Assert.Contains(System.Net.Dns.GetHostName(), Run("uaApplication", "getEffectiveHostNames"));
+        Assert.Contains("PkiDirectoryPath", Cli.RunOk("uaApplication", "getEffectiveApplicationManifest"));
+        Assert.Contains(System.Net.Dns.GetHostName(), Cli.RunOk("uaApplication", "getEffectiveHostNames"));
 
-        Run("uaApplication", "exportApplicationConfiguration", File("out"));
+        Cli.RunOk("uaApplication", "exportApplicationConfiguration", File("out"));
         var root = XDocument.Load(File("out.Config.xml")).Root!;
         Assert.Equal("ApplicationConfiguration", root.Name.LocalName);
         var uri = root.Elements().Single(e => e.Name.LocalName == "ApplicationUri").Value;
-        Assert.Contains(uri, Run("uaAdministration", "applications", "fromFile", "-c", File("out"), "getApplicationElement"));
+        Assert.Contains(uri, Cli.RunOk("uaAdministration", "applications", "fromFile", "-c", File("out"), "getApplicationElement"));
 
         // An application of another URI (and type, as its file says) over the same PKI folder finds the own certificate not valid for it.
-        Run("uaApplication", "createOwnCertificateOrCertificatePack");
+        Cli.RunOk("uaApplication", "createOwnCertificateOrCertificatePack");
         System.IO.File.WriteAllText(File("other.Config.xml"), System.IO.File.ReadAllText(File("out.Config.xml")).Replace(uri, "urn:other:App")
             .Replace("ClientAndServer_2", "Server_0"));
-        Assert.Contains("(Server)", Run("uaAdministration", "apps", "ff", "-c", File("other"), "getApplicationElement"));
-        Assert.Matches(@"ApplicationType +Server\n", Run("uaAdministration", "apps", "ff", "-c", File("other"), "getEffectiveApplicationManifest"));
+        Assert.Contains("(Server)", Cli.RunOk("uaAdministration", "apps", "ff", "-c", File("other"), "getApplicationElement"));
+        Assert.Matches(@"ApplicationType +Server\n", Cli.RunOk("uaAdministration", "apps", "ff", "-c", File("other"), "getEffectiveApplicationManifest"));
         Assert.Contains("does not hold the application URI urn:other:App",
-            Run("uaAdministration", "apps", "ff", "-c", File("other"), "validateOwnCertificateOrCertificatePack"));
+            Cli.RunOk("uaAdministration", "apps", "ff", "-c", File("other"), "validateOwnCertificateOrCertificatePack"));
     }
 
     [Theory]
@@ -56,57 +49,57 @@ public class UAApplicationTests
     [InlineData("exportSecuredApplication", "s", "s.xml", "SecuredApplication")]
     public void ExportsWriteTheirXml(string command, string name, string fileName, string rootName)
     {
-        Run("uaApplication", command, File(name));
+        Cli.RunOk("uaApplication", command, File(name));
         Assert.Equal(rootName, XDocument.Load(File(fileName)).Root!.Name.LocalName);
     }
 
     [Fact]
     public void OwnCertificateIsCreatedFoundValidatedExportedAndRemoved()
     {
-        Assert.DoesNotContain("***", Run("uaApplication", "createOwnCertificateOrCertificatePack"));
-        var found = Run("uaApplication", "findOwnCertificate");
+        Assert.DoesNotContain("***", Cli.RunOk("uaApplication", "createOwnCertificateOrCertificatePack"));
+        var found = Cli.RunOk("uaApplication", "findOwnCertificate");
         Assert.Matches("\"CN=.*\" \\[[0-9A-F]{40}\\], valid .* URI urn:.*, with private key, self-signed", found);
-        Assert.DoesNotContain("***", Run("uaApplication", "validateOwnCertificateOrCertificatePack"));
+        Assert.DoesNotContain("***", Cli.RunOk("uaApplication", "validateOwnCertificateOrCertificatePack"));
 
-        Run("uaApplication", "exportOwnCertificateOrCertificatePack", File("c.der"), "-pff", "Der");
+        Cli.RunOk("uaApplication", "exportOwnCertificateOrCertificatePack", File("c.der"), "-pff", "Der");
         using var certificate = X509CertificateLoader.LoadCertificateFromFile(File("c.der"));
         Assert.Contains(certificate.Thumbprint, found);
-        Assert.Matches("i=12560 +\"CN=", Run("uaApplication", "getOwnCertificatePack"));
+        Assert.Matches("i=12560 +\"CN=", Cli.RunOk("uaApplication", "getOwnCertificatePack"));
 
-        Assert.Contains("already exists", Run("uaApplication", "createOwnCertificateOrCertificatePack", "-mne", "true"));
-        Assert.Contains("Operation cancelled by the user.", Run("uaApplication", "removeOwnCertificatesOrCertificatePack"));
-        Assert.Contains("Count removed: 1", Run("uaApplication", "rococp", "--yes"));
-        Assert.Contains("Own certificate info: (null)", Run("uaApplication", "findOwnCertificate"));
-        Assert.Contains("There is no own certificate", Run("uaApplication", "validateOwnCertificateOrCertificatePack"));
-        Assert.Contains("There is no own certificate", Run("uaApplication", "rococp", "--yes"));
+        Assert.Contains("already exists", Cli.RunOk("uaApplication", "createOwnCertificateOrCertificatePack", "-mne", "true"));
+        Assert.Contains("Operation cancelled by the user.", Cli.RunOk("uaApplication", "removeOwnCertificatesOrCertificatePack"));
+        Assert.Contains("Count removed: 1", Cli.RunOk("uaApplication", "rococp", "--yes"));
+        Assert.Contains("Own certificate info: (null)", Cli.RunOk("uaApplication", "findOwnCertificate"));
+        Assert.Contains("There is no own certificate", Cli.RunOk("uaApplication", "validateOwnCertificateOrCertificatePack"));
+        Assert.Contains("There is no own certificate", Cli.RunOk("uaApplication", "rococp", "--yes"));
     }
 
     [Fact]
     public void AssureCreatesOnlyWhatIsMissingOrInvalid()
     {
-        Assert.Contains("Was created: True", Run("uaApplication", "assureOwnCertificateOrCertificatePack"));
-        Assert.Contains("Was created: False", Run("uaApplication", "aococp"));
-        Assert.Contains("less than 3072", Run("uaApplication", "vococp", "-ks", "3072"));
-        Assert.Contains("Was created: True", Run("uaApplication", "aococp", "-ks", "3072"));
-        Assert.Contains("RSA 3072", Run("uaApplication", "foc"));
-        Assert.Contains("not allowed", Run("uaApplication", "cococp", "-ks", "1024"));
+        Assert.Contains("Was created: True", Cli.RunOk("uaApplication", "assureOwnCertificateOrCertificatePack"));
+        Assert.Contains("Was created: False", Cli.RunOk("uaApplication", "aococp"));
+        Assert.Contains("less than 3072", Cli.RunOk("uaApplication", "vococp", "-ks", "3072"));
+        Assert.Contains("Was created: True", Cli.RunOk("uaApplication", "aococp", "-ks", "3072"));
+        Assert.Contains("RSA 3072", Cli.RunOk("uaApplication", "foc"));
+        Assert.Contains("not allowed", Cli.RunOk("uaApplication", "cococp", "-ks", "1024"));
     }
 
     [Fact]
     public void SubIdsTypesAndTrustedPeers()
     {
-        Run("uaApplication", "cococp", "-csi", "second");
-        Run("uaApplication", "cococp", "-ctsn", "EccNistP256ApplicationCertificateType");
-        Assert.Contains("second", Run("uaApplication", "listCertificateSubIds"));
-        Assert.Contains("-second, DC=", Run("uaApplication", "getCertificateSubjectNameDictionary"));
-        Assert.Contains("ECC 256", Run("uaApplication", "foc", "-ct", "i=23538"));
-        Assert.Contains("incomplete", Run("uaApplication", "getOwnCertificatePack", "-csi", "nothing"));
-        Assert.Contains("(null)", Run("uaApplication", "getOwnCertificatePack", "-csi", "nothing", "--allowIncomplete"));
+        Cli.RunOk("uaApplication", "cococp", "-csi", "second");
+        Cli.RunOk("uaApplication", "cococp", "-ctsn", "EccNistP256ApplicationCertificateType");
+        Assert.Contains("second", Cli.RunOk("uaApplication", "listCertificateSubIds"));
+        Assert.Contains("-second, DC=", Cli.RunOk("uaApplication", "getCertificateSubjectNameDictionary"));
+        Assert.Contains("ECC 256", Cli.RunOk("uaApplication", "foc", "-ct", "i=23538"));
+        Assert.Contains("incomplete", Cli.RunOk("uaApplication", "getOwnCertificatePack", "-csi", "nothing"));
+        Assert.Contains("(null)", Cli.RunOk("uaApplication", "getOwnCertificatePack", "-csi", "nothing", "--allowIncomplete"));
 
-        Run("uaApplication", "assureOwnTrustedPeersCertificateOrCertificatePack", "-csi", "second");
-        Assert.Contains("-second, DC=", Run("uaApplication", "pkiApplicationStoreGroup", "serverTrusted", "listCertificates"));
-        Run("uaApplication", "rococp", "-csip", "sec*", "--yes");
-        Assert.DoesNotContain("-second, DC=", Run("uaAdministration", "pki", "asg", "serverTrusted", "lc"));
+        Cli.RunOk("uaApplication", "assureOwnTrustedPeersCertificateOrCertificatePack", "-csi", "second");
+        Assert.Contains("-second, DC=", Cli.RunOk("uaApplication", "pkiApplicationStoreGroup", "serverTrusted", "listCertificates"));
+        Cli.RunOk("uaApplication", "rococp", "-csip", "sec*", "--yes");
+        Assert.DoesNotContain("-second, DC=", Cli.RunOk("uaAdministration", "pki", "asg", "serverTrusted", "lc"));
     }
 
     [Theory]
@@ -115,31 +108,31 @@ public class UAApplicationTests
     public void TypesThatCannotBeMadeAreNotSupported(string type)
     {
         Assert.Contains($"The certificate type {type} is not supported",
-            Run("uaApplication", "createOwnCertificateOrCertificatePack", "-ctsn", type));
+            Cli.RunOk("uaApplication", "createOwnCertificateOrCertificatePack", "-ctsn", type));
     }
 
     [Fact]
     public void PrivateKeyIsProtectedExportedAndImported()
     {
-        Run("uaApplication", "cococp");
-        Run("uaApplication", "protectOwnCertificateOrCertificatePack", "secret");
-        Assert.Contains("True", Run("uaApplication", "hasPrivateKeyPassword"));
-        Assert.Contains("does not open the private key", Run("uaApplication", "setPrivateKeyPassword", "wrong"));
-        Assert.DoesNotContain("***", Run("uaApplication", "vococp"));
+        Cli.RunOk("uaApplication", "cococp");
+        Cli.RunOk("uaApplication", "protectOwnCertificateOrCertificatePack", "secret");
+        Assert.Contains("True", Cli.RunOk("uaApplication", "hasPrivateKeyPassword"));
+        Assert.Contains("does not open the private key", Cli.RunOk("uaApplication", "setPrivateKeyPassword", "wrong"));
+        Assert.DoesNotContain("***", Cli.RunOk("uaApplication", "vococp"));
 
-        Run("uaApplication", "eococp", File("k.pfx"), "-wpk", "-npkp", "pw");
+        Cli.RunOk("uaApplication", "eococp", File("k.pfx"), "-wpk", "-npkp", "pw");
         var thumbprint = X509CertificateLoader.LoadPkcs12FromFile(File("k.pfx"), "pw").Thumbprint;
-        Assert.Contains("cannot hold a private key", Run("uaApplication", "eococp", File("k.der"), "-pff", "Der", "-wpk"));
-        Run("uaApplication", "rococp", "--yes");
-        Assert.Contains("False", Run("uaApplication", "hpkp"));
+        Assert.Contains("cannot hold a private key", Cli.RunOk("uaApplication", "eococp", File("k.der"), "-pff", "Der", "-wpk"));
+        Cli.RunOk("uaApplication", "rococp", "--yes");
+        Assert.Contains("False", Cli.RunOk("uaApplication", "hpkp"));
 
-        Assert.Contains("***", Run("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "bad"));
-        Run("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "pw", "-npkp", "new");
-        Assert.Contains(thumbprint, Run("uaApplication", "foc"));
-        Assert.Contains("True", Run("uaApplication", "hpkp"));
-        Run("uaApplication", "unprotectOwnCertificateOrCertificatePack");
-        Assert.Contains("False", Run("uaApplication", "hpkp"));
-        Assert.DoesNotContain("***", Run("uaApplication", "vococp"));
+        Assert.Contains("***", Cli.RunOk("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "bad"));
+        Cli.RunOk("uaApplication", "importOwnCertificateOrCertificatePack", File("k"), "-opkp", "pw", "-npkp", "new");
+        Assert.Contains(thumbprint, Cli.RunOk("uaApplication", "foc"));
+        Assert.Contains("True", Cli.RunOk("uaApplication", "hpkp"));
+        Cli.RunOk("uaApplication", "unprotectOwnCertificateOrCertificatePack");
+        Assert.Contains("False", Cli.RunOk("uaApplication", "hpkp"));
+        Assert.DoesNotContain("***", Cli.RunOk("uaApplication", "vococp"));
 
         // A certificate of another application is not taken.
         using var key = RSA.Create(2048);
@@ -148,15 +141,15 @@ public class UAApplicationTests
         san.AddUri(new Uri("urn:other:App"));
         request.CertificateExtensions.Add(san.Build());
         System.IO.File.WriteAllBytes(File("other.pfx"), request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pkcs12));
-        Assert.Contains("not for this application", Run("uaApplication", "iococp", File("other")));
+        Assert.Contains("not for this application", Cli.RunOk("uaApplication", "iococp", File("other")));
     }
 
     [Fact]
     public void PkiStoreShowsCertificatesAndCrls()
     {
         var store = Directory.CreateDirectory(File("store")).FullName;
-        Run("uaApplication", "cococp");
-        Run("uaApplication", "eococp", Path.Combine(store, "own.der"), "-pff", "Der");
+        Cli.RunOk("uaApplication", "cococp");
+        Cli.RunOk("uaApplication", "eococp", Path.Combine(store, "own.der"), "-pff", "Der");
         var thumbprint = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(store, "own.der")).Thumbprint;
 
         using var key = ECDsa.Create();
@@ -169,12 +162,12 @@ public class UAApplicationTests
         Directory.CreateDirectory(Path.Combine(store, "crl"));
         System.IO.File.WriteAllBytes(Path.Combine(store, "crl", "ca.crl"), crl.Build(ca, BigInteger.One, DateTimeOffset.Now.AddDays(7), HashAlgorithmName.SHA256));
 
-        Assert.Contains("(1 certificate(s), 1 CRL(s))", Run("uaAdministration", "pki", "store", "--storePath", store));
-        Assert.Contains(thumbprint, Run("uaAdministration", "pki", "store", "--storePath", store, "listCertificates"));
-        Assert.Contains("\"CN=Test CA\" updated", Run("uaAdministration", "pki", "store", "-sp", store, "listCrls"));
-        Assert.Contains("1 revoked (01AB)", Run("uaAdministration", "pki", "s", "-sp", store, "lcrl"));
+        Assert.Contains("(1 certificate(s), 1 CRL(s))", Cli.RunOk("uaAdministration", "pki", "store", "--storePath", store));
+        Assert.Contains(thumbprint, Cli.RunOk("uaAdministration", "pki", "store", "--storePath", store, "listCertificates"));
+        Assert.Contains("\"CN=Test CA\" updated", Cli.RunOk("uaAdministration", "pki", "store", "-sp", store, "listCrls"));
+        Assert.Contains("1 revoked (01AB)", Cli.RunOk("uaAdministration", "pki", "s", "-sp", store, "lcrl"));
 
-        Assert.Contains(thumbprint, Run("uaAdministration", "pki", "applicationStoreGroup", "own", "listCertificates"));
+        Assert.Contains(thumbprint, Cli.RunOk("uaAdministration", "pki", "applicationStoreGroup", "own", "listCertificates"));
     }
 
     [Theory]
@@ -196,7 +189,7 @@ public class UAApplicationTests
     {
         var group = Directory.CreateDirectory(File("group")).FullName;
         Directory.CreateDirectory(Path.Combine(group, "UA Applications"));
-        Assert.Contains("(none)", Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
+        Assert.Contains("(none)", Cli.RunOk("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
         Assert.Contains("does not exist", Cli.Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "own", "lc").Output);
 
         // In a session, each line uses the group that it gives.

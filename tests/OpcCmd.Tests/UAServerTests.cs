@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using OpcLabs.EasyOpc.UA;
+using OpcLabs.EasyOpc.UA.AddressSpace;
 using OpcLabs.EasyOpc.UA.Engine;
 using OpcLabs.EasyOpc.UA.OperationModel;
 using Xunit;
@@ -57,7 +58,7 @@ public class UAServerTests
         {
             using (var client = Connect(url))
             {
-                Assert.Contains(UANodeIdText.StandardNamespace, (string[])Read(client, "i=2255").Value!);
+                Assert.Contains(UANodeId.StandardNamespaceUriString, (string[])Read(client, "i=2255").Value!);
                 Assert.True(Write(client, "ns=1;s=Console/WriteLine", "hello from the client").IsGood);
                 Assert.True(Write(client, "ns=1;s=Data/Int32", 42).IsGood);
                 Assert.Equal(42, Read(client, "ns=1;s=Data/Int32").Value);
@@ -131,7 +132,7 @@ public class UAServerTests
     {
         var url = $"opc.tcp://localhost:{FreePort()}";
         var input = new LineFeed();
-        var session = Task.Factory.StartNew(() => input.Run("-i", "-as", "false"), TaskCreationOptions.LongRunning);
+        var session = Task.Factory.StartNew(() => Cli.RunWithInput(input, "-i", "-as", "false"), TaskCreationOptions.LongRunning);
         input.Add($"uaServer {url}", "addMesh PerformanceNodes 3", "addMesh PerformanceNodes 2", "addMesh NoSuchMesh", "start");
         using (var client = Connect(url))
         {
@@ -162,27 +163,4 @@ internal sealed class LineFeed : TextReader
     public void Add(params string[] lines) => Array.ForEach(lines, _lines.Add);
 
     public override string? ReadLine() => _lines.Take();
-
-    /// <summary>Runs "OpcCmd args" with this input, like <see cref="Cli.Run"/>.</summary>
-    public (int ExitCode, string Output) Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var (oldOut, oldIn) = (Console.Out, Console.In);
-        Console.SetOut(TextWriter.Synchronized(output));
-        Console.SetIn(this);
-        try
-        {
-            return (Program.Main(args), output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(oldOut);
-            Console.SetIn(oldIn);
-        }
-    }
-}
-
-internal static class UANodeIdText
-{
-    public const string StandardNamespace = "http://opcfoundation.org/UA/";
 }
