@@ -1,6 +1,5 @@
 // Stand-in for the SDK's OPC UA file transfer client internals: a session that browses, reads and calls FileDirectory/File nodes, and the file provider over them.
 using System.Collections;
-using System.Text.Json.Nodes;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
 using OpcLabs.BaseLib.Extensions.FileProviders;
@@ -13,24 +12,22 @@ namespace OpcLabs.EasyOpc.UA.FileTransfer
     /// <summary>A FileDirectory or File node (its id as the server writes it, and its browse name).</summary>
     internal sealed record UARemoteEntry(string NodeId, string Name, bool IsDirectory);
 
-    /// <summary>A session with a server, over the engine's transport (browse, read and call requests, see UAServerServices.cs).</summary>
+    /// <summary>A session with a server (see <see cref="UAClientSession"/>), as it sees FileDirectory and File nodes.</summary>
     internal sealed class UAFileTransferSession
     {
         private const string FileDirectoryTypeId = "i=13353", FileTypeId = "i=11575";
-        private const int ReadChunkLength = 1 << 16;
 
-        private readonly UATransportClient _transport;
+        private readonly UAClientSession _session;
 
-        private UAFileTransferSession(UATransportClient transport) => _transport = transport;
+        private UAFileTransferSession(UAClientSession session) => _session = session;
 
-        public bool IsClosed => _transport.IsClosed;
+        public bool IsClosed => _session.IsClosed;
 
         public static UAFileTransferSession Open(UAEndpointDescriptor endpointDescriptor)
         {
             if (endpointDescriptor.IsNull)
                 throw new ArgumentException("The endpoint must be given.", nameof(endpointDescriptor));
-            var transport = UATransportClient.OpenSession(endpointDescriptor);
-            return new UAFileTransferSession(transport);
+            return new UAFileTransferSession(new UAClientSession(endpointDescriptor));
         }
 
         /// <summary>The node as an entry; throws when it does not exist, or is neither a FileDirectory nor a File.</summary>
@@ -40,31 +37,27 @@ namespace OpcLabs.EasyOpc.UA.FileTransfer
                 throw new ArgumentException("The node must be given.", nameof(nodeDescriptor));
             // The NodeId attribute gives the id as the server writes it; the type definition is on the reference from the parent.
             var nodeId = ((UANodeId)Read(nodeDescriptor.NodeId.Format(), UAAttributeId.NodeId)!).Format();
-            var reference = Browse(nodeId, forward: false).FirstOrDefault() is { } parent
-                ? Browse(parent.NodeId).FirstOrDefault(r => r.NodeId == nodeId)
+            var reference = _session.Browse(nodeId, forward: false).FirstOrDefault() is { } parent
+                ? _session.Browse(parent.NodeId, forward: true).FirstOrDefault(r => r.NodeId == nodeId)
                 : null;
-            return reference is { IsDirectory: not null }
-                ? new UARemoteEntry(nodeId, reference.Name, reference.IsDirectory.Value)
+            return reference is not null && IsDirectory(reference) is { } isDirectory
+                ? new UARemoteEntry(nodeId, reference.Name, isDirectory)
                 : throw new ArgumentException($"The node {nodeDescriptor} is neither a file directory nor a file (its type " +
                                               $"definition is {(reference?.TypeDefinition is { Length: > 0 } t ? t : "none")}).");
         }
 
         /// <summary>The subdirectories and files of a FileDirectory node.</summary>
         public List<UARemoteEntry> GetEntries(string directoryNodeId) =>
-            Browse(directoryNodeId).Where(r => r.IsDirectory is not null)
-                .Select(r => new UARemoteEntry(r.NodeId, r.Name, r.IsDirectory!.Value)).ToList();
+            _session.Browse(directoryNodeId, forward: true).Where(r => IsDirectory(r) is not null)
+                .Select(r => new UARemoteEntry(r.NodeId, r.Name, IsDirectory(r)!.Value)).ToList();
 
         /// <summary>The properties and methods of a File node, by browse name.</summary>
         public Dictionary<string, string> GetMembers(string fileNodeId) =>
-            Browse(fileNodeId).GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First().NodeId);
+            _session.Browse(fileNodeId, forward: true).GroupBy(r => r.Name).ToDictionary(g => g.Key, g => g.First().NodeId);
 
         public object? Read(string nodeId, UAAttributeId attributeId = UAAttributeId.Value)
         {
-            var body = _transport.Request("read", new JsonObject
-            {
-                ["nodes"] = new JsonArray(new JsonObject { ["nodeId"] = nodeId, ["attributeId"] = (int)attributeId }),
-            });
-            var data = UAVariantCodec.DecodeData(body["results"]![0]!);
+            var data = _session.Read(nodeId, attributeId);
             return data.StatusCode.IsGood ? data.Value
                 : throw new UAException(data.StatusCode, $"Reading the {attributeId} of the node {nodeId}: {data.StatusCode.Description}");
         }
@@ -73,42 +66,13 @@ namespace OpcLabs.EasyOpc.UA.FileTransfer
         public byte[] ReadFile(string fileNodeId)
         {
             var members = GetMembers(fileNodeId);
-            string Method(string name) => members.TryGetValue(name, out var id) ? id
-                : throw new InvalidOperationException($"The file node {fileNodeId} has no {name} method.");
-            var handle = (uint)Call(fileNodeId, Method("Open"), (byte)1)[0]!;
-            try
-            {
-                using var content = new MemoryStream();
-                while (Call(fileNodeId, Method("Read"), handle, ReadChunkLength)[0] is byte[] { Length: > 0 } chunk)
-                    content.Write(chunk);
-                return content.ToArray();
-            }
-            finally
-            {
-                Call(fileNodeId, Method("Close"), handle);
-            }
+            return _session.ReadFile(fileNodeId, name => members.TryGetValue(name, out var id) ? id
+                : throw new InvalidOperationException($"The file node {fileNodeId} has no {name} method."));
         }
 
-        private sealed record Reference(string NodeId, string Name, string TypeDefinition)
-        {
-            /// <summary>True for a FileDirectory, false for a File, null for other nodes.</summary>
-            public bool? IsDirectory => TypeDefinition switch { FileDirectoryTypeId => true, FileTypeId => false, _ => null };
-        }
-
-        private List<Reference> Browse(string nodeId, bool forward = true) =>
-            _transport.Request("browse", new JsonObject
-            {
-                ["nodeId"] = nodeId, ["forward"] = forward, ["inverse"] = !forward, ["referenceTypeIds"] = new JsonArray(),
-                ["includeSubtypes"] = true, ["nodeClasses"] = 0,
-            })["references"]!.AsArray()
-            .Select(r => new Reference((string)r!["nodeId"]!, (string)r["displayName"]!, (string?)r["typeDefinition"] ?? "")).ToList();
-
-        private object?[] Call(string objectId, string methodId, params object[] inputs) =>
-            _transport.Request("call", new JsonObject
-            {
-                ["objectId"] = objectId, ["methodId"] = methodId,
-                ["inputs"] = new JsonArray(inputs.Select(UAVariantCodec.Encode).ToArray()),
-            })["outputs"]!.AsArray().Select(UAVariantCodec.Decode).ToArray();
+        /// <summary>True for a FileDirectory, false for a File, null for other nodes.</summary>
+        private static bool? IsDirectory(UAClientReference reference) =>
+            reference.TypeDefinition switch { FileDirectoryTypeId => true, FileTypeId => false, _ => null };
     }
 
     /// <summary>A file provider whose root is a FileDirectory node (or a File node, for its own file info).</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the SDK's PubSub information model access: a client session with a server (browse, read, call over the
 // engine's transport) and the reading of the server's PublishSubscribe object.
-using System.Text.Json.Nodes;
 using OpcLabs.EasyOpc.UA.AddressSpace;
 using OpcLabs.EasyOpc.UA.Engine;
 using OpcLabs.EasyOpc.UA.OperationModel;
@@ -15,11 +14,11 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         /// <summary>A node that a node references (forward, hierarchically).</summary>
         public sealed record Child(UANodeId NodeId, string Name, UANodeClass NodeClass, uint TypeDefinitionId);
 
-        private readonly UATransportClient _client;
+        private readonly UAClientSession _session;
 
-        private UAPubSubServerSession(UATransportClient client, UAEndpointDescriptor endpointDescriptor)
+        private UAPubSubServerSession(UAClientSession session, UAEndpointDescriptor endpointDescriptor)
         {
-            (_client, EndpointDescriptor) = (client, endpointDescriptor);
+            (_session, EndpointDescriptor) = (session, endpointDescriptor);
         }
 
         public UAEndpointDescriptor EndpointDescriptor { get; }
@@ -31,29 +30,25 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         {
             if (endpointDescriptor.IsNull)
                 throw new ArgumentException("The endpoint of the server must be given.");
-            return new UAPubSubServerSession(UATransportClient.OpenSession(endpointDescriptor), endpointDescriptor);
+            return new UAPubSubServerSession(new UAClientSession(endpointDescriptor), endpointDescriptor);
         }
 
-        public void Dispose() => _client.Dispose();
+        public void Dispose() => _session.Dispose();
 
         /// <summary>The nodes the node references forward, hierarchically; null when the server has no such node.</summary>
         public List<Child>? Children(UANodeId nodeId)
         {
-            JsonObject body;
+            List<UAClientReference> references;
             try
             {
-                body = _client.Request("browse", new JsonObject
-                {
-                    ["nodeId"] = nodeId.Format(), ["forward"] = true, ["inverse"] = false, ["referenceTypeIds"] = new JsonArray("i=33"),
-                    ["includeSubtypes"] = true, ["nodeClasses"] = 0,
-                });
+                references = _session.Browse(nodeId.Format(), forward: true, "i=33");
             }
             catch (UAException exception) when (exception.StatusCode.CodeBitsSymbol == "BadNodeIdUnknown")
             {
                 return null;
             }
-            return body["references"]!.AsArray().Select(r => new Child(UANodeId.Parse((string)r!["nodeId"]!), (string)r["displayName"]!,
-                (UANodeClass)(int)r["nodeClass"]!, (string?)r["typeDefinition"] is { Length: > 0 } type ? UANodeId.Parse(type).NumericIdentifier : 0)).ToList();
+            return references.Select(r => new Child(UANodeId.Parse(r.NodeId), r.Name, r.NodeClass,
+                r.TypeDefinition is { Length: > 0 } type ? UANodeId.Parse(type).NumericIdentifier : 0)).ToList();
         }
 
         /// <summary>The children of the PublishSubscribe object; null when the server has none.</summary>
@@ -65,9 +60,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         /// <summary>The value of the node; a bad status is thrown as UAException.</summary>
         public object? Read(UANodeId nodeId)
         {
-            var body = _client.Request("read", new JsonObject
-                { ["nodes"] = new JsonArray(new JsonObject { ["nodeId"] = nodeId.Format(), ["attributeId"] = (int)UAAttributeId.Value }) });
-            var data = UAVariantCodec.DecodeData(body["results"]![0]!);
+            var data = _session.Read(nodeId.Format(), UAAttributeId.Value);
             return data.StatusCode.IsGood ? data.Value : throw new UAException(data.StatusCode, $"Reading {nodeId} failed.");
         }
 
@@ -76,11 +69,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
             children.Where(c => c.NodeClass == UANodeClass.Variable).ToDictionary(c => c.Name, c => Read(c.NodeId));
 
         public object?[] Call(UANodeId objectId, UANodeId methodId, params object?[] inputs) =>
-            _client.Request("call", new JsonObject
-            {
-                ["objectId"] = objectId.Format(), ["methodId"] = methodId.Format(),
-                ["inputs"] = new JsonArray(inputs.Select(UAVariantCodec.Encode).ToArray()),
-            })["outputs"]!.AsArray().Select(UAVariantCodec.Decode).ToArray();
+            _session.Call(objectId.Format(), methodId.Format(), inputs);
 
         #region The PublishSubscribe object
 
@@ -98,18 +87,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.InformationModel
         public byte[] ReadFile(Child file)
         {
             var methods = Children(file.NodeId)!.Where(c => c.NodeClass == UANodeClass.Method).ToDictionary(c => c.Name, c => c.NodeId);
-            var handle = Call(file.NodeId, methods["Open"], (byte)1)[0];
-            try
-            {
-                var content = new MemoryStream();
-                while (Call(file.NodeId, methods["Read"], handle, 65536)[0] is byte[] { Length: > 0 } chunk)
-                    content.Write(chunk);
-                return content.ToArray();
-            }
-            finally
-            {
-                Call(file.NodeId, methods["Close"], handle);
-            }
+            return _session.ReadFile(file.NodeId.Format(), name => methods[name].Format());
         }
 
         /// <summary>The configuration that the configuration model of the PublishSubscribe object shows.</summary>
