@@ -5,7 +5,7 @@ using OpcLabs.EasyOpc.UA.OperationModel;
 
 namespace OpcLabs.EasyOpc.UA.PubSub.Server
 {
-    /// <summary>A FileType object (Part 5, C.2) serving a file's content, read-only: Size, Open, Read, GetPosition, Close.</summary>
+    /// <summary>A FileType object (Part 5, C.2) serving a file's content, read-only: Size, Open, Read, Close.</summary>
     internal static class UAServerFileNode
     {
         public static UAFolder AddTo(UAFolder parent, string name, byte[] content)
@@ -40,11 +40,6 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
                     handles[(session.Id, (uint)inputs[0]!)] = position + length;
                     return [content.AsSpan((int)position, length).ToArray()];
                 }
-            }));
-            UAPubSubServerModel.Add(file, new UAMethod("GetPosition", [typeof(uint)], (session, inputs) =>
-            {
-                lock (handles)
-                    return [(ulong)Position(session, inputs[0])];
             }));
             UAPubSubServerModel.Add(file, new UAMethod("Close", [typeof(uint)], (session, inputs) =>
             {
