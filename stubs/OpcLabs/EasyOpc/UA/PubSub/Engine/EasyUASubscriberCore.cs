@@ -188,7 +188,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
                 : profileUri.EndsWith("pubsub-eth-uadp", StringComparison.Ordinal) ? UAPubSubTransportProfile.EthUadp
                 : UAPubSubTransportProfile.Automatic;
             string? QueueOf(UAPubSubSettingsElement? settings) =>
-                settings?.Fields.FirstOrDefault(f => f.Key == "QueueName").Value as string is { Length: > 0 } queue ? queue : null;
+                settings?["QueueName"] as string is { Length: > 0 } queue ? queue : null;
             var metaData = dataSetWriter.DataSetName is { } dataSetName && configuration.PublishedDataSets.Contains(dataSetName)
                 ? configuration.PublishedDataSets[dataSetName].DataSetMetaData
                 : null;
@@ -201,11 +201,11 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Engine
         /// <summary>Decodes by the profile; the automatic profiles look at the first byte ('{' or '[' is JSON).</summary>
         internal static UANetworkMessage Decode(byte[] payload, UAResolvedSubscription resolved)
         {
-            var first = payload.SkipWhile(b => b is (byte)' ' or (byte)'\t' or (byte)'\r' or (byte)'\n').FirstOrDefault();
             var json = resolved.Profile switch
             {
                 UAPubSubTransportProfile.MqttJson => true,
-                UAPubSubTransportProfile.MqttAutoOrUadp => first is (byte)'{' or (byte)'[',
+                UAPubSubTransportProfile.MqttAutoOrUadp =>
+                    payload.SkipWhile(b => b is (byte)' ' or (byte)'\t' or (byte)'\r' or (byte)'\n').FirstOrDefault() is (byte)'{' or (byte)'[',
                 UAPubSubTransportProfile.MqttAutoOrJson => payload.Length == 0 || (payload[0] & 0x0F) != 1,
                 _ => false,
             };
