@@ -44,5 +44,12 @@ namespace OpcLabs.BaseLib.Navigation
 
         public override string ToString() =>
             "/" + string.Join("/", BrowseNames.Select(n => n.Replace("\\", "\\\\").Replace("/", "\\/")));
+
+        /// <summary>The path as text (see <see cref="ToString"/>).</summary>
+        internal static string Format(IEnumerable<string> browseNames) => new BrowsePath(browseNames).ToString();
+
+        /// <summary>Whether the path begins with the names of the prefix (any path begins with the empty one).</summary>
+        internal static bool StartsWith(IReadOnlyList<string> path, IReadOnlyList<string> prefix) =>
+            path.Count >= prefix.Count && path.Take(prefix.Count).SequenceEqual(prefix);
     }
 }

@@ -103,8 +103,8 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Configuration
             if (dataSets.TryGetValue(name, out var dataSet) && dataSet.DataSetFolder.SequenceEqual(folder))
                 return dataSet;
             throw new KeyNotFoundException($"There is no published dataset named \"{name}\" in the dataset folder " +
-                                           $"{PathText(folder)}." +
-                                           (dataSet is null ? "" : $" It is in the folder {PathText(dataSet.DataSetFolder)}."));
+                                           $"{BrowsePath.Format(folder)}." +
+                                           (dataSet is null ? "" : $" It is in the folder {BrowsePath.Format(dataSet.DataSetFolder)}."));
         }
 
         public static UAPublishedDataSetSourceElement GetPublishedDataSetSourceElement(
@@ -216,7 +216,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Configuration
         private static IEnumerable<UAPubSubConfigurationNodeTreePosition> FolderChildren(
             UAPubSubConfigurationElement configuration, IReadOnlyList<string> folder)
         {
-            var inFolder = configuration.PublishedDataSets.Where(d => StartsWith(d.DataSetFolder, folder)).ToList();
+            var inFolder = configuration.PublishedDataSets.Where(d => BrowsePath.StartsWith(d.DataSetFolder, folder)).ToList();
             foreach (var name in inFolder.Where(d => d.DataSetFolder.Count > folder.Count)
                          .Select(d => d.DataSetFolder[folder.Count]).Distinct())
                 yield return new(UAPubSubConfigurationTreeNodeTypes.DataSetFolder, name, folder.Append(name).ToArray());
@@ -231,16 +231,11 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Configuration
             IReadOnlyList<string> folder)
         {
             var dataSets = configuration.GetPubSubConfigurationElement().PublishedDataSets
-                .Where(d => StartsWith(d.DataSetFolder, folder)).ToList();
+                .Where(d => BrowsePath.StartsWith(d.DataSetFolder, folder)).ToList();
             return dataSets.Count != 0 || folder.Count == 0
                 ? dataSets
-                : throw new KeyNotFoundException($"There is no dataset folder {PathText(folder)}.");
+                : throw new KeyNotFoundException($"There is no dataset folder {BrowsePath.Format(folder)}.");
         }
-
-        private static bool StartsWith(IReadOnlyList<string> path, IReadOnlyList<string> prefix) =>
-            path.Count >= prefix.Count && path.Take(prefix.Count).SequenceEqual(prefix);
-
-        private static string PathText(IEnumerable<string> path) => new BrowsePath(path).ToString();
     }
 }
 

@@ -47,7 +47,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
         {
             var tree = ReadTree();
             GroupsUnder(tree, securityGroupFolderPath);
-            return new(tree.Folders.Where(f => f.Length == securityGroupFolderPath.Count + 1 && StartsWith(f, securityGroupFolderPath))
+            return new(tree.Folders.Where(f => f.Length == securityGroupFolderPath.Count + 1 && BrowsePath.StartsWith(f, securityGroupFolderPath))
                 .Select(f => f[^1]));
         }
 
@@ -61,8 +61,8 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
             }
             var group = ReadTree().Groups.First(g => g.SecurityGroupId == securityGroupId);
             return securityGroupFolderPath is null || group.SecurityGroupFolder.SequenceEqual(securityGroupFolderPath) ? group
-                : throw new KeyNotFoundException($"The security group \"{securityGroupId}\" is not in the folder {PathText(securityGroupFolderPath)}; " +
-                                                 $"it is in {PathText(group.SecurityGroupFolder)}.");
+                : throw new KeyNotFoundException($"The security group \"{securityGroupId}\" is not in the folder " +
+                                                 $"{BrowsePath.Format(securityGroupFolderPath)}; it is in {BrowsePath.Format(group.SecurityGroupFolder)}.");
         }
 
         public SecurityKeysInfo GetSecurityKeys(UAGetSecurityKeysArguments arguments)
@@ -85,7 +85,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
         {
             var tree = ReadTree();
             IEnumerable<UAPubSubSecurityKeyServiceNodeTreePosition> Children(IReadOnlyList<string> folder) =>
-                tree.Folders.Where(f => f.Length == folder.Count + 1 && StartsWith(f, folder))
+                tree.Folders.Where(f => f.Length == folder.Count + 1 && BrowsePath.StartsWith(f, folder))
                     .Select(f => new UAPubSubSecurityKeyServiceNodeTreePosition(UAPubSubSecurityKeyServiceTreeNodeTypes.SecurityGroupFolder, f[^1], f))
                     .Concat(tree.Groups.Where(g => g.SecurityGroupFolder.SequenceEqual(folder))
                         .Select(g => new UAPubSubSecurityKeyServiceNodeTreePosition(UAPubSubSecurityKeyServiceTreeNodeTypes.SecurityGroup, g.SecurityGroupId, g)));
@@ -136,12 +136,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
         private static List<SecurityGroupElement> GroupsUnder((List<string[]> Folders, List<SecurityGroupElement> Groups) tree,
             IReadOnlyList<string> folder) =>
             folder.Count == 0 || tree.Folders.Any(f => f.SequenceEqual(folder))
-                ? tree.Groups.Where(g => StartsWith(g.SecurityGroupFolder, folder)).ToList()
-                : throw new KeyNotFoundException($"There is no security group folder {PathText(folder)}.");
-
-        private static bool StartsWith(IReadOnlyList<string> path, IReadOnlyList<string> prefix) =>
-            path.Count >= prefix.Count && path.Take(prefix.Count).SequenceEqual(prefix);
-
-        private static string PathText(IEnumerable<string> path) => new BrowsePath(path).ToString();
+                ? tree.Groups.Where(g => BrowsePath.StartsWith(g.SecurityGroupFolder, folder)).ToList()
+                : throw new KeyNotFoundException($"There is no security group folder {BrowsePath.Format(folder)}.");
     }
 }
