@@ -54,12 +54,10 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
         /// <summary>The group of the id, found by the server's GetSecurityGroup; a folder path given must be the group's.</summary>
         public SecurityGroupElement GetSecurityGroupElement(string securityGroupId, IReadOnlyList<string>? securityGroupFolderPath)
         {
-            using (var session = UAPubSubServerSession.Open(_endpointDescriptor))
-            {
-                RequireService(session);
-                session.Call(UAPubSubServerSession.PublishSubscribeId, new UANodeId(UAPubSubModel.GetSecurityGroup), securityGroupId);
-            }
-            var group = ReadTree().Groups.First(g => g.SecurityGroupId == securityGroupId);
+            using var session = UAPubSubServerSession.Open(_endpointDescriptor);
+            RequireService(session);
+            session.Call(UAPubSubServerSession.PublishSubscribeId, new UANodeId(UAPubSubModel.GetSecurityGroup), securityGroupId);
+            var group = ReadTree(session).Groups.First(g => g.SecurityGroupId == securityGroupId);
             return securityGroupFolderPath is null || group.SecurityGroupFolder.SequenceEqual(securityGroupFolderPath) ? group
                 : throw new KeyNotFoundException($"The security group \"{securityGroupId}\" is not in the folder " +
                                                  $"{BrowsePath.Format(securityGroupFolderPath)}; it is in {BrowsePath.Format(group.SecurityGroupFolder)}.");
@@ -102,11 +100,17 @@ namespace OpcLabs.EasyOpc.UA.PubSub.SecurityKeyService
                 throw new UAException("BadNotSupported", $"The server at {session.EndpointDescriptor} has no security key service.");
         }
 
-        /// <summary>The folders (paths) and groups below the SecurityGroups folder of the server.</summary>
+        /// <summary>The folders (paths) and groups below the SecurityGroups folder of the server, in a session of their own.</summary>
         private (List<string[]> Folders, List<SecurityGroupElement> Groups) ReadTree()
         {
             using var session = UAPubSubServerSession.Open(_endpointDescriptor);
             RequireService(session);
+            return ReadTree(session);
+        }
+
+        /// <summary>The folders (paths) and groups below the SecurityGroups folder, in a session that has checked the service.</summary>
+        private static (List<string[]> Folders, List<SecurityGroupElement> Groups) ReadTree(UAPubSubServerSession session)
+        {
             var tree = (Folders: new List<string[]>(), Groups: new List<SecurityGroupElement>());
             void Read(UANodeId folderId, string[] path)
             {
