@@ -116,6 +116,16 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
             Add(parent, new UADataVariable(name).ReadValueFunction(read).Writable(false), UAPubSubModel.PropertyType,
                 UAPubSubModel.HasProperty, standardId);
 
+        /// <summary>The folder at the path below the root: each folder of the type is found by its name, or added (organized).</summary>
+        public static UANode FolderAt(UANode root, IEnumerable<string> path, uint folderTypeId)
+        {
+            var folder = root;
+            foreach (var name in path)
+                folder = folder.Children.FirstOrDefault(c => c.Name == name && c.TypeDefinitionId == folderTypeId)
+                         ?? Add(folder, new UAFolder(name), folderTypeId, UAPubSubModel.Organizes);
+            return folder;
+        }
+
         private static UAFolder Object(UANode parent, string name, uint typeDefinitionId, uint standardId = 0) =>
             Add(parent, new UAFolder(name), typeDefinitionId, UAPubSubModel.HasComponent, standardId);
 
@@ -156,10 +166,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
             var root = Object(publishSubscribe, "PublishedDataSets", UAPubSubModel.DataSetFolderType, UAPubSubModel.PublishedDataSets);
             foreach (var dataSet in configuration.PublishedDataSets)
             {
-                UANode folder = root;
-                foreach (var name in dataSet.DataSetFolder)
-                    folder = folder.Children.FirstOrDefault(c => c.Name == name && c.TypeDefinitionId == UAPubSubModel.DataSetFolderType)
-                             ?? Add(folder, new UAFolder(name), UAPubSubModel.DataSetFolderType, UAPubSubModel.Organizes);
+                var folder = FolderAt(root, dataSet.DataSetFolder, UAPubSubModel.DataSetFolderType);
                 var dataSetNode = Add(folder, new UAFolder(dataSet.Name), UAPubSubModel.PublishedDataItemsType, UAPubSubModel.Organizes);
                 Property(dataSetNode, "DataSetClassId", dataSet.DataSetMetaData.DataSetClassId);
                 Property(dataSetNode, "FieldNames", dataSet.DataSetMetaData.Fields.Select(f => f.Name ?? "").ToArray());
@@ -193,10 +200,7 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Server
                 UAPubSubModel.HasComponent, UAPubSubModel.SecurityGroups);
             foreach (var group in rings.Select(r => r.Group))
             {
-                UANode folder = root;
-                foreach (var name in group.SecurityGroupFolder)
-                    folder = folder.Children.FirstOrDefault(c => c.Name == name && c.TypeDefinitionId == UAPubSubModel.SecurityGroupFolderType)
-                             ?? UAPubSubServerModel.Add(folder, new UAFolder(name), UAPubSubModel.SecurityGroupFolderType, UAPubSubModel.Organizes);
+                var folder = UAPubSubServerModel.FolderAt(root, group.SecurityGroupFolder, UAPubSubModel.SecurityGroupFolderType);
                 var node = UAPubSubServerModel.Add(folder, new UAFolder(group.Name), UAPubSubModel.SecurityGroupType, UAPubSubModel.Organizes);
                 UAPubSubServerModel.Property(node, "SecurityGroupId", group.SecurityGroupId);
                 UAPubSubServerModel.Property(node, "KeyLifetime", group.KeyLifetime.TotalMilliseconds);
