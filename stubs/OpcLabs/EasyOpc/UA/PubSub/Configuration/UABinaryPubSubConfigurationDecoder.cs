@@ -367,11 +367,11 @@ namespace OpcLabs.EasyOpc.UA.PubSub.Configuration
             id.IsStandardNamespace && id.IdType == UAIdType.Numeric ? id.NumericIdentifier : null;
 
         /// <summary>Names are keys: two items of one collection may not have the same name.</summary>
-        private static void AddAll<T>(Collection<T> collection, T[]? items, Func<T, string> name, string what)
+        private static void AddAll<T>(KeyedCollection<string, T> collection, T[]? items, Func<T, string> name, string what)
         {
             foreach (var item in items ?? [])
             {
-                if (collection.Any(i => name(i) == name(item)))
+                if (collection.Contains(name(item)))
                     throw new FormatException($"Two {what} are named \"{name(item)}\".");
                 collection.Add(item);
             }
