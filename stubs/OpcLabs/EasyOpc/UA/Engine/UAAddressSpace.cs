@@ -7,7 +7,8 @@ namespace OpcLabs.EasyOpc.UA.Engine
 {
     /// <summary>
     /// The nodes of one server, by node id. Standard nodes have their numeric ids in namespace 0; a node the program adds
-    /// gets the string id of its path below Objects in namespace 1 (the server's), e.g. "ns=1;s=Data/Int32", made unique
+    /// gets the string id of its path below Objects in namespace 1 (the server's), e.g. "ns=1;s=Data/Int32", and a node
+    /// added below another standard node its path from that node, e.g. "ns=1;s=FileSystem/a.txt"; an id is made unique
     /// by "~2", "~3"... when the path is taken. Locking on this object guards the tree.
     /// </summary>
     internal sealed class UAAddressSpace
@@ -73,7 +74,9 @@ namespace OpcLabs.EasyOpc.UA.Engine
             node.AddressSpace = this;
             if (node.NodeId.IsNull)
             {
-                var path = node.Parent!.NodeId.NamespaceIndex == 1 ? node.Parent.NodeId.StringIdentifier + "/" + node.Name : node.Name;
+                var parent = node.Parent!;
+                var path = parent.NodeId.NamespaceIndex == 1 ? parent.NodeId.StringIdentifier + "/" + node.Name
+                    : parent == Objects ? node.Name : parent.Name + "/" + node.Name;
                 node.NodeId = new UANodeId(1, path);
                 for (var n = 2; _nodes.ContainsKey(node.NodeId); n++)
                     node.NodeId = new UANodeId(1, $"{path}~{n}");

@@ -44,8 +44,7 @@ namespace OpcLabs.EasyOpc.UA.Engine
             foreach (var entry in directory.EnumerateFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal))
             {
                 var entryPath = path + "/" + entry.Name;
-                var node = new UAFileSystemObject(entry.Name, entry is DirectoryInfo ? FileDirectoryTypeId : FileTypeId)
-                    { NodeId = new UANodeId(1, entryPath) };
+                var node = new UAFileSystemObject(entry.Name, entry is DirectoryInfo ? FileDirectoryTypeId : FileTypeId);
                 if (entry is DirectoryInfo subdirectory)
                     AddEntries(server, node, subdirectory, entryPath, openFiles);
                 else
@@ -60,12 +59,12 @@ namespace OpcLabs.EasyOpc.UA.Engine
             void Property<T>(string name, Func<T> read)
             {
                 var property = new UADataVariable(name).ReadValueFunction(read).Writable(false);
-                (property.NodeId, property.TypeDefinitionId, property.ReferenceTypeId) = (new UANodeId(1, $"{nodePath}/{name}"), PropertyTypeId, HasPropertyId);
+                (property.TypeDefinitionId, property.ReferenceTypeId) = (PropertyTypeId, HasPropertyId);
                 fileNode.AddChild(property);
             }
 
             void Method(string name, Type[] inputTypes, Func<UAServerSession, object?[], object?[]> handler) =>
-                fileNode.AddChild(new UAMethod(name, inputTypes, handler) { NodeId = new UANodeId(1, $"{nodePath}/{name}") });
+                fileNode.AddChild(new UAMethod(name, inputTypes, handler));
 
             OpenFile Handle(UAServerSession session, object? handle)
             {
