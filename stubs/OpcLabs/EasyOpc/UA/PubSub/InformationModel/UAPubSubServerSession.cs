@@ -1,5 +1,5 @@
 // Stand-in for the SDK's PubSub information model access: a client session with a server (browse, read, call over the
-// engine's transport) and the reading of the server's PublishSubscribe object.
+// engine's transport, see Engine/UAClientSession.cs) and the reading of the server's PublishSubscribe object.
 using OpcLabs.EasyOpc.UA.AddressSpace;
 using OpcLabs.EasyOpc.UA.Engine;
 using OpcLabs.EasyOpc.UA.OperationModel;
