@@ -121,11 +121,14 @@ namespace OpcLabs.EasyOpc.UA.Engine
         public UAStatusCode Write(UANodeId nodeId, UAAttributeId attributeId, UAIndexRangeList indexRange, object? value)
         {
             var node = Find(nodeId);
-            var symbol = node is null ? "BadNodeIdUnknown"
-                : attributeId == UAAttributeId.Value && node is UADataVariable variable ? null
-                : node.TryGetAttribute(attributeId, out _) ? "BadNotWritable" : "BadAttributeIdInvalid";
+            var symbol = Missing(node, attributeId) ?? (attributeId == UAAttributeId.Value && node is UADataVariable ? null : "BadNotWritable");
             return symbol is null ? ((UADataVariable)node!).WriteValue(value, indexRange) : new UAStatusCode { CodeBitsSymbol = symbol };
         }
+
+        /// <summary>The status symbol when the node or its attribute does not exist (as Read gives it); null when both exist.</summary>
+        public static string? Missing(UANode? node, UAAttributeId attributeId) => node is null ? "BadNodeIdUnknown"
+            : attributeId == UAAttributeId.Value && node is UADataVariable || node.TryGetAttribute(attributeId, out _) ? null
+            : "BadAttributeIdInvalid";
 
         /// <summary>The references of a node: forward to its children, inverse to its parent, filtered by type and node class.</summary>
         public List<(UANode Target, uint ReferenceTypeId, bool IsForward)> Browse(UANodeId nodeId, bool forward, bool inverse,

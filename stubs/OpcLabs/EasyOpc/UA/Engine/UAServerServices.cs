@@ -19,7 +19,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using OpcLabs.EasyOpc.UA.AddressSpace;
-using OpcLabs.EasyOpc.UA.NodeSpace;
 using OpcLabs.EasyOpc.UA.OperationModel;
 using OpcLabs.EasyOpc.UA.Parsing;
 
@@ -207,11 +206,8 @@ namespace OpcLabs.EasyOpc.UA.Engine
                 {
                     var (nodeId, attributeId, range) = (NodeId(item!["nodeId"]), (UAAttributeId)(int)item["attributeId"]!, Range(item["indexRange"]));
                     // A node or attribute that does not exist gives no monitored item; other bad statuses are published.
-                    // Checked as UAAddressSpace.Read checks it, without reading (a read function runs when the item is sampled).
-                    var node = space.Find(nodeId);
-                    var symbol = node is null ? "BadNodeIdUnknown"
-                        : attributeId == UAAttributeId.Value && node is UADataVariable || node.TryGetAttribute(attributeId, out _) ? null
-                        : "BadAttributeIdInvalid";
+                    // Checked without reading (a read function runs when the item is sampled).
+                    var symbol = UAAddressSpace.Missing(space.Find(nodeId), attributeId);
                     results.Add(new JsonObject
                     {
                         ["status"] = symbol is null ? 0u : new UAStatusCode { CodeBitsSymbol = symbol }.InternalValue,
