@@ -33,7 +33,7 @@ namespace OpcCmd.Commands.AE
                 (a, argument) =>
                 {
                     var attributes = argument.ValueNotNull().Split(',')
-                        .Select(s => UInt32Utilities.ParseAllowHex(s)).ToArray();
+                        .Select(s => (long)UInt32Utilities.ParseAllowHex(s)).ToArray();
                     setAttributesAction(attributes);
                 }
             );

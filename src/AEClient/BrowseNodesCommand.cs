@@ -118,7 +118,8 @@ namespace OpcCmd.Commands.AEClient
             base.FromDefault();
             // FromDefault copies the public properties into the working fields that the argument
             // and option handlers write to, so parsed values start from the configured defaults.
-            _currentBrowseParameters = BrowseParameters;
+            // The handlers edit the browse parameters in place, so they get a copy of their own.
+            _currentBrowseParameters = (AEBrowseParameters)BrowseParameters.Clone();
             _currentParentNodeDescriptor = ParentNodeDescriptor;
             _currentServerDescriptor = ServerDescriptor;
         }

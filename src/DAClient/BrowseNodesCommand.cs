@@ -86,7 +86,8 @@ namespace OpcCmd.Commands.DAClient
         protected override void FromDefault()
         {
             base.FromDefault();
-            _currentBrowseParameters = BrowseParameters;
+            // The filter callbacks edit the browse parameters in place, so they get a copy of their own.
+            _currentBrowseParameters = (DABrowseParameters)BrowseParameters.Clone();
             _currentParentNodeDescriptor = ParentNodeDescriptor;
             _currentServerDescriptor = ServerDescriptor;
         }

@@ -37,7 +37,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         {
             // Always reports success to the caller; a failure is handled inside TryOperation
             // rather than through the return value.
-            AssureOwnCertificate(ParentCommand.Target, CurrentArguments);
+            AssureOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, CurrentArguments);
             return true;
         }
 
@@ -46,7 +46,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // The base defaults run first, so the generation parameters taken from the target are
             // what remain after the reset.
             base.FromDefault();
-            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ParentCommand.Target.CertificateGenerationParameters;
+            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 
         protected override void Reset(CommandBase parentCommand)

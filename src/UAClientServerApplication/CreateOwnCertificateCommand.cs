@@ -38,7 +38,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         protected override bool ExecuteCommand()
         {
             // Always returns true, whatever the creation outcome.
-            CreateOwnCertificate(ParentCommand.Target, CurrentArguments);
+            CreateOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, CurrentArguments);
             return true;
         }
 
@@ -47,7 +47,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // The cast reaches the Parameters property through the validate-arguments type before
             // it is set from the target.
             base.FromDefault();
-            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ParentCommand.Target.CertificateGenerationParameters;
+            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 
         protected override void Reset(CommandBase parentCommand)

@@ -38,7 +38,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
 
         protected override bool ExecuteCommand()
         {
-            ExportOwnCertificate(ParentCommand.Target, CurrentArguments);
+            ExportOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, CurrentArguments);
             return true;
         }
 

@@ -39,7 +39,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         {
             // Always returns true; an import failure ends inside ImportOwnCertificate and does not
             // change this result.
-            ImportOwnCertificate(ParentCommand.Target, CurrentArguments);
+            ImportOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, CurrentArguments);
             return true;
         }
 

@@ -37,7 +37,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         {
             // The fields hold what Reset bound from the command line, or their empty-string
             // defaults.
-            ProtectOwnCertificate(ParentCommand.Target, _certificateSubId, _newPrivateKeyPassword);
+            ProtectOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, _certificateSubId, _newPrivateKeyPassword);
             return true;
         }
 

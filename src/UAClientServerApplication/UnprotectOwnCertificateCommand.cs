@@ -36,7 +36,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         protected override bool ExecuteCommand()
         {
             // Without the option, the sub-id stays an empty string.
-            UnprotectOwnCertificate(ParentCommand.Target, _certificateSubId);
+            UnprotectOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, _certificateSubId);
             return true;
         }
 

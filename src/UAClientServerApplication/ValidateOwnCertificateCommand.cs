@@ -36,7 +36,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         protected override bool ExecuteCommand()
         {
             // Always reports success; the outcome of validation is handled inside TryOperation.
-            ValidateOwnCertificate(ParentCommand.Target, CurrentArguments);
+            ValidateOwnCertificate(((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target, CurrentArguments);
             return true;
         }
 
@@ -45,7 +45,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             base.FromDefault();
             // After the base defaults, the parameters come from the target, so validation uses the
             // same generation parameters as the target.
-            CurrentArguments.Parameters = ParentCommand.Target.CertificateGenerationParameters;
+            CurrentArguments.Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 
         protected override void Reset(CommandBase parentCommand)

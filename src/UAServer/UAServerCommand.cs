@@ -74,7 +74,7 @@ namespace OpcCmd.Commands.UAServer
             // Parsed as a UAMessageSecurityModes value; the two parameters below only describe its
             // syntax in help text.
             AddOption("--MessageSecurityModes|-msm <uaMsml>", @"Message security modes", (a, option) => Target.MessageSecurityModes = ParseEnum<UAMessageSecurityModes>(option.ValueNotNull()));
-            AddParameter("uaMessageSecurityModes", EnumUtilities.NameChoiceSyntaxString(typeof(UAMessageSecurityModes)));
+            AddParameter("uaMessageSecurityMode", EnumUtilities.NameChoiceSyntaxString(typeof(UAMessageSecurityModes)));
             AddParameter("uaMsml", EnumUtilities.MultipleChoiceSyntaxString("<uaMessageSecurityMode>"));
 
             GetServiceCommand.AddToParent(this);

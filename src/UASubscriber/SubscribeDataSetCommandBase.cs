@@ -161,7 +161,8 @@ namespace OpcCmd.Commands.UASubscriber
                             option.ValueNotNull(), !ProgramOptions.CaseSensitive);
                     });
 
-            // This flag is only ever set to true here; Reset does not clear it.
+            // This flag is only ever set to true here; a run without the option starts from false
+            // again, as the framework gives a handler's fields back when its option is not given.
             AddOption("--DistinctHeadersOnly|-dho", "Only output distinct PubSub headers",
                 CommandOptionType.NoValue,
                 (_, option) => DistinctHeadersOnly = true);

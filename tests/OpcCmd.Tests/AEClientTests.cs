@@ -65,6 +65,15 @@ public class AEClientTests
     }
 
     [Fact]
+    public void ARunThatFailsLeavesTheBrowseFilterAsItWas()
+    {
+        var (_, output) = Cli.RunWithInput($"aeClient browseNodes {Kit} \"\" Sources -bf Bogus\naeClient browseNodes {Kit}\nexit\n",
+            "-i", "-as", "false");
+        Assert.Contains("*** 'Bogus' is not a valid AEBrowseFilter", output);
+        Assert.Contains("\nSimulation (area", output);
+    }
+
+    [Fact]
     public void AcknowledgingTheFirstEventChangesTheConditionState()
     {
         var state = $"aeClient getConditionState {Kit} {Condition} Simulated -!x State";

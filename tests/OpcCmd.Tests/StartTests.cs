@@ -106,6 +106,10 @@ public class StartTests
         Assert.Contains("Expanded text: Default Binary", Cli.Run("ua", "qualifiedName", "-sn=DefaultBinary").Output);
         Assert.Contains("Standard name: DefaultXml", Cli.Run("ua", "qn", "Default XML").Output);
         Assert.Contains("DefaultJson", Cli.Run("ua", "qn", "listNames?", "-c", "Default").Output);
+
+        // In a session, a filter given to one run does not hold for the next.
+        var output = Cli.RunWithInput("ua qn listValues? -c DefaultJson\nua qn listValues? -m DefaultX*\nexit\n", "-i", "-as", "false").Output;
+        Assert.Matches(@"OpcCmd> DefaultJson +Default JSON\s+OpcCmd> DefaultXml +Default XML\s+OpcCmd> $", output);
     }
 
     [Fact]

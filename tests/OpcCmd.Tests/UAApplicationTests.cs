@@ -173,7 +173,7 @@ public class UAApplicationTests
     [Theory]
     [InlineData("One option specifying the PKI store must be given.", "uaAdministration", "pki", "store")]
     [InlineData("does not exist", "uaAdministration", "pki", "store", "-sp", "/no/such/store")]
-    [InlineData("No more than one option specifying", "uaAdministration", "pki", "asg", "-d", "{home}")]
+    [InlineData("No more than one option specifying", "uaAdministration", "pki", "asg", "-d", "{home}", "-p", "Application")]
     [InlineData("The PKI application store group must be given.", "uaAdministration", "pki", "asg", "-p", "None")]
     [InlineData("The application configuration file must be given.", "uaAdministration", "apps", "fromFile", "gae")]
     [InlineData("does not exist", "uaAdministration", "apps", "ff", "-c", "/no/such/app", "gae")]
@@ -189,7 +189,7 @@ public class UAApplicationTests
     {
         var group = Directory.CreateDirectory(File("group")).FullName;
         Directory.CreateDirectory(Path.Combine(group, "UA Applications"));
-        Assert.Contains("(none)", Cli.RunOk("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "--legacy", "clientTrusted", "lc"));
+        Assert.Contains("(none)", Cli.RunOk("uaAdministration", "pki", "asg", "-d", group, "--legacy", "clientTrusted", "lc"));
         Assert.Contains("does not exist", Cli.Run("uaAdministration", "pki", "asg", "-d", group, "-p", "None", "own", "lc").Output);
 
         // In a session, each line uses the group that it gives.

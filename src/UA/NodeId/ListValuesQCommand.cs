@@ -58,12 +58,10 @@ namespace OpcCmd.Commands.UA.NodeId
         {
             base.Evaluate();
 
-            // The lists start out empty rather than null, so an absent option leaves them empty
-            // and ExecuteCommand can test Count directly.
-            if (ContainsCommandOption.HasValue())
-                _containsList = ContainsCommandOption.ValuesNotNull();
-            if (MatchCommandOption.HasValue())
-                _matchList = MatchCommandOption.ValuesNotNull();
+            // The lists are taken anew on each run; an absent option leaves its list empty, so
+            // ExecuteCommand can test Count directly.
+            _containsList = ContainsCommandOption.ValuesNotNull();
+            _matchList = MatchCommandOption.ValuesNotNull();
         }
 
         // ------------------------------------------------------------------------------------------------

@@ -68,15 +68,13 @@ namespace OpcCmd.Commands.UA.QualifiedName
         /// </summary>
         protected override void Evaluate()
         {
-            // The base evaluation runs first; the filter lists are only replaced when their option
-            // was given, and otherwise stay empty.
+            // The base evaluation runs first; the filter lists are taken anew on each run, so an
+            // option that is not given leaves its list empty.
             base.Evaluate();
             //
-            if (ContainsCommandOption.HasValue())
-                _containsList = ContainsCommandOption.ValuesNotNull();
+            _containsList = ContainsCommandOption.ValuesNotNull();
             // Several patterns can be given; a name passes if it matches any one of them.
-            if (MatchCommandOption.HasValue())
-                _matchList = MatchCommandOption.ValuesNotNull();
+            _matchList = MatchCommandOption.ValuesNotNull();
         }
 
         /// <summary>

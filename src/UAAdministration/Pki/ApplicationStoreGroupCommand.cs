@@ -19,6 +19,7 @@ namespace OpcCmd.Commands.UAAdministration.Pki
 
         private OpcLabs.BaseLib.Security.Cryptography.PkiCertificates.IPkiApplicationStoreGroup _pkiApplicationStoreGroup;
         private UAApplicationStoreGroupPlacement _placement = UAApplicationStoreGroupPlacement.Application;
+        private bool _placementGiven;
         private bool _legacy;
         private string _directory;
 
@@ -52,16 +53,15 @@ namespace OpcCmd.Commands.UAAdministration.Pki
             var pkiAdministration = ((PkiAdministrationCommand)ParentCommand).Target;
             var numTerms = 0;
 
-            // The placement starts as Application, so unless it is set to the default enum value
-            // it always counts as one term.
-            if (_placement != default)
+            // The placement starts as Application; unless it is set to the default enum value, it
+            // counts as one term when it is given, or when no directory is given.
+            if (_placement != default && (_placementGiven || string.IsNullOrEmpty(_directory)))
             {
                 numTerms++;
                 _pkiApplicationStoreGroup = pkiAdministration.GetStandardApplicationStoreGroup(_placement);
             }
 
-            // A directory also counts as a term; being checked second, it replaces the standard
-            // store group picked above.
+            // A directory also counts as a term.
             if (!string.IsNullOrEmpty(_directory))
             {
                 numTerms++;
@@ -73,8 +73,7 @@ namespace OpcCmd.Commands.UAAdministration.Pki
             if (_pkiApplicationStoreGroup == null)
                 throw new CommandParsingException(Application, "The PKI application store group must be given.");
 
-            // With the default placement kept, adding --directory already makes two terms and is
-            // rejected here.
+            // A placement and a directory both given make two terms and are rejected here.
             if (numTerms > 1)
                 throw new CommandParsingException(Application, "No more than one option specifying the PKI application store group must be given.");
         }
@@ -102,7 +101,11 @@ namespace OpcCmd.Commands.UAAdministration.Pki
                 EnumUtilities.NameChoiceSyntaxString(typeof(UAApplicationStoreGroupPlacement)));
             AddOption($"--placement|-p {uaApplicationStoreGroupPlacement.ToString()}",
                 $"The placement of the standard application store group (default {_placement})",
-                (_, option) => _placement = ParseEnum<UAApplicationStoreGroupPlacement>(option.ValueNotNull()));
+                (_, option) =>
+                {
+                    _placement = ParseEnum<UAApplicationStoreGroupPlacement>(option.ValueNotNull());
+                    _placementGiven = true;
+                });
 
             // Having the option at all sets legacy; --legacy only applies together with
             // --directory.

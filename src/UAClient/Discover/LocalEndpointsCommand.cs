@@ -68,8 +68,7 @@ namespace OpcCmd.Commands.UAClient.Discover
             AddArgument("discoveryUri", "Discovery URI",
                 (_, argument) => CurrentArguments.DiscoveryUriString = "",
                 (_, argument) => CurrentArguments.DiscoveryUriString = argument.ValueNotNull());
-            // The parameter is named discoveryHost although the argument above is discoveryUri.
-            AddParameter("discoveryHost", "<string>");
+            AddParameter("discoveryUri", "<string>");
 
             RepeatCommand.AddToParent(this);
 

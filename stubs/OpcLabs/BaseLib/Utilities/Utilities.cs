@@ -29,7 +29,7 @@ namespace OpcLabs.BaseLib.Utilities.Internal
     public static class UInt32Utilities
     {
         /// <summary>Parses a UInt32 in decimal or 0x-prefixed hexadecimal; bad text throws.</summary>
-        public static long ParseAllowHex(string s)
+        public static uint ParseAllowHex(string s)
         {
             var text = s.Trim();
             return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)

@@ -8,8 +8,6 @@ public class UAStatusCode : ICloneable, IEquatable<UAStatusCode>
 {
     public UAStatusCode() { }
     public UAStatusCode(uint internalValue) => InternalValue = internalValue;
-    public UAStatusCode(long internalValue) => InternalValue = internalValue is >= 0 and <= uint.MaxValue ? (uint)internalValue
-        : throw new ArgumentOutOfRangeException(nameof(internalValue), internalValue, "A status code must be in the range 0 to 0xFFFFFFFF.");
 
     public uint InternalValue { get; set; }
     public uint CodeBits => InternalValue & 0xFFFF0000;
