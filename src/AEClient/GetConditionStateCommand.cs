@@ -54,8 +54,7 @@ namespace OpcCmd.Commands.AEClient
         public static void AddToParent(CommandBase parentCommand)
         {
             Check.RequiresNotNull(parentCommand);
-            const string options = "getConditionState|gcs";
-            parentCommand.AddCommand(options, app => { new GetConditionStateCommand(app, parentCommand); });
+            parentCommand.AddCommand("getConditionState|gcs", app => { new GetConditionStateCommand(app, parentCommand); });
         }
 
         /// <summary>

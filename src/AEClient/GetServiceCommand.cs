@@ -28,10 +28,9 @@ namespace OpcCmd.Commands.AEClient
         public static void AddToParent(CommandBase parentCommand)
         {
             Check.RequiresNotNull(parentCommand);
-            const string options = "getService|gs";
             // The subcommand object is created only when the framework builds the
             // "getService"/"gs" command.
-            parentCommand.AddCommand(options, app => { new GetServiceCommand(app, parentCommand); });
+            parentCommand.AddCommand("getService|gs", app => { new GetServiceCommand(app, parentCommand); });
         }
 
         protected override void Reset(CommandBase parentCommand)

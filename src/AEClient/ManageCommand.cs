@@ -29,9 +29,8 @@ namespace OpcCmd.Commands.AEClient
         public static void AddToParent(CommandBase parentCommand)
         {
             Always.RequiresNotNull(parentCommand);
-            const string options = "manage|m";
             // The command is registered under the long name "manage" and the short alias "m".
-            parentCommand.AddCommand(options, app => { new ManageCommand(app, parentCommand); });
+            parentCommand.AddCommand("manage|m", app => { new ManageCommand(app, parentCommand); });
         }
     }
 }

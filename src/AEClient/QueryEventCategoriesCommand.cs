@@ -43,8 +43,7 @@ namespace OpcCmd.Commands.AEClient
         public static void AddToParent(CommandBase parentCommand)
         {
             Check.RequiresNotNull(parentCommand);
-            const string options = "queryEventCategories|qec";
-            parentCommand.AddCommand(options, app => { new QueryEventCategoriesCommand(app, parentCommand); });
+            parentCommand.AddCommand("queryEventCategories|qec", app => { new QueryEventCategoriesCommand(app, parentCommand); });
         }
 
         /// <summary>

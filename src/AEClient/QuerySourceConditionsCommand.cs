@@ -46,8 +46,7 @@ namespace OpcCmd.Commands.AEClient
         public static void AddToParent(CommandBase parentCommand)
         {
             Check.RequiresNotNull(parentCommand);
-            const string options = "querySourceConditions|qsc";
-            parentCommand.AddCommand(options, app => { new QuerySourceConditionsCommand(app, parentCommand); });
+            parentCommand.AddCommand("querySourceConditions|qsc", app => { new QuerySourceConditionsCommand(app, parentCommand); });
         }
 
         /// <summary>
