@@ -89,7 +89,7 @@ namespace OpcCmd.Commands.AEClient
             OpcCommandParts.ServerDescriptor(this, () => CurrentArguments.ServerDescriptor,
                 descriptor => CurrentArguments.ServerDescriptor = descriptor);
             AECommandParts.SubscriptionParameters(this, () => CurrentArguments.SubscriptionParameters,
-                descriptor => CurrentArguments.SubscriptionParameters = descriptor);
+                parameters => CurrentArguments.SubscriptionParameters = parameters);
             // bool.Parse accepts only "true" or "false", case-insensitively; any other text throws
             // a FormatException.
             AddOption("--refreshWhenActive|-rwa <bool>", $"Refresh when Active (default {CurrentArguments.RefreshWhenActive})",
