@@ -60,8 +60,8 @@ namespace OpcCmd.Commands.AEClient
         protected override void FromDefault()
         {
             base.FromDefault();
-            // The value is copied by reference, so the parser and the property share the same
-            // AEEventType object.
+            // The server descriptor is copied by reference, so the parser and the property share
+            // one object; AEEventType is an enum, so the event types are copied by value.
             _currentEventTypes = EventTypes;
             _currentServerDescriptor = ServerDescriptor;
         }

@@ -72,8 +72,8 @@ namespace OpcCmd.Commands.AEClient
         {
             base.Reset(parentCommand);
 
-            // The server descriptor option is registered before the node descriptor option;
-            // registration order may decide how positional arguments are matched.
+            // The server descriptor argument is registered before the node descriptor argument,
+            // so it comes first on the command line.
             OpcCommandParts.ServerDescriptor(this,
                 () => _currentServerDescriptor, descriptor => _currentServerDescriptor = descriptor);
 

@@ -35,8 +35,8 @@ namespace OpcCmd.Commands.AEClient
             base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1,
                 () => new AEEventsSubscriptionArguments { SubscriptionParameters = { NotificationRate = 1000 } })
         {
-            // The default arguments set a notification rate of 1000, in the client library's
-            // units, before any option can change it.
+            // The default arguments set a notification rate of 1000 milliseconds, before any
+            // option can change it.
             application.Description = "Subscribe to OPC A&E events";
         }
 
