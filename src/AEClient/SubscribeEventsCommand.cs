@@ -35,8 +35,8 @@ namespace OpcCmd.Commands.AEClient
             base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1,
                 () => new AEEventsSubscriptionArguments { SubscriptionParameters = { NotificationRate = 1000 } })
         {
-            // The default arguments set a notification rate of 1000, in the client library's
-            // units, before any option can change it.
+            // The default arguments set a notification rate of 1000 milliseconds, before any
+            // option can change it.
             application.Description = "Subscribe to OPC A&E events";
         }
 
@@ -89,7 +89,7 @@ namespace OpcCmd.Commands.AEClient
             OpcCommandParts.ServerDescriptor(this, () => CurrentArguments.ServerDescriptor,
                 descriptor => CurrentArguments.ServerDescriptor = descriptor);
             AECommandParts.SubscriptionParameters(this, () => CurrentArguments.SubscriptionParameters,
-                descriptor => CurrentArguments.SubscriptionParameters = descriptor);
+                parameters => CurrentArguments.SubscriptionParameters = parameters);
             // bool.Parse accepts only "true" or "false", case-insensitively; any other text throws
             // a FormatException.
             AddOption("--refreshWhenActive|-rwa <bool>", $"Refresh when Active (default {CurrentArguments.RefreshWhenActive})",
