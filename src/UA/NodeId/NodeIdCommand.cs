@@ -89,7 +89,7 @@ namespace OpcCmd.Commands.UA.NodeId
             // the OPC UA standard namespace URI is passed along to Parse.
             AddArgument("string", "Expanded text",
                 (_, argument) => _nodeId = new UANodeId(),
-                (_, argument) => _nodeId = UANodeId.Parse(argument.ValueNotNull(), "http://opcfoundation.org/UA/"));
+                (_, argument) => _nodeId = UANodeId.Parse(argument.ValueNotNull(), UANodeId.StandardNamespaceUriString));
 
             StandardNameCommandOption = Application.OptionNotNull("--standardName|-sn <name>", @"Standard name", CommandOptionType.SingleValue);
 
