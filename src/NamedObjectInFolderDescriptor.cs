@@ -54,15 +54,14 @@ namespace OpcCmd.Commands
         #region Cloning
 
         /// <summary>
-        /// Despite the DeepClone name, the folder path list is shared, so mutating it through one
-        /// instance affects the other.
+        /// The folder path list is shared, so mutating it through one instance affects the other.
         /// </summary>
         public override object Clone()
         {
-            return DeepClone();
+            return ShallowClone();
         }
 
-        private NamedObjectInFolderDescriptor DeepClone()
+        private NamedObjectInFolderDescriptor ShallowClone()
         {
             return new NamedObjectInFolderDescriptor(this);
         }
