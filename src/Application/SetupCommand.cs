@@ -68,7 +68,7 @@ namespace OpcCmd.Commands.Application
         /// <summary>
         /// Executes the command in interactive scenario.
         /// </summary>
-        /// <returns>Return code (&gt;= 0 for success, &lt; 0 for any failure).</returns>
+        /// <returns>Return code (0 for success, 1 for failure).</returns>
         // ReSharper disable once RedundantNameQualifier
         public override int RunInteractively()
         {
@@ -157,7 +157,7 @@ namespace OpcCmd.Commands.Application
         }
 
         /// <summary>
-        /// Executes the command in interactive scenario.
+        /// Executes the command in non-interactive scenario.
         /// </summary>
         /// <returns>True for success, False for failure.</returns>
         protected override bool ExecuteCommand()

@@ -94,7 +94,7 @@ namespace OpcCmd
                     extensionCommandLines);
             }
 
-            // Some preparation for dealign with code page and such
+            // Some preparation for dealing with code page and such
             ConsoleUtilities.SafeSetOutputEncoding(Encoding.UTF8);
 
             // Some aliasing that can be used with the host command lines

@@ -9,7 +9,7 @@ using OpcLabs.EasyOpc.UA;
 namespace OpcCmd.Commands.UA
 {
     /// <summary>
-    /// Command to work with OPC UA-specific information.
+    /// Command to decode and encode OPC UA status codes.
     /// </summary>
     internal class StatusCodeCommand : CommonCommand
     {

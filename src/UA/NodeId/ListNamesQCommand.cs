@@ -13,7 +13,7 @@ using OpcLabs.BaseLib.Internal;
 namespace OpcCmd.Commands.UA.NodeId
 {
     /// <summary>
-    /// Command to display list of standard names and their associated values.
+    /// Command to display a list of names associated with a value.
     /// </summary>
     internal class ListNamesQCommand : ArgumentsActionCommand<VoidObject>
     {

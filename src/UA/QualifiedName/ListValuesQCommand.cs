@@ -161,8 +161,8 @@ namespace OpcCmd.Commands.UA.QualifiedName
         /// </summary>
         private List<string> _containsList = new List<string>();
         /// <summary>
-        /// Unlike the names list, this output is sorted by standard name using the program-wide
-        /// string comparer, so its case sensitivity follows that setting.
+        /// The contains filter and the match filter are applied one after the other, so a name must
+        /// pass both when both are given.
         /// </summary>
         private List<string> _matchList = new List<string>();
 
