@@ -21,7 +21,7 @@ namespace OpcCmd.Commands.UAClientApplication;
 internal class ApplicationIdDictionaryQCommand : ArgumentsActionCommand<VoidObject>
 {
     public ApplicationIdDictionaryQCommand([NotNull] CommandLineApplication application, [NotNull] CommandBase parentCommand)
-        : base(Check.PassThroughNonNull(application), parentCommand, (Func<VoidObject>) (() => Instance))
+        : base(Check.PassThroughNonNull(application), parentCommand, () => Instance)
     {
         application.Description = "[GDS] Display application IDs for each GDS endpoint";
     }

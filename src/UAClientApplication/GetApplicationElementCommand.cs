@@ -20,7 +20,7 @@ namespace OpcCmd.Commands.UAClientApplication;
 internal class GetApplicationElementCommand : ArgumentsActionCommand<VoidObject>
 {
     public GetApplicationElementCommand([NotNull] CommandLineApplication application, [NotNull] CommandBase parentCommand)
-        : base(Check.PassThroughNonNull(application), parentCommand, (Func<VoidObject>) (() => Instance))
+        : base(Check.PassThroughNonNull(application), parentCommand, () => Instance)
     {
         application.Description = "Display application registration information";
     }

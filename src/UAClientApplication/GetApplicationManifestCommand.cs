@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClientApplication;
 internal class GetApplicationManifestCommand : ArgumentsActionCommand<VoidObject>
 {
     public GetApplicationManifestCommand([NotNull] CommandLineApplication application, [NotNull] CommandBase parentCommand)
-        : base(Check.PassThroughNonNull(application), parentCommand, (Func<VoidObject>) (() => Instance))
+        : base(Check.PassThroughNonNull(application), parentCommand, () => Instance)
     {
         application.Description = "Display information from the application manifest";
     }

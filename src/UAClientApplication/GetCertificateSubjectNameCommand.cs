@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClientApplication;
 internal class GetCertificateSubjectNameCommand : ArgumentsActionCommand<VoidObject>
 {
     public GetCertificateSubjectNameCommand([NotNull] CommandLineApplication application, [NotNull] CommandBase parentCommand)
-        : base(Check.PassThroughNonNull(application), parentCommand, (Func<VoidObject>) (() => Instance))
+        : base(Check.PassThroughNonNull(application), parentCommand, () => Instance)
     {
         application.Description = "Display certificate subject distinguished name";
     }

@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClientApplication;
 internal class GetInstanceCertificateCommand : ArgumentsActionCommand<VoidObject>
 {
     public GetInstanceCertificateCommand([NotNull] CommandLineApplication application, [NotNull] CommandBase parentCommand)
-        : base(Check.PassThroughNonNull(application), parentCommand, (Func<VoidObject>) (() => Instance))
+        : base(Check.PassThroughNonNull(application), parentCommand, () => Instance)
     {
         application.Description = "Display the current application instance certificate";
     }
