@@ -29,7 +29,7 @@ namespace OpcCmd.Commands.UAAdministration.Pki
 
         public ApplicationStoreGroupCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(application.PassThroughNonNull(), parentCommand,
-                serviceProvider: OpcLabs.BaseLib.Diagnostics.Always.PassThroughNonNull(parentCommand).ServiceProvider)
+                serviceProvider: Always.PassThroughNonNull(parentCommand).ServiceProvider)
         {
             application.Description = "Access PKI certificate stores for an application";
         }
