@@ -46,7 +46,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // The base defaults run first, so the generation parameters taken from the target are
             // what remain after the reset.
             base.FromDefault();
-            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
+            CurrentArguments.Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 
         protected override void Reset(CommandBase parentCommand)

@@ -57,7 +57,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         protected override void FromDefault()
         {
             base.FromDefault();
-            ((UAValidateCertificateArguments)CurrentArguments).Parameters =
+            CurrentArguments.Parameters =
                 ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 

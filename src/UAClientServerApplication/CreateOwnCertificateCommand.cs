@@ -44,10 +44,8 @@ namespace OpcCmd.Commands.UAClientServerApplication
 
         protected override void FromDefault()
         {
-            // The cast reaches the Parameters property through the validate-arguments type before
-            // it is set from the target.
             base.FromDefault();
-            ((UAValidateCertificateArguments) CurrentArguments).Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
+            CurrentArguments.Parameters = ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target.CertificateGenerationParameters;
         }
 
         protected override void Reset(CommandBase parentCommand)

@@ -58,10 +58,9 @@ internal class ExportApplicationManifestCommand : ArgumentsActionCommand<string>
         Check.RequiresNotNull(clientApplication, nameof(clientApplication));
         Check.RequiresNotNull(filePath, nameof(filePath));
 
-        // Cast to force method resolution
         TryOperation(
             "Exporting application manifest to file...",
-            () => ((IEasyUAClientServerApplication)clientApplication)
+            () => clientApplication
                 .ExportApplicationManifestToFile(filePath: filePath));
     }
 }

@@ -54,12 +54,11 @@ internal class RegisterToGdsCommand : ArgumentsActionCommand<UAEndpointDescripto
         Check.RequiresNotNull(clientApplication, nameof(clientApplication));
         Check.RequiresNotNull(gdsEndpointDescriptor, nameof(gdsEndpointDescriptor));
 
-        // Cast to force method resolution
         UANodeId? applicationId = null;
         // Returning on failure stops a null ID from being shown as though it were the result.
         if (!TryOperation(
             "Registering to GDS...",
-            () => applicationId = ((IEasyUAClientServerApplication)clientApplication)
+            () => applicationId = clientApplication
                 .RegisterToGds(gdsEndpointDescriptor: gdsEndpointDescriptor)))
             return;
 

@@ -56,10 +56,9 @@ internal class UnregisterFromGdsCommand : ArgumentsActionCommand<UAEndpointDescr
         Check.RequiresNotNull(clientApplication, nameof(clientApplication));
         Check.RequiresNotNull(gdsEndpointDescriptor, nameof(gdsEndpointDescriptor));
 
-        // Cast to force method resolution
         TryOperation(
             "Unregistering from GDS...",
-            () => ((IEasyUAClientServerApplication)clientApplication)
+            () => clientApplication
                 .UnregisterFromGds(gdsEndpointDescriptor: gdsEndpointDescriptor));
     }
 }

@@ -57,13 +57,12 @@ internal class UpdateGdsRegistrationCommand : ArgumentsActionCommand<UAEndpointD
         Check.RequiresNotNull(clientApplication, nameof(clientApplication));
         Check.RequiresNotNull(gdsEndpointDescriptor, nameof(gdsEndpointDescriptor));
 
-        // Cast to force method resolution
         UANodeId? applicationId = null;
         // When the operation fails, TryOperation has already reported it, so returning skips
         // setting a result that would otherwise be the null application ID.
         if (!TryOperation(
             "Updating GDS registration...",
-            () => applicationId = ((IEasyUAClientServerApplication)clientApplication)
+            () => applicationId = clientApplication
                 .UpdateGdsRegistration(gdsEndpointDescriptor: gdsEndpointDescriptor)))
             return;
 
