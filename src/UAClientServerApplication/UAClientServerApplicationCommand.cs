@@ -46,9 +46,8 @@ internal class UAClientServerApplicationCommand : TargetObjectCommand<IEasyUACli
         var applicationElementMessage = applicationElementResult.Succeeded
             ? applicationElementResult.Value.ToString()
             : "*** " + applicationElementResult.Exception.Message;
-        var parts = base.GetEnterMessageParts()
+        return base.GetEnterMessageParts()
             ?.Concat(new[] { "", ": ", applicationElementMessage });
-        return parts;
     }
 
     protected override void Reset(CommandBase parentCommand)
