@@ -57,7 +57,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
 
         protected override bool ExecuteCommand()
         {
-            AssureOwnCertificateOrCertificatePack(
+            AssureOwnTrustedPeersCertificateOrCertificatePack(
                 ((TargetObjectCommand<IEasyUAClientServerApplication>)ParentCommand).Target,
                 _certificateSubId, _certificateTypeId);
             return true;
@@ -81,7 +81,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         #endregion
 
         #region Auxiliary Methods
-        private void AssureOwnCertificateOrCertificatePack(IEasyUAClientServerApplication clientApplication,
+        private void AssureOwnTrustedPeersCertificateOrCertificatePack(IEasyUAClientServerApplication clientApplication,
             string certificateSubId, UANodeId certificateTypeId)
         {
             Check.RequiresNotNull(clientApplication, nameof(clientApplication));

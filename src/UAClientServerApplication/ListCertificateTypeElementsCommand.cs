@@ -55,13 +55,13 @@ namespace OpcCmd.Commands.UAClientServerApplication
                 setValue: descriptor => CurrentArguments = descriptor);
 
             // PkiApplicationStoreKind
-            var valuesSyntaxString = EnumUtilities.NameChoiceSyntaxString(typeof(PkiApplicationStoreKind));
+            var applicationStoreKindSyntaxString = EnumUtilities.NameChoiceSyntaxString(typeof(PkiApplicationStoreKind));
             // The parameter's syntax string lists the enum's names, so help shows the accepted
             // choices.
-            CommandParameter valueParameter = AddParameter("pkiApplicationStoreKind", valuesSyntaxString);
+            CommandParameter applicationStoreKindParameter = AddParameter("pkiApplicationStoreKind", applicationStoreKindSyntaxString);
             // ParseEnum turns the option text into a PkiApplicationStoreKind; text that names no
             // member cannot be parsed.
-            AddOption($"--applicationStoreKind|-ask {valueParameter}", $"The kind of PKI application store (default {_applicationStoreKind})", (_, option) => _applicationStoreKind = ParseEnum<PkiApplicationStoreKind>(option.ValueNotNull()));
+            AddOption($"--applicationStoreKind|-ask {applicationStoreKindParameter}", $"The kind of PKI application store (default {_applicationStoreKind})", (_, option) => _applicationStoreKind = ParseEnum<PkiApplicationStoreKind>(option.ValueNotNull()));
 
             // Registers a repeat subcommand under this one.
             RepeatCommand.AddToParent(this);
@@ -74,14 +74,14 @@ namespace OpcCmd.Commands.UAClientServerApplication
             Check.RequiresNotNull(clientApplication, nameof(clientApplication));
             Check.RequiresNotNull(gdsEndpointDescriptor, nameof(gdsEndpointDescriptor));
 
-            UACertificateTypeElementCollection nodeElementCollection = null;
+            UACertificateTypeElementCollection certificateTypeElementCollection = null;
             // Returns early when the operation fails, so no result is set from a null collection.
             if (!TryOperation("Listing certificate type elements...", () =>
             {
-                nodeElementCollection = clientApplication.ListCertificateTypeElements(gdsEndpointDescriptor, applicationStoreKind);
+                certificateTypeElementCollection = clientApplication.ListCertificateTypeElements(gdsEndpointDescriptor, applicationStoreKind);
             })) return;
 
-            SetResultObject(nodeElementCollection);
+            SetResultObject(certificateTypeElementCollection);
         }
     }
     #endregion

@@ -84,8 +84,8 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // Assigned only inside the operation lambda; it stays null if the operation does not
             // complete.
             IPkiCertificate certificate = null;
-            bool result = TryCancellableOperation("Obtaining new certificate...", cancellableToken =>
-                certificate = clientApplication.ObtainNewCertificate(obtainCertificateArguments, StringArrayProgress, cancellableToken));
+            bool result = TryCancellableOperation("Obtaining new certificate...", cancellationToken =>
+                certificate = clientApplication.ObtainNewCertificate(obtainCertificateArguments, StringArrayProgress, cancellationToken));
             // When the operation fails or is cancelled, return early so no result object is set
             // from a null certificate.
             if (!result)

@@ -138,7 +138,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // A cancelled or failed attempt leaves the dictionary null; returning here keeps the
             // information report and ToDictionary from running.
             if (!TryCancellableOperation(@"Obtaining new certificate or certificate pack...",
-                    cancellableToken => pkiCertificateDictionary = clientApplication.ObtainNewCertificateOrCertificatePack(obtainCertificateArguments, StringArrayProgress, cancellableToken)
+                    cancellationToken => pkiCertificateDictionary = clientApplication.ObtainNewCertificateOrCertificatePack(obtainCertificateArguments, StringArrayProgress, cancellationToken)
                     ))
                 return;
 
