@@ -88,8 +88,8 @@ namespace OpcCmd.Commands.UAClientServerApplication
                 CommandOptionType.SingleValue,
                 (_, option) => _certificateSubId = option.ValueNotNull()
                 );
-            // The type id starts as null and only this option sets it, so leaving it out makes the
-            // non-null check below fail.
+            // The type id starts as null; the shared part sets it to the null ID when it is
+            // registered, so leaving the option out still passes the non-null check below.
             UACommandParts.CertificateTypeId(this, () => _certificateTypeId, id => _certificateTypeId = id);
             #endregion
 

@@ -54,8 +54,8 @@ internal class UnprotectOwnCertificateOrCertificatePackCommand : ArgumentsAction
             CommandOptionType.SingleValue,
             (_, option) => _certificateSubId = option.ValueNotNull());
 
-        // The type id has no initializer here, so unless the shared part sets it, the not-null
-        // check in the operation method rejects it.
+        // The type id has no initializer here; the shared part sets it to the null ID, so the
+        // not-null check in the operation method passes when the option is left out.
         UACommandParts.CertificateTypeId(this, () => _certificateTypeId, id => _certificateTypeId = id);
 
         AddUsageExample(BasicUsageExample);
@@ -79,7 +79,7 @@ internal class UnprotectOwnCertificateOrCertificatePackCommand : ArgumentsAction
     // Preset values through command line arguments
     private string _certificateSubId = "";
     /// <summary>
-    /// Set only through the certificate type option handler.
+    /// Set to the null ID when the certificate type options are registered, and by their handlers.
     /// </summary>
     private UANodeId _certificateTypeId;
 }
