@@ -95,20 +95,16 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
         private bool _recursive;
 
-        /// <summary>
-        /// The parameter is named dataSetFolderPath, but it carries the security group folder path
-        /// parsed from the argument.
-        /// </summary>
-        private void BrowseSecurityGroups(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string> dataSetFolderPath, bool recursive)
+        private void BrowseSecurityGroups(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string> securityGroupFolderPath, bool recursive)
         {
             Check.RequiresNotNull(pubSubSecurityKeyService, nameof(pubSubSecurityKeyService));
-            Check.RequiresNotNull(dataSetFolderPath, nameof(dataSetFolderPath));
+            Check.RequiresNotNull(securityGroupFolderPath, nameof(securityGroupFolderPath));
 
             System.Collections.ObjectModel.KeyedCollection<string, OpcLabs.BaseLib.Security.KeyManagement.Configuration.SecurityGroupElement> securityGroupElements = null;
 
             // TryOperation reports the failure itself; on failure no result object is set and the
             // method simply returns.
-            if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(dataSetFolderPath, recursive); }))
+            if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(securityGroupFolderPath, recursive); }))
                 return;
 
             // The result has no caption, so default(string) is passed.

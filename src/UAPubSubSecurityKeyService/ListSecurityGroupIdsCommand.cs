@@ -51,7 +51,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             // The parent must be a TargetObjectCommand over the read-only security key service, or
             // the cast throws.
             ListSecurityGroupIds(pubSubSecurityKeyService: ((TargetObjectCommand<IUAReadOnlyPubSubSecurityKeyService>)ParentCommand).Target,
-                dataSetFolderPath: CurrentArguments, recursive: _recursive);
+                securityGroupFolderPath: CurrentArguments, recursive: _recursive);
             return true;
         }
 
@@ -77,16 +77,16 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
         private CommandOption RecursiveCommandOption { get; set; }
 
-        private void ListSecurityGroupIds(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string>? dataSetFolderPath, bool recursive)
+        private void ListSecurityGroupIds(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string>? securityGroupFolderPath, bool recursive)
         {
             Check.RequiresNotNull(pubSubSecurityKeyService, nameof(pubSubSecurityKeyService));
-            Check.RequiresNotNull(dataSetFolderPath, nameof(dataSetFolderPath));
+            Check.RequiresNotNull(securityGroupFolderPath, nameof(securityGroupFolderPath));
 
             StringCollection? securityGroupIds = null;
             if (!TryOperation("Listing security group Ids...",
                 () =>
                 {
-                    securityGroupIds = pubSubSecurityKeyService.ListSecurityGroupIds(dataSetFolderPath, recursive);
+                    securityGroupIds = pubSubSecurityKeyService.ListSecurityGroupIds(securityGroupFolderPath, recursive);
                 })) return;
             // Reached only when TryOperation succeeded, so the identifiers were assigned.
             SetResultObject(securityGroupIds!);
