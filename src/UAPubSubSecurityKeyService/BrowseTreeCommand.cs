@@ -64,11 +64,11 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
             // The choice syntax strings are produced from the enum, so they stay in step with its
             // members when the enum changes.
-            var uaNodeTypes = this.AddParameter("uaSecurityKeyServiceTreeNodeType", EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubSecurityKeyServiceTreeNodeTypes)));
-            var uaNodeTypesArray = this.AddParameter("uaSecurityKeyServiceTreeNodeTypes", EnumUtilities.MultipleChoiceSyntaxString(uaNodeTypes.ToString()));
+            var treeNodeTypeParameter = this.AddParameter("uaSecurityKeyServiceTreeNodeType", EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubSecurityKeyServiceTreeNodeTypes)));
+            var treeNodeTypesParameter = this.AddParameter("uaSecurityKeyServiceTreeNodeTypes", EnumUtilities.MultipleChoiceSyntaxString(treeNodeTypeParameter.ToString()));
             // Parsed as a UAPubSubSecurityKeyServiceTreeNodeTypes value, which replaces the
             // default below rather than adding to it.
-            this.AddOption($"--TreeNodeTypes|-tnt {uaNodeTypesArray}", @"Node types to return",
+            this.AddOption($"--TreeNodeTypes|-tnt {treeNodeTypesParameter}", @"Node types to return",
                 (application, option) => this._treeNodeTypes = ParseEnum<UAPubSubSecurityKeyServiceTreeNodeTypes>(option.ValueNotNull()));
 
             RepeatCommand.AddToParent(this);
