@@ -82,7 +82,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
             // The path string is parsed into its browse names, and the parsed names replace the
             // whole argument collection, so each run starts from a fresh list.
-            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (a, argument) => this.CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
+            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (_, argument) => this.CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
 
             // A flag option: it is either present or absent and takes no value.
             this.RecursiveCommandOption = this.Application.OptionNotNull("--recursive|-r", @"Also return security groups from subfolders, recursively", CommandOptionType.NoValue);

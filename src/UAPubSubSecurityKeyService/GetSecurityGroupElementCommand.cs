@@ -71,10 +71,10 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         {
             base.Reset(parentCommand);
 
-            AddArgument("securityGroupId", "Id of the security group", (a, argument) => this.CurrentArguments.Name = argument.ValueNotNull());
+            AddArgument("securityGroupId", "Id of the security group", (_, argument) => this.CurrentArguments.Name = argument.ValueNotNull());
             // The folder path is parsed into its browse names, as in the browseSecurityGroups
             // command.
-            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (a, argument) => this.CurrentArguments.FolderPath = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
+            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (_, argument) => this.CurrentArguments.FolderPath = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
 
             RepeatCommand.AddToParent(this);
             this.AddUsageExample(BasicUsageExample);

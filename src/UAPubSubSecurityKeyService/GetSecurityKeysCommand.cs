@@ -64,12 +64,12 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         {
             base.Reset(parentCommand);
 
-            this.AddArgument("securityGroupId", "Id of the security group", (a, argument) => CurrentArguments.SecurityGroupId = argument.ValueNotNull());
+            this.AddArgument("securityGroupId", "Id of the security group", (_, argument) => CurrentArguments.SecurityGroupId = argument.ValueNotNull());
             // Parsed with uint.Parse, so a negative or non-numeric value throws FormatException or
             // OverflowException. A value of 0 asks for the current token.
-            this.AddArgument("startingTokenId", "Starting token Id (0 for the current token)", (a, argument) => CurrentArguments.StartingTokenId = uint.Parse(argument.ValueNotNull()));
+            this.AddArgument("startingTokenId", "Starting token Id (0 for the current token)", (_, argument) => CurrentArguments.StartingTokenId = uint.Parse(argument.ValueNotNull()));
             // Also parsed as a uint, so the count cannot be negative.
-            this.AddArgument("requestedKeyCount", "Number of requested keys that should be returned", (a, argument) => CurrentArguments.RequestedKeyCount = uint.Parse(argument.ValueNotNull()));
+            this.AddArgument("requestedKeyCount", "Number of requested keys that should be returned", (_, argument) => CurrentArguments.RequestedKeyCount = uint.Parse(argument.ValueNotNull()));
 
             RepeatCommand.AddToParent(this);
         }
