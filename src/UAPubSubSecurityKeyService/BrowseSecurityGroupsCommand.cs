@@ -107,8 +107,8 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(securityGroupFolderPath, recursive); }))
                 return;
 
-            // The result has no caption, so default(string) is passed.
-            SetResultObject(securityGroupElements, default(string));
+            // The result has no caption, so null is passed.
+            SetResultObject(securityGroupElements, null);
         }
     }
 }

@@ -95,7 +95,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             }))
                 return;
 
-            SetResultObject(treeTraversable, default(string));
+            SetResultObject(treeTraversable, null);
         }
 
         #endregion

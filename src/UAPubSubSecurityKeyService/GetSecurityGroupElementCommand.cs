@@ -92,7 +92,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             if (!TryOperation(@"Getting security group element...", () => { securityGroupElement = pubSubSecurityKeyService.GetSecurityGroupElement(securityGroupDescriptor.Name, securityGroupDescriptor.FolderPath); }))
                 return;
 
-            SetResultObject(securityGroupElement, default(string));
+            SetResultObject(securityGroupElement, null);
         }
     }
 }
