@@ -36,7 +36,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         #endregion
 
         /// <summary>
-        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// Adds this command to the specified parent.
         /// </summary>
         /// <param name="parentCommand">Parent command.</param>
         public static void AddToParent(CommandBase parentCommand)
