@@ -54,8 +54,6 @@ internal class BrowseWriterGroupsCommand : ArgumentsActionCommand<string>
             "Name of the PubSub connection",
             (_, argument) => CurrentArguments = argument.ValueNotNull());
 
-        // Added after the argument so the repeat subcommand is registered on this command once its
-        // own argument is in place.
         RepeatCommand.AddToParent(this);
     }
 

@@ -28,8 +28,6 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             :
             base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new StringCollection())
         {
-            // The minimum argument count of -1 is passed on as it stands; the folder path is given
-            // as the single argument.
             application.Description = @"Browse for security groups in given security group folder";
         }
 

@@ -87,8 +87,8 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             }))
                 return;
 
-            // The key bytes are taken out of the result before the copy below replaces them with
-            // an empty array.
+            // The keys are kept for printing on their own; the copy below has them replaced by an
+            // empty array, and the result itself keeps them.
             var keys = securityKeysInfo.Keys;
             // The copy without keys is printed first, so the metadata stays readable, and the keys
             // are printed separately as dense strings.

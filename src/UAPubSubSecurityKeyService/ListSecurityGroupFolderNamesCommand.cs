@@ -54,8 +54,6 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
                 description: "Path to the folder that contains the security group",
                 evaluateFunction: (_, argument) =>
                     CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
-            // Registering the repeat subcommand is done after the argument so it sees the full
-            // argument set.
             RepeatCommand.AddToParent(this);
         }
 

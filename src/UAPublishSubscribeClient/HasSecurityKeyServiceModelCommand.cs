@@ -46,8 +46,8 @@ namespace OpcCmd.Commands.UAPublishSubscribeClient
         {
             base.Reset(parentCommand);
 
-            // Options are registered again on every reset, so the endpoint goes back to
-            // UAEndpointDescriptor.Null unless given anew.
+            // The endpoint argument and options are registered again on every reset; the endpoint
+            // starts as UAEndpointDescriptor.Null.
             UACommandParts.EndpointDescriptor(this, () => CurrentEndpointDescriptor, descriptor => CurrentEndpointDescriptor = descriptor);
             RepeatCommand.AddToParent(this);
             AddUsageExample(BasicUsageExample);
