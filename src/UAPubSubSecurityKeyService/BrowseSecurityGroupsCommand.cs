@@ -28,15 +28,13 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             :
             base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new StringCollection())
         {
-            // The minimum argument count of -1 is passed on as it stands; the folder path is given
-            // as the single argument.
             application.Description = @"Browse for security groups in given security group folder";
         }
 
         #endregion
 
         /// <summary>
-        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// Adds this command to the specified parent.
         /// </summary>
         /// <param name="parentCommand">Parent command.</param>
         public static void AddToParent(CommandBase parentCommand)
@@ -82,7 +80,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
             // The path string is parsed into its browse names, and the parsed names replace the
             // whole argument collection, so each run starts from a fresh list.
-            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (a, argument) => this.CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
+            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (_, argument) => this.CurrentArguments = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
 
             // A flag option: it is either present or absent and takes no value.
             this.RecursiveCommandOption = this.Application.OptionNotNull("--recursive|-r", @"Also return security groups from subfolders, recursively", CommandOptionType.NoValue);
@@ -95,24 +93,20 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
         private bool _recursive;
 
-        /// <summary>
-        /// The parameter is named dataSetFolderPath, but it carries the security group folder path
-        /// parsed from the argument.
-        /// </summary>
-        private void BrowseSecurityGroups(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string> dataSetFolderPath, bool recursive)
+        private void BrowseSecurityGroups(IUAReadOnlyPubSubSecurityKeyService pubSubSecurityKeyService, IReadOnlyList<string> securityGroupFolderPath, bool recursive)
         {
             Check.RequiresNotNull(pubSubSecurityKeyService, nameof(pubSubSecurityKeyService));
-            Check.RequiresNotNull(dataSetFolderPath, nameof(dataSetFolderPath));
+            Check.RequiresNotNull(securityGroupFolderPath, nameof(securityGroupFolderPath));
 
             System.Collections.ObjectModel.KeyedCollection<string, OpcLabs.BaseLib.Security.KeyManagement.Configuration.SecurityGroupElement> securityGroupElements = null;
 
             // TryOperation reports the failure itself; on failure no result object is set and the
             // method simply returns.
-            if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(dataSetFolderPath, recursive); }))
+            if (!TryOperation(@"Browsing security groups...", () => { securityGroupElements = pubSubSecurityKeyService.BrowseSecurityGroups(securityGroupFolderPath, recursive); }))
                 return;
 
-            // The result has no caption, so default(string) is passed.
-            SetResultObject(securityGroupElements, default(string));
+            // The result has no caption, so null is passed.
+            SetResultObject(securityGroupElements, null);
         }
     }
 }

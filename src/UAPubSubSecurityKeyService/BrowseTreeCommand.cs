@@ -33,7 +33,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         #endregion
 
         /// <summary>
-        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// Adds this command to the specified parent.
         /// </summary>
         /// <param name="parentCommand">Parent command.</param>
         public static void AddToParent(CommandBase parentCommand)
@@ -64,11 +64,11 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
             // The choice syntax strings are produced from the enum, so they stay in step with its
             // members when the enum changes.
-            var uaNodeTypes = this.AddParameter("uaSecurityKeyServiceTreeNodeType", EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubSecurityKeyServiceTreeNodeTypes)));
-            var uaNodeTypesArray = this.AddParameter("uaSecurityKeyServiceTreeNodeTypes", EnumUtilities.MultipleChoiceSyntaxString(uaNodeTypes.ToString()));
+            var treeNodeTypeParameter = this.AddParameter("uaSecurityKeyServiceTreeNodeType", EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubSecurityKeyServiceTreeNodeTypes)));
+            var treeNodeTypesParameter = this.AddParameter("uaSecurityKeyServiceTreeNodeTypes", EnumUtilities.MultipleChoiceSyntaxString(treeNodeTypeParameter.ToString()));
             // Parsed as a UAPubSubSecurityKeyServiceTreeNodeTypes value, which replaces the
             // default below rather than adding to it.
-            this.AddOption($"--TreeNodeTypes|-tnt {uaNodeTypesArray}", @"Node types to return",
+            this.AddOption($"--TreeNodeTypes|-tnt {treeNodeTypesParameter}", @"Node types to return",
                 (application, option) => this._treeNodeTypes = ParseEnum<UAPubSubSecurityKeyServiceTreeNodeTypes>(option.ValueNotNull()));
 
             RepeatCommand.AddToParent(this);
@@ -95,7 +95,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             }))
                 return;
 
-            SetResultObject(treeTraversable, default(string));
+            SetResultObject(treeTraversable, null);
         }
 
         #endregion

@@ -34,7 +34,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         #endregion
 
         /// <summary>
-        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// Adds this command to the specified parent.
         /// </summary>
         /// <param name="parentCommand">Parent command.</param>
         public static void AddToParent(CommandBase parentCommand)
@@ -71,10 +71,10 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         {
             base.Reset(parentCommand);
 
-            AddArgument("securityGroupId", "Id of the security group", (a, argument) => this.CurrentArguments.Name = argument.ValueNotNull());
+            AddArgument("securityGroupId", "Id of the security group", (_, argument) => this.CurrentArguments.Name = argument.ValueNotNull());
             // The folder path is parsed into its browse names, as in the browseSecurityGroups
             // command.
-            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (a, argument) => this.CurrentArguments.FolderPath = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
+            AddArgument("securityGroupFolderPathString", "Path to the folder that contains the security group", (_, argument) => this.CurrentArguments.FolderPath = BrowsePath.Parse(argument.ValueNotNull()).BrowseNames);
 
             RepeatCommand.AddToParent(this);
             this.AddUsageExample(BasicUsageExample);
@@ -92,7 +92,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             if (!TryOperation(@"Getting security group element...", () => { securityGroupElement = pubSubSecurityKeyService.GetSecurityGroupElement(securityGroupDescriptor.Name, securityGroupDescriptor.FolderPath); }))
                 return;
 
-            SetResultObject(securityGroupElement, default(string));
+            SetResultObject(securityGroupElement, null);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         #endregion
 
         /// <summary>
-        /// Populates the command (and its subcommands) in a ficticious parent command.
+        /// Adds this command to the specified parent.
         /// </summary>
         /// <param name="parentCommand">Parent command.</param>
         public static void AddToParent(CommandBase parentCommand)
@@ -64,12 +64,12 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         {
             base.Reset(parentCommand);
 
-            this.AddArgument("securityGroupId", "Id of the security group", (a, argument) => CurrentArguments.SecurityGroupId = argument.ValueNotNull());
+            this.AddArgument("securityGroupId", "Id of the security group", (_, argument) => CurrentArguments.SecurityGroupId = argument.ValueNotNull());
             // Parsed with uint.Parse, so a negative or non-numeric value throws FormatException or
             // OverflowException. A value of 0 asks for the current token.
-            this.AddArgument("startingTokenId", "Starting token Id (0 for the current token)", (a, argument) => CurrentArguments.StartingTokenId = uint.Parse(argument.ValueNotNull()));
+            this.AddArgument("startingTokenId", "Starting token Id (0 for the current token)", (_, argument) => CurrentArguments.StartingTokenId = uint.Parse(argument.ValueNotNull()));
             // Also parsed as a uint, so the count cannot be negative.
-            this.AddArgument("requestedKeyCount", "Number of requested keys that should be returned", (a, argument) => CurrentArguments.RequestedKeyCount = uint.Parse(argument.ValueNotNull()));
+            this.AddArgument("requestedKeyCount", "Number of requested keys that should be returned", (_, argument) => CurrentArguments.RequestedKeyCount = uint.Parse(argument.ValueNotNull()));
 
             RepeatCommand.AddToParent(this);
         }
@@ -87,8 +87,8 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
             }))
                 return;
 
-            // The key bytes are taken out of the result before the copy below replaces them with
-            // an empty array.
+            // The keys are kept for printing on their own; the copy below has them replaced by an
+            // empty array, and the result itself keeps them.
             var keys = securityKeysInfo.Keys;
             // The copy without keys is printed first, so the metadata stays readable, and the keys
             // are printed separately as dense strings.
