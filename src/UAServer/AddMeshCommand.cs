@@ -83,9 +83,8 @@ namespace OpcCmd.Commands.UAServer
             switch (meshName)
             {
                 case "PerformanceNodes":
-                    // The server is cast to EasyUAServerCore to reach its Objects folder, and the
-                    // nodes are created under it.
-                    PerformanceNodes.AddToParent(((EasyUAServerCore)server).Objects, parameter);
+                    // The nodes are created under the Objects folder of the server.
+                    PerformanceNodes.AddToParent(server.Objects, parameter);
                     break;
                 default:
                     throw new ArgumentException("Unknown mesh name.");

@@ -1,4 +1,3 @@
-using System;
 using OpcLabs.BaseLib.Diagnostics;
 using OpcLabs.BaseLib.Extensibility;
 using OpcLabs.BaseLib.Extensibility.Internal;
@@ -41,7 +40,7 @@ namespace OpcCmd.Commands.UAServer
 
             // The plugin management is looked up on the target at call time, so the target must
             // implement IServiceProvider.
-            PluginsCommand.AddToParent(this, _ => ((IServiceProvider)Target).GetService<IPluginManagement>());
+            PluginsCommand.AddToParent(this, _ => Target.GetService<IPluginManagement>());
         }
     }
 }
