@@ -42,22 +42,22 @@ namespace OpcCmd.Commands.UAServer
         {
             Check.RequiresNotNull(command, nameof(command));
 
-            var server1 = new EasyUAServer(command.ServiceProvider.GetRequiredServiceNonNull<Microsoft.Extensions.Configuration.IConfiguration>());
+            var server = new EasyUAServer(command.ServiceProvider.GetRequiredServiceNonNull<Microsoft.Extensions.Configuration.IConfiguration>());
 
             // Clears any nodes the server starts with, so the address space holds only the
             // console, data and demo nodes added below.
-            server1.Objects.Clear();
+            server.Objects.Clear();
 
             // Add the console nodes
-            ConsoleNodes.AddToParent(server1.Objects);
+            ConsoleNodes.AddToParent(server.Objects);
 
             // Add the Data nodes.
-            DataNodes.AddToParent(server1.Objects);
+            DataNodes.AddToParent(server.Objects);
 
             // Add the Demo nodes.
-            DemoNodes.AddToParent(server1.Objects);
+            DemoNodes.AddToParent(server.Objects);
 
-            return server1;
+            return server;
         }
 
         protected override void Reset(CommandBase parentCommand)
