@@ -137,7 +137,7 @@ Subscribe to an OPC UA PubSub dataset, specifying logical parameters (and resolv
         /// <value>
         /// The subscriber.
         /// </value>
-        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)(object)ParentCommand).Target;
+        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)ParentCommand).Target;
 
 
         /// <summary>

@@ -103,7 +103,7 @@ Subscribe to a dataset field, specifying logical parameters (and resolving them 
         /// <value>
         /// The subscriber.
         /// </value>
-        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)(object)ParentCommand).Target;
+        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)ParentCommand).Target;
 
         /// <summary>
         /// Method to implement particular actions of evaluating option values.
