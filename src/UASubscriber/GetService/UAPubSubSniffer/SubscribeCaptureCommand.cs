@@ -102,15 +102,15 @@ namespace OpcCmd.Commands.UASubscriber.GetService.UAPubSubSniffer
 
             // The syntax string lists the enum names, so the help text stays in step with the
             // UAPubSubCaptureTypes members.
-            CommandParameter p1 = AddParameter("uaPubSubCaptureType",
+            CommandParameter captureTypeParameter = AddParameter("uaPubSubCaptureType",
                 EnumUtilities.NameChoiceSyntaxString(typeof(UAPubSubCaptureTypes)));
             // The second parameter refers to the first, giving the help text "type[,type]..." for
             // a comma-separated list.
-            CommandParameter p2 = AddParameter("uaPubSubCaptureTypes", $"{p1}[,{p1}]...");
+            CommandParameter captureTypesParameter = AddParameter("uaPubSubCaptureTypes", $"{captureTypeParameter}[,{captureTypeParameter}]...");
 
             // The default shown in the help text is read from the field when Reset runs, so it
             // shows the value the field holds at that moment.
-            AddOption($"--CaptureTypes|-ct {p2}", $"Capture types filter (default={_captureTypes})", (application, option)
+            AddOption($"--CaptureTypes|-ct {captureTypesParameter}", $"Capture types filter (default={_captureTypes})", (application, option)
                 => _captureTypes = ParseEnum<UAPubSubCaptureTypes>(option.ValueNotNull()));
             // A no-value switch: its presence alone turns the capture data display on, and there
             // is no way to turn it back off once set.
@@ -144,9 +144,9 @@ namespace OpcCmd.Commands.UASubscriber.GetService.UAPubSubSniffer
             SubscribePrologMessage("Subscribing capture");
             // The returned handle is the value later passed to Unsubscribe; SnifferOnCapture is
             // invoked for each capture that matches the type filter.
-            int result = Sniffer.SubscribeCapture(subscribeDataSetArguments, _captureTypes, SnifferOnCapture);
-            GenericInteraction.Information(ServiceProvider, "Capture handle: ", result.ToString());
-            return result;
+            int captureHandle = Sniffer.SubscribeCapture(subscribeDataSetArguments, _captureTypes, SnifferOnCapture);
+            GenericInteraction.Information(ServiceProvider, "Capture handle: ", captureHandle.ToString());
+            return captureHandle;
         }
 
         /// <inheritdoc />
