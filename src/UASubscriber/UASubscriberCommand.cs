@@ -75,14 +75,10 @@ namespace OpcCmd.Commands.UASubscriber
         {
             // Isolated makes this subscriber use its own state and not state shared with other
             // EasyUASubscriber instances.
-            var result = new EasyUASubscriber(configuration)
+            return new EasyUASubscriber(configuration)
             {
                 Isolated = true
             };
-
-            // The factory is called with the command's configuration, so settings reach the
-            // subscriber when it is built.
-            return result;
         }
 
         /// <summary>
