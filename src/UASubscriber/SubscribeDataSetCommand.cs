@@ -144,7 +144,7 @@ Subscribe to an OPC UA PubSub dataset, specifying logical parameters (and resolv
         /// Method to implement particular actions of evaluating option values.
         /// </summary>
         /// <remarks>
-        /// Nothing to evaluate if this method is not overriden.
+        /// Nothing to evaluate if this method is not overridden.
         /// </remarks>
         protected override void Evaluate()
         {

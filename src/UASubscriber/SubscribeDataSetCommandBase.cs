@@ -23,7 +23,7 @@ namespace OpcCmd.Commands.UASubscriber
     #region Class SubscribeDataSetCommandBase
 
     /// <summary>
-    /// A base class for subscription commands whose subscription object has UADataSetHeader returned
+    /// A base class for subscription commands whose subscription object returns PubSub headers
     /// at some point.
     /// </summary>
     /// <typeparam name="TUAPubSubHeader">Type of the PubSub header returned by the subscription object.</typeparam>
@@ -36,10 +36,10 @@ namespace OpcCmd.Commands.UASubscriber
         private SequenceAggregationPad<TUAPubSubHeader, float, object> _temporalSequenceAggregationPad;
 
         /// <summary>
-        /// Gets a value indicating whether the PubSub headers distinct
+        /// Gets a value indicating whether only distinct PubSub headers are output.
         /// </summary>
         /// <value>
-        /// <c>true</c> if [distinct headers only] is represent; otherwise, <c>false</c>.
+        /// <c>true</c> if only distinct headers are output; otherwise, <c>false</c>.
         /// </value>
         protected bool DistinctHeadersOnly { get; private set; }
         /// <summary>

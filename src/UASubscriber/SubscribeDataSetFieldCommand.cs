@@ -204,7 +204,7 @@ Subscribe to a dataset field, specifying logical parameters (and resolving them 
         }
 
         /// <summary>
-        /// The target of the command
+        /// The dataset field to subscribe to.
         /// </summary>
         private readonly UADataSetFieldDescriptor _dataSetFieldDescriptor = "#0";
 

@@ -11,7 +11,7 @@ using OpcLabs.CommandLine.Commands;
 namespace OpcCmd.Commands.UASubscriber.GetService
 {
     /// <summary>
-    /// A command the represents a place where subcommands, representing service objects acquired
+    /// A command that represents a place where subcommands, representing service objects acquired
     /// by calling IServiceProvider.GetService, are placed.
     /// </summary>
     internal class GetServiceCommand : CommonCommand

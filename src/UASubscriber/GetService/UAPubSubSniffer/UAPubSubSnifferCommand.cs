@@ -21,7 +21,7 @@ namespace OpcCmd.Commands.UASubscriber.GetService.UAPubSubSniffer
             Func<CommandBase, IEasyUASubscriber> createSubscriberFunction, CommandBase parentCommand, int? interactiveUsage)
             : base(Check.PassThroughNonNull(application, nameof(application)), createTargetFunction, parentCommand, null, interactiveUsage)
         {
-            // The subscriber is created lazily, so the parent's target is only cast to
+            // The subscriber is created lazily, so the grandparent's target is only cast to
             // IEasyUASubscriber when a subcommand first uses it.
             application.Description = "Captures PubSub traffic";
             _lazySubscriber = new Lazy<IEasyUASubscriber>(() => createSubscriberFunction(this));
