@@ -137,14 +137,14 @@ Subscribe to an OPC UA PubSub dataset, specifying logical parameters (and resolv
         /// <value>
         /// The subscriber.
         /// </value>
-        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)(object)ParentCommand).Target;
+        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)ParentCommand).Target;
 
 
         /// <summary>
         /// Method to implement particular actions of evaluating option values.
         /// </summary>
         /// <remarks>
-        /// Nothing to evaluate if this method is not overriden.
+        /// Nothing to evaluate if this method is not overridden.
         /// </remarks>
         protected override void Evaluate()
         {

@@ -103,7 +103,7 @@ Subscribe to a dataset field, specifying logical parameters (and resolving them 
         /// <value>
         /// The subscriber.
         /// </value>
-        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)(object)ParentCommand).Target;
+        protected override IEasyUASubscriber Subscriber => ((UASubscriberCommand)ParentCommand).Target;
 
         /// <summary>
         /// Method to implement particular actions of evaluating option values.
@@ -204,7 +204,7 @@ Subscribe to a dataset field, specifying logical parameters (and resolving them 
         }
 
         /// <summary>
-        /// The target of the command
+        /// The dataset field to subscribe to.
         /// </summary>
         private readonly UADataSetFieldDescriptor _dataSetFieldDescriptor = "#0";
 
