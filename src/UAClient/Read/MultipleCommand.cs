@@ -49,7 +49,7 @@ namespace OpcCmd.Commands.UAClient.Read
             Check.AssertNotNull(readCommand);
 
             // Arguments...
-            var optionalArraysSpecified = true;
+            var useDefaultRepeat = true;
 
             // Copy so the parent's arguments are not changed; State starts empty for SetState to
             // prepend to.
@@ -62,11 +62,11 @@ namespace OpcCmd.Commands.UAClient.Read
             if (AttributeIdList.Count != 0)
             {
                 // Attribute IDs were given, so the default repeat of 10 no longer applies.
-                optionalArraysSpecified = false;
+                useDefaultRepeat = false;
                 // Captured separately so the lambda reads the earlier sequence, not the reassigned
                 // one.
-                var argumentsSequence2 = argumentsSequence;
-                argumentsSequence = AttributeIdList.SelectMany(id => argumentsSequence2.Select(arguments =>
+                var sequence = argumentsSequence;
+                argumentsSequence = AttributeIdList.SelectMany(id => sequence.Select(arguments =>
                 {
                     UAReadArguments newArguments = SetState(arguments, id);
                     newArguments.AttributeId = id;
@@ -77,15 +77,15 @@ namespace OpcCmd.Commands.UAClient.Read
             // Without parameterization, generate repetition of read arguments according to the repeat count.
             int repeat = Repeat;
             // Repeat -1 means unset; without attribute IDs it defaults to 10 reads.
-            if ((repeat == -1) && optionalArraysSpecified)
+            if ((repeat == -1) && useDefaultRepeat)
                 repeat = 10;
 
             // E.g. 2 IDs and repeat 3 give 6 reads, State (i, id).
             if (repeat != -1)
             {
-                var argumentsSequence2 = argumentsSequence;
+                var sequence = argumentsSequence;
                 argumentsSequence = from i in Enumerable.Range(0, repeat)
-                                    from arguments in argumentsSequence2
+                                    from arguments in sequence
                                     select SetState(arguments, i);
             }
 

@@ -57,7 +57,7 @@ namespace OpcCmd.Commands.UAClient.Subscribe
             Check.AssertNotNull(subscribeCommand);
 
             // Arguments...
-            var optionalArraysSpecified = true;
+            var useDefaultRepeat = true;
 
             // Copy so that the parent's arguments object is not modified; State starts as an empty
             // functional list that SetState prepends to.
@@ -71,13 +71,13 @@ namespace OpcCmd.Commands.UAClient.Subscribe
             if (AttributeIdList.Count != 0)
             {
                 // Attribute IDs were given, so the default repeat of 10 no longer applies.
-                optionalArraysSpecified = false;
+                useDefaultRepeat = false;
                 // Captured in a separate local because the lambda must see the previous sequence,
                 // not the reassigned variable.
-                var argumentsSequence2 = argumentsSequence;
+                var sequence = argumentsSequence;
                 // One item per attribute ID; State gets the ID prepended, so items stay
                 // distinguishable.
-                argumentsSequence = AttributeIdList.SelectMany(id => argumentsSequence2.Select(arguments =>
+                argumentsSequence = AttributeIdList.SelectMany(id => sequence.Select(arguments =>
                 {
                     UAMonitoredItemArguments newArguments = SetState(arguments, id);
                     newArguments.AttributeId = id;
@@ -88,7 +88,7 @@ namespace OpcCmd.Commands.UAClient.Subscribe
             // Without parameterization, generate repetition of monitored items according to the repeat count.
             int repeat = Repeat;
             // Repeat -1 means none given; with no attribute IDs either, it defaults to 10 items.
-            if ((repeat == -1) && optionalArraysSpecified)
+            if ((repeat == -1) && useDefaultRepeat)
                 repeat = 10;
 
             // With attribute IDs and no repeat, items are not repeated. E.g. 3 IDs and repeat 2
@@ -96,9 +96,9 @@ namespace OpcCmd.Commands.UAClient.Subscribe
             if (repeat != -1)
             {
                 // Same capture reason as above: the query must read the earlier sequence.
-                var argumentsSequence2 = argumentsSequence;
+                var sequence = argumentsSequence;
                 argumentsSequence = from i in Enumerable.Range(0, repeat)
-                                    from arguments in argumentsSequence2
+                                    from arguments in sequence
                                     select SetState(arguments, i);
             }
 

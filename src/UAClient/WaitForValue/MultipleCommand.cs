@@ -41,9 +41,9 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
             Check.AssertNotNull(parentCommand);
 
             // A default of ten repeats applies only when no attribute IDs are given.
-            bool repeatModeSpecified = true;
+            bool useDefaultRepeat = true;
 
-            // Each generated item carries a state list; it starts empty so every later Adjust can
+            // Each generated item carries a state list; it starts empty so every later SetState can
             // prepend to it.
             UAMonitoredItemArguments baseArguments = new UAMonitoredItemArguments(parentCommand.Arguments)
             {
@@ -55,14 +55,14 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
             // with its ID in State.
             if (AttributeIdList.Count != 0)
             {
-                repeatModeSpecified = false;
+                useDefaultRepeat = false;
                 // The lambda captures a copy, because argumentsSequence is reassigned and a lazy
                 // query reading it would refer to itself.
                 IEnumerable<UAMonitoredItemArguments> sequence = argumentsSequence;
                 argumentsSequence = AttributeIdList.SelectMany(id => sequence.Select(
                     (UAMonitoredItemArguments arguments) =>
                     {
-                        UAMonitoredItemArguments copy = Adjust(arguments, id);
+                        UAMonitoredItemArguments copy = SetState(arguments, id);
                         copy.AttributeId = id;
                         return copy;
                     }));
@@ -70,7 +70,7 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
 
             // Repeat of -1 means no repeat option was given.
             int repeat = Repeat;
-            if ((repeat == -1) && repeatModeSpecified)
+            if ((repeat == -1) && useDefaultRepeat)
                 repeat = 10;
 
             // Each repeat index wraps the whole current sequence: two IDs and repeat 3 give six
@@ -81,7 +81,7 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
                 // A repeat of zero yields an empty array.
                 argumentsSequence = Enumerable.Range(0, repeat)
                     .SelectMany(i => sequence.Select(
-                        (UAMonitoredItemArguments arguments) => Adjust(arguments, i)));
+                        (UAMonitoredItemArguments arguments) => SetState(arguments, i)));
             }
 
             // Materialized once so the count in the progress message matches what is sent.
@@ -122,7 +122,7 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
         /// Returns a new copy whose State is the given value prepended to the source's state list;
         /// the source is left unchanged.
         /// </summary>
-        internal static UAMonitoredItemArguments Adjust(UAMonitoredItemArguments arguments, object state)
+        internal static UAMonitoredItemArguments SetState(UAMonitoredItemArguments arguments, object state)
         {
             // State must already be a FunctionalList<object>, or the cast below throws.
             Check.AssertNotNull(arguments);
