@@ -60,7 +60,7 @@ namespace OpcCmd.Commands.UAClient
                         // Star?
                         if (value == "*")
                             AttributeIdList.AddRange((Enum.GetValues(typeof(UAAttributeId)).Cast<UAAttributeId>()
-                                .Where(id => id != 0)
+                                .Where(id => id != UAAttributeId.Null)
                                 .OrderBy(id => id)).ToList());
                         else
                             AttributeIdList.Add(ParseEnum<UAAttributeId>(value));

@@ -78,7 +78,7 @@ namespace OpcCmd.Commands.UAClient.Read
             int repeat = Repeat;
             // Repeat -1 means unset; without attribute IDs it defaults to 10 reads.
             if ((repeat == -1) && useDefaultRepeat)
-                repeat = 10;
+                repeat = DefaultRepeat;
 
             // E.g. 2 IDs and repeat 3 give 6 reads, State (i, id).
             if (repeat != -1)

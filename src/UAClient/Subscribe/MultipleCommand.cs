@@ -89,7 +89,7 @@ namespace OpcCmd.Commands.UAClient.Subscribe
             int repeat = Repeat;
             // Repeat -1 means none given; with no attribute IDs either, it defaults to 10 items.
             if ((repeat == -1) && useDefaultRepeat)
-                repeat = 10;
+                repeat = DefaultRepeat;
 
             // With attribute IDs and no repeat, items are not repeated. E.g. 3 IDs and repeat 2
             // give 6 items, State (i, id).

@@ -71,7 +71,7 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
             // Repeat of -1 means no repeat option was given.
             int repeat = Repeat;
             if ((repeat == -1) && useDefaultRepeat)
-                repeat = 10;
+                repeat = DefaultRepeat;
 
             // Each repeat index wraps the whole current sequence: two IDs and repeat 3 give six
             // items, with State holding the index before the ID.

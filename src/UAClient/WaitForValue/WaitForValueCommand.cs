@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
         /// <summary>
         /// -1 is the default; TimeoutUtilities formats it for the help text.
         /// </summary>
-        public int Timeout { get; private set; } = -1;
+        public int Timeout { get; private set; } = System.Threading.Timeout.Infinite;
 
         public WaitForValueCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand,
