@@ -85,10 +85,10 @@ namespace OpcCmd.Commands.UAClient
             this.NodeDescriptor(() => CurrentArguments.NodeDescriptor, descriptor => CurrentArguments.NodeDescriptor = descriptor);
 
             // MethodNodeDescriptor
-            AddArgument("uaMethodNodeDescriptor", $"Method node descriptor", (_, argument) => CurrentArguments.MethodNodeDescriptor = new UANodeDescriptor(argument.ValueNotNull()));
+            AddArgument("uaMethodNodeDescriptor", "Method node descriptor", (_, argument) => CurrentArguments.MethodNodeDescriptor = new UANodeDescriptor(argument.ValueNotNull()));
 
             // InputArguments
-            AddArgument("inputArguments", $"Input arguments", true,
+            AddArgument("inputArguments", "Input arguments", true,
                 (_, argument) => CurrentArguments.InputArguments = argument.Values.Select(s => UAUtilities
                     .ParseVariant(s, !ProgramOptions.CaseSensitive, ProgramOptions.Abbreviations)).ToArray());
 

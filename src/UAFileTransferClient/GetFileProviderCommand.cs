@@ -44,7 +44,7 @@ namespace OpcCmd.Commands.UAFileTransferClient
                     // The parent is always a UAFileTransferClientCommand, so its Target is the
                     // file transfer client; the provider is created lazily, only when the chained
                     // command runs, using the endpoint and node parsed by Reset.
-                    var fileProvider = ((IEasyUAFileTransferClient) ((TargetObjectCommand<IEasyUAFileTransferClient>) ParentCommand).Target).GetWritableFileProvider(CurrentEndpointDescriptor, CurrentNodeDescriptor);
+                    var fileProvider = ((TargetObjectCommand<IEasyUAFileTransferClient>) ParentCommand).Target.GetWritableFileProvider(CurrentEndpointDescriptor, CurrentNodeDescriptor);
                     // The position starts at the root of the provider, with no parent and no name.
                     return new FileSystemNodeTreePosition(null, null, fileProvider);
                 },

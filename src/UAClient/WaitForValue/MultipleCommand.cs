@@ -127,11 +127,10 @@ namespace OpcCmd.Commands.UAClient.WaitForValue
             // State must already be a FunctionalList<object>, or the cast below throws.
             Check.AssertNotNull(arguments);
             
-            UAMonitoredItemArguments result = new UAMonitoredItemArguments(arguments)
+            return new UAMonitoredItemArguments(arguments)
             {
                 State = FunctionalList.Construct(state, (FunctionalList<object>) arguments.State)
             };
-            return result;
         }
     }
 }

@@ -100,8 +100,8 @@ namespace OpcCmd.Commands.UAClient.GetService.UAClientConnectionControl
             // The arguments object is the endpoint descriptor itself, so the setter replaces
             // CurrentArguments as a whole instead of setting a property on it.
             UACommandParts.EndpointDescriptor(this,
-                () => (CurrentArguments),
-                descriptor => (CurrentArguments) = descriptor);
+                () => CurrentArguments,
+                descriptor => CurrentArguments = descriptor);
 
             AddUsageExample(BasicUsageExample);
 
@@ -138,8 +138,7 @@ namespace OpcCmd.Commands.UAClient.GetService.UAClientConnectionControl
             // LockConnection throws.
             GenericInteraction.Information(ServiceProvider, "Locking connection...");
 
-            var lockHandle = clientConnectionControl.LockConnection(endpointDescriptor);
-            return lockHandle;
+            return clientConnectionControl.LockConnection(endpointDescriptor);
         }
 
         /// ----------------------------------------------------------------

@@ -150,8 +150,7 @@ namespace OpcCmd.Commands.UAClient.GetService.UAClientNodeRegistration
             // registration then throws.
             GenericInteraction.Information(ServiceProvider, "Registering node...");
 
-            var registrationHandle = clientNodeRegistration.RegisterNode(nodeArguments);
-            return registrationHandle;
+            return clientNodeRegistration.RegisterNode(nodeArguments);
         }
 
         /// ----------------------------------------------------------------
