@@ -64,14 +64,14 @@ namespace OpcCmd.Commands.UAClient.GetService
             // run, so a rebuilt command tree still has all of them.
             LicenseInfoProviderCommand.AddToParent(this);
 
-            UAClientServerApplication.UAClientServerApplicationCommand.AddToParent(this);
+            UAClientServerApplicationCommand.AddToParent(this);
 
             // The connection control and node registration subcommands fetch their service from
             // this command's parent (parentCommand.ParentCommand), so this command has to stay
             // directly under the client target command.
             UAClientConnectionControlCommand.AddToParent(this);
 
-            UAClientNodeRegistration.UAClientNodeRegistrationCommand.AddToParent(this);
+            UAClientNodeRegistrationCommand.AddToParent(this);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace OpcCmd.Commands.UAClient.Read
         /// Gets the corresponding EasyUAClient object.
         /// </summary>
         /// ----------------------------------------------------------------
-        public OpcLabs.EasyOpc.UA.IEasyUAClient Client => ((UAClientCommand) ParentCommand).Target;
+        public IEasyUAClient Client => ((UAClientCommand) ParentCommand).Target;
 
         /// ----------------------------------------------------------------
         /// <summary>
@@ -105,7 +105,7 @@ namespace OpcCmd.Commands.UAClient.Read
         /// <c>true</c> to return only value.
         /// </param>
         /// ----------------------------------------------------------------
-        protected virtual void Read(OpcLabs.EasyOpc.UA.IEasyUAClient client, UAReadArguments readArguments,
+        protected virtual void Read(IEasyUAClient client, UAReadArguments readArguments,
             bool valueOnly)
         {
             Check.RequiresNotNull(client, nameof(client));
@@ -124,7 +124,7 @@ namespace OpcCmd.Commands.UAClient.Read
             }
             else
             {
-                OpcLabs.EasyOpc.UA.UAAttributeData attributeData = null;
+                UAAttributeData attributeData = null;
 
                 // When TryOperation returns false the result object is left unset, so no partial
                 // or null attribute data is shown.
@@ -159,7 +159,7 @@ namespace OpcCmd.Commands.UAClient.Read
             AddArgument(UAStockParameters.UAAttributeId(this).Name, "Attribute Id",
                 (_, argument) =>
                     CurrentArguments.AttributeId =
-                        ParseEnum<OpcLabs.EasyOpc.UA.UAAttributeId>(argument.ValueNotNull()));
+                        ParseEnum<UAAttributeId>(argument.ValueNotNull()));
 
             // The index range text goes through the standard parser, for example "0" for a single
             // element or "0:1" for the first two.

@@ -241,7 +241,7 @@ namespace OpcCmd.Commands.UAClient.Subscribe
 
             // Same timing as the multiple variant: elapsed covers the whole run and feeds
             // SubscribeEpilog.
-            long startTicks = OpcLabs.BaseLib.Timing.SystemTiming.Instance.GetTickCount64();
+            long startTicks = SystemTiming.Instance.GetTickCount64();
 
             // Prolog for beginning aggregations etc.
             SubscribeProlog();
@@ -251,7 +251,7 @@ namespace OpcCmd.Commands.UAClient.Subscribe
                 () => Subscribe(client, monitoredItemArguments), // Initiate operation
                 handle => Unsubscribe(client, handle));  // Cancel (stop)
 
-            long endTicks = OpcLabs.BaseLib.Timing.SystemTiming.Instance.GetTickCount64();
+            long endTicks = SystemTiming.Instance.GetTickCount64();
             long ticksElapsed = endTicks - startTicks;
 
             // Epilog for ending aggregations etc.
