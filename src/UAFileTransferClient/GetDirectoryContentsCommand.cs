@@ -12,13 +12,11 @@ using OpcLabs.EasyOpc.UA.FileTransfer;
 namespace OpcCmd.Commands.UAFileTransferClient
 {
     /// <summary>
-    /// Command "getDirectoryContents".
+    /// Command "getDirectoryContents": lists a server-side directory through a chained
+    /// file-provider command.
     /// </summary>
     internal class GetDirectoryContentsCommand : CommandBase
     {
-        /// <summary>
-        /// Command that lists a server-side directory through a chained file-provider command.
-        /// </summary>
         public const string BasicUsageExample = "opc.tcp://localhost:48030 nsu=http://www.unifiedautomation.com/DemoServer/;s=Demo.Files.FileSystem";
 
         public GetDirectoryContentsCommand(CommandLineApplication application, CommandBase parentCommand)

@@ -12,14 +12,11 @@ using OpcLabs.EasyOpc.UA.FileTransfer;
 namespace OpcCmd.Commands.UAFileTransferClient
 {
     /// <summary>
-    /// Command "getFileInfo".
+    /// Command "getFileInfo": shows details of one server-side file or directory through a chained
+    /// file-provider command.
     /// </summary>
     internal class GetFileInfoCommand : CommandBase
     {
-        /// <summary>
-        /// Command that shows details of one server-side file or directory through a chained
-        /// file-provider command.
-        /// </summary>
         public const string BasicUsageExample = "opc.tcp://localhost:48030 nsu=http://www.unifiedautomation.com/DemoServer/;s=Demo.Files.TextFile";
 
         public GetFileInfoCommand(CommandLineApplication application, CommandBase parentCommand)
