@@ -65,7 +65,7 @@ namespace OpcCmd.Commands.DAClient.ReadItem
         /// </summary>
         public IEasyDAClient Client => ((DAClientCommand) ParentCommand).Target;
 
-        public new const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
+        public const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
 
         /// <summary>
         /// Set by the --value option, and also read by the multiple subcommand.

@@ -65,10 +65,9 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
         public IEasyDAClient Client => ((DAClientCommand) ParentCommand).Target;
 
         /// <summary>
-        /// 'new' hides the inherited BasicUsageExample, so usage examples below are built from this
-        /// value.
+        /// The usage examples below are built from this value.
         /// </summary>
-        public new const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
+        public const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
 
         #endregion // Public Properties
 
