@@ -70,7 +70,7 @@ namespace OpcCmd.Commands.DAClient
         {
             base.FromDefault();
 
-            _currentParentNodeDescriptor = NodeDescriptor;
+            _currentNodeDescriptor = NodeDescriptor;
             _currentServerDescriptor = ServerDescriptor;
         }
 
@@ -84,8 +84,8 @@ namespace OpcCmd.Commands.DAClient
                 descriptor => _currentServerDescriptor = descriptor);
 
             OpcCmd.Commands.DA.DACommandParts.NodeDescriptor(this,
-                () => _currentParentNodeDescriptor,
-                descriptor => _currentParentNodeDescriptor = descriptor);
+                () => _currentNodeDescriptor,
+                descriptor => _currentNodeDescriptor = descriptor);
 
             RepeatCommand.AddToParent(this);
 
@@ -100,22 +100,22 @@ namespace OpcCmd.Commands.DAClient
         {
             base.ToDefault();
 
-            NodeDescriptor = _currentParentNodeDescriptor;
+            NodeDescriptor = _currentNodeDescriptor;
             ServerDescriptor = _currentServerDescriptor;
         }
 
-        DANodeDescriptor _currentParentNodeDescriptor = DANodeDescriptor.Root;
+        DANodeDescriptor _currentNodeDescriptor = DANodeDescriptor.Root;
         ServerDescriptor _currentServerDescriptor = new ServerDescriptor();
 
         private DANodeDescriptor _nodeDescriptor = DANodeDescriptor.Root;
         private ServerDescriptor _serverDescriptor = new ServerDescriptor();
 
         private void BrowseAccessPaths(IEasyDAClient client, ServerDescriptor serverDescriptor,
-            DANodeDescriptor parentNodeDescriptor)
+            DANodeDescriptor nodeDescriptor)
         {
             Check.RequiresNotNull(client, nameof(client));
             Check.RequiresNotNull(serverDescriptor, nameof(serverDescriptor));
-            Check.RequiresNotNull(parentNodeDescriptor, nameof(parentNodeDescriptor));
+            Check.RequiresNotNull(nodeDescriptor, nameof(nodeDescriptor));
 
             string[] accessPathArray = null;
             // When the operation fails, TryOperation handles it, and no result is set.
@@ -123,7 +123,7 @@ namespace OpcCmd.Commands.DAClient
                 "Browsing access paths...",
                 delegate
                 {
-                    accessPathArray = client.BrowseAccessPaths(serverDescriptor, parentNodeDescriptor);
+                    accessPathArray = client.BrowseAccessPaths(serverDescriptor, nodeDescriptor);
                 }))
                 return;
         

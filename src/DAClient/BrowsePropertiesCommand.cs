@@ -60,7 +60,7 @@ namespace OpcCmd.Commands.DAClient
         protected override void FromDefault()
         {
             base.FromDefault();
-            _currentParentNodeDescriptor = NodeDescriptor;
+            _currentNodeDescriptor = NodeDescriptor;
             _currentServerDescriptor = ServerDescriptor;
         }
 
@@ -72,8 +72,8 @@ namespace OpcCmd.Commands.DAClient
             // the public properties.
             Opc.OpcCommandParts.ServerDescriptor(this, () => _currentServerDescriptor,
                 descriptor => _currentServerDescriptor = descriptor);
-            DACommandParts.NodeDescriptor(this, () => _currentParentNodeDescriptor,
-                descriptor => _currentParentNodeDescriptor = descriptor);
+            DACommandParts.NodeDescriptor(this, () => _currentNodeDescriptor,
+                descriptor => _currentNodeDescriptor = descriptor);
             RepeatCommand.AddToParent(this);
 
             AddUsageExample(BasicUsageExample);
@@ -87,23 +87,23 @@ namespace OpcCmd.Commands.DAClient
         protected override void ToDefault()
         {
             base.ToDefault();
-            NodeDescriptor = _currentParentNodeDescriptor;
+            NodeDescriptor = _currentNodeDescriptor;
             ServerDescriptor = _currentServerDescriptor;
         }
 
         private void BrowseProperties(OpcLabs.EasyOpc.DataAccess.IEasyDAClient client,
-            OpcLabs.EasyOpc.ServerDescriptor serverDescriptor, DANodeDescriptor parentNodeDescriptor)
+            OpcLabs.EasyOpc.ServerDescriptor serverDescriptor, DANodeDescriptor nodeDescriptor)
         {
             Check.RequiresNotNull(client, nameof(client));
             Check.RequiresNotNull(serverDescriptor, nameof(serverDescriptor));
-            Check.RequiresNotNull(parentNodeDescriptor, nameof(parentNodeDescriptor));
+            Check.RequiresNotNull(nodeDescriptor, nameof(nodeDescriptor));
 
             DAPropertyElementCollection propertyElementCollection = null;
             // When the operation fails, TryOperation returns false and no result object is set.
             if (!TryOperation("Browsing properties...", delegate
                 {
                     propertyElementCollection =
-                        client.BrowseProperties(serverDescriptor, parentNodeDescriptor);
+                        client.BrowseProperties(serverDescriptor, nodeDescriptor);
                 }))
                 return;
             // A successful browse must have assigned the collection inside the delegate.
@@ -115,7 +115,7 @@ namespace OpcCmd.Commands.DAClient
         /// The node defaults to the root, so a run without a node argument browses the properties
         /// of the root.
         /// </summary>
-        private DANodeDescriptor _currentParentNodeDescriptor = DANodeDescriptor.Root;
+        private DANodeDescriptor _currentNodeDescriptor = DANodeDescriptor.Root;
 
         private OpcLabs.EasyOpc.ServerDescriptor _currentServerDescriptor = new OpcLabs.EasyOpc.ServerDescriptor();
         private DANodeDescriptor _nodeDescriptor = DANodeDescriptor.Root;
