@@ -86,11 +86,11 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
                 repeat = 10; // default
             if (repeat != -1)
             {
-                var iEnumerableArguments = itemGroupArgumentsSequence;
+                var sequence = itemGroupArgumentsSequence;
                 // With repeat 4 the States are [0] through [3], so the events of otherwise
                 // identical subscriptions can be told apart.
                 itemGroupArgumentsSequence = Enumerable.Range(0, repeat).SelectMany(
-                    (i) => iEnumerableArguments.Select(
+                    (i) => sequence.Select(
                         (arguments) => Create(arguments, i)));
             }
 

@@ -72,11 +72,11 @@ namespace OpcCmd.Commands.DAClient.WaitForItemValue
                 repeat = 10; // default
             if (repeat != -1)
             {
-                var iEnumerableArguments = itemGroupArgumentsSequence;
+                var sequence = itemGroupArgumentsSequence;
                 // Each copy gets its index pushed onto the State list, so with repeat 3 the States
                 // are [0], [1] and [2] and results can be told apart.
                 itemGroupArgumentsSequence = Enumerable.Range(0, repeat).SelectMany(
-                    (i) => iEnumerableArguments.Select(
+                    (i) => sequence.Select(
                         (arguments) => Create(arguments, i)));
             }
 
