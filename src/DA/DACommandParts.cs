@@ -70,7 +70,7 @@ namespace OpcCmd.Commands.DA
         /// Adds argument and options to specify DA item.
         /// </summary>
         /// <param name="parentCommand">The parent command.</param>
-        /// <param name="withRequestedDataTypeArgument">If <b>true</b>, processes also agument for requested data type.
+        /// <param name="withRequestedDataTypeArgument">If <b>true</b>, processes also argument for requested data type.
         /// </param>
         /// <param name="getItemDescriptorFunction">The function to get item descriptor currently.</param>
         /// <param name="setItemDescriptorAction">The action to set item descriptor.</param>

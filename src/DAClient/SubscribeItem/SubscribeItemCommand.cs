@@ -28,7 +28,7 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
         /// Constructor.
         /// </summary>
         /// <param name="application">Command line application object.</param>
-        /// <param name="parentCommand">Parent command;</param>
+        /// <param name="parentCommand">Parent command.</param>
         public SubscribeItemCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand,
                 -1, () => new DAItemGroupArguments() { GroupParameters = 1000 })
