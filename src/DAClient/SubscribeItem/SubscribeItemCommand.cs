@@ -28,7 +28,7 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
         /// Constructor.
         /// </summary>
         /// <param name="application">Command line application object.</param>
-        /// <param name="parentCommand">Parent command;</param>
+        /// <param name="parentCommand">Parent command.</param>
         public SubscribeItemCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand,
                 -1, () => new DAItemGroupArguments() { GroupParameters = 1000 })
@@ -65,10 +65,9 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
         public IEasyDAClient Client => ((DAClientCommand) ParentCommand).Target;
 
         /// <summary>
-        /// 'new' hides the inherited BasicUsageExample, so usage examples below are built from this
-        /// value.
+        /// The usage examples below are built from this value.
         /// </summary>
-        public new const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
+        public const string BasicUsageExample = "OPCLabs.KitServer.2 Demo.Ramp";
 
         #endregion // Public Properties
 
