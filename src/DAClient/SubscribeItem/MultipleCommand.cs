@@ -83,7 +83,7 @@ namespace OpcCmd.Commands.DAClient.SubscribeItem
             // Without a repeat option, 10 subscriptions are made; since -1 is replaced first, the
             // next test always passes.
             if (repeat == -1)
-                repeat = 10; // default
+                repeat = DefaultRepeat;
             if (repeat != -1)
             {
                 var sequence = itemGroupArgumentsSequence;

@@ -69,7 +69,7 @@ namespace OpcCmd.Commands.DAClient.WaitForItemValue
             // Without a repeat option the batch holds 10 copies of the parent arguments; since -1
             // is replaced first, the next test always passes.
             if (repeat == -1)
-                repeat = 10; // default
+                repeat = DefaultRepeat;
             if (repeat != -1)
             {
                 var sequence = itemGroupArgumentsSequence;
