@@ -44,7 +44,7 @@ namespace OpcCmd.Commands.AEClient
         /// <param name="parentCommand">Parent command, or null if this is a top-level command.</param>
         public GetConditionStateCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application), parentCommand,
-                requiredCountMinusOne: -1, () => VoidObject.Instance)
+                interactiveUsage: -1, () => VoidObject.Instance)
         {
             application.Description = "Get state of the specified OPC A&E condition";
         }

@@ -16,7 +16,7 @@ namespace OpcCmd.Commands.AEClient
         public GetServiceCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Always.PassThroughNonNull(application), parentCommand,
                 Always.PassThroughNonNull(parentCommand).ServiceProvider,
-                initialTargetObject: null, requiredCountMinusOne: 0)
+                creationContext: null, interactiveUsage: 0)
         {
             // The base receives no target object and takes the parent's ServiceProvider, so any
             // service obtained here comes from the parent's provider.

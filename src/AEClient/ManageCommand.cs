@@ -16,7 +16,7 @@ namespace OpcCmd.Commands.AEClient
         /// <param name="parentCommand">Parent command, or null if this is a top-level command.</param>
         public ManageCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application), _ => new EasyAEClientManagement(),
-                parentCommand, initialTargetObject: null, requiredCountMinusOne: 0)
+                parentCommand, creationContext: null, interactiveUsage: 0)
         {
             // The target is a new EasyAEClientManagement made by the factory passed to the base,
             // not the parent's client, so managing the component does not touch the parent's

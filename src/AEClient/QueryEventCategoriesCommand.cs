@@ -33,7 +33,7 @@ namespace OpcCmd.Commands.AEClient
         /// <param name="parentCommand">Parent command, or null if this is a top-level command.</param>
         public QueryEventCategoriesCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application), parentCommand,
-                requiredCountMinusOne: -1, () => VoidObject.Instance)
+                interactiveUsage: -1, () => VoidObject.Instance)
         {
             application.Description = "Query event categories supported by the server";
         }

@@ -36,7 +36,7 @@ namespace OpcCmd.Commands.AEClient
         /// <param name="parentCommand">Parent command, or null if this is a top-level command.</param>
         public QuerySourceConditionsCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application), parentCommand,
-                requiredCountMinusOne: -1, () => VoidObject.Instance)
+                interactiveUsage: -1, () => VoidObject.Instance)
         {
             application.Description = "Query event conditions associated with the specified source";
         }

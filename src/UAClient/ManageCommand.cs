@@ -17,7 +17,7 @@ namespace OpcCmd.Commands.UAClient
         // Initialization
 
         public ManageCommand(CommandLineApplication application, CommandBase parentCommand) :
-            base(Check.PassThroughNonNull(application), (CommandBase _) => new EasyUAClientManagement(), parentCommand, depth: 0)
+            base(Check.PassThroughNonNull(application), (CommandBase _) => new EasyUAClientManagement(), parentCommand, interactiveUsage: 0)
         {
             application.Description = "Manage the component";
         }

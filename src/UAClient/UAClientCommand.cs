@@ -50,7 +50,7 @@ namespace OpcCmd.Commands.UAClient
                 }
 
                 return client;
-            }, parentCommand, depth: 0)
+            }, parentCommand, interactiveUsage: 0)
         {
             application.Description = "Perform OPC UA client operations";
         }

@@ -18,8 +18,8 @@ internal class ApplicationIdDictionaryQCommand : ArgumentsActionCommand<VoidObje
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: null,
-            argumentsDefaultFunction: () => VoidObject.Instance
+            interactiveUsage: null,
+            createArgumentsFunction: () => VoidObject.Instance
         )
     {
         application.Description = "[GDS] Display application IDs for each GDS endpoint";

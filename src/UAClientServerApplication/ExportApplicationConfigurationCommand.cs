@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "MyApplication";
 
         public ExportApplicationConfigurationCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1, commandResultSource: () =>
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1, createArgumentsFunction: () =>
                 "Application.Config.xml"
             )
         {

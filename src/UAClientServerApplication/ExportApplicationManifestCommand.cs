@@ -21,8 +21,8 @@ internal class ExportApplicationManifestCommand : ArgumentsActionCommand<string>
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: -1,
-            argumentsDefaultFunction: () => "Application.Manifest.xml"
+            interactiveUsage: -1,
+            createArgumentsFunction: () => "Application.Manifest.xml"
         )
     {
         application.Description = "Export application manifest to XML file (not in OPC UA standard)";

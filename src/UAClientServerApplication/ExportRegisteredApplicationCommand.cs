@@ -21,7 +21,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "MyRegistered";
 
         public ExportRegisteredApplicationCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: -1,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: -1,
                 () => "RegisteredApplication.xml")
         {
             application.Description = "Export registration data to XML file (RegisteredApplication schema; not in OPC UA standard)";

@@ -21,7 +21,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "MySecured";
 
         public ExportSecuredApplicationCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: -1,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: -1,
                 () => "SecuredApplication.xml")
         {
             application.Description = "Export security settings to XML file ([UA] Part 6, Annex \"Security settings management\")";

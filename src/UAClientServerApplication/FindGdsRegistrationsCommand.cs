@@ -23,7 +23,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "opc.tcp://opcua.example:58810/GlobalDiscoveryServer -eu appadmin:demo";
 
         public FindGdsRegistrationsCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: -1,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: -1,
                 () => new UAEndpointDescriptor())
         {
             application.Description = "[GDS] Find and display registrations for this application URI in GDS";

@@ -22,8 +22,8 @@ internal class FindOwnCertificateCommand : ArgumentsActionCommand<VoidObject>
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: null,
-            argumentsDefaultFunction: () => VoidObject.Instance
+            interactiveUsage: null,
+            createArgumentsFunction: () => VoidObject.Instance
         )
     {
         application.Description = "Display the current application own certificate";

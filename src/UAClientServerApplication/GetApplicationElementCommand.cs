@@ -21,7 +21,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public GetApplicationElementCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: null,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: null,
                 () => VoidObject.Instance)
         {
             application.Description = "Display application registration information";

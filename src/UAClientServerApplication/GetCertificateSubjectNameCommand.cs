@@ -31,7 +31,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public GetCertificateSubjectNameCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: null,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: null,
                 () => VoidObject.Instance)
         {
             application.Description = "Display certificate subject distinguished name";

@@ -17,7 +17,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public GetCertificateSubjectNameDictionaryCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, commandResultSource: () => VoidObject.Instance)
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Display certificate subject names corresponding to all application certificate sub-ids";
         }

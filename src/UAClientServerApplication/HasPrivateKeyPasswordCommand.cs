@@ -18,7 +18,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public HasPrivateKeyPasswordCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, commandResultSource: () => VoidObject.Instance)
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Determine whether a non-empty password is in use for the given certificate";
         }

@@ -26,7 +26,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         PkiApplicationStoreKind _applicationStoreKind = PkiApplicationStoreKind.ServerTrusted;
 
         public ListCertificateTypeElementsCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1, commandResultSource: () => new UAEndpointDescriptor()
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, -1, createArgumentsFunction: () => new UAEndpointDescriptor()
             )
         {
             application.Description = "[CM] List the available certificate type elements";

@@ -33,7 +33,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "opc.tcp://opcua.example:58810/GlobalDiscoveryServer -eu appadmin:demo";
 
         public RefreshTrustListsCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: -1,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: -1,
                 () => new UAEndpointDescriptor())
         {
             application.Description = "[CM Pull] Retrieve trusts lists from CM and use them subsequently";

@@ -19,8 +19,8 @@ internal class RegisterToGdsCommand : ArgumentsActionCommand<UAEndpointDescripto
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: -1,
-            argumentsDefaultFunction: () => new UAEndpointDescriptor()
+            interactiveUsage: -1,
+            createArgumentsFunction: () => new UAEndpointDescriptor()
         )
     {
         application.Description = "[GDS] Create application registration in GDS (assigns application ID)";

@@ -23,7 +23,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         private bool _yes;
 
         public RemoveOwnCertificatesOrCertificatePackCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, commandResultSource: () => VoidObject.Instance)
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Remove the current application own certificates or certificate pack";
         }

@@ -16,7 +16,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public RemovePrivateKeyPasswordCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, commandResultSource: () => VoidObject.Instance)
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Remove the password used to access the private key for given certificate";
         }

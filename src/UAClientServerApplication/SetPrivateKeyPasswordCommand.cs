@@ -17,7 +17,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public SetPrivateKeyPasswordCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, commandResultSource: () => VoidObject.Instance)
+            : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Set the password used to access the private key for given certificate";
         }

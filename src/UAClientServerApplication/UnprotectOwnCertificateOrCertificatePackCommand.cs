@@ -22,8 +22,8 @@ internal class UnprotectOwnCertificateOrCertificatePackCommand : ArgumentsAction
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: null,
-            argumentsDefaultFunction: () => VoidObject.Instance
+            interactiveUsage: null,
+            createArgumentsFunction: () => VoidObject.Instance
         )
     {
         application.Description = "Unprotect the private key of the given certificate or certificate pack";

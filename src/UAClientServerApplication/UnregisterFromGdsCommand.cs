@@ -19,8 +19,8 @@ internal class UnregisterFromGdsCommand : ArgumentsActionCommand<UAEndpointDescr
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: -1,
-            argumentsDefaultFunction: () => new UAEndpointDescriptor()
+            interactiveUsage: -1,
+            createArgumentsFunction: () => new UAEndpointDescriptor()
         )
     {
         application.Description = "[GDS] Remove application registration from GDS";

@@ -20,8 +20,8 @@ internal class UpdateGdsRegistrationCommand : ArgumentsActionCommand<UAEndpointD
         : base(
             application: application.PassThroughNonNull(nameof(application)),
             parentCommand: parentCommand,
-            argumentCount: -1,
-            argumentsDefaultFunction: () => new UAEndpointDescriptor()
+            interactiveUsage: -1,
+            createArgumentsFunction: () => new UAEndpointDescriptor()
         )
     {
         application.Description = "[GDS] Update application registration in GDS (keeps application ID)";

@@ -19,7 +19,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
         public const string BasicUsageExample = "";
 
         public ValidateOwnCertificateOrCertificatePackCommand(CommandLineApplication application, CommandBase parentCommand)
-            : base(application.PassThroughNonNull(), parentCommand, arity: null,
+            : base(application.PassThroughNonNull(), parentCommand, interactiveUsage: null,
                 () => new UAValidateCertificateArguments())
         {
             application.Description = "Validate the application own certificate or certificate pack";

@@ -14,7 +14,7 @@ namespace OpcCmd.Commands.UAFileTransferClient
         // Initialization
 
         public UAFileTransferClientCommand(CommandLineApplication application, CommandBase parentCommand) :
-            base(Check.PassThroughNonNull(application), _ => new EasyUAFileTransferClient() {ClientSelector = {Isolated = true}}, parentCommand, depth: 0)
+            base(Check.PassThroughNonNull(application), _ => new EasyUAFileTransferClient() {ClientSelector = {Isolated = true}}, parentCommand, interactiveUsage: 0)
         {
             application.Description = "Provide OPC UA file transfer operations";
         }

@@ -30,7 +30,7 @@ namespace OpcCmd.Commands.UAPubSubConfiguration
         /// Two-slot array, empty strings by default; slot 0 is the connection name and slot 1 the
         /// writer group name.
         /// </summary>
-        public BrowseDataSetWritersCommand(CommandLineApplication application, CommandBase parentCommand) : base(application: Check.PassThroughNonNull(application, nameof(application)), parentCommand: parentCommand, defaultMaximumArgumentCount: -1, creationFunction: () => new[] {"",""})
+        public BrowseDataSetWritersCommand(CommandLineApplication application, CommandBase parentCommand) : base(application: Check.PassThroughNonNull(application, nameof(application)), parentCommand: parentCommand, interactiveUsage: -1, createArgumentsFunction: () => new[] {"",""})
         {
             application.Description = "Browse dataset writers on the specified connection and writer group";
         }

@@ -38,7 +38,7 @@ namespace OpcCmd.Commands.UAPubSubConfiguration
                 });
         }
 
-        public BrowseTreeCommand(CommandLineApplication application, CommandBase parentCommand) : base(application: Check.PassThroughNonNull(application, nameof(application)), parentCommand: parentCommand, creationFunction: () => VoidObject.Instance)
+        public BrowseTreeCommand(CommandLineApplication application, CommandBase parentCommand) : base(application: Check.PassThroughNonNull(application, nameof(application)), parentCommand: parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = "Browse the tree of the PubSub configuration";
         }

@@ -27,8 +27,8 @@ namespace OpcCmd.Commands.UAPubSubConfiguration
 
         public GetDataSetWriterElementCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(application: Check.PassThroughNonNull(application, nameof(application)),
-                parentCommand: parentCommand, defaultMaximumArgumentCount: -1,
-                creationFunction: () => new[] {"", "", ""})
+                parentCommand: parentCommand, interactiveUsage: -1,
+                createArgumentsFunction: () => new[] {"", "", ""})
         {
             application.Description = "Get the given dataset writer element";
         }

@@ -28,8 +28,8 @@ namespace OpcCmd.Commands.UAPubSubConfiguration
 
         public GetPublishedDataSetSourceElementCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(application: Check.PassThroughNonNull(application, nameof(application)),
-                parentCommand: parentCommand, defaultMaximumArgumentCount: -1,
-                creationFunction: () => new NamedObjectInFolderDescriptor())
+                parentCommand: parentCommand, interactiveUsage: -1,
+                createArgumentsFunction: () => new NamedObjectInFolderDescriptor())
         {
             application.Description = "Get the source element for a given published dataset";
         }

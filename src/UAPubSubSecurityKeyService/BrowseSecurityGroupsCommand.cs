@@ -26,7 +26,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         /// <param name="parentCommand">Parent command.</param>
         public BrowseSecurityGroupsCommand(CommandLineApplication application, CommandBase parentCommand)
             :
-            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new StringCollection())
+            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, interactiveUsage: -1, createArgumentsFunction: () => new StringCollection())
         {
             application.Description = @"Browse for security groups in given security group folder";
         }

@@ -25,7 +25,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         /// <param name="parentCommand">Parent command.</param>
         public BrowseTreeCommand(CommandLineApplication application, CommandBase parentCommand)
             :
-            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, argumentsFactoryMethod: () => VoidObject.Instance)
+            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, createArgumentsFunction: () => VoidObject.Instance)
         {
             application.Description = @"Browse the tree of the PubSub security key service";
         }

@@ -24,7 +24,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         /// <param name="parentCommand">Parent command.</param>
         public GetSecurityGroupElementCommand(CommandLineApplication application, CommandBase parentCommand)
             :
-            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new NamedObjectInFolderDescriptor())
+            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, interactiveUsage: -1, createArgumentsFunction: () => new NamedObjectInFolderDescriptor())
         {
             // The arguments fill a NamedObjectInFolderDescriptor: the first one gives the name,
             // the second gives the folder path.

@@ -28,7 +28,7 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
         /// <param name="parentCommand">Parent command.</param>
         public GetSecurityKeysCommand(CommandLineApplication application, CommandBase parentCommand)
             :
-            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, minimumArgumentCount: -1, argumentsFactoryMethod: () => new UAGetSecurityKeysArguments())
+            base(Check.PassThroughNonNull(application, nameof(application)), parentCommand, interactiveUsage: -1, createArgumentsFunction: () => new UAGetSecurityKeysArguments())
         {
             application.Description = @"Retrieve the security keys for a security group";
         }

@@ -29,8 +29,8 @@ namespace OpcCmd.Commands.UAPubSubSecurityKeyService
 
         public ListSecurityGroupIdsCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(application: Check.PassThroughNonNull(application, nameof(application)),
-                parentCommand: parentCommand, defaultMaximumArgumentCount: -1,
-                creationFunction: () => new StringCollection())
+                parentCommand: parentCommand, interactiveUsage: -1,
+                createArgumentsFunction: () => new StringCollection())
         {
             application.Description = "List Ids of security groups in given SKS folder";
         }

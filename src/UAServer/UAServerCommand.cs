@@ -22,7 +22,7 @@ namespace OpcCmd.Commands.UAServer
     {
 
         public UAServerCommand(CommandLineApplication application, CommandBase parentCommand) :
-            base(Check.PassThroughNonNull(application, nameof(application)), CreateServer, parentCommand, minimumArgumentCount: 1)
+            base(Check.PassThroughNonNull(application, nameof(application)), CreateServer, parentCommand, interactiveUsage: 1)
         {
             application.Description = @"Acts as OPC UA server";
         }

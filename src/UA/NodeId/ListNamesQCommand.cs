@@ -52,7 +52,7 @@ namespace OpcCmd.Commands.UA.NodeId
         /// <param name="parentCommand"></param>
         public ListNamesQCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand,
-                resultObjectFunc: () => VoidObject.Instance)
+                createArgumentsFunction: () => VoidObject.Instance)
         {
             // This text is what the help output shows for this list command.
             application.Description = "Display node IDs with their corresponding standard names";

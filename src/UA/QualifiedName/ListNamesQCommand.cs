@@ -53,7 +53,7 @@ namespace OpcCmd.Commands.UA.QualifiedName
         /// <param name="parentCommand"></param>
         public ListNamesQCommand(CommandLineApplication application, CommandBase parentCommand)
             : base(Check.PassThroughNonNull(application, nameof(application)), parentCommand,
-                resultObjectFunc: () => VoidObject.Instance)
+                createArgumentsFunction: () => VoidObject.Instance)
         {
             // This text is what the help output shows for this list command.
             application.Description = "Display qualified names with their corresponding standard names";

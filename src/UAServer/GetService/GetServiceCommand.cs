@@ -18,7 +18,7 @@ namespace OpcCmd.Commands.UAServer.GetService
         /// argument.
         /// </summary>
         public GetServiceCommand(CommandLineApplication application, CommandBase parentCommand) :
-            base(Always.PassThroughNonNull(application, nameof(application)), parentCommand, Always.PassThroughNonNull(parentCommand, nameof(parentCommand)).ServiceProvider, minimumArgumentCount: 0)
+            base(Always.PassThroughNonNull(application, nameof(application)), parentCommand, Always.PassThroughNonNull(parentCommand, nameof(parentCommand)).ServiceProvider, interactiveUsage: 0)
         {
             application.Description = @"Get specified service, for further operations";
         }

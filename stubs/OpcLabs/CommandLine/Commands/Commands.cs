@@ -8,13 +8,7 @@ namespace OpcLabs.CommandLine.Commands
     public class CommonCommand : CommonCommandBase
     {
         public CommonCommand(CommandLineApplication application, CommandBase? parentCommand,
-            IServiceProvider defaultServiceProvider, object? initialTargetObject = null, int? requiredCountMinusOne = null)
-            : base(application, parentCommand, defaultServiceProvider)
-        {
-        }
-
-        public CommonCommand(CommandLineApplication application, CommandBase? parentCommand,
-            IServiceProvider defaultServiceProvider, int minimumArgumentCount)
+            IServiceProvider defaultServiceProvider, object? creationContext = null, int? interactiveUsage = null)
             : base(application, parentCommand, defaultServiceProvider)
         {
         }
@@ -111,39 +105,13 @@ namespace OpcLabs.CommandLine.Commands
     /// <summary>An action command with arguments that persist between runs.</summary>
     public abstract class ArgumentsActionCommand<T> : ActionCommand
     {
-        public readonly struct ArgumentCountOverload { }
-        public readonly struct CreationFunctionOverload { }
-        public readonly struct FactoryMethodOverload { }
-        public readonly struct ResultSourceOverload { }
-        public readonly struct ResultObjectOverload { }
-
         protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? interactiveUsage, Func<T> createArgumentsFunction)
+            int? interactiveUsage = null, Func<T>? createArgumentsFunction = null)
             : base(application, parentCommand, null, interactiveUsage)
         {
-            Arguments = createArgumentsFunction();
+            Arguments = createArgumentsFunction!();
             CurrentArguments = Clone(Arguments);
         }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? argumentCount, Func<T> argumentsDefaultFunction, ArgumentCountOverload _ = default)
-            : this(application, parentCommand, argumentCount, argumentsDefaultFunction) { }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? defaultMaximumArgumentCount = null, Func<T>? creationFunction = null, CreationFunctionOverload _ = default)
-            : this(application, parentCommand, defaultMaximumArgumentCount, creationFunction!) { }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? minimumArgumentCount = null, Func<T>? argumentsFactoryMethod = null, FactoryMethodOverload _ = default)
-            : this(application, parentCommand, minimumArgumentCount, argumentsFactoryMethod!) { }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? arity = null, Func<T>? commandResultSource = null, ResultSourceOverload _ = default)
-            : this(application, parentCommand, arity, commandResultSource!) { }
-
-        protected ArgumentsActionCommand(CommandLineApplication application, CommandBase? parentCommand,
-            int? requiredCountMinusOne = null, Func<T>? resultObjectFunc = null, ResultObjectOverload _ = default)
-            : this(application, parentCommand, requiredCountMinusOne, resultObjectFunc!) { }
 
         /// <summary>The persistent arguments; a run without an argument reuses the last value.</summary>
         public T Arguments { get; private set; }
@@ -200,25 +168,6 @@ namespace OpcLabs.CommandLine.Commands
             : base(application, parentCommand)
         {
             _createTargetFunction = createTargetFunction;
-        }
-
-        public TargetObjectCommand(CommandLineApplication application, Func<CommandBase, T>? createTargetFunction,
-            CommandBase? parentCommand, int depth)
-            : this(application, createTargetFunction, parentCommand, null, null) { }
-
-        public TargetObjectCommand(CommandLineApplication application, Func<CommandBase, T>? createTargetFunction,
-            CommandBase? parentCommand, int? minimumArgumentCount)
-            : this(application, createTargetFunction, parentCommand, null, null) { }
-
-        public TargetObjectCommand(CommandLineApplication application, Func<CommandBase, T>? createTargetFunction,
-            CommandBase? parentCommand, object? initialTargetObject, int requiredCountMinusOne)
-            : this(application, createTargetFunction, parentCommand, null, null)
-        {
-            if (initialTargetObject is T target)
-            {
-                _target = target;
-                _created = true;
-            }
         }
 
         /// <summary>Created by the target function on first access, after the options were parsed.</summary>

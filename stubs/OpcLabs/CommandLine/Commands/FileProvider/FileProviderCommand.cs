@@ -15,7 +15,7 @@ namespace OpcLabs.CommandLine.Commands.FileProvider
     {
         public FileProviderCommand(CommandLineApplication application,
             Func<CommandBase, FileSystemNodeTreePosition> createTargetFunction, CommandBase parentCommand, int depth)
-            : base(application, createTargetFunction, parentCommand, depth)
+            : base(application, createTargetFunction, parentCommand)
         {
             application.Description ??= "Work with files of a file provider";
         }
