@@ -46,7 +46,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
             base.Reset(parentCommand);
 
             AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.", CommandOptionType.SingleValue,
-                option: (_, option) => _certificateSubId = option.ValueNotNull());
+                evaluate: (_, option) => _certificateSubId = option.ValueNotNull());
 
             AddUsageExample("");
         }

@@ -65,14 +65,14 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // bool.Parse accepts only "true" or "false" (any case); other text throws while
             // parsing the option.
             AddOption("--mustExist|-me <bool>", $"Whether the certificate must be present (default: {_mustExist})", CommandOptionType.SingleValue,
-                option: (_, option) => _mustExist = bool.Parse(option.ValueNotNull()));
+                evaluate: (_, option) => _mustExist = bool.Parse(option.ValueNotNull()));
 
             AddOption("--updateTrustedPeerCertificates|-utpc <bool>",
                 $"Whether the trusted peers certificate store will also be updated (default: {_updateTrustedPeerCertificates})", CommandOptionType.SingleValue,
-                option: (_, option) => _updateTrustedPeerCertificates = bool.Parse(option.ValueNotNull()));
+                evaluate: (_, option) => _updateTrustedPeerCertificates = bool.Parse(option.ValueNotNull()));
 
             AddOption("--certificateSubIdPattern|-csip <string>", "The sub-id pattern of the certificate. Normally an empty string.", CommandOptionType.SingleValue,
-                option: (_, option) => _certificateSubIdPattern = option.ValueNotNull());
+                evaluate: (_, option) => _certificateSubIdPattern = option.ValueNotNull());
 
             // Part: CertificateTypeId
             UACommandParts.CertificateTypeId(this,
@@ -80,7 +80,7 @@ namespace OpcCmd.Commands.UAClientServerApplication
                 setValue: id => _certificateTypeId = id);
 
             AddOption("--yes|-y", "Suppress prompting for confirmation", CommandOptionType.NoValue,
-                option: (_, option) => _yes = option.HasValue());
+                evaluate: (_, option) => _yes = option.HasValue());
 
             AddUsageExample("");
         }

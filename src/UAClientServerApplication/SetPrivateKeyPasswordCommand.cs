@@ -49,12 +49,12 @@ namespace OpcCmd.Commands.UAClientServerApplication
             // The password is a positional argument; it starts empty and is replaced by the
             // argument's value when one is given.
             AddArgument("privateKeyPassword", "The private key password to be associated with the given certificate",
-                processValue: (_, argument) => _privateKeyPassword = "",
-                processArgument: (_, argument) => _privateKeyPassword = argument.ValueNotNull()
+                reset: (_, argument) => _privateKeyPassword = "",
+                evaluateFunction: (_, argument) => _privateKeyPassword = argument.ValueNotNull()
             );
 
             AddOption("--certificateSubId|-csi <string>", "The sub-id of the certificate. Normally an empty string.", CommandOptionType.SingleValue,
-                option: (_, option) => _certificateSubId = option.ValueNotNull());
+                evaluate: (_, option) => _certificateSubId = option.ValueNotNull());
 
             AddUsageExample("");
         }

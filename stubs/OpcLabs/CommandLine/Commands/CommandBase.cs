@@ -132,8 +132,8 @@ namespace OpcLabs.CommandLine.Commands
             AddOptionHandler(template, description, TypeOf(template), null, o => evaluate(Application, o));
 
         public void AddOption(string template, string description, CommandOptionType optionType,
-            Action<CommandLineApplication, CommandOption> option) =>
-            AddOptionHandler(template, description, optionType, null, o => option(Application, o));
+            Action<CommandLineApplication, CommandOption> evaluate) =>
+            AddOptionHandler(template, description, optionType, null, o => evaluate(Application, o));
 
         public void AddOption(string template, string description,
             Action<CommandLineApplication, CommandOption> reset, Action<CommandLineApplication, CommandOption> evaluate) =>
@@ -155,9 +155,9 @@ namespace OpcLabs.CommandLine.Commands
             AddArgument(name, description, false, null, evaluateFunction);
 
         public void AddArgument(string name, string description,
-            Action<CommandLineApplication, CommandArgument> processValue,
-            Action<CommandLineApplication, CommandArgument> processArgument) =>
-            AddArgument(name, description, false, processValue, processArgument);
+            Action<CommandLineApplication, CommandArgument> reset,
+            Action<CommandLineApplication, CommandArgument> evaluateFunction) =>
+            AddArgument(name, description, false, reset, evaluateFunction);
 
         public void AddArgument(string name, string description, bool multipleValues,
             Action<CommandLineApplication, CommandArgument> evaluateFunction) =>
